@@ -267,6 +267,7 @@ namespace RENBEREN.Device
             }
             switch (data["RequestType"])
             {
+                case "UsbEvent":
                 case "System":
                     // System events are routed without the action name.
                     ProcessSystemEvent(data);

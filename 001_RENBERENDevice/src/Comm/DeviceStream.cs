@@ -1,9 +1,5 @@
 using System;
-using RENBEREN.Device.Common;
-using RENBEREN.Device.Utils;
 using RENBEREN.Device.Events;
-using RENBEREN.Device.Security;
-using RENBEREN.Device.Command;
 
 namespace RENBEREN.Device.Comm
 {

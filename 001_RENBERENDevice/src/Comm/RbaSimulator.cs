@@ -128,6 +128,7 @@ namespace RENBEREN.Device.comm
 
             Thread thread = new Thread(new ThreadStart(this.StartServer));
             thread.Name = this.GetType().Name;
+            thread.IsBackground = true;
             thread.Start();
         }
 

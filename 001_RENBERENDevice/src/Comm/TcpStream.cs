@@ -33,6 +33,7 @@ namespace RENBEREN.Device.Comm
             Log.Info("Enter");
             _messageHandler = messageHandler;
             this.DeviceStreamEvent += new DeviceStreamEventHandler(_messageHandler.HandleDeviceStreamEvent);
+            this.MessageSentEvent += new MessageSentEventHandler(_messageHandler.HandleMessageSentEvent);
             connect();
             Log.Info("Exit");
         }
@@ -44,7 +45,7 @@ namespace RENBEREN.Device.Comm
         public override bool connect()
         {
             Log.Info("Enter");
-            String address = "192.168.1.82";
+            String address = RENBEREN.Properties.Settings.Default.TcpIp;
             bool retVal = true;
 
             try
@@ -167,8 +168,8 @@ namespace RENBEREN.Device.Comm
 
                         // A leading ACK or NAK byte means the terminal's reply to our last send
                         // came in the same read as its next message.
-                        if (m_byBuff[0] == RBAProtocolConst.ACK_06 || m_byBuff[0] == RBAProtocolConst.NAK_21)
-                            OnMessageSentEvent(new MessageSentEventArgs(m_byBuff[0] == RBAProtocolConst.ACK_06 ? true : false));
+                        if (m_byBuff[0] == RBAProtocolConst.ACK || m_byBuff[0] == RBAProtocolConst.NAK_21)
+                            OnMessageSentEvent(new MessageSentEventArgs(m_byBuff[0] == RBAProtocolConst.ACK ? true : false));
 
                         Log.Info("Notifying message received.");
                         // The third argument is the index just past ETX plus one LRC byte, e.g.
@@ -183,7 +184,7 @@ namespace RENBEREN.Device.Comm
                         //was from Ingenico strange, Client gets ACK/NAK separate from the ETX/LRC message.
                         Log.Info("Notifying message sent acknowledged.");
                         // Any byte other than ACK counts as not acknowledged.
-                        OnMessageSentEvent(new MessageSentEventArgs(m_byBuff[0] == RBAProtocolConst.ACK_06 ? true : false));
+                        OnMessageSentEvent(new MessageSentEventArgs(m_byBuff[0] == RBAProtocolConst.ACK ? true : false));
                     }
                     
                     //Keep reading data

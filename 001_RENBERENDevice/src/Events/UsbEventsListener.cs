@@ -94,7 +94,8 @@ namespace RENBEREN.Device.Events
                     // If the peer closes before sending anything, data stays null and a null
                     // message is forwarded.
                     dict.Add("Message", data);
-                    DeviceManager.Instance.Request("System", dict);
+                    dict.Add("UsbEvent", data);
+                    DeviceManager.Instance.Request("UsbEvent", dict);
 
                     // Connections are handled one at a time, and each is closed once its message
                     // has been forwarded.

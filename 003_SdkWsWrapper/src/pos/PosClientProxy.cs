@@ -5,7 +5,7 @@ namespace SdkWsWrapper.pos
   using System.Collections.Generic;
   using System.Linq;
   using RENBEREN.Device.Events;
-  using RENBEREN.Device.Const;
+  using RENBEREN;
   using log4net;
   using log4net.Config;
   using Newtonsoft.Json;

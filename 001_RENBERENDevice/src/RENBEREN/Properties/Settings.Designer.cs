@@ -29,6 +29,18 @@ namespace RENBEREN.Properties {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("192.168.1.82")]
+        public string TcpIp {
+            get {
+                return ((string)(this["TcpIp"]));
+            }
+            set {
+                this["TcpIp"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("9999")]
         public int WsPort {
             get {

@@ -5,11 +5,10 @@ using System.Threading;
 
 using log4net;
 
-using RENBEREN.Device.Data.DeviceDataContracts;
+using static RENBEREN.Device.Data.DeviceDataContracts;
 using RENBEREN.Device.Events;
 using RENBEREN.Device.Terminal.Telium.RBA;
 using RENBEREN.Device.Terminal.Telium.RBA.Control;
-using RENBEREN.Device.Security.Validation;
 using RENBEREN.Device.Data;
 using RENBEREN.Device.Util;
 using log4net.Config;

@@ -81,10 +81,10 @@ namespace RENBEREN.Device.Terminal.Telium
 
             string c = Settings.Default.ConnectionType;
 
-            if (c.Equals("SIM"))
+            if (c.Equals("SIM") || c.Equals("TCP"))
             {
-                // Simulation uses a canned identify reply as Info and reports the device as
-                // present without opening a port.
+                // Simulation, and TCP to the iSC250 at TcpIp, use a canned identify reply as Info
+                // and report the device as present without asking it.
                 Info = RBAProtocolConst.RESP_07_RBA144;
                 Present = true;
 
@@ -96,7 +96,7 @@ namespace RENBEREN.Device.Terminal.Telium
                     _messageHandler = null;
                 }
 
-                _messageHandler = new Terminal.Telium.RBA.MessageHandler(this, 3);
+                _messageHandler = new Terminal.Telium.RBA.MessageHandler(this, c.Equals("TCP") ? 2 : 3);
             }
             else if (c.Equals("SERIAL"))
             {

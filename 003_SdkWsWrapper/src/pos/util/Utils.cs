@@ -1,5 +1,5 @@
 using RENBEREN.Device;
-using RENBEREN.Device.Data.DeviceDataContracts;
+using static RENBEREN.Device.Data.DeviceDataContracts;
 using RENBEREN.Device.Events;
 using SdkWsWrapper.Helpers;
 using SdkWsWrapper.pos.data;
@@ -952,14 +952,7 @@ namespace SdkWsWrapper.pos.util
         ******************************************************************/
         public static string SerializeEmvTagsList(List<EMVTag> tagslist)
         {
-            MemoryStream stream1 = new MemoryStream();
-            DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(List<EMVTag>));
-            // A null list serializes as the JSON literal null. An empty list serializes as [].
-            ser.WriteObject(stream1, tagslist);
-            stream1.Position = 0;
-            StreamReader sr = new StreamReader(stream1);
-            string temp = sr.ReadToEnd();
-            return temp;
+            return RENBEREN.Device.Util.Conversion.SerializeEmvTagsList(tagslist);
         }//--End of function SerializeEmvTagsList
 
 

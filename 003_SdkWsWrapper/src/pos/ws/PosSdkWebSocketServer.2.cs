@@ -11,12 +11,9 @@
     using System.Text;
     using log4net;
     using SdkRemote.remote.rest;
-    using SdkWsWrapper.Legacy;
-    using SdkWsWrapper.Parser;
     using SdkWsWrapper.pos.events;
     using SdkWsWrapper.pos.util;
     using SdkWsWrapper.Properties;
-    using SdkWsWrapper.Api;
     using SdkWsWrapper.WebSocket;
     using SdkWsWrapper.WebSocket.Requests;
     using SdkWsWrapper.WebSocket.Responses;
@@ -24,10 +21,6 @@
     using Newtonsoft.Json;
     using System.Threading;
     using System.Text.RegularExpressions;
-    using SdkWsWrapper.Emv;
-    using SdkWsWrapper.Host;
-    using DeviceManager.terminal;
-    using static SdkWsWrapper.Config;
     using Newtonsoft.Json.Linq;
     using SdkWsWrapper.Helpers;
 

@@ -8,8 +8,6 @@ using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
-using SdkWsWrapper.sdk.respError;
-using SdkWsWrapper.pos.calltype;
 using System.Diagnostics;
 
 namespace SdkWsWrapper.pos.ws

@@ -583,8 +583,8 @@ namespace SdkWsWrapper.pos.ws
 
                                     if (remoteResponse.ContainsKey("Stin"))
                                     {
-                                        this.strStin = remoteResponse["Stin"].ToString();
-                                        AuthResponse_0_1.Append("\"STIN\":\"").Append(this.strStin).Append('"').Append(',');
+                                        strStin = remoteResponse["Stin"].ToString();
+                                        AuthResponse_0_1.Append("\"STIN\":\"").Append(strStin).Append('"').Append(',');
                                     }
 
                                     if (remoteResponse.ContainsKey("Token"))
@@ -671,8 +671,8 @@ namespace SdkWsWrapper.pos.ws
 
                                     if (remoteResponse.ContainsKey("Stin"))
                                     {
-                                        this.strStin = remoteResponse["Stin"].ToString();
-                                        AuthResponse_0_1.Append("\"STIN\":\"").Append(this.strStin).Append('"').Append(',');
+                                        strStin = remoteResponse["Stin"].ToString();
+                                        AuthResponse_0_1.Append("\"STIN\":\"").Append(strStin).Append('"').Append(',');
                                     }
 
                                     if (remoteResponse.ContainsKey("Token"))
@@ -729,8 +729,8 @@ namespace SdkWsWrapper.pos.ws
 
                                     if (remoteResponse.ContainsKey("Stin"))
                                     {
-                                        this.strStin = remoteResponse["Stin"].ToString();
-                                        AuthResponse_0_1.Append("\"STIN\":\"").Append(this.strStin).Append('"').Append(',');
+                                        strStin = remoteResponse["Stin"].ToString();
+                                        AuthResponse_0_1.Append("\"STIN\":\"").Append(strStin).Append('"').Append(',');
                                     }
 
                                     if (remoteResponse.ContainsKey("Token"))
@@ -785,8 +785,8 @@ namespace SdkWsWrapper.pos.ws
 
                                     if (remoteResponse.ContainsKey("Stin"))
                                     {
-                                        this.strStin = remoteResponse["Stin"].ToString();
-                                        AuthResponse_0_1.Append("\"STIN\":\"").Append(this.strStin).Append('"').Append(',');
+                                        strStin = remoteResponse["Stin"].ToString();
+                                        AuthResponse_0_1.Append("\"STIN\":\"").Append(strStin).Append('"').Append(',');
                                     }
 
                                     if (remoteResponse.ContainsKey("Token"))
@@ -966,7 +966,7 @@ namespace SdkWsWrapper.pos.ws
                                         // strDeviceInfo comes from the last "Online" status
                                         // message. If no status was received yet, parsing fails
                                         // and the receipt step is skipped with only a log line.
-                                        JObject posData = JObject.Parse(this.strDeviceInfo);
+                                        JObject posData = JObject.Parse(strDeviceInfo);
 
                                         // A signature is asked for only when signatures are
                                         // enabled (strSigFlag "1") and the verification chose
@@ -1077,7 +1077,7 @@ namespace SdkWsWrapper.pos.ws
                                                 //For TxnControl
                                                 TComplete = false;
                                                 RemoteClient.TCFlag = false;
-                                                this.receiptData = "";
+                                                receiptData = "";
 
                                                 ClearTransaction();
                                                 PosClientProxy.ClearTransaction();
@@ -1158,7 +1158,7 @@ namespace SdkWsWrapper.pos.ws
                                             //For TxnControl
                                             TComplete = false;
                                             RemoteClient.TCFlag = false;
-                                            this.receiptData = "";
+                                            receiptData = "";
 
                                             ClearTransaction();
                                             PosClientProxy.ClearTransaction();
@@ -1397,7 +1397,7 @@ namespace SdkWsWrapper.pos.ws
                         // no reply.
                         if (joResponse["Status"].ToString() == "0")
                         {
-                            JObject joRequest = JObject.Parse(this.jsonAuthRequest);
+                            JObject joRequest = JObject.Parse(jsonAuthRequest);
 
                             // Get the card verification value from the JSON request
                             var cardVerification = joRequest["transactionData"]["cardVerification"].ToString();
@@ -1491,7 +1491,7 @@ namespace SdkWsWrapper.pos.ws
 
                             if (joResponse.Property("Stin") != null)
                             {
-                                this.strStin = joResponse["Stin"].ToString();
+                                strStin = joResponse["Stin"].ToString();
                             }
 
                             if (joResponse.Property("AdditionalData") != null)
@@ -1553,14 +1553,14 @@ namespace SdkWsWrapper.pos.ws
 
                             if (joResponse.Property("Stin") != null)
                             {
-                                this.strStin = joResponse["Stin"].ToString();
+                                strStin = joResponse["Stin"].ToString();
                             }
 
                             // Without a saved AuthRequest, the approved reply has no CVM fields,
                             // no AdditionalData and no closing brace. It is sent as it is.
                             if (!String.IsNullOrEmpty(jsonAuthRequest))
                             {
-                                JObject joRequest = JObject.Parse(this.jsonAuthRequest);
+                                JObject joRequest = JObject.Parse(jsonAuthRequest);
 
                                 // Get the card verification value from the JSON request
                                 var cardVerification = joRequest["transactionData"]["cardVerification"].ToString();
@@ -1899,7 +1899,7 @@ namespace SdkWsWrapper.pos.ws
                         if (joResponse["Status"].ToString() == "0")
                         {
 
-                            JObject joRequest = JObject.Parse(this.jsonAuthRequest);
+                            JObject joRequest = JObject.Parse(jsonAuthRequest);
 
                             // Get the card verification value from the JSON request
                             var cardVerification = joRequest["transactionData"]["cardVerification"].ToString();
@@ -1999,7 +1999,7 @@ namespace SdkWsWrapper.pos.ws
 
                             if (joResponse.Property("Stin") != null)
                             {
-                                this.strStin = joResponse["Stin"].ToString();
+                                strStin = joResponse["Stin"].ToString();
                             }
 
                             if (joResponse.Property("AdditionalData") != null)
@@ -2131,7 +2131,7 @@ namespace SdkWsWrapper.pos.ws
 
                             try
                             {
-                                JObject posData = JObject.Parse(this.strDeviceInfo);
+                                JObject posData = JObject.Parse(strDeviceInfo);
 
                                 // settleRspFlag is set by SettleResponse. Without it the removal
                                 // only clears state, and no receipt is sent.
@@ -2431,7 +2431,7 @@ namespace SdkWsWrapper.pos.ws
                     {
                         // The raw request is kept so the later AuthResponse can read
                         // cardVerification and the EMV tags from it.
-                        this.jsonAuthRequest = strData;
+                        jsonAuthRequest = strData;
                         StringBuilder TransactionSent = new StringBuilder();
                         TransactionSent.Append("  ");
                         TransactionSent.Append("{");
@@ -3696,14 +3696,14 @@ namespace SdkWsWrapper.pos.ws
 
                             if (joResponse.Property("Stin") != null)
                             {
-                                this.strStin = joResponse["Stin"].ToString();
+                                strStin = joResponse["Stin"].ToString();
                             }
 
                             // Without a saved reversal request, the Status "1" reply has no
                             // closing brace.
-                            if (!String.IsNullOrEmpty(this.jsonReversalRequest))
+                            if (!String.IsNullOrEmpty(jsonReversalRequest))
                             {
-                                JObject joRequest = JObject.Parse(this.jsonReversalRequest);
+                                JObject joRequest = JObject.Parse(jsonReversalRequest);
 
                                 string tag = "";
                                 string tag9F12 = "";
@@ -3855,13 +3855,13 @@ namespace SdkWsWrapper.pos.ws
                 {
                     try
                     {
-                        this.strDeviceInfo = strData;
+                        strDeviceInfo = strData;
                         // The status text arrives with the quote after its first key missing. A
                         // quote is put in at offset 3, and the text must start as {"SN: for that
                         // to fit. For {"SN:123" the result is {"SN":123".
-                        this.strDeviceInfo = strDeviceInfo.Insert(3, "\"");  //fix strData to insert double quote after "SN:
+                        strDeviceInfo = strDeviceInfo.Insert(3, "\"");  //fix strData to insert double quote after "SN:
                         
-                        JObject joStatus = JObject.Parse(this.strDeviceInfo);
+                        JObject joStatus = JObject.Parse(strDeviceInfo);
 
                         //Send Data Back to POS
                         if(strRequestType == "GetStatus")

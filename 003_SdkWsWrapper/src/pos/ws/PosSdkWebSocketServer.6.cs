@@ -11,10 +11,8 @@ using System.Runtime.Serialization.Json;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 
-using PosSDKDeviceGateway.common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SdkWsWrapper.common;
 using System.Security;
 using System.Security.Authentication;
 

@@ -1,4 +1,3 @@
-using SdkWsWrapper.Transactions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,9 +9,6 @@ using System.Net.Security;
 using SdkWsWrapper.pos.events;
 using log4net.Core;
 using log4net;
-using SdkWsWrapper.Logging;
-using SdkWsWrapper.Utils;
-using SdkWsWrapper.Utils.Version;
 using Newtonsoft.Json;
 using SdkWsWrapper.UnsentFiles;
 

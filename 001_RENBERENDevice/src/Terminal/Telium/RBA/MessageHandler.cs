@@ -236,7 +236,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
                                     { //Get Sig Block 0
                                         // This reply carries the block count, which sets how many
                                         // blocks the exchange below asks for.
-                                        _sigpcktctr = int.Parse(rspdata.Substring(11, ndx));
+                                        _sigpcktctr = int.Parse(rspdata.Substring(11));
                                         Thread.Sleep(200);
                                         Thread sgethdrt = new Thread(sendDIO);
                                         sgethdrt.Name = "Siggetter";

@@ -1,5 +1,5 @@
 using RENBEREN.Device.Data;
-using RENBEREN.Device.Data.DeviceDataContracts;
+using static RENBEREN.Device.Data.DeviceDataContracts;
 using RENBEREN.Device.Events;
 using RENBEREN.Device.Terminal.Telium.RBA.Service;
 using RENBEREN.Device.Util;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using RENBEREN.Device.Terminal.Telium.RBA.Service;
 using RENBEREN.Device.Events;
 using RENBEREN.Device.Util;
-using RENBEREN.Device.Data.DeviceDataContracts;
+using static RENBEREN.Device.Data.DeviceDataContracts;
 
 namespace RENBEREN.Device.Terminal.Telium.RBA.Control
 {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using RENBEREN.Device.Terminal.Telium.RBA.Service;
 using RENBEREN.Device.Events;
-using RENBEREN.Device.Data.DeviceDataContracts;
+using static RENBEREN.Device.Data.DeviceDataContracts;
 using RENBEREN.Device.Util;
 
 namespace RENBEREN.Device.Terminal.Telium.RBA.Control

@@ -5,9 +5,11 @@ using RENBEREN.Device.Terminal.Telium.RBA.Service;
 using RENBEREN.Device.Events;
 using System.Drawing;
 using RENBEREN.Device.Util;
-using RENBEREN.Device.Data.DeviceDataContracts;
+using static RENBEREN.Device.Data.DeviceDataContracts;
 using System.Runtime.Serialization.Json;
 using System.IO;
+using ErrorEventArgs = RENBEREN.Device.Events.ErrorEventArgs;
+using ErrorEventHandler = RENBEREN.Device.Events.ErrorEventHandler;
 using System.Drawing.Imaging;
 
 namespace RENBEREN.Device.Terminal.Telium.RBA.Control

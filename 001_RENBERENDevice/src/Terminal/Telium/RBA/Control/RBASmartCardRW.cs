@@ -4,7 +4,7 @@ using RENBEREN.Device.Terminal.Telium.RBA.Service;
 using RENBEREN.Device.Events;
 using System.Threading.Tasks;
 using RENBEREN.Device.Util;
-using RENBEREN.Device.Data.DeviceDataContracts;
+using static RENBEREN.Device.Data.DeviceDataContracts;
 using System.Threading;
 
 namespace RENBEREN.Device.Terminal.Telium.RBA.Control

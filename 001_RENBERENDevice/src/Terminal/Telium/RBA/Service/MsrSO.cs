@@ -62,6 +62,8 @@ namespace RENBEREN.Device.Terminal.Telium.RBA.Service
         private void readCfg()
         {
             Device term = _teliumManager.TerminalConfig;
+            // Without a loaded terminal configuration (SIM, TCP) the defaults above stay.
+            if (term == null) return;
             badswipesallowed = term.BadSwipes;
             badswipePrompt = term.BadSwipePrompt;
             BadSwipeReaders = term.BadSwipeReaders;
