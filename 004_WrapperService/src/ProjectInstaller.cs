@@ -111,6 +111,7 @@ namespace WrapperService
             this.serviceInstaller1.DisplayName = "WrapperService";
             this.serviceInstaller1.ServiceName = "WrapperService";
             this.serviceInstaller1.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
+            this.serviceInstaller1.BeforeUninstall += new System.Configuration.Install.InstallEventHandler(this.serviceInstaller1_BeforUnInstall);
             this.Installers.AddRange(new System.Configuration.Install.Installer[] {
             this.serviceProcessInstaller1,
             this.serviceInstaller1});
