@@ -14,7 +14,8 @@
 //   swipe <PAN> <LAST/FIRST> <YYMM> [serviceCode]  magnetic stripe, tracks 1 and 2 (default 101)
 //   tap <PAN> <YYMM> [serviceCode]                 contactless, track 2 (default 201)
 //   keyed <PAN> <YYMM>                             manual entry, track 2 layout, service code 000
-//   chip <PAN> <YYMM> [LAST/FIRST] [decline]       chip card inserted, then the EMV exchange
+//   chip <PAN> <YYMM> [LAST/FIRST] [decline] [debit]  chip card inserted, then the EMV exchange;
+//                                                  debit: a US common debit application
 //   pin <pinBlock16> <ksn20>                       PIN entered
 //   sign <x,y> <x,y> ... [| <x,y> ...]             signature, points 0..2047; '|' lifts the pen
 //   button <id>                                    key pressed: the id the SDK reports (two hex
@@ -26,10 +27,11 @@
 // a 23.x card read request, pin after 31.x, sign after 20.x, button after 24.x. A request that
 // comes before its action waits for it, so a file written later still serves it.
 // chip: sends 23.0S (inserted); after the 13. that follows 33.00 (InitiateEMV) it sends 33.02 with
-// the card's tags; after the 13. that follows 04. (RequestEMV) 33.03, the authorisation request
-// (a pin action next in the file is taken as the online PIN, tags 99 and DFEE12; otherwise the
-// card asks for a signature); after 33.04 33.05 with the card's decision (approved when tag 8A
-// is 00, unless the line says decline); after the next 00. it sends 09.020201R (card removed).
+// the card's tags (a debit card sends 33.07 with its AID there, and 33.02 after the SDK's 33.07);
+// after the 13. that follows 04. (RequestEMV) 33.03, the authorisation request (a pin action next
+// in the file is taken as the online PIN, tags 99 and DFEE12; otherwise the card asks for a
+// signature); after 33.04 33.05 with the card's decision (approved when tag 8A is 00, unless the
+// line says decline); after the next 00. it sends 09.020201R (card removed).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

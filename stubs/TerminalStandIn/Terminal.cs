@@ -51,6 +51,7 @@ namespace TerminalStandIn
         private string[] chip;
         private int chipStage;
         private bool initiated;
+        private bool aidSent;
         private bool paymentTypeSet;
         private string atc;
         private string arqc;
@@ -118,7 +119,12 @@ namespace TerminalStandIn
                     case "13":  // Amount
                         Ack();
                         amount = new string(fields[0].Where(char.IsDigit).ToArray());
-                        if (chipStage == 1 && initiated)
+                        if (chipStage == 1 && initiated && chip.Contains("debit") && !aidSent)
+                        {
+                            Send(Emv("07", un => Hex("84", Aid()) + Hex("9F33", "E0F8C8")));
+                            aidSent = true;
+                        }
+                        else if (chipStage == 1 && initiated && !aidSent)
                         {
                             Send(Emv("02", CardTags));
                             chipStage = 2;
@@ -144,6 +150,12 @@ namespace TerminalStandIn
                         if (sub == "00" && chipStage == 1)
                         {
                             initiated = true;
+                        }
+                        else if (sub == "07" && chipStage == 1 && aidSent)
+                        {
+                            // The SDK's 33.07 names the capabilities to use for the debit AID.
+                            Send(Emv("02", CardTags));
+                            chipStage = 2;
                         }
                         else if (sub == "04" && chipStage == 3)
                         {
@@ -240,7 +252,7 @@ namespace TerminalStandIn
                 case "chip":
                     chip = a;
                     chipStage = 1;
-                    initiated = paymentTypeSet = false;
+                    initiated = paymentTypeSet = aidSent = false;
                     Send("23.0S");
                     break;
                 case "pin":
@@ -259,9 +271,10 @@ namespace TerminalStandIn
 
         /// <summary>
         /// 23.0 card data: the source (M swipe, C tap, H keyed) followed by track 1 when there is a
-        /// name, FS and track 2, with sentinels, as the SDK's ISO parser reads them. The last
-        /// discretionary digit is chosen so that the LRC is not 0x03 (the SDK takes the last 0x03
-        /// as ETX).
+        /// name, FS and track 2, with sentinels, as the SDK's ISO parser reads them, then FS and the
+        /// encrypted tracks as KSN:count:data (the data stands for the ciphertext; the host treats it
+        /// as opaque). The last discretionary digit is chosen so that the LRC is not 0x03 (the SDK
+        /// takes the last 0x03 as ETX).
         /// </summary>
         private static string CardRead(char source, string pan, string name, string yymm, string serviceCode)
         {
@@ -270,7 +283,8 @@ namespace TerminalStandIn
             {
                 string data = yymm + serviceCode + Digest(pan + yymm) + "0000" + v;
                 string track1 = name == null ? "" : "%B" + pan + "^" + name + "^" + data + "?";
-                body = "23.0" + source + track1 + FS + ";" + pan + "=" + data + "?";
+                string track2 = ";" + pan + "=" + data + "?";
+                body = "23.0" + source + track1 + FS + track2 + FS + DeviceKsn + ":" + (name == null ? 1 : 2) + ":" + Cryptogram(track1 + track2);
             }
             return body;
         }
@@ -331,13 +345,31 @@ namespace TerminalStandIn
             }
         }
 
+        /// <summary>
+        /// The card's AID: by brand, or the US common debit AID of the brand for a debit card.
+        /// </summary>
+        private string Aid()
+        {
+            if (!chip.Contains("debit"))
+                return Application(chip[1])[0];
+            switch (chip[1][0])
+            {
+                case '4': return "A0000000980840";
+                case '2':
+                case '5': return "A0000000042203";
+                case '6': return "A0000001524010";
+                default: return "A0000006200620";
+            }
+        }
+
         private string Track2Equivalent()
         {
             return chip[1] + "D" + chip[2] + "201" + Digest(chip[1] + chip[2]);
         }
 
         /// <summary>
-        /// 33.02: track-2 equivalent data and the card's identity.
+        /// 33.02: track-2 equivalent data, the KSN of its encryption (DFEE12) and the card's
+        /// identity.
         /// </summary>
         private string CardTags(string un)
         {
@@ -347,9 +379,9 @@ namespace TerminalStandIn
             int year, month;
             string day = int.TryParse(yymm.Substring(0, 2), out year) && int.TryParse(yymm.Substring(2), out month) && month >= 1 && month <= 12
                 ? DateTime.DaysInMonth(2000 + year, month).ToString() : "31";
-            return Hex("57", Track2Equivalent()) + Hex("5A", pan) + Hex("5F24", yymm + day)
+            return Hex("57", Track2Equivalent()) + Hex("DFEE12", DeviceKsn) + Hex("5A", pan) + Hex("5F24", yymm + day)
                 + (name == null ? "" : Text('T', "5F20", name.Replace('_', ' ')))
-                + Hex("5F30", "0201") + Hex("5F34", "01") + Hex("4F", app[0]) + Hex("84", app[0]) + Hex("9F06", app[0])
+                + Hex("5F30", "0201") + Hex("5F34", "01") + Hex("4F", Aid()) + Hex("84", Aid()) + Hex("9F06", Aid())
                 + Text('T', "50", app[1]) + Text('T', "9F1E", Serial.Substring(8)) + Hex("9F35", "22") + Text('D', "9001", "C");
         }
 
@@ -382,7 +414,7 @@ namespace TerminalStandIn
             string amount12 = amount.PadLeft(12, '0');
             amount12 = amount12.Substring(amount12.Length - 12);
             arqc = Cryptogram(chip[1] + amount12 + atc + un);
-            string aid = Application(chip[1])[0];
+            string aid = Aid();
             return Hex("9F02", amount12) + Hex("9F03", "000000000000") + Hex("9F26", arqc) + Hex("9F27", "80")
                 + Hex("95", "0000008000") + Hex("9F10", "06010A03A00000") + Hex("9F34", cvm) + Hex("9F36", atc)
                 + Hex("82", "1800") + Hex("9A", DateTime.Now.ToString("yyMMdd")) + Hex("9C", transactionType)
