@@ -210,5 +210,15 @@ namespace Tests
         {
             tcp.Close();
         }
+
+        /// <summary>
+        /// Waits a second, then reads and drops the frames that have arrived.
+        /// </summary>
+        public void Drain()
+        {
+            Thread.Sleep(1000);
+            while (tcp.Available > 0)
+                ReceiveFrame();
+        }
     }
 }

@@ -24,9 +24,9 @@ namespace SdkWsWrapper.UnsentFiles
         /// <returns>System.String.</returns>
         public static string GetUnsentFilesDirectoryPath()
         {
-            // BaseDirectory ends with a separator, so GetDirectoryName only strips it and returns
-            // the application folder itself.
-            string folderRootPath = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
+            // The application folder itself: BaseDirectory may or may not end with a separator
+            // (under mono-service it does not).
+            string folderRootPath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
             var unsentFilesFolderPath = $"{folderRootPath}\\UnSentFiles\\";
 
             if (!Directory.Exists(unsentFilesFolderPath))
@@ -320,7 +320,7 @@ namespace SdkWsWrapper.UnsentFiles
         /// <returns>System.String.</returns>
         private static string GetUnsentFilesLogDirectory()
         {
-            string folderRootPath = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
+            string folderRootPath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
             var unsentFilesLogFolderPath = $"{folderRootPath}\\UnsentFilesLog\\";
 
             if (!Directory.Exists(unsentFilesLogFolderPath))

@@ -282,7 +282,7 @@
                             if ((newbuffer[0] & 15) == 9)
                             {
                                 Log.Info(string.Format("Ping received: {0}", string.Join(" ", newbuffer)));
-                                WebSocketHelpers.Write(sslStream, WebSocketOpCode.Pong, newbuffer, true);
+                                WebSocketHelpers.Write(sslStream, WebSocketOpCode.Pong, Encoding.UTF8.GetBytes(encoded), true);
                                 encoded = "ping";
                                 continue;
                             }
@@ -379,7 +379,7 @@
                         string strPrompt = "";
                         string strAdditionalData = "";
                         string strTransactionSuperType = "";
-                        string strAccountId = "";
+                        strAccountId = "";
                         jsonAuthResponse = "";
                         if (settleRspFlag)
                         {
