@@ -261,12 +261,6 @@ namespace Tests
             return port;
         }
 
-        private static string Status(PosClient pos)
-        {
-            pos.Send("{\"Request\":\"GetStatus\"}");
-            return pos.ReceiveUntil("TerminalStatus");
-        }
-
         private static void UsbMessage(int port, string message)
         {
             using (TcpClient client = new TcpClient())
@@ -305,22 +299,16 @@ namespace Tests
                 File.WriteAllText(config, File.ReadAllText(config).Replace("9999", ws.ToString()).Replace("8080", host.ToString())
                     .Replace(">SIM<", ">TCP<").Replace("12000", tcp.ToString()).Replace("9989", sim.ToString())
                     .Replace(">False<", ">True<").Replace("11000", usb.ToString()));
-                string actions = Path.Combine(dir, "actions.txt");
+                string actions = Path.Combine(dir, "actions.txt"), lockFile = Path.Combine(dir, "wrapper.lock");
                 File.WriteAllText(actions, "");
                 using (MonoProcess.Host(host, 100.00m))
                 using (MonoProcess terminal = new MonoProcess("mono", "TerminalStandIn.exe " + sim + " " + actions + " " + tcp))
-                using (MonoProcess service = new MonoProcess("mono-service", "--no-daemon -l:" + Path.Combine(dir, "wrapper.lock") + " -d:" + dir + " " + Path.Combine(dir, "WrapperService.exe")))
+                using (MonoProcess service = new MonoProcess("mono-service", "--no-daemon -l:" + lockFile + " -d:" + dir + " " + Path.Combine(dir, "WrapperService.exe")))
                 {
-                    service.WaitFor("Server is listening:127.0.0.1:" + ws, 60);
+                    MonoProcess.WaitForPort(ws, 60);
                     using (PosClient pos = new PosClient(ws))
                     {
-                        string status = Status(pos);
-                        for (int i = 0; i < 20 && !status.Contains("\"Online\":\"true\""); i++)
-                        {
-                            Thread.Sleep(500);
-                            status = Status(pos);
-                        }
-                        Assert.Contains("\"Online\":\"true\"", status);
+                        string status = pos.WaitForStatus("\"Online\":\"true\"", 10);
                         Assert.Contains("\"terminalType\":\"iSC250\"", status);
                         // The start-up commands went over TCP and were answered there, and so does a
                         // display form (TransCancel shows the idle form and makes the service listen
@@ -330,20 +318,17 @@ namespace Tests
                         Cancel(pos, terminal, 1);
 
                         UsbMessage(usb, "ISC250_USBREMOVED");
-                        // The disconnect event (error, source 0) reaches the service's device listener.
-                        service.WaitFor("EventType:2  EventSource:0", 20);
-                        Assert.Contains("\"Online\":\"false\"", Status(pos));
+                        pos.WaitForStatus("\"Online\":\"false\"", 20);
 
                         // The insert path waits 40 s for the terminal's USB start, then detects it
                         // again over a new connection and gives the capabilities back.
                         UsbMessage(usb, "ISC250_USBINSERTED");
-                        DateTime end = DateTime.Now.AddSeconds(70);
-                        while (!(status = Status(pos)).Contains("\"Online\":\"true\"") && DateTime.Now < end)
-                            Thread.Sleep(2000);
-                        Assert.Contains("\"Online\":\"true\"", status);
+                        pos.WaitForStatus("\"Online\":\"true\"", 70);
                         Assert.Equal(2, terminal.Output.Split('\n').Count(l => l.Contains("tcp client connected")));
                         Cancel(pos, terminal, 2);
                     }
+                    // The USB listener's thread does not keep the service alive.
+                    ServiceTests.StopService(service, lockFile);
                 }
             }
             finally

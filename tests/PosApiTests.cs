@@ -29,8 +29,8 @@ namespace Tests
             Host = MonoProcess.Host(8080, 100.00m);
             Terminal = new MonoProcess("mono", "TerminalStandIn.exe 9989 " + ActionsFile);
             Service = ServiceTests.StartService(LockFile);
-            Service.WaitFor("TERM=iSC250", 30);
             Pos = new PosClient(9999);
+            Pos.WaitForStatus("\"Online\":\"true\"", 30);
         }
 
         public void Actions(params string[] lines)

@@ -15,7 +15,7 @@ namespace Tests
             // mono-service ends at once when a lock file of an earlier run is left.
             File.Delete(lockFile);
             MonoProcess service = new MonoProcess("mono-service", "--no-daemon -l:" + lockFile + " WrapperService.exe");
-            service.WaitFor("Server is listening:127.0.0.1:9999", 60);
+            MonoProcess.WaitForPort(9999, 60);
             return service;
         }
 
@@ -32,7 +32,7 @@ namespace Tests
             using (MonoProcess.Host(8080, 100.00m))
             using (MonoProcess service = StartService(lockFile))
             {
-                service.WaitFor("Server is listening:127.0.0.1:9989", 30);
+                MonoProcess.WaitForPort(9989, 30);
                 using (PosClient pos = new PosClient(9999))
                 {
                     Assert.Contains("Upgrade: websocket", pos.Handshake);

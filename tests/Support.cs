@@ -92,6 +92,27 @@ namespace Tests
             }
         }
 
+        /// <summary>
+        /// Waits until a program listens on the port: a connection to it is accepted.
+        /// </summary>
+        public static void WaitForPort(int port, int seconds)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (true)
+            {
+                try
+                {
+                    using (new TcpClient("127.0.0.1", port))
+                        return;
+                }
+                catch (SocketException)
+                {
+                    Assert.True(DateTime.Now < end, "nothing listens on " + port);
+                    Thread.Sleep(200);
+                }
+            }
+        }
+
         public bool WaitForExit(int seconds)
         {
             return process.WaitForExit(seconds * 1000);
@@ -191,6 +212,23 @@ namespace Tests
         }
 
         public readonly List<string> Seen = new List<string>();
+
+        /// <summary>
+        /// Asks GetStatus until the terminal status contains the text; returns it.
+        /// </summary>
+        public string WaitForStatus(string text, int seconds)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            string status;
+            while (true)
+            {
+                Send("{\"Request\":\"GetStatus\"}");
+                if ((status = ReceiveUntil("TerminalStatus")).Contains(text))
+                    return status;
+                Assert.True(DateTime.Now < end, "no '" + text + "' in:\n" + status);
+                Thread.Sleep(500);
+            }
+        }
 
         private byte[] ReadExactly(int count)
         {

@@ -387,12 +387,10 @@ namespace TerminalStandIn
     public class Outgoing
     {
         public bool Ack;
-        public byte[] Frame;
         /// <summary>
-        /// Over WebSocket the ACK goes in front of the response frame in the same message, unless
-        /// the SDK's parser needs the frame bare.
+        /// Over WebSocket the ACK goes in front of the response frame in the same message.
         /// </summary>
-        public bool WsPrefix = true;
+        public byte[] Frame;
     }
 
     /// <summary>
@@ -461,8 +459,7 @@ namespace TerminalStandIn
 
         protected override void Write(Outgoing message)
         {
-            bool ack = message.Ack && (message.Frame == null || message.WsPrefix);
-            StringBuilder hex = new StringBuilder(ack ? "06" : "");
+            StringBuilder hex = new StringBuilder(message.Ack ? "06" : "");
             if (message.Frame != null)
             {
                 foreach (byte b in message.Frame)
@@ -487,7 +484,7 @@ namespace TerminalStandIn
                 frame.Add((byte)(payload[i] ^ mask[i % 4]));
             byte[] bytes = frame.ToArray();
             stream.Write(bytes, 0, bytes.Length);
-            Program.Log(Name, "send " + (ack ? "<ACK>" : "") + (message.Frame == null ? "" : Program.Show(message.Frame)));
+            Program.Log(Name, "send " + (message.Ack ? "<ACK>" : "") + (message.Frame == null ? "" : Program.Show(message.Frame)));
         }
     }
 

@@ -84,8 +84,9 @@ namespace TerminalStandIn
                 string[] fields = rest.Split(FS);
                 switch (id)
                 {
-                    case "00":  // Offline: the echo raises the SDK's offline event.
+                    case "00":  // Offline: the echo raises the SDK's offline event; what waited for the customer is dropped.
                         Reply(body);
+                        pending.Clear();
                         if (chipStage == 4)
                         {
                             Send("09.020201R");
@@ -180,7 +181,11 @@ namespace TerminalStandIn
                         if (fields[0].Length > 0)
                             pending.Add("button");
                         break;
-                    default:    // Soft reset (15.), reboot (97.), EMV flow control and the rest
+                    case "15":  // Soft reset: what waited for the customer is dropped.
+                        Ack();
+                        pending.Clear();
+                        break;
+                    default:    // Reboot (97.), EMV flow control and the rest
                         Ack();
                         break;
                 }
@@ -200,9 +205,8 @@ namespace TerminalStandIn
             }
             else if (body.StartsWith("29.00000712"))
             {
-                // Bare over WebSocket: MessageHandler as first written reads the count with the
-                // length of the ACK prefix (Substring(11, ndx)), which one digit fits only without it.
-                Reply("29.20000712" + signatureBlocks.Count, false);
+                // MessageHandler reads the block count after the 11 characters of "29.20000712".
+                Reply("29.20000712" + signatureBlocks.Count);
             }
             else if (body.StartsWith("29.0000070") && body.Length > 10 && char.IsDigit(body[10]))
             {
@@ -541,9 +545,9 @@ namespace TerminalStandIn
             link.Enqueue(new Outgoing { Ack = true });
         }
 
-        private void Reply(string body, bool wsPrefix = true)
+        private void Reply(string body)
         {
-            link.Enqueue(new Outgoing { Ack = true, Frame = Frame(body), WsPrefix = wsPrefix });
+            link.Enqueue(new Outgoing { Ack = true, Frame = Frame(body) });
         }
 
         /// <summary>

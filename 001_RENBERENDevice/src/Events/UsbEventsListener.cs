@@ -21,10 +21,10 @@ namespace RENBEREN.Device.Events
         {
             log4net.Config.XmlConfigurator.Configure();
             Log.Info("Enter.Exit constructor");
-            // The thread is not a background thread, so its endless accept loop keeps the process
-            // alive.
+            // A background thread, so its endless accept loop does not keep the process alive.
             Thread t = new Thread(new ThreadStart(startServer));
             t.Name = "sdk.device.events.UsbEventListener";
+            t.IsBackground = true;
             t.Start();
         }
 
