@@ -1,4 +1,8 @@
 using System.Collections.Generic;
+using System.Linq;
+using log4net.Appender;
+using log4net.Core;
+using log4net.Repository.Hierarchy;
 using SdkRemote.remote.rest;
 using Xunit;
 
@@ -37,6 +41,40 @@ namespace Tests
                 Assert.Equal("05", declined["8A"]);
                 Assert.NotEqual(approved["Stin"], declined["Stin"]);
             }
+        }
+
+        [Fact]
+        public void TheDebugLogOfAReplyHoldsNoCertificatePassword()
+        {
+            Hierarchy log = (Hierarchy)log4net.LogManager.GetRepository();
+            MemoryAppender memory = new MemoryAppender();
+            Level level = log.Root.Level;
+            log.Root.AddAppender(memory);
+            log.Root.Level = Level.Debug;
+            log.Configured = true;
+            try
+            {
+                using (MonoProcess.Host(TestSettings.HostPort, 100.00m))
+                    Assert.Equal("changeit", RemoteClient.SendRequest("{\"header\":{\"transactionType\":\"CertInfo\"},\"transactionData\":{}}")["certpasspwd"]);
+                string logged = string.Join("\n", memory.GetEvents().Select(e => e.RenderedMessage));
+                Assert.Contains("\"certpasspwd\":\"****\"", logged);
+                Assert.DoesNotContain("changeit", logged);
+            }
+            finally
+            {
+                log.Root.RemoveAppender(memory);
+                log.Root.Level = level;
+            }
+        }
+
+        [Fact]
+        public void AReplyWithTwoIssuerScriptsOfOneTemplateIsStillParsed()
+        {
+            Dictionary<string, string> reply = RemoteClient.JsonAuthToDictionary("{\"Status\":\"1\",\"emvTags\":{\"emvtags\":[" +
+                "{\"tag\":\"71\",\"length\":\"3\",\"value\":\"9F1800\"},{\"tag\":\"71\",\"length\":\"4\",\"value\":\"86020000\"}]}}");
+            Assert.Equal("1", reply["Status"]);
+            Assert.Equal("9F1800", reply["71"]);
+            Assert.Equal("3", reply["71L"]);
         }
 
         [Fact]

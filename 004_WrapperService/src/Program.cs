@@ -54,9 +54,15 @@ namespace WrapperService
             }
             catch (Exception ex)
             {
-                using (var sw = new StreamWriter(@"C:\@files\WsWrapperLog\" + DateTime.Now.ToString("yyyyMMdd") + "WSWrapperLog.txt", true))
+                try
                 {
-                    sw.WriteLine("Exception: " + ex.Message);
+                    using (var sw = new StreamWriter(@"C:\@files\WsWrapperLog\" + DateTime.Now.ToString("yyyyMMdd") + "WSWrapperLog.txt", true))
+                    {
+                        sw.WriteLine("Exception: " + ex.Message);
+                    }
+                }
+                catch (Exception)
+                {
                 }
             }
         }

@@ -67,11 +67,17 @@ namespace WrapperService
             }
             catch (Exception ex)
             {
-                using (var sw =
-                    new System.IO.StreamWriter(@"C:\@files\WsWrapperLog\" + DateTime.Now.ToString("yyyyMMdd") +
-                                               "WSWrapperLog.txt", true))
+                try
                 {
-                    sw.WriteLine("Exception: " + ex.Message);
+                    using (var sw =
+                        new System.IO.StreamWriter(@"C:\@files\WsWrapperLog\" + DateTime.Now.ToString("yyyyMMdd") +
+                                                   "WSWrapperLog.txt", true))
+                    {
+                        sw.WriteLine("Exception: " + ex.Message);
+                    }
+                }
+                catch (Exception)
+                {
                 }
             }
         }

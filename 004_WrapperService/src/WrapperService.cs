@@ -65,7 +65,7 @@ namespace WrapperService
             {
                 // Application.Run blocks until Application.Exit, and OnStart must return, so the
                 // loop runs on its own thread.
-                new Thread(RunMessagePump).Start();
+                new Thread(RunMessagePump) { IsBackground = true }.Start();
             }
             catch (Exception error)
             {
@@ -106,9 +106,14 @@ namespace WrapperService
             try
             {
                 // Change(-1, -1) means Timeout.Infinite for both values. It stops further
-                // callbacks before the timer is disposed.
-                _wakeTimer.Change(-1, -1);
-                _wakeTimer.Dispose();
+                // callbacks before the timer is disposed. Under the lock, so a power event does not
+                // use the timer while it is disposed.
+                lock (powerModeChangedLock)
+                {
+                    _wakeTimer.Change(-1, -1);
+                    _wakeTimer.Dispose();
+                    _wakeTimer = null;
+                }
             }
             catch (Exception error)
             {
@@ -276,7 +281,7 @@ namespace WrapperService
         {
             // The timer is halted first so a tick cannot start a proxy while a suspend is
             // disposing the current one.
-            _wakeTimer.Change(-1, -1);
+            _wakeTimer?.Change(-1, -1);
 
             Log.Info("On SystemEvents_PowerModeChanged");
             Log.Info(string.Format("Mode: {0}", e.Mode));
@@ -302,7 +307,7 @@ namespace WrapperService
 
                 // Re-arms the timer for a full period: first check 60000 ms from now, then every
                 // 60000 ms.
-                _wakeTimer.Change(1000 * 60, 1000 * 60);
+                _wakeTimer?.Change(1000 * 60, 1000 * 60);
             }
         }
 

@@ -9,6 +9,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Policy;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Reflection;
 using SdkRemote.remote;
@@ -118,7 +119,7 @@ namespace SdkRemote.remote.rest
                 String returnValue = _webClientRest.UploadString(URL, "POST", data);
 
                 string logstring = returnValue;
-                logstring = logstring.Replace("YOUR_SECRET_KEY", "");
+                logstring = Regex.Replace(logstring, "\"(certpasspwd|certfile|certkeys|Token)\"\\s*:\\s*\"[^\"]*\"", "\"$1\":\"****\"");
                 Log.Info("WS Response from Remote received>>>");
                 Log.Debug("WS Response from Remote:>>>" + logstring);
                 if ((returnValue != null) && (!returnValue.Equals("")))
@@ -144,6 +145,10 @@ namespace SdkRemote.remote.rest
                 Log.Error("Exception in rest service request.", ex);
                 return null;
             }
+            finally
+            {
+                _webClientRest.Dispose();
+            }
         }
 
         public static void WriteToLog(String strLog)
@@ -158,9 +163,15 @@ namespace SdkRemote.remote.rest
             }
             catch (Exception e)
             {
-                using (StreamWriter outputFile = new StreamWriter(@"C:\@files\WsWrapperLog\" + System.DateTime.Now.ToString("yyyyMMdd") + "WSWrapperLog.txt", true))
+                try
                 {
-                    outputFile.WriteLine("Exception: " + e.Message);
+                    using (StreamWriter outputFile = new StreamWriter(@"C:\@files\WsWrapperLog\" + System.DateTime.Now.ToString("yyyyMMdd") + "WSWrapperLog.txt", true))
+                    {
+                        outputFile.WriteLine("Exception: " + e.Message);
+                    }
+                }
+                catch (Exception)
+                {
                 }
             }
         }
@@ -205,10 +216,10 @@ namespace SdkRemote.remote.rest
                         if (tagitem.tag.Equals("91") && !authapidictionary.ContainsKey("91L"))
                             authapidictionary.Add("91L", tagitem.length);
                         else
-                            if (tagitem.tag.Equals("71"))
+                            if (tagitem.tag.Equals("71") && !authapidictionary.ContainsKey("71L"))
                             authapidictionary.Add("71L", tagitem.length);
                         else
-                                if (tagitem.tag.Equals("72"))
+                                if (tagitem.tag.Equals("72") && !authapidictionary.ContainsKey("72L"))
                             authapidictionary.Add("72L", tagitem.length);
                     }
                 }
