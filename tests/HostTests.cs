@@ -1,11 +1,15 @@
 using System.Collections.Generic;
+using RENBEREN;
+using RENBEREN.Device.Events;
 using SdkRemote.remote.rest;
+using SdkWsWrapper.pos.util;
+using SdkWsWrapper.pos.ws;
 using Xunit;
 
 namespace Tests
 {
     /// <summary>
-    /// RemoteClient against the running payment-host stand-in.
+    /// RemoteClient, and host requests built by Utils, against the running payment-host stand-in.
     /// </summary>
     public class HostTests
     {
@@ -36,6 +40,34 @@ namespace Tests
                 Assert.Equal("0", declined["Status"]);
                 Assert.Equal("05", declined["8A"]);
                 Assert.NotEqual(approved["Stin"], declined["Stin"]);
+            }
+        }
+
+        [Fact]
+        public void TheReturnBuilderReturnsPartOfTheSaleWhoseStinItIsGiven()
+        {
+            using (MonoProcess.Host(TestSettings.HostPort, 100.00m))
+            {
+                string stin = RemoteClient.SendRequest(Sale("000000012.50"))["Stin"];
+                Dictionary<string, string> returned = RemoteClient.SendRequest(Utils.CreateReturnAuthReq("000000005.00", stin));
+                Assert.Equal("1", returned["Status"]);
+                Assert.Equal("5.00", returned["OriginalAuthAmount"]);
+            }
+        }
+
+        [Fact]
+        public void AManualModeChipAuthorisationWithoutAFeeAsksForTheWholeAmount()
+        {
+            var card = new DeviceEventArgs(DeviceConst.EVENT_TYPE_DATA, DeviceConst.DEVICE_SCRW, DeviceConst.EMV_AUTHREQ, new Dictionary<string, string> { { "tagsList", "[]" } });
+            PosSdkWebSocketServer.strManualMode = "1";
+            try
+            {
+                Assert.Contains("\"amount\":\"000000010.00\"", Utils.CreateEMVAuthRequestJson(3, new Dictionary<string, string> { { "amount", "10.00" } }, card));
+                Assert.Contains("\"amount\":\"000000010.00\"", Utils.CreateEMVAuthRequestJson(3, new Dictionary<string, string> { { "amount", "10.00" }, { "serviceCharge", "" } }, card));
+            }
+            finally
+            {
+                PosSdkWebSocketServer.strManualMode = "0";
             }
         }
 

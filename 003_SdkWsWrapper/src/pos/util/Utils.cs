@@ -187,8 +187,8 @@ namespace SdkWsWrapper.pos.util
             }
             else
             {
-                // With no auth response, stin and Auth_Response are forced blank, so no stale
-                // identifiers from the request reach the reversal.
+                // With no auth response, stin, Auth_Response and transId are forced blank, so no
+                // stale identifiers from the request reach the reversal.
                 if (requestData.ContainsKey("stin"))
                 {
                     requestData["stin"] = "";
@@ -205,13 +205,13 @@ namespace SdkWsWrapper.pos.util
                 {
                     requestData.Add("Auth_Response", "");
                 }
-                if (requestData.ContainsKey("TransId"))
+                if (requestData.ContainsKey("transId"))
                 {
-                    requestData["TransId"] = "";
+                    requestData["transId"] = "";
                 }
                 else
                 {
-                    requestData.Add("TransId", "");
+                    requestData.Add("transId", "");
                 }
 
             }
@@ -405,11 +405,11 @@ namespace SdkWsWrapper.pos.util
             // amount therefore depends on server state at the time of the call.
             if (PosSdkWebSocketServer.strManualMode == "1")
             {
-                // Length > 0 already rules out an empty amount. The IsNullOrEmpty checks add the
-                // null test and the serviceCharge test.
-                if (requestData.ContainsKey("amount") && requestData["amount"].Length > 0 && !(string.IsNullOrEmpty(requestData["amount"])) && !(string.IsNullOrEmpty(requestData["serviceCharge"])))
+                // Length > 0 already rules out an empty amount. The IsNullOrEmpty check adds the
+                // null test. A missing or empty serviceCharge subtracts nothing.
+                if (requestData.ContainsKey("amount") && requestData["amount"].Length > 0 && !(string.IsNullOrEmpty(requestData["amount"])))
                 {
-                    decimal totalAmount = Convert.ToDecimal(requestData["amount"].ToString()) - Convert.ToDecimal(requestData["serviceCharge"].ToString());
+                    decimal totalAmount = Convert.ToDecimal(requestData["amount"].ToString()) - (requestData.ContainsKey("serviceCharge") && !string.IsNullOrEmpty(requestData["serviceCharge"]) ? Convert.ToDecimal(requestData["serviceCharge"].ToString()) : 0);
                     string strtotal = string.Format("{0}", totalAmount);
                     transactionData.amount = double.Parse(strtotal).ToString("000000000.00");
                 }
@@ -502,7 +502,7 @@ namespace SdkWsWrapper.pos.util
 
                 if (authResp.ContainsKey("Auth_Response"))
                 {
-                    requestData.Add("Auth_Response", authResp["Stin"]);
+                    requestData.Add("Auth_Response", authResp["Auth_Response"]);
                 }
 
                 if (authResp.ContainsKey("TransId"))
@@ -630,9 +630,9 @@ namespace SdkWsWrapper.pos.util
 
             if (PosSdkWebSocketServer.strManualMode == "1")
             {
-                if (requestData.ContainsKey("amount") && requestData["amount"].Length > 0 && !(string.IsNullOrEmpty(requestData["amount"])) && !(string.IsNullOrEmpty(requestData["serviceCharge"])))
+                if (requestData.ContainsKey("amount") && requestData["amount"].Length > 0 && !(string.IsNullOrEmpty(requestData["amount"])))
                 {
-                    decimal totalAmount = Convert.ToDecimal(requestData["amount"].ToString()) - Convert.ToDecimal(requestData["serviceCharge"].ToString());
+                    decimal totalAmount = Convert.ToDecimal(requestData["amount"].ToString()) - (requestData.ContainsKey("serviceCharge") && !string.IsNullOrEmpty(requestData["serviceCharge"]) ? Convert.ToDecimal(requestData["serviceCharge"].ToString()) : 0);
                     string strtotal = string.Format("{0}", totalAmount);
                     transactionData.amount = double.Parse(strtotal).ToString("000000000.00");
                 }
@@ -844,17 +844,16 @@ namespace SdkWsWrapper.pos.util
             transactionData.stin = requestData.ContainsKey("stin") ? requestData["stin"] : "";
 
             // In manual mode the sent amount is amount minus serviceCharge. For example, amount
-            // "25.00" and serviceCharge "1.50" give 23.50, sent as "000000023.50". When amount is
-            // present, "serviceCharge" must also be a key, or the indexer throws
-            // KeyNotFoundException. If either value is empty, amount is sent blank.
+            // "25.00" and serviceCharge "1.50" give 23.50, sent as "000000023.50". A missing or
+            // empty serviceCharge subtracts nothing. If amount is empty, amount is sent blank.
             if (PosSdkWebSocketServer.strManualMode == "1")
             {
-                if (requestData.ContainsKey("amount") && requestData["amount"].Length > 0 && !(string.IsNullOrEmpty(requestData["amount"])) && !(string.IsNullOrEmpty(requestData["serviceCharge"])))
+                if (requestData.ContainsKey("amount") && requestData["amount"].Length > 0 && !(string.IsNullOrEmpty(requestData["amount"])))
                 {
                     // The subtraction is done in decimal to avoid binary rounding. The result is
                     // then reparsed as double only for formatting. Both conversions use the
                     // current culture's decimal separator.
-                    decimal totalAmount = Convert.ToDecimal(requestData["amount"].ToString()) - Convert.ToDecimal(requestData["serviceCharge"].ToString());
+                    decimal totalAmount = Convert.ToDecimal(requestData["amount"].ToString()) - (requestData.ContainsKey("serviceCharge") && !string.IsNullOrEmpty(requestData["serviceCharge"]) ? Convert.ToDecimal(requestData["serviceCharge"].ToString()) : 0);
                     string strtotal = string.Format("{0}", totalAmount);
                     transactionData.amount = double.Parse(strtotal).ToString("000000000.00");
                 }
@@ -1497,8 +1496,8 @@ namespace SdkWsWrapper.pos.util
         public static string CreateReturnAuthReq(string strAmount, string strSTIN)
         {
             // The dictionary is always empty, so every ContainsKey test is false and each field
-            // takes its fallback literal. Only strAmount, the server entry code and the server
-            // additional data vary between calls.
+            // takes its fallback literal. Only strAmount, strSTIN, the server entry code and the
+            // server additional data vary between calls.
             Dictionary<string, string> requestData = new Dictionary<string, string>();
 
             TransactionDataContracts.Header header = new TransactionDataContracts.Header();
@@ -1534,8 +1533,7 @@ namespace SdkWsWrapper.pos.util
             transactionData.authCode = requestData.ContainsKey("authCode") ? requestData["authCode"] : "";
             transactionData.partialApproval = requestData.ContainsKey("partialApproval") ? requestData["partialApproval"] : "";
             transactionData.nmiCode = requestData.ContainsKey("nmiCode") ? "0" : "";
-            // With the empty dictionary, stin is always blank.
-            transactionData.stin = requestData.ContainsKey("stin") ? strSTIN : "";
+            transactionData.stin = strSTIN;
             // strAmount is sent exactly as passed, with no "000000000.00" formatting. The caller
             // must supply it already formatted.
             transactionData.amount = requestData.ContainsKey("amount") && requestData["amount"].Length > 0 ? double.Parse(requestData["amount"]).ToString("000000000.00") : strAmount;//
