@@ -73,5 +73,11 @@ namespace Tests
             byte[] large = new string('x', 70000).EncodeMessageToSend();
             Assert.Equal(new byte[] { 0x81, 0x7F, 0, 0, 0, 0, 0, 0x01, 0x11, 0x70 }, large.Take(10).ToArray());
         }
+
+        [Fact]
+        public void FixJsonUnquotesASerializedArrayOfArrays()
+        {
+            Assert.Equal("{\"a\":[[1,2],[3]],\"b\":\"x\"}", SdkWsWrapper.Helpers.JsonHelper.FixJson("{\"a\":\"[[1,2],[3]]\",\"b\":\"x\"}"));
+        }
     }
 }

@@ -19,10 +19,18 @@ namespace SdkWsWrapper.Helpers
 				parsedJson = parsedJson.Remove(indexOfStartingBrace - 1, 1);
 
 
-			// Remove the character just after the first ].
-			indexOfStartingBrace = parsedJson.IndexOf("]");
-			if (indexOfStartingBrace != -1)
-				parsedJson = parsedJson.Remove(indexOfStartingBrace + 1, 1);
+			// Remove the character just after the ] that closes the first [.
+			int depth = 0;
+			var indexOfClosingBrace = -1;
+			for (int i = Math.Max(indexOfStartingBrace - 1, 0); i < parsedJson.Length && indexOfClosingBrace == -1; i++)
+			{
+				if (parsedJson[i] == '[')
+					depth++;
+				else if (parsedJson[i] == ']' && --depth == 0)
+					indexOfClosingBrace = i;
+			}
+			if (indexOfClosingBrace != -1)
+				parsedJson = parsedJson.Remove(indexOfClosingBrace + 1, 1);
 
 			return parsedJson;
 		}
