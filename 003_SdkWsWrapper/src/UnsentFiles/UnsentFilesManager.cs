@@ -253,6 +253,7 @@ namespace SdkWsWrapper.UnsentFiles
 
                     if (numberOfSendAttempts == -1)
                     {
+                        numberOfSendAttempts = 0;
                         unsentFile = AddSendAttemptsToFileName(unsentFile, 0);
                     }
 
