@@ -202,6 +202,11 @@ namespace Tests
             Assert.Contains("\"CardEntryMethod\":\"Chip Read\"", auth);
             f.Host.WaitFor("settled " + Stin(auth), 10);
             f.Host.WaitFor("Receipt: recorded for stin " + Stin(auth), 10);
+
+            // A card that approves offline asks for no authorisation; its settlement goes to the host.
+            Sale("7.00", "Chip Card Removed", Chip + " offline");
+            AssertInOrder("Card Inserted", "SettleResponse", "Chip Card Removed");
+            f.Host.WaitFor(" 7.00 ", 10);
         }
 
         [Fact]

@@ -14,8 +14,9 @@
 //   swipe <PAN> <LAST/FIRST> <YYMM> [serviceCode]  magnetic stripe, tracks 1 and 2 (default 101)
 //   tap <PAN> <YYMM> [serviceCode]                 contactless, track 2 (default 201)
 //   keyed <PAN> <YYMM>                             manual entry, track 2 layout, service code 000
-//   chip <PAN> <YYMM> [LAST/FIRST] [decline] [debit]  chip card inserted, then the EMV exchange;
-//                                                  debit: a US common debit application
+//   chip <PAN> <YYMM> [LAST/FIRST] [decline] [debit] [offline]  chip card inserted, then the EMV
+//                                                  exchange; debit: a US common debit application;
+//                                                  offline: the card approves without the host
 //   pin <pinBlock16> <ksn20>                       PIN entered
 //   sign <x,y> <x,y> ... [| <x,y> ...]             signature, points 0..2047; '|' lifts the pen
 //   button <id>                                    key pressed: the id the SDK reports (two hex
@@ -31,7 +32,8 @@
 // after the 13. that follows 04. (RequestEMV) 33.03, the authorisation request (a pin action next
 // in the file is taken as the online PIN, tags 99 and DFEE12; otherwise the card asks for a
 // signature); after 33.04 33.05 with the card's decision (approved when tag 8A is 00, unless the
-// line says decline); after the next 00. it sends 09.020201R (card removed).
+// line says decline); an offline card sends that 33.05 (8A Y1) in place of 33.03; after the next
+// 00. it sends 09.020201R (card removed).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -130,6 +130,13 @@ namespace TerminalStandIn
                             Send(Emv("02", CardTags));
                             chipStage = 2;
                         }
+                        else if (chipStage == 2 && paymentTypeSet && chip.Contains("offline"))
+                        {
+                            // The card approves offline at its first GenerateAC: 33.05 with a TC, no 33.03.
+                            StartAuthorisation();
+                            Send(Emv("05", un => DecisionTags(Text('T', "8A", "Y1"), un)));
+                            chipStage = 4;
+                        }
                         else if (chipStage == 2 && paymentTypeSet)
                         {
                             StartAuthorisation();
@@ -429,7 +436,8 @@ namespace TerminalStandIn
 
         /// <summary>
         /// 33.05: the card approves (TC, confirmation A) when the host's 8A in the SDK's 33.04 is
-        /// 00 and the action does not say decline; otherwise it declines (AAC, confirmation D).
+        /// 00 (Y1: approved offline) and the action does not say decline; otherwise it declines
+        /// (AAC, confirmation D).
         /// </summary>
         private string DecisionTags(string request, string un)
         {
@@ -444,7 +452,7 @@ namespace TerminalStandIn
                 if (tlv[second + 1] == 'h' && code.Length % 2 == 0 && code.All(Uri.IsHexDigit))
                     code = new string(Enumerable.Range(0, code.Length / 2).Select(i => (char)Convert.ToByte(code.Substring(i * 2, 2), 16)).ToArray());
             }
-            bool approved = code == "00" && !chip.Contains("decline");
+            bool approved = (code == "00" || code == "Y1") && !chip.Contains("decline");
             string cryptogram = Cryptogram(arqc + code + approved + un);
             return Hex("9F27", approved ? "40" : "00") + Hex("9F26", cryptogram) + (code == "" ? "" : Text('T', "8A", code))
                 + Hex("95", "0000008000") + Hex("9B", "E800") + Hex("9F34", cvm) + Hex("9F36", atc)

@@ -171,7 +171,7 @@ namespace SdkWsWrapper.pos
                       var sbActive = new StringBuilder();
                       sbActive.Append("  ");
                       sbActive.Append("{");
-                      sbActive.Append("\"Response\":\"").Append("CardRead");
+                      sbActive.Append("\"Response\":\"").Append("CardRead").Append('"').Append(',');
                       sbActive.Append("\"Message\":\"").Append("CardInserted");
                       sbActive.Append("\"}");
 
@@ -199,7 +199,7 @@ namespace SdkWsWrapper.pos
                                         var sbAmexError = new StringBuilder();
                                         sbAmexError.Append("  ");
                                         sbAmexError.Append("{");
-                                        sbAmexError.Append("\"Response\":\"").Append("CardRead");
+                                        sbAmexError.Append("\"Response\":\"").Append("CardRead").Append('"').Append(',');
                                         sbAmexError.Append("\"Message\":\"").Append("AmexNotAccepted");
                                         sbAmexError.Append("\"}");
 
@@ -215,7 +215,7 @@ namespace SdkWsWrapper.pos
                                         var sbVisaError = new StringBuilder();
                                         sbVisaError.Append("  ");
                                         sbVisaError.Append("{");
-                                        sbVisaError.Append("\"Response\":\"").Append("CardRead");
+                                        sbVisaError.Append("\"Response\":\"").Append("CardRead").Append('"').Append(',');
                                         sbVisaError.Append("\"Message\":\"").Append("VisaNotAccepted");
                                         sbVisaError.Append("\"}");
 
@@ -232,7 +232,7 @@ namespace SdkWsWrapper.pos
                                         var sbMCError = new StringBuilder();
                                         sbMCError.Append("  ");
                                         sbMCError.Append("{");
-                                        sbMCError.Append("\"Response\":\"").Append("CardRead");
+                                        sbMCError.Append("\"Response\":\"").Append("CardRead").Append('"').Append(',');
                                         sbMCError.Append("\"Message\":\"").Append("MasterNotAccepted");
                                         sbMCError.Append("\"}");
 
@@ -248,7 +248,7 @@ namespace SdkWsWrapper.pos
                                         var sbDiscoverError = new StringBuilder();
                                         sbDiscoverError.Append("  ");
                                         sbDiscoverError.Append("{");
-                                        sbDiscoverError.Append("\"Response\":\"").Append("CardRead");
+                                        sbDiscoverError.Append("\"Response\":\"").Append("CardRead").Append('"').Append(',');
                                         sbDiscoverError.Append("\"Message\":\"").Append("DiscoverNotAccepted");
                                         sbDiscoverError.Append("\"}");
 
@@ -370,10 +370,11 @@ namespace SdkWsWrapper.pos
                           var sbFallback = new StringBuilder();
                           sbFallback.Append("  ");
                           sbFallback.Append("{");
-                          sbFallback.Append("\"Response\":\"").Append("NoServiceCode");
+                          sbFallback.Append("\"Response\":\"").Append("NoServiceCode").Append('"').Append(',');
                           sbFallback.Append("\"Message\":\"").Append("Service Code Empty - Try again!");
                           sbFallback.Append("\"}");
                           m_PosSdkWebSocketServer.SendServerResponse(sbFallback.ToString());
+                          break;
                         }
 
                         var sbFallb = new Dictionary<string, string>();
@@ -637,7 +638,7 @@ namespace SdkWsWrapper.pos
                               var sbFallback = new StringBuilder();
                               sbFallback.Append("  ");
                               sbFallback.Append("{");
-                              sbFallback.Append("\"Response\":\"").Append("CardRead");
+                              sbFallback.Append("\"Response\":\"").Append("CardRead").Append('"').Append(',');
                               sbFallback.Append("\"Message\":\"").Append("ChipCardDetected");
                               sbFallback.Append("\"}");
                               m_PosSdkWebSocketServer.SendServerResponse(sbFallback.ToString());
@@ -690,7 +691,7 @@ namespace SdkWsWrapper.pos
                             var sbNoHit = new StringBuilder();
                             sbNoHit.Append("  ");
                             sbNoHit.Append("{");
-                            sbNoHit.Append("\"Response\":\"").Append("NoServiceCode");
+                            sbNoHit.Append("\"Response\":\"").Append("NoServiceCode").Append('"').Append(',');
                             sbNoHit.Append("\"Message\":\"").Append("Service Code Empty - Try again!");
                             sbNoHit.Append("\"}");
                             m_PosSdkWebSocketServer.SendServerResponse(sbNoHit.ToString());
@@ -702,7 +703,7 @@ namespace SdkWsWrapper.pos
                         var sbFallback = new StringBuilder();
                         sbFallback.Append("  ");
                         sbFallback.Append("{");
-                        sbFallback.Append("\"Response\":\"").Append("NoServiceCode");
+                        sbFallback.Append("\"Response\":\"").Append("NoServiceCode").Append('"').Append(',');
                         sbFallback.Append("\"Message\":\"").Append("Track1, Track2 and Service Code Empty - Try again!");
                         sbFallback.Append("\"}");
                         m_PosSdkWebSocketServer.SendServerResponse(sbFallback.ToString());
@@ -725,7 +726,7 @@ namespace SdkWsWrapper.pos
                     var sbEmvFlow = new StringBuilder();
                     sbEmvFlow.Append("  ");
                     sbEmvFlow.Append("{");
-                    sbEmvFlow.Append("\"Response\":\"").Append("EmvFlow");
+                    sbEmvFlow.Append("\"Response\":\"").Append("EmvFlow").Append('"').Append(',');
                     sbEmvFlow.Append("\"Message\":\"").Append("EmvFlowSuspended");
                     sbEmvFlow.Append("\"}");
                     m_PosSdkWebSocketServer.SendServerResponse(sbEmvFlow.ToString());
@@ -964,7 +965,7 @@ namespace SdkWsWrapper.pos
                             damagedCard = false;
                             sbEmvError.Append("  ");
                             sbEmvError.Append("{");
-                            sbEmvError.Append("\"Response\":\"").Append("CardRead");
+                            sbEmvError.Append("\"Response\":\"").Append("CardRead").Append('"').Append(',');
                             sbEmvError.Append("\"Message\":\"").Append("CardBlocked");
                             sbEmvError.Append("\"}");
 
@@ -978,7 +979,7 @@ namespace SdkWsWrapper.pos
                             blockedCard = false;
                             sbEmvError.Append("  ");
                             sbEmvError.Append("{");
-                            sbEmvError.Append("\"Response\":\"").Append("CardRead");
+                            sbEmvError.Append("\"Response\":\"").Append("CardRead").Append('"').Append(',');
                             sbEmvError.Append("\"Message\":\"").Append("CardProblem");
                             sbEmvError.Append("\"}");
 
@@ -1416,15 +1417,20 @@ namespace SdkWsWrapper.pos
                          (e.Data["confirmationResponseCode"].Equals("A")) || e.Data["confirmationResponseCode"].Equals("C")))
                         {
                                     var sbEmvError = new StringBuilder();
-                                    sbEmvError.Append("  ");
-                                    sbEmvError.Append("{");
-                                    sbEmvError.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
-                                    sbEmvError.Append("\"EventSource\":\"").Append("6").Append('"').Append(',');
-                                    sbEmvError.Append("\"DataType\":\"").Append("AuthResponse").Append('"').Append(',').Append('"');
-                                    sbEmvError.Append(String.Join("\",\"", authResponseData.Select(kv => kv.Key + "\":\"" + kv.Value).ToArray()));
-                                    sbEmvError.Append("\"}");
+                                    // A card that approves offline asked for no authorisation: there is no host response
+                                    // to pass on, and the settlement below is the transaction's first message to the host.
+                                    if (authResponseData != null)
+                                    {
+                                        sbEmvError.Append("  ");
+                                        sbEmvError.Append("{");
+                                        sbEmvError.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
+                                        sbEmvError.Append("\"EventSource\":\"").Append("6").Append('"').Append(',');
+                                        sbEmvError.Append("\"DataType\":\"").Append("AuthResponse").Append('"').Append(',').Append('"');
+                                        sbEmvError.Append(String.Join("\",\"", authResponseData.Select(kv => kv.Key + "\":\"" + kv.Value).ToArray()));
+                                        sbEmvError.Append("\"}");
 
-                                    m_PosSdkWebSocketServer.SendServerResponse(sbEmvError.ToString());
+                                        m_PosSdkWebSocketServer.SendServerResponse(sbEmvError.ToString());
+                                    }
 
                                     Log.Info("SDK RESPONSE>>>" + DateTime.Now + "<<CreateSettlementJson>>");
                                     var sb = Utils.CreateSettlementJson(5, m_dssClonePosClientRequest,
@@ -1525,7 +1531,7 @@ namespace SdkWsWrapper.pos
                         okButton.Append("{");
                         okButton.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                         okButton.Append("\"EventSource\":\"").Append("5").Append('"').Append(',');
-                        okButton.Append("\"").Append("ButtonId59").Append("\":\"").Append(btnId).Append('"')
+                        okButton.Append("\"").Append("ButtonId59").Append("\":\"").Append(btnId)
                               .Append("\"}");
 
                         m_PosSdkWebSocketServer.SendServerResponse(okButton.ToString());
@@ -1627,7 +1633,7 @@ namespace SdkWsWrapper.pos
 
         StringBuilder sbClient = new StringBuilder();
         sbClient.Append("  ");
-        sbClient.Append(results);
+        sbClient.Append(results != null ? JsonConvert.SerializeObject(results) : null);
 
         m_PosSdkWebSocketServer.SendServerResponse(sbClient.ToString());
 
