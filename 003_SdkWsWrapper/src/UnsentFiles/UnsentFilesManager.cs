@@ -217,6 +217,7 @@ namespace SdkWsWrapper.UnsentFiles
             {
                 WriteToUnsentFilesLog($"Failed to rename file");
                 WriteToUnsentFilesLog($"{ex}");
+                return;
             }
 
             WriteToUnsentFilesLog($"Successfully renamed file");
