@@ -43,6 +43,14 @@ namespace RENBEREN.Device.Comm
             Log.Info("Enter");
             bool bRet = true;
 
+            // Disconnect drops the port and the message handler's subscriptions; a later connect
+            // makes them again.
+            if (m_SerialPort == null)
+            {
+                m_SerialPort = new SerialPort();
+                DeviceStreamEvent += new DeviceStreamEventHandler(_messageHandler.HandleDeviceStreamEvent);
+                MessageSentEvent += new MessageSentEventHandler(_messageHandler.HandleMessageSentEvent);
+            }
             m_SerialPort.PortName = RENBEREN.Properties.Settings.Default.CdcCommPort;
             m_SerialPort.BaudRate = 115200;
             m_SerialPort.Parity = Parity.None;
@@ -54,7 +62,8 @@ namespace RENBEREN.Device.Comm
             m_SerialPort.WriteTimeout = 5000;
 
             // Subscribed before Open so that no early data event is missed. Calling connect again
-            // adds a second handler.
+            // first removes the handler it added before, so there is only ever one.
+            m_SerialPort.DataReceived -= new SerialDataReceivedEventHandler(OnReceivedData);
             m_SerialPort.DataReceived += new SerialDataReceivedEventHandler(OnReceivedData);
 
             try
@@ -91,7 +100,7 @@ namespace RENBEREN.Device.Comm
                     
                     m_SerialPort.Close();
                     // The port is set to null, so any later SendBytes or Disconnect call throws
-                    // and reaches the catch blocks.
+                    // and reaches the catch blocks, until connect makes a new one.
                     m_SerialPort = null;
                     bRet = false;
                 }
@@ -130,9 +139,10 @@ namespace RENBEREN.Device.Comm
             {
 
                 int nRead = m_SerialPort.Read(m_byBuff, 0, nBytesRec);
-                // Reports ACK or not on a separate task. The lambda reads m_byBuff when it runs,
-                // which can be after the clear below.
-                Task.Factory.StartNew(() => OnMessageSentEvent(new MessageSentEventArgs(m_byBuff[0] == RBAProtocolConst.ACK)), System.Threading.CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+                // Reports ACK or not on a separate task. The first byte is taken now, since the
+                // task can run after the clear below.
+                bool bAck = m_byBuff[0] == RBAProtocolConst.ACK;
+                Task.Factory.StartNew(() => OnMessageSentEvent(new MessageSentEventArgs(bAck)), System.Threading.CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
 
                 if (nBytesRec > 0)
                 {
@@ -148,15 +158,15 @@ namespace RENBEREN.Device.Comm
                         // 02 the start index is 2.
                         int startIdx = (m_byBuff[0] == RBAProtocolConst.STX) ? 0 : (m_byBuff[0] == RBAProtocolConst.ACK ? ( (m_byBuff[1] == RBAProtocolConst.ACK) ? 2 : 1 ) : 0);
                         int len = nBytesRec - startIdx;
-                        // When the read ends on ETX, len becomes one byte past the received count.
-                        // For example, with 10 bytes and a start of 1, len is 10, so BlockCopy
-                        // reads past nBytesRec.
+                        // When the read ends on ETX, len counts one byte more for the LRC that has
+                        // not arrived. For example, with 10 bytes and a start of 1, len is 10, and
+                        // only the 9 received bytes are copied, so the LRC slot stays 0.
                         if (m_byBuff[nBytesRec - 1] == RBAProtocolConst.ETX)
                         {
                             len += 1;
                         }
                         byte[] data = new byte[len];
-                        Buffer.BlockCopy(m_byBuff, startIdx, data, 0, len);
+                        Buffer.BlockCopy(m_byBuff, startIdx, data, 0, nBytesRec - startIdx);
 
                         // data is a fresh array, so clearing m_byBuff does not affect the event.
                         Task.Factory.StartNew(() => fireDeviceStreamEvent(new DeviceStreamEventArgs(DeviceStreamEventArgs.StatusCode.Success, data, len, sReceived)), System.Threading.CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
@@ -213,6 +223,7 @@ namespace RENBEREN.Device.Comm
                         Log.Error(String.Format("Message: {0}", toPrint));
                     }
                     Log.Error("DeviceStream.SendMessage Exception:", ex);
+                    OnDeviceStreamEvent(new DeviceStreamEventArgs(DeviceStreamEventArgs.StatusCode.SystemFailure, null, 0, "SEND_FAILED"));
                 }
                 Log.Info("Exit");
             }
