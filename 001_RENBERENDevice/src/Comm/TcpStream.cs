@@ -51,13 +51,15 @@ namespace RENBEREN.Device.Comm
             try
             {
                 // Any live socket is shut down and closed first so reconnecting never leaves two
-                // open connections.
+                // open connections; one that never connected or has dropped is closed too.
                 if ((m_sock != null) && m_sock.Connected)
                 {
                     m_sock.Shutdown(SocketShutdown.Both);
                     Thread.Sleep(10);
                     m_sock.Close();
                 }
+                else if (m_sock != null)
+                    m_sock.Close();
                 m_sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 IPEndPoint ipEnd = new IPEndPoint(IPAddress.Parse(address), RENBEREN.Properties.Settings.Default.TcpPort);
                 // Non-blocking with BeginConnect so the caller is not held while the terminal is
