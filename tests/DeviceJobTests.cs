@@ -265,6 +265,7 @@ namespace Tests
         {
             using (TcpClient client = new TcpClient())
             {
+                client.ReceiveTimeout = 30000;
                 client.Connect(Dns.GetHostEntry(Dns.GetHostName()).AddressList[0], port);
                 byte[] bytes = System.Text.Encoding.ASCII.GetBytes(message);
                 client.GetStream().Write(bytes, 0, bytes.Length);
@@ -317,6 +318,15 @@ namespace Tests
                         Assert.Contains("tcp recv 60.9", terminal.Output);
                         Cancel(pos, terminal, 1);
 
+                        // A client that closes without a message, or resets its connection, ends
+                        // only that connection.
+                        foreach (bool reset in new[] { false, true })
+                            using (TcpClient client = new TcpClient())
+                            {
+                                client.Connect(Dns.GetHostEntry(Dns.GetHostName()).AddressList[0], usb);
+                                client.Client.LingerState = new LingerOption(reset, 0);
+                                client.Client.Close();
+                            }
                         UsbMessage(usb, "ISC250_USBREMOVED");
                         pos.WaitForStatus("\"Online\":\"false\"", 20);
 

@@ -49,8 +49,8 @@ namespace RENBEREN.Device.Events
                 listener.Bind(localEndPoint);
                 listener.Listen(10);
 
-                // Any exception, including one from the request call, leaves this loop and ends
-                // listening for the life of the process.
+                // Only an exception of the listening socket leaves this loop and ends listening for
+                // the life of the process; one from a connection or its request ends that connection.
                 while (true)
                 {
                     // Start listening for connections.  
@@ -58,49 +58,58 @@ namespace RENBEREN.Device.Events
 
                     Socket handler = listener.Accept();
 
-                    if (!IsLocalEndPoint(handler.RemoteEndPoint, ipHostInfo))
+                    try
                     {
-                        Log.Warn("Connection from non-local endpoint ignored: " + handler.RemoteEndPoint);
+                        if (!IsLocalEndPoint(handler.RemoteEndPoint, ipHostInfo))
+                        {
+                            Log.Warn("Connection from non-local endpoint ignored: " + handler.RemoteEndPoint);
+                            handler.Close();
+                            continue;
+                        }
+
+                        // An incoming connection needs to be processed. 
+                        String data = null;
+
+                        // Reads until the peer closes or the text contains "_USBEVENT", whichever
+                        // comes first.
+                        while (true)
+                        {
+                            bytes = new byte[1024];
+                            int bytesRec = handler.Receive(bytes);
+                            if (bytesRec == 0)
+                            {
+                                break;
+                            }
+                            // Appending to null gives the text itself, so data needs no empty-string
+                            // start.
+                            data += Encoding.ASCII.GetString(bytes, 0, bytesRec);
+                            if (data.IndexOf("_USBEVENT") > -1)
+                            {
+                                break;
+                            }
+                        }
+                        Log.Info("UsbEvent message: " + data);
+
+                        Dictionary<string, string> dict = new Dictionary<String, string>();
+                        dict.Add("Request", "System");
+                        dict.Add("RequestType", "UsbEvent");
+                        // If the peer closes before sending anything, data stays null and nothing
+                        // is forwarded.
+                        dict.Add("Message", data);
+                        dict.Add("UsbEvent", data);
+                        if (data != null)
+                            DeviceManager.Instance.Request("UsbEvent", dict);
+
+                        // Connections are handled one at a time, and each is closed once its message
+                        // has been forwarded.
+                        handler.Shutdown(SocketShutdown.Both);
                         handler.Close();
-                        continue;
                     }
-
-                    // An incoming connection needs to be processed. 
-                    String data = null;
-
-                    // Reads until the peer closes or the text contains "_USBEVENT", whichever
-                    // comes first.
-                    while (true)
+                    catch (Exception e)
                     {
-                        bytes = new byte[1024];
-                        int bytesRec = handler.Receive(bytes);
-                        if (bytesRec == 0)
-                        {
-                            break;
-                        }
-                        // Appending to null gives the text itself, so data needs no empty-string
-                        // start.
-                        data += Encoding.ASCII.GetString(bytes, 0, bytesRec);
-                        if (data.IndexOf("_USBEVENT") > -1)
-                        {
-                            break;
-                        }
+                        Log.Warn(e.ToString());
+                        handler.Close();
                     }
-                    Log.Info("UsbEvent message: " + data);
-
-                    Dictionary<string, string> dict = new Dictionary<String, string>();
-                    dict.Add("Request", "System");
-                    dict.Add("RequestType", "UsbEvent");
-                    // If the peer closes before sending anything, data stays null and a null
-                    // message is forwarded.
-                    dict.Add("Message", data);
-                    dict.Add("UsbEvent", data);
-                    DeviceManager.Instance.Request("UsbEvent", dict);
-
-                    // Connections are handled one at a time, and each is closed once its message
-                    // has been forwarded.
-                    handler.Shutdown(SocketShutdown.Both);
-                    handler.Close();
                 }
 
 
@@ -108,6 +117,10 @@ namespace RENBEREN.Device.Events
             catch (Exception e)
             {
                 Log.Warn(e.ToString());
+            }
+            finally
+            {
+                listener.Close();
             }
             Log.Info("Exit.");
 
