@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using RENBEREN.Device.comm;
 using RENBEREN.Device.Terminal.Telium.RBA;
 using RENBEREN.Device.Util;
 using Xunit;
@@ -61,6 +65,72 @@ namespace Tests
             }
             // A close frame with a status code decodes to its text instead of throwing.
             Assert.StartsWith("\x03", Conversion.Decode(new byte[] { 0x88, 0x02, 0x03, 0xE8 }));
+        }
+
+        /// <summary>
+        /// A client text frame of hex text, masked with 0xCE in every mask byte: '0' goes out as 0xFE.
+        /// </summary>
+        private static byte[] ClientFrame(string hex)
+        {
+            byte[] length = hex.Length < 126 ? new[] { (byte)(0x80 | hex.Length) } : new byte[] { 0xFE, (byte)(hex.Length >> 8), (byte)hex.Length };
+            return new byte[] { 0x81 }.Concat(length).Concat(new byte[] { 0xCE, 0xCE, 0xCE, 0xCE }).Concat(hex.Select(c => (byte)(c ^ 0xCE))).ToArray();
+        }
+
+        [Fact]
+        public void SimulatorTakesClientFramesThatArriveTogetherOrSplitOverReads()
+        {
+            int port = TestSettings.SimPort + 1;
+            BlockingCollection<string> received = new BlockingCollection<string>();
+            TcpClient client = null;
+            TestSettings.Set(typeof(RENBEREN.DeviceManager), "RENBEREN.Properties.Settings", "SimPort", port);
+            try
+            {
+                new RbaSimulator().DataReceived += (s, e) => received.Add(BitConverter.ToString(e.Data).Replace("-", ""));
+                for (DateTime end = DateTime.Now.AddSeconds(20); client == null; Thread.Sleep(100))
+                {
+                    try
+                    {
+                        client = new TcpClient("127.0.0.1", port);
+                    }
+                    catch (SocketException)
+                    {
+                        Assert.True(DateTime.Now < end, "the simulator does not listen on " + port);
+                    }
+                }
+            }
+            finally
+            {
+                TestSettings.Set(typeof(RENBEREN.DeviceManager), "RENBEREN.Properties.Settings", "SimPort", TestSettings.SimPort);
+            }
+            using (client)
+            {
+                NetworkStream stream = client.GetStream();
+                byte[] bytes = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\n\r\n");
+                stream.Write(bytes, 0, bytes.Length);
+                bytes = new byte[1024];
+                Assert.Contains("101 Switching Protocols", Encoding.ASCII.GetString(bytes, 0, stream.Read(bytes, 0, bytes.Length)));
+
+                string card = BitConverter.ToString(MessageBuilder.BuildMessage("23.0M%B4761739001010010^TEST/CARD^2512101123?\x1c;4761739001010010=2512101123?")).Replace("-", "");
+                string taken;
+                // Two frames in one write: a 16-bit length frame, then a bare ACK.
+                bytes = ClientFrame(card).Concat(ClientFrame("06")).ToArray();
+                stream.Write(bytes, 0, bytes.Length);
+                List<string> both = new List<string>();
+                for (int i = 0; i < 2 && received.TryTake(out taken, 10000); i++)
+                    both.Add(taken);
+                Assert.Equal(new[] { "06", card }, both.OrderBy(m => m.Length));
+
+                // One frame in three writes; the second begins with a byte and then 0xFE.
+                bytes = ClientFrame(card);
+                int second = 8 + card.IndexOf('0', 40) - 1, third = second + 40;
+                foreach (int[] part in new[] { new[] { 0, second }, new[] { second, third }, new[] { third, bytes.Length } })
+                {
+                    stream.Write(bytes, part[0], part[1] - part[0]);
+                    Thread.Sleep(300);
+                }
+                Assert.True(received.TryTake(out taken, 10000), "no frame");
+                Assert.Equal(card, taken);
+            }
         }
 
         [Fact]

@@ -31,7 +31,7 @@ namespace Tests
             Set(typeof(SdkRemote.remote.rest.RemoteClient), "SdkRemote.Properties.Settings", "RestServiceURL_QA", "http://127.0.0.1:" + HostPort + "/api/transaction");
         }
 
-        private static void Set(Type inAssembly, string className, string name, object value)
+        public static void Set(Type inAssembly, string className, string name, object value)
         {
             Type settings = inAssembly.Assembly.GetType(className);
             ((System.Configuration.ApplicationSettingsBase)settings.GetProperty("Default").GetValue(null))[name] = value;

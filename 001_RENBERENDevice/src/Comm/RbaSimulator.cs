@@ -22,18 +22,22 @@ namespace RENBEREN.Device.comm
 
         /// <summary>
         /// Takes a hex string, converts it to bytes and raises DataReceived. BytesToRead is set
-        /// first so that a handler reading it sees this message's length. A null string raises
-        /// nothing.
+        /// first so that a handler reading it sees this message's length; messages are raised one
+        /// at a time, as a serial port does, so another message's thread cannot change it in
+        /// between. A null string raises nothing.
         /// </summary>
         protected void OnReceivedData(string hexstr)
         {
             if (hexstr != null)
             {
                 byte[] data = RENBEREN.Device.Util.Conversion.HexStringToByteArray(hexstr);
-                this.bytesToRead = data.Length;
-                // This throws if no handler is attached, so connect must subscribe before any data
-                // arrives.
-                DataReceived(this, new SimulatorDataReceivedEventArgs(data.Length, data));
+                lock (m_receiveLock)
+                {
+                    this.bytesToRead = data.Length;
+                    // This throws if no handler is attached, so connect must subscribe before any
+                    // data arrives.
+                    DataReceived(this, new SimulatorDataReceivedEventArgs(data.Length, data));
+                }
             }
         }
 
@@ -51,6 +55,7 @@ namespace RENBEREN.Device.comm
         private byte[] m_bytebuff = null;
         private int m_nDatalen = 0;
         private bool m_clientConnected = false;
+        private readonly object m_receiveLock = new object();
 
         /// <summary>
         /// Canned reply to a 07 device information request. It is framed as STX, a field list
@@ -170,16 +175,27 @@ namespace RENBEREN.Device.comm
                 Log.Info("Got network stream");
 
                 // Handle all client requests here
+                // The bytes of a read that follow a decoded frame; they are taken as the next read.
+                byte[] rest = null;
                 while (true)
                 {
                     Log.Info("Waiting for data stream");
-                    while (!m_NetworkStream.DataAvailable) ;
+                    // Waits until the socket is readable; readable with nothing to read means the
+                    // client has gone, which ends the loop.
+                    while (rest == null && !m_NetworkStream.DataAvailable)
+                        if (clientSocket.Client.Poll(-1, SelectMode.SelectRead) && clientSocket.Available == 0)
+                            throw new IOException("The client closed the connection.");
                     Log.Info("data stream available");
 
                     // Reads whatever has arrived so far. One read can hold part of a WebSocket
-                    // frame or several frames, and the branches below treat each read as the unit.
-                    byte[] bytes = new byte[clientSocket.Available];
-                    m_NetworkStream.Read(bytes, 0, bytes.Length);
+                    // frame or several frames: a part is kept until the rest arrives, and what
+                    // follows a frame is handled as a read of its own.
+                    byte[] bytes = rest ?? new byte[clientSocket.Available];
+                    if (rest == null)
+                        m_NetworkStream.Read(bytes, 0, bytes.Length);
+                    rest = null;
+                    // How many bytes of this read the decoded frame took.
+                    int used = 0;
                     Log.Info(BitConverter.ToString(bytes));
 
                     //translate bytes of request to string
@@ -214,11 +230,14 @@ namespace RENBEREN.Device.comm
                         Log.Debug("RFC- byte 2 :" + bytes[1]);
                         // The second byte of a frame holds the mask bit plus the 7-bit payload
                         // length. 0xFE means masked with a 126 length marker, so a 16-bit length
-                        // follows in bytes 2 and 3. 0x80 means masked with an empty payload.
-                        switch (bytes[1])
+                        // follows in bytes 2 and 3. 0x80 means masked with an empty payload. A read
+                        // that continues a buffered first part goes to the default branch, whatever
+                        // its own second byte.
+                        switch (m_bytebuff != null ? (byte)0 : bytes[1])
                         {
                             case (byte)0x80:
                                 Log.Debug("case 128: Do not process. break");
+                                used = 6;
                                 break;
                             case 0xFE:       //254: Send text
                                 if (m_nDatalen == 0 && m_bytebuff == null && bytes.Length >= 4)
@@ -229,15 +248,17 @@ namespace RENBEREN.Device.comm
                                     // The 8 bytes are the 2-byte header, the 2-byte extended
                                     // length and the 4-byte mask key. If the payload is longer
                                     // than what remains in this read, the bytes are kept and
-                                    // joined with the next read.
+                                    // joined with the next read. Bytes past the payload belong
+                                    // to the next frame.
                                     if (m_nDatalen > bytes.Length - 8)
                                     {
                                         Log.Debug("Buffer first packet, multiple expected.");
                                         m_bytebuff = new byte[bytes.Length];
                                         Buffer.BlockCopy(bytes, 0, m_bytebuff, 0, m_bytebuff.Length);
                                     }
-                                    else if (m_nDatalen == bytes.Length - 8)
+                                    else
                                     {
+                                        used = m_nDatalen + 8;
                                         string hexstr = RENBEREN.Device.Util.Conversion.Decode(bytes);
                                         Log.Debug("decode and notify " + hexstr);
                                         Thread nt = new Thread(new ParameterizedThreadStart(fireSimulatorEvent));
@@ -254,13 +275,20 @@ namespace RENBEREN.Device.comm
                                 Log.Debug("case 25 break");
                                 break;
                             default:
-                                // A read that follows a buffered first part is appended to it and
-                                // decoded as one frame. Only one continuation read is joined.
+                                // A read that follows a buffered first part is appended to it. The
+                                // frame is decoded once all of its payload is there; until then the
+                                // joined bytes are kept for the next read.
                                 if (m_nDatalen > 0 && m_bytebuff != null)
                                 {
                                     byte[] package = new byte[m_bytebuff.Length + bytes.Length];
                                     Buffer.BlockCopy(m_bytebuff, 0, package, 0, m_bytebuff.Length);
                                     Buffer.BlockCopy(bytes, 0, package, m_bytebuff.Length, bytes.Length);
+                                    if (m_nDatalen > package.Length - 8)
+                                    {
+                                        m_bytebuff = package;
+                                        break;
+                                    }
+                                    used = m_nDatalen + 8 - m_bytebuff.Length;
                                     string hexstr = RENBEREN.Device.Util.Conversion.Decode(package);
                                     Log.Debug("decode and notify " + hexstr);
                                     Thread nt = new Thread(new ParameterizedThreadStart(fireSimulatorEvent));
@@ -271,6 +299,9 @@ namespace RENBEREN.Device.comm
                                 }
                                 else if (bytes.Length > 6)
                                 {
+                                    // A frame with a 7-bit length: header, mask key if masked, payload.
+                                    if ((bytes[1] & 0x7F) < 126)
+                                        used = ((bytes[1] & 0x80) != 0 ? 6 : 2) + (bytes[1] & 0x7F);
                                     string hexstr = RENBEREN.Device.Util.Conversion.Decode(bytes);
                                     Log.Debug("decode and notify " + hexstr);
                                     Thread nt = new Thread(new ParameterizedThreadStart(fireSimulatorEvent));
@@ -285,6 +316,11 @@ namespace RENBEREN.Device.comm
                                 Log.Debug("default: break");
                                 break;
                         }
+                        if (used > 0 && used < bytes.Length)
+                        {
+                            rest = new byte[bytes.Length - used];
+                            Buffer.BlockCopy(bytes, used, rest, 0, rest.Length);
+                        }
                     }
                     Log.Info("Exit");
                 }
@@ -293,8 +329,11 @@ namespace RENBEREN.Device.comm
             {
                 Log.Error("Cannot start web socket server", err);
                 m_connected = false;
+                // Write answers from the canned replies again instead of the closed stream.
+                m_clientConnected = false;
                 if (m_NetworkStream != null)
                     m_NetworkStream.Close();
+                serverSocket.Stop();
                 serverSocket = null;
             }
         }

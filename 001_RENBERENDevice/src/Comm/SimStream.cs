@@ -114,9 +114,9 @@ namespace RENBEREN.Device.Comm
                        
                         Array.Clear(m_byBuff, 0, m_byBuff.Length);  
                     }
-                    // For multi-byte messages this runs after the clear, so m_byBuff[0] is 0 and
-                    // the result is false. A lone ACK byte gives true.
-                    OnMessageSentEvent(new MessageSentEventArgs(m_byBuff[0] == RBAProtocolConst.ACK));
+                    // Taken from the received data, since m_byBuff is cleared above for multi-byte
+                    // messages. A leading ACK byte gives true.
+                    OnMessageSentEvent(new MessageSentEventArgs(e.Data[0] == RBAProtocolConst.ACK));
                 }
                 else
                 {
