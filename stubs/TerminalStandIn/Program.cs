@@ -394,8 +394,7 @@ namespace TerminalStandIn
     }
 
     /// <summary>
-    /// Sends queued messages in order, about 300 ms apart: the SDK's simulator takes one read as
-    /// one frame and keeps the length of the last one in a shared field.
+    /// Sends queued messages in order, about 300 ms apart, each in a write of its own.
     /// </summary>
     public abstract class Link
     {
