@@ -202,6 +202,10 @@ namespace Tests
             Assert.Contains("\"CardEntryMethod\":\"Chip Read\"", auth);
             f.Host.WaitFor("settled " + Stin(auth), 10);
             f.Host.WaitFor("Receipt: recorded for stin " + Stin(auth), 10);
+
+            // A card that sends no issuer application data (9F10) is approved all the same.
+            Sale("21.00", "Chip Card Removed", Chip + " noiad");
+            Assert.Contains("\"Status\":\"1\"", f.Reply("AuthorizationResponse"));
         }
 
         [Fact]
@@ -231,6 +235,16 @@ namespace Tests
             AssertInOrder("\"SignatureData\"", "\"SignaturePoints\",\"sigpoints\":[", "Receipt DataSent Successfully");
             Assert.Contains("\"x\":150", f.Reply("SignaturePoints"));
             WaitFor(f.Host, from, "Receipt: recorded for stin " + sale);
+
+            // A receipt that the host refuses without a Stin leaves the host free for the next request.
+            f.Begin();
+            f.Request(EnableCardReader("5.00"), "Insert, swipe or tap");
+            f.Request("{\"Request\":\"TransCancel\"}", "CardRead");
+            f.Actions("sign 10,10 20,20");
+            f.Request("{\"Request\":\"EnableSignatureCapture\"}", "SignaturePoints");
+            WaitFor(f.Host, from, "Receipt: refused: no stin");
+            f.Begin();
+            Assert.Contains("\"Status\":\"1\"", f.Request(SendToHost("Force", "2.00", "\"authCode\":\"VOICE5\""), "AuthorizationResponse"));
         }
 
         [Fact]
@@ -272,6 +286,31 @@ namespace Tests
             Assert.Contains("\"ApprovalCode\":\"VOICE1\"", force);
             f.Host.WaitFor("Force: approved " + Stin(force) + " 9.00", 10);
             Assert.Equal(3, f.Pos.Seen.Count(m => m.Contains("Processing Transaction")));
+
+            // A request the server cannot read still ends its transaction, so the next one is served.
+            Assert.Contains("bad json", f.Request("{\"Request\":\"SendToHost\",\"transactionType\":\"Force\",\"amount\":\"2.00\"}", "TransactionSent"));
+            Assert.Contains("\"Status\":\"1\"", f.Request(SendToHost("Force", "2.00", "\"authCode\":\"VOICE3\""), "AuthorizationResponse"));
+        }
+
+        [Fact]
+        public void AHostThatTimesOutOrDoesNotAnswerEndsTheTransaction()
+        {
+            // The host times out, then does not answer the void: the void fails and the transaction ends.
+            Sale("66.60", "Transaction Completed", Swipe, "button 59");
+            AssertInOrder("Timed out in ButtonId59>>Processing Void Transaction", "Void Failed", "AuthorizationResponse", "Transaction Completed");
+            Assert.Contains("\"Status\":\"3\"", f.Reply("AuthorizationResponse"));
+
+            f.Begin();
+            f.Host.Dispose();
+            try
+            {
+                f.Request(SendToHost("Force", "3.00", "\"authCode\":\"VOICE4\""), "No Auth Response Received");
+            }
+            finally
+            {
+                f.Host = MonoProcess.Host(8080, 100.00m);
+            }
+            Assert.Contains("\"Status\":\"1\"", f.Request(SendToHost("Force", "3.00", "\"authCode\":\"VOICE4\""), "AuthorizationResponse"));
         }
 
         [Fact]

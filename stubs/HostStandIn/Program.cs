@@ -1,6 +1,8 @@
 // Stand-in for the payment host's REST API, used only on this machine for runs and tests.
 // It answers every POST that RemoteClient.SendRequest sends with an AuthResponse-shaped JSON object, computed
 // from the request and from its own in-memory ledger of what it approved.
+// An authorisation of 66.60 acts out a host that times out: Status 3 with a new Stin, and no answer at all
+// (the connection is dropped) to a void of that Stin. A receipt without a stin is refused without a Stin.
 // Usage: HostStandIn.exe <port> <certPassword> [declineAbove]
 using System;
 using System.Collections.Generic;
@@ -21,7 +23,7 @@ namespace HostStandIn
         {
             public string Type, Stin, TransId, ApprovalCode, MaskedPan = "****", CardType = "CARD";
             public decimal Amount, Returned;
-            public bool Approved, Settled, Voided;
+            public bool Approved, Settled, Voided, TimedOut;
         }
 
         const string EmptyArray = "W10="; // base64 of "[]"
@@ -30,6 +32,7 @@ namespace HostStandIn
         static int counter;
         static string certPassword;
         static decimal declineAbove = 100.00m;
+        const decimal TimeOutAmount = 66.60m;
 
         static void Main(string[] args)
         {
@@ -52,6 +55,11 @@ namespace HostStandIn
                     JObject reply;
                     try { reply = Answer(body); }
                     catch (Exception ex) { reply = Log("error", ex.Message, new JObject { ["Status"] = "0", ["ErrorText"] = Clean(ex.Message) }); }
+                    if (reply == null)
+                    {
+                        ctx.Response.Abort();
+                        continue;
+                    }
                     byte[] bytes = Encoding.UTF8.GetBytes(reply.ToString(Formatting.None));
                     ctx.Response.StatusCode = 200;
                     ctx.Response.ContentType = "application/json";
@@ -80,6 +88,8 @@ namespace HostStandIn
                 case "CERTINFO":
                     return Log(type, "cert password sent", new JObject { ["Status"] = "1", ["certpasspwd"] = certPassword });
                 case "RECEIPT":
+                    if (stin == "")
+                        return Log(type, "refused: no stin", new JObject { ["Status"] = "0", ["ErrorText"] = "No stin" });
                     receipts.Add(new KeyValuePair<string, string>(stin, Str(data["additionalData"])));
                     return Log(type, "recorded for stin " + stin, new JObject { ["Status"] = "1", ["Stin"] = Clean(stin) });
                 case "VOID":
@@ -97,6 +107,12 @@ namespace HostStandIn
         static JObject Authorise(string type, JObject req, decimal amount, bool force)
         {
             Entry e = NewEntry(type, req, amount, force || amount <= declineAbove);
+            if (!force && amount == TimeOutAmount)
+            {
+                e.Approved = false;
+                e.TimedOut = true;
+                return Log(type, "timed out " + e.Stin, Reply(e, "3", "Time out"));
+            }
             if (force && Str(req["transactionData"]?["authCode"]) != "")
                 e.ApprovalCode = Clean(Str(req["transactionData"]["authCode"]));
             return Log(type, Decision(e), Auth(e, "Amount above limit"));
@@ -126,6 +142,8 @@ namespace HostStandIn
                 return Log(type, "acknowledged, nothing to reverse, new stin " + none.Stin, Reply(none, "1", ""));
             }
             Entry e = Find(stin, transId);
+            if (e != null && e.TimedOut)
+                return Log(type, "no answer to the void of " + e.Stin, null);
             if (e == null || !e.Approved || e.Voided)
                 return Log(type, "refused: " + (e == null ? "unknown" : e.Voided ? "already voided" : "not approved"),
                     Reply(e ?? Unknown(stin, transId, amount), "0", e == null ? "Unknown stin" : e.Voided ? "Already voided" : "Transaction not approved"));

@@ -14,8 +14,9 @@
 //   swipe <PAN> <LAST/FIRST> <YYMM> [serviceCode]  magnetic stripe, tracks 1 and 2 (default 101)
 //   tap <PAN> <YYMM> [serviceCode]                 contactless, track 2 (default 201)
 //   keyed <PAN> <YYMM>                             manual entry, track 2 layout, service code 000
-//   chip <PAN> <YYMM> [LAST/FIRST] [decline] [debit]  chip card inserted, then the EMV exchange;
-//                                                  debit: a US common debit application
+//   chip <PAN> <YYMM> [LAST/FIRST] [decline] [debit] [noiad]  chip card inserted, then the EMV
+//                                                  exchange; debit: a US common debit application;
+//                                                  noiad: no issuer application data (9F10)
 //   pin <pinBlock16> <ksn20>                       PIN entered
 //   sign <x,y> <x,y> ... [| <x,y> ...]             signature, points 0..2047; '|' lifts the pen
 //   button <id>                                    key pressed: the id the SDK reports (two hex

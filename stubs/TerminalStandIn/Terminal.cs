@@ -420,7 +420,7 @@ namespace TerminalStandIn
             arqc = Cryptogram(chip[1] + amount12 + atc + un);
             string aid = Aid();
             return Hex("9F02", amount12) + Hex("9F03", "000000000000") + Hex("9F26", arqc) + Hex("9F27", "80")
-                + Hex("95", "0000008000") + Hex("9F10", "06010A03A00000") + Hex("9F34", cvm) + Hex("9F36", atc)
+                + Hex("95", "0000008000") + (chip.Contains("noiad") ? "" : Hex("9F10", "06010A03A00000")) + Hex("9F34", cvm) + Hex("9F36", atc)
                 + Hex("82", "1800") + Hex("9A", DateTime.Now.ToString("yyMMdd")) + Hex("9C", transactionType)
                 + Hex("5F2A", "0840") + Hex("9F1A", "0840") + Hex("9F33", "E0B8C8") + Hex("9F35", "22") + Hex("84", aid)
                 + Text('T', "9F1E", Serial.Substring(8)) + Hex("57", Track2Equivalent()) + Hex("5A", chip[1]) + Hex("5F34", "01")

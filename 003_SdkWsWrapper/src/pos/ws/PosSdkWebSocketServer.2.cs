@@ -769,6 +769,7 @@
                                             WebSocketHelpers.WriteContract(sslStream, testContract);
                                             break;
                                         }
+                                        try
                                         {
                                             TComplete = true;
                                             Log.Info("*********************************************************************************************************");
@@ -935,7 +936,9 @@
                                                 Dictionary<string, string> response = SdkRemote.remote.rest.RemoteClient.SendRequest(jsonTransactionRequest);
                                                 Log.Info("Refund: received response from  remote");
                                                 TFlagActive = false;
-                                                if (response.ContainsKey("Status"))
+                                                if (response == null)
+                                                    respsb.Append("  {\"Response\":\"CardRead\",\"Message\":\"No Auth Response Received\"}");
+                                                else if (response.ContainsKey("Status"))
                                                 {
                                                     if (response["Status"] == "1")
                                                     {
@@ -1064,7 +1067,9 @@
                                                 Dictionary<string, string> response = SdkRemote.remote.rest.RemoteClient.SendRequest(jsonTransactionRequest);
                                                 TFlagActive = false;
                                                 Log.Info("Void: received response from  remote");
-                                                if (response.ContainsKey("Status"))
+                                                if (response == null)
+                                                    respsb.Append("  {\"Response\":\"CardRead\",\"Message\":\"No Auth Response Received\"}");
+                                                else if (response.ContainsKey("Status"))
                                                 {
                                                     if (response["Status"] == "1")
                                                     {
@@ -1196,7 +1201,9 @@
                                                 Dictionary<string, string> response = SdkRemote.remote.rest.RemoteClient.SendRequest(jsonTransactionRequest);
                                                 TFlagActive = false;
                                                 Log.Info("Force: received response from  remote");
-                                                if (response.ContainsKey("Status"))
+                                                if (response == null)
+                                                    respsb.Append("  {\"Response\":\"CardRead\",\"Message\":\"No Auth Response Received\"}");
+                                                else if (response.ContainsKey("Status"))
                                                 {
                                                     if (response["Status"] == "1")
                                                     {
@@ -1305,10 +1312,13 @@
                                                 sendMessage(authRespEncodedValue);
                                                 Level3items = null;
                                             }
+                                        }
+                                        finally
+                                        {
+                                            // Every way out of the request, a break or an exception included, ends the transaction.
                                             TComplete = false;
                                             ClearTransaction();
                                             PosClientProxy.ClearTransaction();
-
                                         }
                                         break;
 

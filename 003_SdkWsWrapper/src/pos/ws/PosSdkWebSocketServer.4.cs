@@ -288,6 +288,9 @@ namespace SdkWsWrapper.pos.ws
                     // below).
                     try
                     {
+                        // Only a host response to this press may be voided by the catch below.
+                        this.remoteResponse = null;
+
                         // strFallbackMSD is filled by the MSD, TAP, KEYEDIN and *Fallback branches
                         // and reset to "" after each authorization. A non-empty value means there
                         // is card data to authorize.
@@ -859,9 +862,8 @@ namespace SdkWsWrapper.pos.ws
                                         Log.Info("ButtonId59>>Void: received response from  remote");
                                         // Only a Status of "1" is reported as a successful void. A
                                         // Status of any other value sends nothing, and a missing
-                                        // Status reports "Void Failed". A null voidResponse throws
-                                        // here.
-                                        if (voidResponse.ContainsKey("Status"))
+                                        // Status or no answer at all reports "Void Failed".
+                                        if (voidResponse != null && voidResponse.ContainsKey("Status"))
                                         {
                                             if (voidResponse["Status"].ToString() == "1")
                                             {
@@ -1221,10 +1223,10 @@ namespace SdkWsWrapper.pos.ws
                         
                         Log.Error(" Exception in ButtonId59: " + err.Message);
                     
-                        // The catch block uses the instance remoteResponse, which holds the last
-                        // host response. If that is null, this line throws out of the method. If
-                        // it comes from an earlier transaction, its Stin is the one voided.
-                        if (remoteResponse.ContainsKey("Stin"))
+                        // The catch block uses the instance remoteResponse, which holds the host
+                        // response to this press. It is null when the host has not answered yet
+                        // or sent no answer, and then nothing is voided.
+                        if (remoteResponse != null && remoteResponse.ContainsKey("Stin"))
                         {
                             //Sending Void
                             Log.Error(" Exception in ButtonId59: Sending Void...");
@@ -1265,9 +1267,8 @@ namespace SdkWsWrapper.pos.ws
                             TFlagActive = false;
 
                             Log.Info("Exception in ButtonId59>>Void: received response from  remote");
-                            // A null voidResponse throws here, and this time the exception leaves
-                            // the method uncaught.
-                            if (voidResponse.ContainsKey("Status"))
+                            // No answer at all reports "Void Failed", as a missing Status does.
+                            if (voidResponse != null && voidResponse.ContainsKey("Status"))
                             {
                                 if (voidResponse["Status"].ToString() == "1")
                                 {
@@ -1643,8 +1644,8 @@ namespace SdkWsWrapper.pos.ws
                                     }
                                 }
 
-                                //process IAD tag
-                                string subTag9F10New = tag9F10.Substring(6, tag9F10.Length - 6);
+                                //process IAD tag (empty when the card sent none)
+                                string subTag9F10New = tag9F10.Length > 6 ? tag9F10.Substring(6, tag9F10.Length - 6) : "";
 
                                 // Determine the PosEntryMode per AuthRequest to ensure 05 is changed to Chip Read not Swiped
                                 switch (strPosEntryCode)
@@ -1667,10 +1668,10 @@ namespace SdkWsWrapper.pos.ws
 
                                 // The fifth and sixth hex characters of the TVR (tag 95) are the
                                 // two nibbles of byte 3. For "0000048000" they are "0" and "4". A
-                                // TVR shorter than 6 characters throws.
-                                string SalesChar = tag95.Substring(4, 1);
+                                // TVR shorter than 6 characters counts as "0" for both.
+                                string SalesChar = tag95.Length > 5 ? tag95.Substring(4, 1) : "0";
 
-                                string SalesPrompt = tag95.Substring(5, 1);
+                                string SalesPrompt = tag95.Length > 5 ? tag95.Substring(5, 1) : "0";
 
                                 int SP = Convert.ToInt32(SalesPrompt, 16);  //since Hex have to convert to int so can compare
                                 int SC = Convert.ToInt32(SalesChar, 16);
@@ -1722,8 +1723,8 @@ namespace SdkWsWrapper.pos.ws
                                 }
                                 // A 9F34 (CVM results) method of "03" or "05" is PIN plus
                                 // signature, so both are reported. This overrides the choice made
-                                // above. A 9F34 shorter than 2 characters throws.
-                                switch (tag9F34.Substring(0, 2))
+                                // above. A 9F34 shorter than 2 characters changes nothing.
+                                switch (tag9F34.Length > 1 ? tag9F34.Substring(0, 2) : "")
                                 {
                                     case "03":
                                     case "05":
@@ -2630,6 +2631,7 @@ namespace SdkWsWrapper.pos.ws
                                 String idleCommandResult = BuildDisplayIdleJson();
                                 OnWsEvent(new WsEventArgs(0, idleCommandResult, idleCommandResult.StringToByteArray()));
 
+                                strFallbackMSD = "";
                                 return;
                             }
                             break;
@@ -2654,6 +2656,7 @@ namespace SdkWsWrapper.pos.ws
                                 String idleCommandResult = BuildDisplayIdleJson();
                                 OnWsEvent(new WsEventArgs(0, idleCommandResult, idleCommandResult.StringToByteArray()));
 
+                                strFallbackMSD = "";
                                 return;
                             }
                             break;
@@ -2679,6 +2682,7 @@ namespace SdkWsWrapper.pos.ws
                                 String idleCommandResult = BuildDisplayIdleJson();
                                 OnWsEvent(new WsEventArgs(0, idleCommandResult, idleCommandResult.StringToByteArray()));
 
+                                strFallbackMSD = "";
                                 return;
                             }
                             break;
@@ -2703,6 +2707,7 @@ namespace SdkWsWrapper.pos.ws
                                 String idleCommandResult = BuildDisplayIdleJson();
                                 OnWsEvent(new WsEventArgs(0, idleCommandResult, idleCommandResult.StringToByteArray()));
 
+                                strFallbackMSD = "";
                                 return;
                             }
                             break;
@@ -2773,7 +2778,7 @@ namespace SdkWsWrapper.pos.ws
                     }
 
                     // This is set after the return paths, so a refused brand leaves strFallback as
-                    // it was, while strFallbackMSD already holds the swipe.
+                    // it was, and strFallbackMSD is emptied again so OK cannot authorize it.
                     strFallback = "0";
 
                 }//end of MSD
@@ -4128,6 +4133,8 @@ namespace SdkWsWrapper.pos.ws
 
                         Log.Info("SigPoints: Send to remote");
                         Dictionary<string, string> signatureResponse = RemoteClient.SendRequest(jsonReqRemote);
+                        //For TxnControl
+                        TFlagActive = false;
 
                         Log.Info("SigPoints: received response from  remote");
         
@@ -4174,9 +4181,6 @@ namespace SdkWsWrapper.pos.ws
 
                             insertCount = 0; //reset chip insert count
                         }
-
-                        //For TxnControl
-                        TFlagActive = false;
 
                         String state = BuildDisplayIdleJson();
                         OnWsEvent(new WsEventArgs(0, state, state.StringToByteArray()));
