@@ -102,6 +102,7 @@ namespace RENBEREN.Device
         private bool _online;
         private Dictionary<string, bool> m_DeviceCapabilityMap;
         private Dictionary<string, Delegate> deviceListeners;
+        private Thread _worker;
 
         /// <summary>
         /// Gets and sets the device information.
@@ -182,10 +183,11 @@ namespace RENBEREN.Device
 
             // The worker starts before any derived constructor body runs, so it can already be
             // waiting while subclass fields are still unset. It is a foreground thread, so the
-            // process stays alive until Close signals it to exit.
+            // process stays alive until Close or Dispose signals it to exit.
             Thread t = new Thread(ThreadRun);
             t.Name = GetType().Name;
             t.Start();
+            _worker = t;
 
             Log.Info("Exit");
         }
@@ -286,6 +288,9 @@ namespace RENBEREN.Device
                     break;
                 case "SignatureCapture":
                     ProcessSignatureCaptureRequest(actionName, data);
+                    break;
+                case "Device":
+                    ProcessDeviceRequest(actionName, data);
                     break;
                 default:
                     Log.Warn("Unknown Request Type");
@@ -396,7 +401,8 @@ namespace RENBEREN.Device
         {
             Log.Info("Enter. | " + Thread.CurrentThread.Name);
             // The loop ends only when the handle at index 1 of EventArray is signalled; any other
-            // index dequeues exactly one action per wake-up.
+            // index dequeues every queued action, since requests made before the wake-up share
+            // one signal.
             while (WaitHandle.WaitAny(_syncEvents.EventArray) != 1)
             {
                 Log.Info("Device Implementation thread waiting for request.");
@@ -404,11 +410,14 @@ namespace RENBEREN.Device
                 // blocks until the current action's process call returns.
                 lock (((ICollection)_queue).SyncRoot)
                 {
-                    DeviceAction current = _queue.Dequeue();
+                    while (_queue.Count > 0)
+                    {
+                        DeviceAction current = _queue.Dequeue();
 
-                    Log.Info("Processing: {0} request " + current.ActionName);
+                        Log.Info("Processing: {0} request " + current.ActionName);
 
-                    current.process(this);
+                        current.process(this);
+                    }
                 }
             }
             Log.Info("Exit. | " + Thread.CurrentThread.Name);
@@ -475,6 +484,11 @@ namespace RENBEREN.Device
                 // IDisposable only
                 if (_syncEvents != null)
                 {
+                    // The worker is told to exit, as Close does, and is waited for, so it neither
+                    // waits forever nor waits on disposed handles.
+                    _syncEvents.ExitThreadEvent.Set();
+                    if (Thread.CurrentThread != _worker)
+                        _worker.Join();
                     _syncEvents.Dispose();
                     _syncEvents = null;
                 }

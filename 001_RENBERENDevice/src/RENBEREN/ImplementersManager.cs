@@ -36,6 +36,9 @@ namespace RENBEREN
 			// createImpl already adds a newly created instance to the set, so the IsPresent check
 			// below adds the same object again; a HashSet keeps only one copy.
 			IDeviceImplementation implEvo = createImpl(DeviceImplementationConst.TELIUM_IMPL);
+			// SDKManager is set before Initialize, because the detect thread that Initialize starts
+			// uses it to add the instance to the set.
+			implEvo.SDKManager = _sdkManager;
 			implEvo.Initialize ();
 			// The handler is attached after Initialize, so events raised during Initialize reach
 			// no listener.
@@ -44,9 +47,6 @@ namespace RENBEREN
 				Log.Info("Add Implementation to collection.");
 				addToCollection (implEvo);
 			}
-			// SDKManager is set last, after the instance is already visible in the set to other
-			// threads.
-			implEvo.SDKManager = _sdkManager;
 
 			Thread.Sleep(5000);
 
@@ -55,13 +55,20 @@ namespace RENBEREN
 
 		public void addToCollection(IDeviceImplementation deviceImplementation) {
 			Log.Info("Enter");
-			implementers.Add (deviceImplementation);
+			lock (implementers) {
+				implementers.Add (deviceImplementation);
+			}
 			Log.Info ("Exit");
 		}
 
+		/// <summary>
+		/// Returns a copy, so callers can enumerate it while the loader and detect threads add.
+		/// </summary>
 		public HashSet<IDeviceImplementation> getImplementers() {
 			Log.Info("Enter.Exit");
-			return implementers;
+			lock (implementers) {
+				return new HashSet<IDeviceImplementation> (implementers);
+			}
 		}
 
 		/// <summary>
