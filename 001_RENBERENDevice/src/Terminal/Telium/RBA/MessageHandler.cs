@@ -116,6 +116,8 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
         private Dictionary<string, string> deviceInfo;
         private Dictionary<int, byte[]> sigdata = null;
         private readonly object key = new Object();
+        // How long DirectIO waits for the device to answer a send, in milliseconds.
+        private const int SendTimeout = 10000;
 
         /// <summary>
         /// connectionType 1 is serial, 2 is TCP and 3 is the simulator. Any other value leaves no
@@ -490,7 +492,8 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
         /// <summary>
         /// Sends are one at a time. The lock is held from starting the send until Monitor.Wait
         /// releases it, so HandleMessageSentEvent cannot pulse before this caller is waiting. The
-        /// call returns only after a pulse, and the wait has no timeout.
+        /// call returns after a pulse, or after SendTimeout when the send failed or the device
+        /// never answers.
         /// </summary>
         public void DirectIO(byte[] data)
         {
@@ -502,7 +505,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
                 Task.Factory.StartNew(() => _deviceStream.SendBytes(data, data.Length, 0),
                     CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
                 Log.Debug("Bytes sent");
-                Monitor.Wait(key);
+                Monitor.Wait(key, SendTimeout);
                 Log.Debug("Notified of response ACK");
             }
             Log.Info("Exit");

@@ -126,7 +126,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
 
 				model.Track1Data = new Byte[trackEnd1 + 1 - trackStart1];
 
-				Buffer.BlockCopy(d, 6, model.Track1Data, 0, model.Track1Data.Length);
+				Buffer.BlockCopy(d, trackStart1, model.Track1Data, 0, model.Track1Data.Length);
 
 				model.Track1DiscretionaryData = new Byte[trackEnd1 - (str2.LastIndexOf('^') + 8)];
 				Buffer.BlockCopy(d, str2.LastIndexOf('^') + 8, model.Track1DiscretionaryData, 0, model.Track1DiscretionaryData.Length);
@@ -268,7 +268,8 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
 						EmvTag tag = new EmvTag(keystr, lenstr, valuestr);
 						retVal.Add(keystr, tag);
 
-						Log.Debug(tag.ToString());
+						// Only the tag and its length: values carry card data (PAN, track 2 equivalent).
+						Log.Debug(tag.Tag + ":" + tag.Length);
 					}
 				}
 				catch (ArgumentOutOfRangeException x)
@@ -283,7 +284,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
 				}
 			}
 
-			Log.Debug(strTemp);
+			Log.Debug(string.Join(",", retVal.Keys));
 
 			return retVal;
 		}

@@ -26,9 +26,9 @@ namespace RENBEREN.Device.Terminal.Telium.RBA.Control
             XmlConfigurator.Configure();
             Log.Info("Enter");
             _implementation = impl;
-            // Indexing "TERM" here throws if DeviceInfo is null or has no such key; the value
-            // itself is not used.
-            string terminalName = _implementation.DeviceInfo["TERM"];
+            // DeviceInfo may not be loaded yet or may lack "TERM", as DataOccurred allows; the
+            // value itself is not used.
+            string terminalName = _implementation.DeviceInfo != null && _implementation.DeviceInfo.ContainsKey("TERM") ? _implementation.DeviceInfo["TERM"] : null;
 
             //Instantiate the remote display and attach an event delegate
             m_DisplaySO = new DisplaySO(mgr);

@@ -39,6 +39,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA.Service
         private string _emvTags02json = null;
         private string _emvTags03json = null;
         private string _emvTags05json = null;
+        private string _emvTags07json = null;
         private Dictionary<string, EmvTag> _emvTags02 = null;
         private Dictionary<string, EmvTag> _emvTags03 = null;
         private Dictionary<string, EmvTag> _emvTags05 = null;
@@ -208,8 +209,8 @@ namespace RENBEREN.Device.Terminal.Telium.RBA.Service
                 }
                 else if (e.SubCommand == 7)
                 {
-                    // Sub command 7 writes its JSON into the same field that sub command 5 uses.
-                    _emvTags05json = Encoding.ASCII.GetString(e.Data);
+                    // Sub command 7 keeps its JSON apart, so EmvTags05json still holds sub command 5's.
+                    _emvTags07json = Encoding.ASCII.GetString(e.Data);
 
                     Dictionary<string, EmvTag> rtnDictionary = MessageParser.ParseEMVTagsList(Encoding.ASCII.GetString(e.Data));
                     if (null != rtnDictionary)
