@@ -480,6 +480,8 @@ namespace RENBEREN.Device.Terminal.Telium
             info.errorCodeType = "SystemResponseCode";
             info.errorResponseCode = 1;
             Dictionary<string, string> infoDictionary = Conversion.JsonToDictionary(Conversion.SerializeErrorInfo(info));
+            // The description ProcessUsbEvent added to the data goes along with the event.
+            infoDictionary.Add(DeviceConst.ERROR_DESCRIPTION, ((Dictionary<string, string>)obj)[DeviceConst.ERROR_DESCRIPTION]);
             DeviceEventArgs eventArgs = new DeviceEventArgs(2, 0, 0, infoDictionary);
             RaiseDeviceEvent(eventArgs);
             Log.Info("Exit");

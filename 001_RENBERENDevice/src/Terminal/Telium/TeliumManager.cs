@@ -90,9 +90,10 @@ namespace RENBEREN.Device.Terminal.Telium
 
                 Log.Debug(_messageHandler == null ? "MessageHandler is NULL" : "MessageHandler is not null");
 
-                // Before initializing always set MessageHandler to null.
+                // Before initializing always dispose of the MessageHandler and set it to null.
                 if (_messageHandler != null)
                 {
+                    _messageHandler.Dispose();
                     _messageHandler = null;
                 }
 
@@ -109,9 +110,10 @@ namespace RENBEREN.Device.Terminal.Telium
 
                     Log.Debug(_messageHandler == null ? "MessageHandler is NULL" : "MessageHandler is not null");
 
-                    // Before initializing always set MessageHandler to null.
+                    // Before initializing always dispose of the MessageHandler and set it to null.
                     if (_messageHandler != null)
                     {
+                        _messageHandler.Dispose();
                         _messageHandler = null;
                     }
 
@@ -120,8 +122,8 @@ namespace RENBEREN.Device.Terminal.Telium
             }
 
             // The configuration manager is rebuilt on every call. With no handler it stays null,
-            // and TerminalStatus, UpdateDevice and TerminalConfig then fail with a
-            // NullReferenceException.
+            // and UpdateDevice and TerminalConfig then fail with a NullReferenceException, while
+            // TerminalStatus reports the terminal offline.
             if (configurationManager != null)
             {
                 configurationManager = null;
@@ -146,7 +148,7 @@ namespace RENBEREN.Device.Terminal.Telium
 
             Dictionary<String, String> status = new Dictionary<String, String>();
 
-            bool online = configurationManager.TerminalStatus();
+            bool online = configurationManager != null && configurationManager.TerminalStatus();
 
             status.Add("Online", online?"true":"false");
 
@@ -232,16 +234,24 @@ namespace RENBEREN.Device.Terminal.Telium
                 _SerialPort.Write(RBAProtocolConst.MSG_07, 0, RBAProtocolConst.MSG_07.Length);
 
                 int count = 0;
-                int pBytesToRead = _SerialPort.BytesToRead;
-                int bytesRead = _SerialPort.Read(buffer, 0, pBytesToRead);
+                int bytesRead = 0;
 
-                // A reply counts only when it is longer than one byte. The first read often finds
-                // nothing yet, so up to three more reads are tried, each waiting at most the 1000
-                // ms ReadTimeout.
-                while (bytesRead <= 1 && count < 3)
+                // A reply counts only when it is longer than one byte. Up to four reads are tried,
+                // each waiting at most the 1000 ms ReadTimeout for a first byte, then giving the
+                // rest of the reply time to arrive (as Rs232Stream does) and reading what is
+                // buffered; what they read is added up.
+                while (bytesRead <= 1 && count < 4)
                 {
-                    pBytesToRead = _SerialPort.BytesToRead;
-                    bytesRead = _SerialPort.Read(buffer, bytesRead, pBytesToRead);
+                    try
+                    {
+                        bytesRead += _SerialPort.Read(buffer, bytesRead, 1);
+                        System.Threading.Thread.Sleep(50);
+                        bytesRead += _SerialPort.Read(buffer, bytesRead, _SerialPort.BytesToRead);
+                    }
+                    catch (TimeoutException)
+                    {
+                        // Nothing arrived within ReadTimeout; the next read waits again.
+                    }
                     count++;
                     if (bytesRead > 1)
                     {

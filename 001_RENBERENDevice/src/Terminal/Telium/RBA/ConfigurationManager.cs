@@ -121,8 +121,13 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
 
                 // Check terminal xml interface/RENBEREN.Device/Terminal/Telium/RBA/terminal.xml
                 string fileName = RENBEREN.Properties.Settings.Default.DataFolder + RENBEREN.Properties.Settings.Default.CfgDMXml;
-                // device is null when no entry matches term, and the next line would then throw.
+                // device is null when no entry matches term: there is nothing to configure.
                 Device device = loadCfgFile(fileName, term);
+                if (device == null)
+                {
+                    Log.Warn("Terminal missing in configuration file: " + term);
+                    return;
+                }
                 //
                 string dataPackage = device.DataPackage;
                 string dPLoc = device.DPLocation;
@@ -294,7 +299,6 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
         public int LoadFile(String fn, String path, Boolean activate)
         {
             Log.Info("Enter");
-            FileStream fs = File.OpenRead(path + fn);
             String localFnm = Path.GetFileName(path + fn).ToUpper();
             byte[] fileInBytes;
             int length;
@@ -329,8 +333,8 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
                         Log.Info(localFnm + ": Remote CRC: " + Conversion.ByteArrayToHexString(rcrc, true));
                         Log.Info(localFnm + ": Local  CRC: " + Conversion.ByteArrayToHexString(lcrc, true));
                         // Returns 0 only when the terminal's stored checksum matches the local
-                        // file, so the download and reboot are skipped; fs is left open on this
-                        // path.
+                        // file, so the download and reboot are skipped; the file is not opened on
+                        // this path.
                         if (Conversion.ArraysEqual(rcrc, lcrc))
                         {
                             Log.Info("Data Package up-to-date");
@@ -339,6 +343,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
                     }
                 }
             }
+            FileStream fs = File.OpenRead(path + fn);
             // Keep this at 8-bit format as it is written out as the image
             // it is converted to 7-bit only when download is initiated
             fileInBytes = new byte[fs.Length];
@@ -390,6 +395,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
                         catch (Exception ex)
                         {
                             Log.Error("Send Message Failed!", ex);
+                            return -1;
                         }
                     }
                     // send TGZ
@@ -427,9 +433,11 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
                         Buffer.BlockCopy(fileIn7Bit, idx, fileRest, 0, length7 - idx);
                         // Final packet
                         byte[] EMVE = MessageBuilder.Build62Packet(fileRest, messageNumber + 1000);
-                        m_TeliumManager.MessageHandler.DirectIO(EMVE);
                         lock (key)
                         {
+                            // Sent under the lock, so the reply's pulse cannot come before the
+                            // wait.
+                            m_TeliumManager.MessageHandler.DirectIO(EMVE);
                             // Await message receipt.
                             Monitor.Wait(key);
                         }
