@@ -242,6 +242,26 @@ namespace Tests
             Assert.Equal("0ISC250-31P2592A", e.Data["TerminalSN"]);
             Assert.Contains("recv 24.AMTV.K3Z<FS>TPROMPTLINE1,$12.50 Amount Okay", sdk.Terminal.Output);
         }
+
+        [Fact]
+        public void RequestsMadeBackToBackAreAllCarriedOut()
+        {
+            sdk.Act("button 59\npin 1234567890ABCDEF FFFF9876543210E00001");
+            sdk.Request("DisplayForm", "Display", "File", "AMTV.K3Z", "ElementType", "T", "TextElementId", "PROMPTLINE1", "Prompt", "$8.00 Amount Okay");
+            sdk.Request("EnablePINEntry", "PINPad");
+            Assert.Equal("59", sdk.Next(1, 5).Data["ButtonId"]);
+            Assert.Equal("1234567890ABCDEF", sdk.Next(1, 3).Data["encryptedPIN"]);
+        }
+
+        [Fact]
+        public void ACommandTheTerminalLeavesUnansweredDoesNotHoldUpLaterRequests()
+        {
+            sdk.Act("silent 24\npin 1234567890ABCDEF FFFF9876543210E00001");
+            sdk.Request("DisplayForm", "Display", "File", "IDLE.K3Z");
+            sdk.Terminal.WaitFor("recv 24.IDLE.K3Z", 20);
+            sdk.Request("EnablePINEntry", "PINPad");
+            Assert.Equal("1234567890ABCDEF", sdk.Next(1, 3).Data["encryptedPIN"]);
+        }
     }
 
     /// <summary>

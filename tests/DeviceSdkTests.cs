@@ -6,6 +6,7 @@ using System.Text;
 using RENBEREN;
 using RENBEREN.Device;
 using RENBEREN.Device.Data;
+using RENBEREN.Device.Terminal.Telium;
 using RENBEREN.Device.Terminal.Telium.RBA;
 using RENBEREN.Device.Util;
 using Xunit;
@@ -42,6 +43,35 @@ namespace Tests
             Assert.False(string.IsNullOrEmpty(status["SDK_Version"]));
         }
 
+        private sealed class RoutedRequests : DeviceImplementation
+        {
+            public readonly List<string> Device = new List<string>();
+
+            protected override void ProcessDeviceRequest(string actionName, Dictionary<string, string> data)
+            {
+                Device.Add(actionName);
+            }
+        }
+
+        [Fact]
+        public void RequestsOfTypeDeviceReachTheDeviceHandler()
+        {
+            RoutedRequests impl = new RoutedRequests();
+            impl.ProcessAction("Reset", new Dictionary<string, string> { { "Request", "Reset" }, { "RequestType", "Device" } });
+            impl.Close();
+            impl.Dispose();
+            Assert.Equal(new[] { "Reset" }, impl.Device);
+        }
+
+        [Fact]
+        public void TerminalStatusWithoutADetectedTerminalSaysNotAttached()
+        {
+            // What a failed serial detection leaves: no message handler, no configuration manager.
+            Dictionary<string, string> status = new TeliumManager().TerminalStatus();
+            Assert.Equal("false", status["Online"]);
+            Assert.Equal("Device Not Attached", status["Status"]);
+        }
+
         [Fact]
         public void TrackDataAfterAnAckWithEncryptedTracksGivesCardKsnAndCipherText()
         {
@@ -58,6 +88,17 @@ namespace Tests
             Assert.Equal("FFFF9876543210E00002", card.KSN);
             Assert.Equal(2, card.EncryptedTracks);
             Assert.Equal("0A1B2C3D4E5F", card.EncryptedData);
+        }
+
+        [Fact]
+        public void TrackOneIsCopiedFromItsStartSentinelWhereverTheFrameBegins()
+        {
+            // A byte that is neither ACK nor STX before the frame puts track 1 at offset 7.
+            byte[] data = new byte[] { 0xFF }.Concat(MessageBuilder.BuildMessage("23.0M%B4761739001010010^DOE/JANE^2512101123?" + FS
+                + ";4761739001010010=2512101123?")).ToArray();
+            MsrModel card = MessageParser.ParseIsoData(data);
+            Assert.Equal('M', card.Source);
+            Assert.Equal("%B4761739001010010^DOE/JANE^2512101123?", Encoding.ASCII.GetString(card.Track1Data));
         }
 
         [Fact]

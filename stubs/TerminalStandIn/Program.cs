@@ -23,6 +23,9 @@
 //                                                  the key's own character
 //   config <group> <index> <value>                 a configuration value the terminal holds
 //                                                  (answers 61.x reads; set when the file loads)
+//   silent <id>                                    the next command with this id (e.g. 24) gets
+//                                                  no answer, as from a terminal that stopped
+//                                                  answering
 // Actions are taken in file order, each when the SDK asks for it: swipe, tap, keyed and chip after
 // a 23.x card read request, pin after 31.x, sign after 20.x, button after 24.x. A request that
 // comes before its action waits for it, so a file written later still serves it.
@@ -320,7 +323,8 @@ namespace TerminalStandIn
     {
         private static readonly Dictionary<string, int> Words = new Dictionary<string, int>
         {
-            { "swipe", 4 }, { "tap", 3 }, { "keyed", 3 }, { "chip", 3 }, { "pin", 3 }, { "sign", 1 }, { "button", 2 }, { "config", 4 }
+            { "swipe", 4 }, { "tap", 3 }, { "keyed", 3 }, { "chip", 3 }, { "pin", 3 }, { "sign", 1 }, { "button", 2 }, { "config", 4 },
+            { "silent", 2 }
         };
 
         private readonly string path;

@@ -82,6 +82,8 @@ namespace TerminalStandIn
                 string id = body.Length >= 2 ? body.Substring(0, 2) : body;
                 string rest = body.Length > 3 ? body.Substring(3) : "";
                 string[] fields = rest.Split(FS);
+                if (Silent(id))
+                    return;
                 switch (id)
                 {
                     case "00":  // Offline: the echo raises the SDK's offline event; what waited for the customer is dropped.
@@ -190,6 +192,24 @@ namespace TerminalStandIn
                         break;
                 }
                 TakeActions();
+            }
+        }
+
+        /// <summary>
+        /// A silent action at the top of the file for this command id: the command is left
+        /// unanswered.
+        /// </summary>
+        private bool Silent(string id)
+        {
+            lock (actions)
+            {
+                actions.Refresh(words => Config[words[1] + "/" + words[2]] = words[3]);
+                string[] action = actions.Peek();
+                if (action == null || action[0] != "silent" || action[1] != id)
+                    return false;
+                actions.Pop();
+                Program.Log(link.Name, "action " + string.Join(" ", action));
+                return true;
             }
         }
 
