@@ -32,11 +32,17 @@ namespace SdkWsWrapper.pos.ws
             }
             catch (Exception ex)
             {
-                // Writes only the exception message, to the same daily file. If this write fails
-                // too, the exception is passed to the caller.
-                using (System.IO.StreamWriter w = new System.IO.StreamWriter(@"C:\@files\WsWrapperLog\" + System.DateTime.Now.ToString("yyyyMMdd") + "WSWrapperLog.txt", true))
+                try
                 {
-                    w.WriteLine("Exception: " + ex.Message);
+                    // Writes only the exception message, to the same daily file. If this write fails
+                    // too, the exception is dropped.
+                    using (System.IO.StreamWriter w = new System.IO.StreamWriter(@"C:\@files\WsWrapperLog\" + System.DateTime.Now.ToString("yyyyMMdd") + "WSWrapperLog.txt", true))
+                    {
+                        w.WriteLine("Exception: " + ex.Message);
+                    }
+                }
+                catch (Exception)
+                {
                 }
             }
         }
@@ -57,9 +63,15 @@ namespace SdkWsWrapper.pos.ws
             }
             catch (Exception ex)
             {
-                using (System.IO.StreamWriter w = new System.IO.StreamWriter(@"C:\@files\SettleTimerLog\" + System.DateTime.Now.ToString("yyyyMMdd") + "SettleTimerLog.txt", true))
+                try
                 {
-                    w.WriteLine("Exception: " + ex.Message);
+                    using (System.IO.StreamWriter w = new System.IO.StreamWriter(@"C:\@files\SettleTimerLog\" + System.DateTime.Now.ToString("yyyyMMdd") + "SettleTimerLog.txt", true))
+                    {
+                        w.WriteLine("Exception: " + ex.Message);
+                    }
+                }
+                catch (Exception)
+                {
                 }
             }
         }
@@ -78,11 +90,17 @@ namespace SdkWsWrapper.pos.ws
             }
             catch (Exception ex)
             {
-                System.IO.Directory.CreateDirectory(@"C:\@files\UnsentFilesTimerLog\");
-                using (System.IO.StreamWriter w = new System.IO.StreamWriter(@"C:\@files\UnSentFilesTimerLog\" + System.DateTime.Now.ToString("yyyyMMdd") + "UnSentFilesTimerLog.txt", true))
+                try
                 {
-                    w.WriteLine("Exception: " + ex.Message);
-                    this.WriteToUnSentFilesTimerLog(System.DateTime.Now + " Exception timerUnsentFiles: " + ex.Message);
+                    System.IO.Directory.CreateDirectory(@"C:\@files\UnsentFilesTimerLog\");
+                    using (System.IO.StreamWriter w = new System.IO.StreamWriter(@"C:\@files\UnSentFilesTimerLog\" + System.DateTime.Now.ToString("yyyyMMdd") + "UnSentFilesTimerLog.txt", true))
+                    {
+                        w.WriteLine("Exception: " + ex.Message);
+                        this.WriteToUnSentFilesTimerLog(System.DateTime.Now + " Exception timerUnsentFiles: " + ex.Message);
+                    }
+                }
+                catch (Exception)
+                {
                 }
             }
         }
@@ -101,9 +119,15 @@ namespace SdkWsWrapper.pos.ws
             }
             catch (Exception ex)
             {
-                using (System.IO.StreamWriter w = new System.IO.StreamWriter(@"C:\@files\ReceiptTimerLog\" + System.DateTime.Now.ToString("yyyyMMdd") + "ReceiptTimerLog.txt", true))
+                try
                 {
-                    w.WriteLine("Exception: " + ex.Message);
+                    using (System.IO.StreamWriter w = new System.IO.StreamWriter(@"C:\@files\ReceiptTimerLog\" + System.DateTime.Now.ToString("yyyyMMdd") + "ReceiptTimerLog.txt", true))
+                    {
+                        w.WriteLine("Exception: " + ex.Message);
+                    }
+                }
+                catch (Exception)
+                {
                 }
             }
         }
@@ -123,9 +147,15 @@ namespace SdkWsWrapper.pos.ws
             }
             catch (Exception ex)
             {
-                using (System.IO.StreamWriter w = new System.IO.StreamWriter(@"C:\@files\ReversalTimerLog\" + System.DateTime.Now.ToString("yyyyMMdd") + "ReversalTimerLog.txt", true))
+                try
                 {
-                    w.WriteLine("Exception ReversalTimer : " + ex.Message);
+                    using (System.IO.StreamWriter w = new System.IO.StreamWriter(@"C:\@files\ReversalTimerLog\" + System.DateTime.Now.ToString("yyyyMMdd") + "ReversalTimerLog.txt", true))
+                    {
+                        w.WriteLine("Exception ReversalTimer : " + ex.Message);
+                    }
+                }
+                catch (Exception)
+                {
                 }
             }
         }
