@@ -207,6 +207,7 @@ namespace Tests
             Sale("7.00", "Chip Card Removed", Chip + " offline");
             AssertInOrder("Card Inserted", "SettleResponse", "Chip Card Removed");
             f.Host.WaitFor(" 7.00 ", 10);
+            f.Host.WaitFor("Receipt: recorded for stin " + Regex.Match(f.Host.Output, @"approved (\S+) 7\.00 ").Groups[1].Value, 10);
 
             // A card that sends no issuer application data (9F10) is approved all the same.
             Sale("21.00", "Chip Card Removed", Chip + " noiad");

@@ -2482,6 +2482,13 @@ namespace SdkWsWrapper.pos.ws
                             // strCVM keeps its previous value when the response has no 9F34.
                             strCVM = joResponse["9F34"].ToString();
                         }
+
+                        // A card that approved offline had no authorisation, so the receipt goes
+                        // with the Stin of this settlement.
+                        if (strStin == "" && joResponse.Property("Stin") != null)
+                        {
+                            strStin = joResponse["Stin"].ToString();
+                        }
                         
                         sb.Append("  ");
                         sb.Append("{");
