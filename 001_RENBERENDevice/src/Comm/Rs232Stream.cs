@@ -152,8 +152,9 @@ namespace RENBEREN.Device.Comm
                     if (nBytesRec > 3)
                     {
                         Task.Factory.StartNew(() => SendBytes(RBAProtocolConst.ACK_06, 1, 0), System.Threading.CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
-                        Log.Debug("Received data: " + sReceived + " len = " + nBytesRec);
-                        Log.Debug(Conversion.ByteArrayToHexString(m_byBuff, nRead, false));
+                        Log.Debug("Received data len = " + nBytesRec);
+                        // Only the framing and the message id: the rest can carry card data.
+                        Log.Debug(Conversion.ByteArrayToHexString(m_byBuff, Math.Min(nRead, 4), false));
                         // Skips one or two leading ACK bytes before STX. For example, with 06 06
                         // 02 the start index is 2.
                         int startIdx = (m_byBuff[0] == RBAProtocolConst.STX) ? 0 : (m_byBuff[0] == RBAProtocolConst.ACK ? ( (m_byBuff[1] == RBAProtocolConst.ACK) ? 2 : 1 ) : 0);

@@ -96,8 +96,9 @@ namespace RENBEREN.Device.Comm
                     string sReceived = Encoding.ASCII.GetString(m_byBuff, 0, nBytesRec);
                     if (nBytesRec > 1)
                     {
-                        Log.Debug("Received data: " + sReceived + " len = " + nBytesRec);
-                        Log.Info(Conversion.ByteArrayToHexString(m_byBuff, nRead, false));
+                        Log.Debug("Received data len = " + nBytesRec);
+                        // Only the framing and the message id: the rest can carry card data.
+                        Log.Info(Conversion.ByteArrayToHexString(m_byBuff, Math.Min(nRead, 4), false));
                        
                         Log.Debug("OnMessageSentEvent");
 
@@ -165,6 +166,7 @@ namespace RENBEREN.Device.Comm
                 catch (Exception ex)
                 {
                     Log.Error("DeviceStream.SendMessage Exception:", ex);
+                    OnDeviceStreamEvent(new DeviceStreamEventArgs(DeviceStreamEventArgs.StatusCode.SystemFailure, null, 0, "SEND_FAILED"));
                 }
                 Log.Info("Exit");
             }

@@ -128,7 +128,7 @@ namespace RENBEREN.Device.Comm
 
         /// <summary>
         /// len and offset are ignored; the whole msg array is always sent, synchronously, and send
-        /// errors are only logged.
+        /// errors are logged and reported as SystemFailure.
         /// </summary>
         public override void SendBytes(byte[] msg, int len, int offset)
         {
@@ -140,6 +140,7 @@ namespace RENBEREN.Device.Comm
             catch( Exception e)
             {
                 Log.Error("DeviceStream.SendMessage Exception:", e);
+                OnDeviceStreamEvent(new DeviceStreamEventArgs(DeviceStreamEventArgs.StatusCode.SystemFailure, null, 0, "SEND_FAILED"));
             }
             Log.Info("Exit");
         }
