@@ -6,7 +6,7 @@ namespace Tests
 {
     /// <summary>
     /// The service as its users start it: mono-service runs OnStart, `kill` of its lock file's pid
-    /// runs OnStop. Settings from 004_WrapperService/App.config (WrapperService.exe.config).
+    /// runs OnStop. Settings from WrapperService/App.config (WrapperService.exe.config).
     /// </summary>
     public class ServiceTests
     {

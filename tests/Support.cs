@@ -17,7 +17,7 @@ namespace Tests
     /// <summary>
     /// The settings of the device SDK and the host client inside the test process. Mono reads
     /// Properties.Settings from the entry program's config, which a test run does not have, so
-    /// they are set here; the ports differ from the service's (004_WrapperService/App.config).
+    /// they are set here; the ports differ from the service's (WrapperService/App.config).
     /// </summary>
     public static class TestSettings
     {
