@@ -85,10 +85,10 @@ namespace SdkRemote.remote.rest
                 {
                     if (Ip != null && Port != null)
                     {
-                        ICredentials cache = CredentialCache.DefaultCredentials;
+                        ICredentials credentials = CredentialCache.DefaultCredentials;
                         IWebProxy _proxy = new WebProxy(Ip, port);
 
-                        _proxy.Credentials = cache;
+                        _proxy.Credentials = credentials;
 
                         if (_proxy != null)
                         {
@@ -118,8 +118,7 @@ namespace SdkRemote.remote.rest
                 Log.Debug("WS Request to Remote:SendRequest>>>" + data);
                 String returnValue = _webClientRest.UploadString(URL, "POST", data);
 
-                string logstring = returnValue;
-                logstring = Regex.Replace(logstring, "\"(certpasspwd|certfile|certkeys|Token)\"\\s*:\\s*\"[^\"]*\"", "\"$1\":\"****\"");
+                string logstring = Regex.Replace(returnValue, "\"(certpasspwd|certfile|certkeys|Token)\"\\s*:\\s*\"[^\"]*\"", "\"$1\":\"****\"");
                 Log.Info("WS Response from Remote received>>>");
                 Log.Debug("WS Response from Remote:>>>" + logstring);
                 if ((returnValue != null) && (!returnValue.Equals("")))
@@ -180,8 +179,7 @@ namespace SdkRemote.remote.rest
             DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(AuthResponse));
             MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(jsnstr));
             AuthResponse authrespObj = ser.ReadObject(stream) as AuthResponse;
-            Dictionary<string, string> authrespdict = ParseAuthResponse(authrespObj);
-            return authrespdict;
+            return ParseAuthResponse(authrespObj);
 
         }
 
@@ -262,9 +260,8 @@ namespace SdkRemote.remote.rest
                 authapidictionary.Add("TransId", authresponse.TransId);
             if (!(String.IsNullOrWhiteSpace(authresponse.AdditionalData)))
             {
-                byte[] ret = null;
-                ret = Convert.FromBase64String(authresponse.AdditionalData);
-                string str = System.Text.Encoding.UTF8.GetString(ret);
+                byte[] decoded = Convert.FromBase64String(authresponse.AdditionalData);
+                string str = System.Text.Encoding.UTF8.GetString(decoded);
                 authapidictionary.Add("AdditionalData", str);
             }
             if (!(String.IsNullOrWhiteSpace(authresponse.trace_stin)))
