@@ -105,12 +105,12 @@ namespace WrapperService
 
             try
             {
-                // Change(-1, -1) means Timeout.Infinite for both values. It stops further
+                // Timeout.Infinite for both values stops further
                 // callbacks before the timer is disposed. Under the lock, so a power event does not
                 // use the timer while it is disposed.
                 lock (powerModeChangedLock)
                 {
-                    _wakeTimer.Change(-1, -1);
+                    _wakeTimer.Change(Timeout.Infinite, Timeout.Infinite);
                     _wakeTimer.Dispose();
                     _wakeTimer = null;
                 }
@@ -281,7 +281,7 @@ namespace WrapperService
         {
             // The timer is halted first so a tick cannot start a proxy while a suspend is
             // disposing the current one.
-            _wakeTimer?.Change(-1, -1);
+            _wakeTimer?.Change(Timeout.Infinite, Timeout.Infinite);
 
             Log.Info("On SystemEvents_PowerModeChanged");
             Log.Info(string.Format("Mode: {0}", e.Mode));
