@@ -30,8 +30,8 @@ namespace WrapperService
             // the Service Control Manager, the Internet wait, the wake timer or power handling.
             if (Environment.UserInteractive)
             {
-                var simualte = new PosClientProxy();
-                simualte.Start();
+                var posClientProxy = new PosClientProxy();
+                posClientProxy.Start();
             }
             else
             {

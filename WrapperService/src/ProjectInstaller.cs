@@ -44,11 +44,11 @@ namespace WrapperService
 
             Log.Info("AfterInstall:Service Started");
         }
-        private void serviceInstaller1_BeforUnInstall(object sender, InstallEventArgs e)
+        private void serviceInstaller1_BeforeUninstall(object sender, InstallEventArgs e)
         {
-            var startController = new ServiceController(serviceInstaller1.ServiceName);
+            var stopController = new ServiceController(serviceInstaller1.ServiceName);
             Log.Info("BeforeUnInstall:Service Stopped");
-            startController.Stop();
+            stopController.Stop();
         }
         /// <summary>
         /// Appends to one file per day, named with the current date as yyyyMMdd followed by
@@ -117,7 +117,7 @@ namespace WrapperService
             this.serviceInstaller1.DisplayName = "WrapperService";
             this.serviceInstaller1.ServiceName = "WrapperService";
             this.serviceInstaller1.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
-            this.serviceInstaller1.BeforeUninstall += new System.Configuration.Install.InstallEventHandler(this.serviceInstaller1_BeforUnInstall);
+            this.serviceInstaller1.BeforeUninstall += new System.Configuration.Install.InstallEventHandler(this.serviceInstaller1_BeforeUninstall);
             this.Installers.AddRange(new System.Configuration.Install.Installer[] {
             this.serviceProcessInstaller1,
             this.serviceInstaller1});
