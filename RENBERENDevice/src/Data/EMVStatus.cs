@@ -120,7 +120,7 @@ namespace RENBEREN.Device.Data
         {
             CONFIRM_RESP_NOT_SENT = 0x2D,
             CONFIRM_RESP_SENT = 0x53,
-            CONFIRM_RESP_FAILDED_SEND = 0x46
+            CONFIRM_RESP_FAILED_SEND = 0x46
         }
 
         public enum TransactionCancelled
@@ -139,7 +139,7 @@ namespace RENBEREN.Device.Data
             CARD_DATA_INVALID_FALLBACK_NOT_ALLOWED = 0x4E
         }
 
-        public enum CardlockedStatus
+        public enum CardLockedStatus
         {
             CARD_OR_APP_BLOCKED_NOT_DETECTED = 0x2D,
             CARD_OR_APP_BLOCKED = 0x42
@@ -329,7 +329,7 @@ namespace RENBEREN.Device.Data
             LAST_PACKET
         }
 
-        public enum TrasactionCode
+        public enum TransactionCode
         {
             SALE = 0,
             REFUND

@@ -2,7 +2,7 @@ namespace RENBEREN.Device.Data
 {
     /// <summary>
     /// Raw parsed EMV status. The char fields hold the characters defined by the matching enums in
-    /// EMVStatus, and the int fields the StatusCode, PacketType and TrasactionCode values.
+    /// EMVStatus, and the int fields the StatusCode, PacketType and TransactionCode values.
     /// </summary>
     public class EMVStatusDataModel
     {

@@ -56,7 +56,7 @@ namespace RENBEREN.Device.Data
 
         public enum InteracAccountType
         {
-            Checquing = 0x30,
+            Chequing = 0x30,
             Savings = 0x31
         }
 

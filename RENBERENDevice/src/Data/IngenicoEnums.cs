@@ -63,7 +63,7 @@ namespace RENBEREN.Device.Data
             /// <summary>
             ///    contactless
             /// </summary>
-            Contactles = 0x43,
+            Contactless = 0x43,
             /// <summary>
             ///    keyed entry
             /// </summary>

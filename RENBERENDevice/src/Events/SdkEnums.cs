@@ -5,7 +5,7 @@ namespace RENBEREN.Device.Events
         /// <summary>
         /// Private, so nothing outside SdkEnums can use it; System implicitly takes 0.
         /// </summary>
-        private enum EventSouce
+        private enum EventSource
         {
             System,
             CardReader = 0x01,

@@ -107,7 +107,7 @@ namespace RENBEREN.Device.Util
         /// Returns a same-length copy in which only points with both coordinates at 65535 become
         /// (-1,-1). points must not be null.
         /// </summary>
-        public static Point[] ConvertSigPointsForUPOSCompatiblity(Point[] points)
+        public static Point[] ConvertSigPointsForUPOSCompatibility(Point[] points)
         {
             Point[] newpoints = new Point[points.Length];
 
