@@ -163,7 +163,7 @@ namespace RENBEREN
 	 * EMV Specific values which conform to EMV flow event
 	 */
 	public const int EMV_FLOW_STATUS_DATA = 1;
-	public const int EMV_TRACK2_EQVUIV = 2;
+	public const int EMV_TRACK2_EQUIV = 2;
 	public const int EMV_AUTHREQ = 3;
 	public const int EMV_CONFIRM_RESP = 5;
 	public const int EMV_USCDBTAID = 7;

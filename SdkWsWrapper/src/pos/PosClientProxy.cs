@@ -739,7 +739,7 @@ namespace SdkWsWrapper.pos
                   Log.Info("Card Status Event");
                   Log.Info("DM RESPONSE>>>>>DEVICE_SCRW>DeviceConst.EMV_CARD_STATUS");
                 }
-                else if (Convert.ToInt16(e.Data["DataSubType"]) == DeviceConst.EMV_TRACK2_EQVUIV)
+                else if (Convert.ToInt16(e.Data["DataSubType"]) == DeviceConst.EMV_TRACK2_EQUIV)
                 {
                   Log.Info("DM RESPONSE>>>>>DeviceEvent type: DEVICE_SCRW - EMV_TRACK2_EQVUIV");
                   this.emvAuthReqDeviceEvent = null;

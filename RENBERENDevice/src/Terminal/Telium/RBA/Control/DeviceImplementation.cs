@@ -16,7 +16,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA.Control
         public const int CMD_GET_SIGN = DeviceConst.DATA_TYPE_SIG_CAP;
 
         public const int EMV_Status = DeviceConst.EMV_FLOW_STATUS_DATA;
-        public const int EMV_Partial_Approval_OCS_Processed = DeviceConst.EMV_TRACK2_EQVUIV;
+        public const int EMV_Partial_Approval_OCS_Processed = DeviceConst.EMV_TRACK2_EQUIV;
         public const int EMV_Partial_Approval_HCS_Processed = DeviceConst.EMV_AUTHREQ;
         public const int EMV_Partial_Approval_HCS_ExternAuth = DeviceConst.EMV_CONFIRM_RESP;
         public const int EMV_Offline_Approval = DeviceConst.EMV_USCDBTAID;
