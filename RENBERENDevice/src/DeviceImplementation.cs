@@ -134,7 +134,7 @@ namespace RENBEREN.Device
                     // Delegate.Combine with a null current value returns just the new handler, so
                     // the first subscription needs no special case.
                     deviceListeners["DeviceEvent"] =
-                        (SDKEventHandler)Delegate.Combine((SDKEventHandler)deviceListeners["DeviceEvent"], value);
+                        Delegate.Combine(deviceListeners["DeviceEvent"], value);
                 }
             }
             remove
@@ -142,7 +142,7 @@ namespace RENBEREN.Device
                 lock (deviceListeners)
                 {
                     deviceListeners["DeviceEvent"] =
-                        (SDKEventHandler)Delegate.Remove((SDKEventHandler)deviceListeners["DeviceEvent"], value);
+                        Delegate.Remove(deviceListeners["DeviceEvent"], value);
                 }
             }
         }

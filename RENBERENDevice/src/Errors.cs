@@ -5,7 +5,7 @@ namespace RENBEREN.Device
 	/// </summary>
 	public enum ErrorCode: int 
 	{ 
-		Success = (int)0, 
+		Success = 0, 
 		Closed = 101, 
 		Claimed = 102, 
 		NotClaimed = 103, 
