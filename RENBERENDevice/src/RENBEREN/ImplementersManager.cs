@@ -35,17 +35,17 @@ namespace RENBEREN
 			Log.Info("Enter");
 			// createImpl already adds a newly created instance to the set, so the IsPresent check
 			// below adds the same object again; a HashSet keeps only one copy.
-			IDeviceImplementation implEvo = createImpl(DeviceImplementationConst.TELIUM_IMPL);
+			IDeviceImplementation teliumImpl = createImpl(DeviceImplementationConst.TELIUM_IMPL);
 			// SDKManager is set before Initialize, because the detect thread that Initialize starts
 			// uses it to add the instance to the set.
-			implEvo.SDKManager = _sdkManager;
-			implEvo.Initialize ();
+			teliumImpl.SDKManager = _sdkManager;
+			teliumImpl.Initialize ();
 			// The handler is attached after Initialize, so events raised during Initialize reach
 			// no listener.
-			implEvo.DeviceEvent += DeviceEvent;
-			if (implEvo.IsPresent()) {
+			teliumImpl.DeviceEvent += OnDeviceEvent;
+			if (teliumImpl.IsPresent()) {
 				Log.Info("Add Implementation to collection.");
-				addToCollection (implEvo);
+				addToCollection (teliumImpl);
 			}
 
 			Thread.Sleep(5000);
@@ -95,7 +95,7 @@ namespace RENBEREN
 			}
 		}
 
-		protected void DeviceEvent(Object sender, DeviceEventArgs e)
+		protected void OnDeviceEvent(Object sender, DeviceEventArgs e)
 		{
 			if (_sdkManager != null)
 			{
