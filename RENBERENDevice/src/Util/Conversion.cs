@@ -154,14 +154,13 @@ namespace RENBEREN.Device.Util
         ******************************************************************/
         public static string SerializeEmvTagsList(List<EMVTag> tagslist)
         {
-            MemoryStream stream1 = new MemoryStream();
+            MemoryStream stream = new MemoryStream();
             DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(List<EMVTag>));
             // A null list serializes as the JSON literal null. An empty list serializes as [].
-            ser.WriteObject(stream1, tagslist);
-            stream1.Position = 0;
-            StreamReader sr = new StreamReader(stream1);
-            string temp = sr.ReadToEnd();
-            return temp;
+            ser.WriteObject(stream, tagslist);
+            stream.Position = 0;
+            StreamReader sr = new StreamReader(stream);
+            return sr.ReadToEnd();
         }//--End of function SerializeEmvTagsList
 
         public static bool IsUsDebitAid(string aid)
@@ -195,7 +194,7 @@ namespace RENBEREN.Device.Util
                 dict["cardVerification"] = (cvm == 0x01 || cvm == 0x04) ? "1" : cvm == 0x1E ? "2" : cvm == 0x02 ? "3" : (cvm == 0x03 || cvm == 0x05) ? "4" : "0";
             }
             string aid = tags.ContainsKey("84") ? tags["84"].Value : (tags.ContainsKey("4F") ? tags["4F"].Value : null);
-            if (status == 7 && aid != null)
+            if (status == DeviceConst.EMV_USCDBTAID && aid != null)
             {
                 dict[DeviceConst.KEY_US_DBT_AID] = aid;
                 dict[DeviceConst.KEY_US_DBT_AID_FLAG] = IsUsDebitAid(aid) ? "1" : "0";
