@@ -5,7 +5,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using RENBEREN.Device.comm;
+using RENBEREN.Device.Comm;
 using RENBEREN.Device.Terminal.Telium.RBA;
 using RENBEREN.Device.Util;
 using Xunit;

@@ -1,5 +1,4 @@
 using System;
-using RENBEREN.Device.comm;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Net;
@@ -11,7 +10,7 @@ using System.IO.Ports;
 using RENBEREN.Device.Util;
 using RENBEREN.Device.Terminal.Telium.RBA;
 
-namespace RENBEREN.Device.comm
+namespace RENBEREN.Device.Comm
 {
     public class RbaSimulator
     {

@@ -2,7 +2,6 @@ using RENBEREN.Device.Comm;
 using RENBEREN.Device.Events;
 using System;
 using System.Text;
-using RENBEREN.Device.comm;
 using System.IO.Ports;
 using System.Threading;
 using RENBEREN.Device.Util;

@@ -1,4 +1,4 @@
-using RENBEREN.Device.comm;
+using RENBEREN.Device.Comm;
 
 namespace RENBEREN.Device.Terminal.Telium.RBA
 {
