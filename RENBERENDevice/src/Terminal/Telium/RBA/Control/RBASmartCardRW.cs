@@ -105,14 +105,14 @@ namespace RENBEREN.Device.Terminal.Telium.RBA.Control
             Log.Info("Enter: | " + e.Status);
             // The null check on e comes after e.Status has already been read in the log line
             // above.
-            if (e != null && e.Status == ((int)RENBEREN.Device.Terminal.Telium.RBA.Control.DeviceImplementation.EMV_Status))
+            if (e != null && e.Status == DeviceImplementation.EMV_Status)
             {
                 ProcessEMVStatus(sender, e);
             }
-            else if ((e != null && e.Status == ((int)RENBEREN.Device.Terminal.Telium.RBA.Control.DeviceImplementation.EMV_Partial_Approval_OCS_Processed)) 
-                || (e.Status == ((int)RENBEREN.Device.Terminal.Telium.RBA.Control.DeviceImplementation.EMV_Partial_Approval_HCS_Processed))
-                || (e.Status == ((int)RENBEREN.Device.Terminal.Telium.RBA.Control.DeviceImplementation.EMV_Partial_Approval_HCS_ExternAuth))
-                || (e.Status == ((int)RENBEREN.Device.Terminal.Telium.RBA.Control.DeviceImplementation.EMV_Offline_Approval)))
+            else if ((e != null && e.Status == DeviceImplementation.EMV_Partial_Approval_OCS_Processed) 
+                || (e.Status == DeviceImplementation.EMV_Partial_Approval_HCS_Processed)
+                || (e.Status == DeviceImplementation.EMV_Partial_Approval_HCS_ExternAuth)
+                || (e.Status == DeviceImplementation.EMV_Offline_Approval))
             {
                 ProcessEMVData(sender, e);
             }
@@ -131,7 +131,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA.Control
        private void ProcessEMVStatus(object sender, DataEventArgs e)
         {
             Log.Info("Enter.");
-            if (e.Status == ((int)RENBEREN.Device.Terminal.Telium.RBA.Control.DeviceImplementation.EMV_Status) && m_SmartCardRWSO.EmvStatusModel != null)
+            if (e.Status == DeviceImplementation.EMV_Status && m_SmartCardRWSO.EmvStatusModel != null)
             {
                 // When the flow is suspended, EMVSuspendFlow runs on its own long-running task, so
                 // this handler does not wait for it.
@@ -163,8 +163,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA.Control
         }
 
         /// <summary>
-        /// Chooses a tag set by status and builds the list of tags that need a response; status
-        /// numbers 2, 3, 5 and 7 are matched here as literals.
+        /// Chooses a tag set by status and builds the list of tags that need a response.
         /// </summary>
         private void ProcessEMVData(object sender, DataEventArgs e)
         {
@@ -180,7 +179,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA.Control
                 emvTagsPriorApproval = new Dictionary<String, EmvTag>(m_SmartCardRWSO.EmvTags02);
             }
 
-            if (e.Status == 2)  // _EMV_Partial_Approval_OCS_Processed
+            if (e.Status == DeviceImplementation.EMV_Partial_Approval_OCS_Processed)
             {
                 //taking emvTags02 (full transaction tags since once transaction is OCS Processed there is no card involved.)
                 emvTags = new Dictionary<String, EmvTag>(m_SmartCardRWSO.EmvTags02);
@@ -196,7 +195,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA.Control
                     }
                 }
             }
-            else if (e.Status == 3) //_EMV_Partial_Approval_HCS_Processed
+            else if (e.Status == DeviceImplementation.EMV_Partial_Approval_HCS_Processed)
             {
                 //start with emvTagsPriorApproval based on emvTags02
                 if(emvTagsPriorApproval!= null && emvTagsPriorApproval.ContainsKey("5F24"))
@@ -218,7 +217,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA.Control
                     }
                 }
             }
-            else if (e.Status == 5) //_EMV_Partial_Approval_HCS_ExternAuth : For C2 
+            else if (e.Status == DeviceImplementation.EMV_Partial_Approval_HCS_ExternAuth) // For C2
             {
                 //start with emvTagsPriorApproval based on emvTags02
                 if (emvTagsPriorApproval != null && emvTagsPriorApproval.ContainsKey("5F24"))
@@ -240,7 +239,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA.Control
                     }
                 }
             }
-            else if (e.Status == 7) //_EMV_Offline_Approval
+            else if (e.Status == DeviceImplementation.EMV_Offline_Approval)
             {
                 // The offline approval set is forwarded without filtering any tag.
                 emvTags = new Dictionary<String, EmvTag>(m_SmartCardRWSO.EmvTags07);
