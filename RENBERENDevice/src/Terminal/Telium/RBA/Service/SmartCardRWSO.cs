@@ -149,12 +149,12 @@ namespace RENBEREN.Device.Terminal.Telium.RBA.Service
             {
                 // Each sub command fills its own field, and the event status is the sub command,
                 // so listeners know which property to read.
-                if (e.SubCommand == 1)
+                if (e.SubCommand == DeviceConst.EMV_FLOW_STATUS_DATA)
                 {
                     emvStatusModel = Conversion.ParseEMVStatusObj(e.Data);
                     OnDataEvent(new DataEventArgs(e.SubCommand));
                 }
-                else if (e.SubCommand == 2)
+                else if (e.SubCommand == DeviceConst.EMV_TRACK2_EQVUIV)
                 {
                     _emvTags02json = Encoding.ASCII.GetString(e.Data);
 
@@ -172,7 +172,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA.Service
                         parsingError = true;
                     }
                 }
-                else if (e.SubCommand == 3)
+                else if (e.SubCommand == DeviceConst.EMV_AUTHREQ)
                 {
                     _emvTags03json = Encoding.ASCII.GetString(e.Data);
 
@@ -188,7 +188,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA.Service
                         parsingError = true;
                     }     
                 }
-                else if (e.SubCommand == 5)
+                else if (e.SubCommand == DeviceConst.EMV_CONFIRM_RESP)
                 {
                     _emvTags05json = Encoding.ASCII.GetString(e.Data);
 
@@ -207,7 +207,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA.Service
                     // OFFLINE is sent after sub command 5 whether or not its tags parsed.
                     TeliumManager.MessageHandler.DirectIO(RBAProtocolConst.OFFLINE);
                 }
-                else if (e.SubCommand == 7)
+                else if (e.SubCommand == DeviceConst.EMV_USCDBTAID)
                 {
                     // Sub command 7 keeps its JSON apart, so EmvTags05json still holds sub command 5's.
                     _emvTags07json = Encoding.ASCII.GetString(e.Data);
@@ -255,7 +255,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA.Service
                 }
             }
            
-            else if ((e.ResponseCode == 2 || e.ResponseCode == 99 || e.ResponseCode == 73 || e.ResponseCode == 82 || e.ResponseCode == 9999) && e.SubCommand == 9)
+            else if ((e.ResponseCode == 2 || e.ResponseCode == 99 || e.ResponseCode == 73 || e.ResponseCode == 82 || e.ResponseCode == 9999) && e.SubCommand == DeviceConst.EMV_CARD_STATUS)
             {
                 OnErrorEvent(new ErrorEventArgs(e.SubCommand, e.ResponseCode,
                         e.ResponseCode == 73 ? "Chip Card Inserted" :
@@ -280,16 +280,16 @@ namespace RENBEREN.Device.Terminal.Telium.RBA.Service
             // unknown AID is only logged and nothing is sent.
             switch (aid)
             {
-                case "A0000001524010":
+                case DeviceConst.US_DEBIT_AID_DS:
                     TeliumManager.MessageHandler.DirectIO(bypass == false ? RBAProtocolConst.CVM_USCDBTAID_DS : RBAProtocolConst.NO_CVM_USCDBTAID_DS);
                     break;
-                case "A0000006200620":
+                case DeviceConst.US_DEBIT_AID_DNA:
                     TeliumManager.MessageHandler.DirectIO(bypass == false ? RBAProtocolConst.CVM_USCDBTAID_DNA : RBAProtocolConst.NO_CVM_USCDBTAID_DNA);
                     break;
-                case "A0000000980840":
+                case DeviceConst.US_DEBIT_AID_VI:
                     TeliumManager.MessageHandler.DirectIO(bypass == false ? RBAProtocolConst.CVM_USCDBTAID_VI : RBAProtocolConst.NO_CVM_USCDBTAID_VI);
                     break;
-                case "A0000000042203":
+                case DeviceConst.US_DEBIT_AID_MC:
                     TeliumManager.MessageHandler.DirectIO(bypass == false ? RBAProtocolConst.CVM_USCDBTAID_MC : RBAProtocolConst.NO_CVM_USCDBTAID_MC);
                     break;
                 default:
@@ -359,8 +359,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA.Service
             Log.Info("Enter");
             // The screen is cleared before the confirmation message is sent.
             TeliumManager.MessageHandler.DirectIO(RBAProtocolConst.CLR_15);
-            byte[] msg_emvmsg =MessageBuilder.BuildEMVMessage(3304, data);
-            TeliumManager.MessageHandler.DirectIO(msg_emvmsg);
+            TeliumManager.MessageHandler.DirectIO(MessageBuilder.BuildEMVMessage(3304, data));
             Log.Info("Exit");
         }
 
