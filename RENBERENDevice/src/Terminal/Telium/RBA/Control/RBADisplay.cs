@@ -48,9 +48,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA.Control
         public override void Initialize()
         {
             Log.Info("Enter");
-            // Device number 5 is the same number this class uses as the device in every event it
-            // raises.
-            m_DisplaySO.Initialize(5);
+            m_DisplaySO.Initialize(DeviceConst.DEVICE_DISPLAY);
 
             Log.Info("Exit");
         }
@@ -67,10 +65,9 @@ namespace RENBEREN.Device.Terminal.Telium.RBA.Control
 
             Dictionary<string, string> eventData = Conversion.JsonToDictionary(Conversion.SerializeErrorInfo(errorInfo));
 
-            // Event type 2 is the error event and 1 the data event.
             DeviceEventArgs deviceEvent = new DeviceEventArgs(
-                2, 
-                5,
+                DeviceEvents.DEVICE_EVENT_ERROR,
+                DeviceConst.DEVICE_DISPLAY,
                 m_DisplaySO.DataType, 
                 eventData);
 
@@ -86,7 +83,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA.Control
             Dictionary<string, string> eventData = new Dictionary<string, string>();
 
             //pack the event data with all relevant data for return to Retail and Gateway
-            if (m_DisplaySO.DataType == 36)
+            if (m_DisplaySO.DataType == DeviceConst.DATA_TYPE_DISPLAY_FORM)
             {
                 eventData.Add("ButtonId", m_DisplaySO.ButtonId.ToString("X"));
             }
@@ -102,8 +99,8 @@ namespace RENBEREN.Device.Terminal.Telium.RBA.Control
 
             //Send a copy of the data to Retail and the Host Application
             DeviceEventArgs deviceEvent = new DeviceEventArgs(
-                1,
-                5, 
+                DeviceEvents.DEVICE_EVENT_DATA,
+                DeviceConst.DEVICE_DISPLAY,
                 m_DisplaySO.DataType,
                 eventData);
 

@@ -100,10 +100,10 @@ namespace RENBEREN.Device.Terminal.Telium.RBA.Service
                 // e.Source as its status.
                 _dataType = e.MsgId;
                 //Assemble data for transmission
-                if (83 != e.Source)
+                if (DeviceConst.SOURCE_CARD_DATA_CHIP != e.Source)
                 {
-                    // Source 83 skips ISO parsing, so MSRData keeps whatever it held before, which
-                    // is null after Enable or Initialize.
+                    // A chip card source skips ISO parsing, so MSRData keeps whatever it held
+                    // before, which is null after Enable or Initialize.
                     MSRData = MessageParser.ParseIsoData(e.Data);
                 }
                 OnDataEvent(new DataEventArgs(e.Source));
