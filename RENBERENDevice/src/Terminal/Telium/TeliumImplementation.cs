@@ -325,11 +325,11 @@ namespace RENBEREN.Device.Terminal.Telium
                 // seeds an ErrorInfo with zeros, then errorType 41, GetVariableResponseCode and
                 // response code 9 are set and raised as a device event.
                 ErrorInfo info = Conversion.ConvertJsonToErrorInfo("{\"errorType\":\"0\",\"errorCodeType\":\"0\",\"errorResponseCode\":\"0\",\"errorDescription\":\"\"}");
-                info.errorType = 41;
+                info.errorType = DeviceConst.DATA_TYPE_SIG_CAP;
                 info.errorCodeType = "GetVariableResponseCode";
                 info.errorResponseCode = 9;
                 Dictionary<string, string> infoDictionary = Conversion.JsonToDictionary(Conversion.SerializeErrorInfo(info));
-                DeviceEventArgs eventArgs = new DeviceEventArgs(2, 4, 41, infoDictionary);
+                DeviceEventArgs eventArgs = new DeviceEventArgs(DeviceEvents.DEVICE_EVENT_ERROR, DeviceConst.DEVICE_SIGCAP, DeviceConst.DATA_TYPE_SIG_CAP, infoDictionary);
                 RaiseDeviceEvent(eventArgs);
                 return;
             }
@@ -482,7 +482,7 @@ namespace RENBEREN.Device.Terminal.Telium
             Dictionary<string, string> infoDictionary = Conversion.JsonToDictionary(Conversion.SerializeErrorInfo(info));
             // The description ProcessUsbEvent added to the data goes along with the event.
             infoDictionary.Add(DeviceConst.ERROR_DESCRIPTION, ((Dictionary<string, string>)obj)[DeviceConst.ERROR_DESCRIPTION]);
-            DeviceEventArgs eventArgs = new DeviceEventArgs(2, 0, 0, infoDictionary);
+            DeviceEventArgs eventArgs = new DeviceEventArgs(DeviceEvents.DEVICE_EVENT_ERROR, DeviceConst.SYSTEM, DeviceConst.DATA_TYPE_SYSTEM, infoDictionary);
             RaiseDeviceEvent(eventArgs);
             Log.Info("Exit");
         }
@@ -492,9 +492,9 @@ namespace RENBEREN.Device.Terminal.Telium
             Log.Info("Enter");
             m_TeliumManager.MessageHandler.Close();
             DeviceEventArgs eventArgs = new DeviceEventArgs(
-                2,
-                0,
-                0,
+                DeviceEvents.DEVICE_EVENT_ERROR,
+                DeviceConst.SYSTEM,
+                DeviceConst.DATA_TYPE_SYSTEM,
                 obj as Dictionary<string, string>);
             RaiseDeviceEvent(eventArgs);
             Log.Info("Exit");
