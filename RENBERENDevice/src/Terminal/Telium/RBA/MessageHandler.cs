@@ -168,7 +168,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
             {
                 // A leading ACK, or two of them, is skipped along with the STX. For example, 06 06
                 // 02 gives ndx 3, 06 02 gives ndx 2 and 02 gives ndx 1.
-                int ndx = e.Data[0] == 0x02 ? 1 : e.Data[0] == 0x06 ? (e.Data[1] == 0x06 ? 3 : 2) : 0; // Get rid of the STX; Processed messages start with <STX> TELIUM Packet Format
+                int ndx = e.Data[0] == RBAProtocolConst.STX ? 1 : e.Data[0] == RBAProtocolConst.ACK ? (e.Data[1] == RBAProtocolConst.ACK ? 3 : 2) : 0; // Get rid of the STX; Processed messages start with <STX> TELIUM Packet Format
                 int nLeng = BitConverter.ToInt16(e.Data, ndx);
                 Int32 nRspCmd = 0;
                 try
@@ -258,11 +258,11 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
                                         // Asks for the next block. For example, block 3 produces
                                         // "29.00000704".
                                         string nextdata = "29.0000070" + (int.Parse(rspdata.Substring(10, 1)) + 1);
-                                        byte[] pin_sts = MessageBuilder.BuildMessage(nextdata);
+                                        byte[] nextRequest = MessageBuilder.BuildMessage(nextdata);
                                         Thread.Sleep(200);
                                         Thread sigthrd = new Thread(sendDIO);
                                         sigthrd.Name = "Siggetter";
-                                        sigthrd.Start(pin_sts);
+                                        sigthrd.Start(nextRequest);
                                         Log.Debug(nextdata);
                                     }
                                     else if ((_sigpcktctr - 1) == int.Parse(rspdata.Substring(10, 1)))
@@ -280,8 +280,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
                                         {
                                             if (sigdata.ContainsKey(i))
                                             {
-                                                byte[] temp = sigdata[i];
-                                                sigBytes[i] = temp;
+                                                sigBytes[i] = sigdata[i];
                                             }
                                         }
                                         Task.Factory.StartNew(() => OnSignatureCaptured(new SignatureCaptureEventArgs(nRspCmd, 2, 1, Conversion.Combine(sigBytes))),
@@ -301,8 +300,8 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
                     case 0x23: // 23-Card read response
                         // This byte is the status character after "23.", so it is logged as its
                         // character code, for example 48 for '0'.
-                        int READER = e.Data[ndx + 3];
-                        Log.Info("Card data status: " + READER);
+                        int cardDataStatus = e.Data[ndx + 3];
+                        Log.Info("Card data status: " + cardDataStatus);
 
                         // The whole frame, framing bytes included, is copied so that the handler
                         // on another thread has its own array. That is why the reader byte is read
@@ -326,10 +325,10 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
                         break;
                     case 0x24: // 24-Display Buttons Status Response
                         Log.Info("Display button data status: " + e.Data[ndx + 3]);
-                        int status1 = int.Parse(rspdata.Substring(rspdata.IndexOf("24.") + 3, 1));
+                        int buttonStatus = int.Parse(rspdata.Substring(rspdata.IndexOf("24.") + 3, 1));
                         // A button id is reported only when the status is 0.
-                        int btnid = status1 != 0 ? 0 : e.Data[ndx + 4];
-                        Task.Factory.StartNew(() => OnButtonPressCaptured(new DisplayEventArgs(nRspCmd, status1, btnid, "")),
+                        int btnid = buttonStatus != 0 ? 0 : e.Data[ndx + 4];
+                        Task.Factory.StartNew(() => OnButtonPressCaptured(new DisplayEventArgs(nRspCmd, buttonStatus, btnid, "")),
                             CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
                         break;
                     case 0x33: // 33-EMV Status Response
@@ -338,9 +337,9 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
                         // The response code is the two characters six places after "33.", so the
                         // character at offset 5 is skipped.
                         int nRspCode = int.Parse(rspdata.Substring(rspdata.IndexOf("33.") + 6, 2));
-                        byte[] bytes1 = new byte[e.Length];
-                        Buffer.BlockCopy(e.Data, 0, bytes1, 0, e.Length);
-                        Task.Factory.StartNew(() => OnEMVData(new EMVDataEventArgs(nRspCmd, nSubCmd, nRspCode, bytes1)),
+                        byte[] emvBytes = new byte[e.Length];
+                        Buffer.BlockCopy(e.Data, 0, emvBytes, 0, e.Length);
+                        Task.Factory.StartNew(() => OnEMVData(new EMVDataEventArgs(nRspCmd, nSubCmd, nRspCode, emvBytes)),
                             CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
                         break;
                     case 0x09: // 9-EMV Finalize
@@ -349,9 +348,9 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
                         int nRespCode = 99;
                         if (rspdata.IndexOf("09.990200P") != -1)
                         {
-                            byte[] bytes2 = new byte[e.Length];
-                            Buffer.BlockCopy(e.Data, 0, bytes2, 0, bytes2.Length);
-                            Task.Factory.StartNew(() => OnCardSwipe(new CardSwipeEventArgs(nRspCmd, nRespCode, bytes2[ndx + 4], bytes2)),
+                            byte[] finalizeBytes = new byte[e.Length];
+                            Buffer.BlockCopy(e.Data, 0, finalizeBytes, 0, finalizeBytes.Length);
+                            Task.Factory.StartNew(() => OnCardSwipe(new CardSwipeEventArgs(nRspCmd, nRespCode, finalizeBytes[ndx + 4], finalizeBytes)),
                                 CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
                         }
                         else if (rspdata.IndexOf("09.020201") != -1)
@@ -368,32 +367,32 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
                     case 0x07: // Get params from device, this is what we use for the device info.
                         if (rspdata.IndexOf("07.INGNAR") != -1) // 07-Report Parameter/Id String
                         {
-                            byte[] bytes3 = new byte[e.Length];
-                            Buffer.BlockCopy(e.Data, 0, bytes3, 0, bytes3.Length);
+                            byte[] infoBytes = new byte[e.Length];
+                            Buffer.BlockCopy(e.Data, 0, infoBytes, 0, infoBytes.Length);
                             // DeviceInfo stays null until a "07.INGNAR" response has been parsed.
                             // Each such response replaces the whole dictionary.
-                            deviceInfo = MessageParser.ParseDeviceInfo(bytes3);
+                            deviceInfo = MessageParser.ParseDeviceInfo(infoBytes);
                         }
                         break;
                     case 0x61: // FR
                         Log.Debug("MSGID_FILE_READ: " + Conversion.ByteArrayToHexString(e.Data, 0, e.Length, true));
-                        byte[] bytes4 = new byte[e.Length];
-                        Buffer.BlockCopy(e.Data, 0, bytes4, 0, e.Length);
+                        byte[] fileReadBytes = new byte[e.Length];
+                        Buffer.BlockCopy(e.Data, 0, fileReadBytes, 0, e.Length);
                         // File transfer events are raised on this thread, so a slow handler delays
                         // the next message.
-                        OnDownload(new DownloadEventArgs(nRspCmd, bytes4, rspdata));
+                        OnDownload(new DownloadEventArgs(nRspCmd, fileReadBytes, rspdata));
                         break;
                     case 0x60: // FW
                         Log.Debug("MSGID_FILE_WRITE: " + Conversion.ByteArrayToHexString(e.Data, 0, e.Length, true));
-                        byte[] bytes5 = new byte[e.Length];
-                        Buffer.BlockCopy(e.Data, 0, bytes5, 0, e.Length);
-                        OnDownload(new DownloadEventArgs(nRspCmd, bytes5, rspdata));
+                        byte[] fileWriteBytes = new byte[e.Length];
+                        Buffer.BlockCopy(e.Data, 0, fileWriteBytes, 0, e.Length);
+                        OnDownload(new DownloadEventArgs(nRspCmd, fileWriteBytes, rspdata));
                         break;
                     case 0x62: // FW END
                         Log.Debug("MSGID_FILE_WRITE: " + Conversion.ByteArrayToHexString(e.Data, 0, e.Length, true));
-                        byte[] bytes6 = new byte[e.Length];
-                        Buffer.BlockCopy(e.Data, 0, bytes6, 0, e.Length);
-                        OnDownload(new DownloadEventArgs(nRspCmd, bytes6, rspdata));
+                        byte[] fileWriteEndBytes = new byte[e.Length];
+                        Buffer.BlockCopy(e.Data, 0, fileWriteEndBytes, 0, e.Length);
+                        OnDownload(new DownloadEventArgs(nRspCmd, fileWriteEndBytes, rspdata));
                         break;
                     case 0x03:
                         Log.Debug("MSGID_PAYMT_TYPE: " + Conversion.ByteArrayToHexString(e.Data, 0, e.Length, true));
@@ -530,7 +529,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
             GC.SuppressFinalize(this);
         }
 
-        private void Dispose(bool p)
+        private void Dispose(bool disposing)
         {
             // Disposes only the stream, so Close and Dispose both need a stream to have been
             // created.
