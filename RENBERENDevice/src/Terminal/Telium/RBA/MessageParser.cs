@@ -87,7 +87,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
 
 			if (data.Length < 40)
 			{
-				int index = data[0] == 0x02 ? 0 : data[0] == 0x06 ? data[1] == 0x06 ? 2 : 1 : 0;
+				int index = data[0] == RBAProtocolConst.STX ? 0 : data[0] == RBAProtocolConst.ACK ? data[1] == RBAProtocolConst.ACK ? 2 : 1 : 0;
 
 				byte[] b = new byte[data.Length - (index + 1)];
 				System.Buffer.BlockCopy(data, index, b, 0, b.Length);
@@ -103,7 +103,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
 				// FF ending but start with 2.
 			}
 
-			int skip = data[0] == 0x02 ? 0 : data[0] == 0x06 ? data[1] == 0x06 ? 2 : 1 : 0;
+			int skip = data[0] == RBAProtocolConst.STX ? 0 : data[0] == RBAProtocolConst.ACK ? data[1] == RBAProtocolConst.ACK ? 2 : 1 : 0;
 
 		    byte[] d = new byte[data.Length - (skip + 1)];
 		    System.Buffer.BlockCopy(data, skip, d, 0, d.Length);
@@ -165,12 +165,9 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
 						model.EncryptedData = encryptedData;
 					}
 					
-					string str3 = trackData.Substring(trackData.IndexOf('B') + 1, trackData.IndexOf('^') - (trackData.IndexOf('B') + 1)); ;
-					model.AccountNumber = str3;
-					string str4 = trackData.Substring(trackData.LastIndexOf('^') + 1, 4);
-					model.ExpirationDate = str4;
-					string str5 = trackData.Substring(trackData.LastIndexOf('^') + 5, 3);
-					model.ServiceCode = str5;
+					model.AccountNumber = trackData.Substring(trackData.IndexOf('B') + 1, trackData.IndexOf('^') - (trackData.IndexOf('B') + 1));
+					model.ExpirationDate = trackData.Substring(trackData.LastIndexOf('^') + 1, 4);
+					model.ServiceCode = trackData.Substring(trackData.LastIndexOf('^') + 5, 3);
 				}
 			}
 
@@ -184,15 +181,11 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
 		        int trackEnd2 = str2.IndexOf(trackEnd);
                 int trackEnd3 = str2.LastIndexOf((char)28) == trackStart3 ? trackEnd2 : str2.LastIndexOf((char)28);
 
-		        string str6 = str2.Substring(trackStart3 + 1, trackEnd3 - (trackStart3 + 1));
-				model.Track2DataString = str6;
+				model.Track2DataString = str2.Substring(trackStart3 + 1, trackEnd3 - (trackStart3 + 1));
 
-			    string str7 = str2.Substring(trackStart2+1, str2.IndexOf('=') - (trackStart2 + 1));
-				model.AccountNumber = str7;
-				string str8 = str2.Substring(str2.IndexOf('=') + 1, 4);
-				model.ExpirationDate = str8;
-				string str9 = str2.Substring(str2.IndexOf('=') + 5, 3);
-				model.ServiceCode = str9;
+				model.AccountNumber = str2.Substring(trackStart2+1, str2.IndexOf('=') - (trackStart2 + 1));
+				model.ExpirationDate = str2.Substring(str2.IndexOf('=') + 1, 4);
+				model.ServiceCode = str2.Substring(str2.IndexOf('=') + 5, 3);
 
 			    model.Track2Data = new Byte[trackEnd3 - (trackStart3 + 1)];
 				System.Buffer.BlockCopy(d, trackStart2, model.Track2Data, 0, model.Track2Data.Length);
