@@ -265,7 +265,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
                     // The reply may begin with STX (0x02), one ACK (0x06) or two ACKs; loc skips
                     // that prefix so the field offsets below line up. Example: reply 06 06 ...
                     // gives loc 3, so the checksum starts at byte 12.
-                    int loc = data[0] == 0x02 ? 1 : data[0] == 0x06 ? data[1] == 0x06 ? 3 :2:0;
+                    int loc = data[0] == RBAProtocolConst.STX ? 1 : data[0] == RBAProtocolConst.ACK ? data[1] == RBAProtocolConst.ACK ? 3 :2:0;
                     byte[] crc = new byte[16];
                     // Copies the 16 bytes that start 9 bytes after the prefix; the length check
                     // above guarantees at least 29 bytes, so for loc up to 3 the copy stays within
@@ -310,7 +310,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
                 if (m_DownloadEventArgs.RawData.Length >= 29)
                 {
                     byte[] data = m_DownloadEventArgs.RawData;
-                    int loc = data[0] == 0x02 ? 1 : data[0] == 0x06 ? data[1] == 0x06 ? 3 : 2 : 0;
+                    int loc = data[0] == RBAProtocolConst.STX ? 1 : data[0] == RBAProtocolConst.ACK ? data[1] == RBAProtocolConst.ACK ? 3 : 2 : 0;
                     // Takes everything after the 9-byte field header as the stored checksum text,
                     // with 13 bytes left out of the length; for a 45-byte reply that is 32
                     // characters.
@@ -383,12 +383,12 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
                     if (length7 <= 4063)
                     {
                         // Single packet Message
-                        byte[] EMV = MessageBuilder.Build62HeaderPacket(localFnm, fileIn7Bit, "0801");
+                        byte[] packet = MessageBuilder.Build62HeaderPacket(localFnm, fileIn7Bit, "0801");
                         // Await message receipt.
                         try
                         {
-                            m_TeliumManager.MessageHandler.DirectIO(EMV);
-                            Log.Info(Conversion.ByteArrayToHexString(EMV, 0, EMV.Length, true));
+                            m_TeliumManager.MessageHandler.DirectIO(packet);
+                            Log.Info(Conversion.ByteArrayToHexString(packet, 0, packet.Length, true));
                             System.Threading.Thread.Sleep(100);
                             Log.Info("Done waiting");
                         }
@@ -406,8 +406,8 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
                         int idx = 0;
                         byte[] filex = new Byte[4063];
                         Buffer.BlockCopy(fileIn7Bit, idx, filex, 0, 4063);
-                        byte[] EMVH = MessageBuilder.Build62HeaderPacket(localFnm, filex, "1801");
-                        m_TeliumManager.MessageHandler.DirectIO(EMVH);
+                        byte[] headerPacket = MessageBuilder.Build62HeaderPacket(localFnm, filex, "1801");
+                        m_TeliumManager.MessageHandler.DirectIO(headerPacket);
                         // The longer pause after the header packet gives the terminal time before
                         // middle packets arrive.
                         System.Threading.Thread.Sleep(500);
@@ -420,8 +420,8 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
                             byte[] filed = new Byte[4063];
                             Buffer.BlockCopy(fileIn7Bit, idx, filed, 0, 4063);
                             // Middle packages
-                            byte[] EMVM = MessageBuilder.Build62Packet(filed, messageNumber);
-                            m_TeliumManager.MessageHandler.DirectIO(EMVM);
+                            byte[] middlePacket = MessageBuilder.Build62Packet(filed, messageNumber);
+                            m_TeliumManager.MessageHandler.DirectIO(middlePacket);
                             System.Threading.Thread.Sleep(100);
                             idx += 4063;
                             messageNumber++;
@@ -432,12 +432,12 @@ namespace RENBEREN.Device.Terminal.Telium.RBA
                         byte[] fileRest = new Byte[length7 - idx];
                         Buffer.BlockCopy(fileIn7Bit, idx, fileRest, 0, length7 - idx);
                         // Final packet
-                        byte[] EMVE = MessageBuilder.Build62Packet(fileRest, messageNumber + 1000);
+                        byte[] finalPacket = MessageBuilder.Build62Packet(fileRest, messageNumber + 1000);
                         lock (key)
                         {
                             // Sent under the lock, so the reply's pulse cannot come before the
                             // wait.
-                            m_TeliumManager.MessageHandler.DirectIO(EMVE);
+                            m_TeliumManager.MessageHandler.DirectIO(finalPacket);
                             // Await message receipt.
                             Monitor.Wait(key);
                         }
