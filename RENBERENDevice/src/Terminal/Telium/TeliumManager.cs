@@ -79,9 +79,9 @@ namespace RENBEREN.Device.Terminal.Telium
         {
             Log.Info("Enter");
 
-            string c = Settings.Default.ConnectionType;
+            string connectionType = Settings.Default.ConnectionType;
 
-            if (c.Equals("SIM") || c.Equals("TCP"))
+            if (connectionType.Equals("SIM") || connectionType.Equals("TCP"))
             {
                 // Simulation, and TCP to the iSC250 at TcpIp, use a canned identify reply as Info
                 // and report the device as present without asking it.
@@ -97,9 +97,9 @@ namespace RENBEREN.Device.Terminal.Telium
                     _messageHandler = null;
                 }
 
-                _messageHandler = new Terminal.Telium.RBA.MessageHandler(this, c.Equals("TCP") ? 2 : 3);
+                _messageHandler = new Terminal.Telium.RBA.MessageHandler(this, connectionType.Equals("TCP") ? 2 : 3);
             }
-            else if (c.Equals("SERIAL"))
+            else if (connectionType.Equals("SERIAL"))
             {
                 // If detection fails, any handler from an earlier call is kept, and the
                 // configuration manager below is rebuilt on it.
