@@ -182,7 +182,7 @@ namespace RENBEREN.Device.Comm
                     // Waits until the socket is readable; readable with nothing to read means the
                     // client has gone, which ends the loop.
                     while (rest == null && !m_NetworkStream.DataAvailable)
-                        if (clientSocket.Client.Poll(-1, SelectMode.SelectRead) && clientSocket.Available == 0)
+                        if (clientSocket.Client.Poll(Timeout.Infinite, SelectMode.SelectRead) && clientSocket.Available == 0)
                             throw new IOException("The client closed the connection.");
                     Log.Info("data stream available");
 
@@ -234,7 +234,7 @@ namespace RENBEREN.Device.Comm
                         // its own second byte.
                         switch (m_bytebuff != null ? (byte)0 : bytes[1])
                         {
-                            case (byte)0x80:
+                            case 0x80:
                                 Log.Debug("case 128: Do not process. break");
                                 used = 6;
                                 break;

@@ -17,7 +17,7 @@ namespace RENBEREN.Device.Comm
     {
         private static readonly log4net.ILog Log = log4net.LogManager.GetLogger(typeof(SimStream));
 
-        private RbaSimulator m_SerialPort = null;
+        private RbaSimulator m_Simulator = null;
 
         public SimStream(IMessageHandler messageHandler)
         {
@@ -25,7 +25,7 @@ namespace RENBEREN.Device.Comm
             Log.Info("Enter");
             _messageHandler = messageHandler;
 
-            m_SerialPort = new RbaSimulator();
+            m_Simulator = new RbaSimulator();
 
             // Handlers are attached before connect, so events raised during setup reach the
             // message handler.
@@ -43,22 +43,20 @@ namespace RENBEREN.Device.Comm
         public override bool connect()
         {
             Log.Info("Enter");
-            bool bRet = true;
 
-            m_SerialPort.DataReceived += new SimulatorDataReceivedEventHandler(OnDataReceived);
+            m_Simulator.DataReceived += new SimulatorDataReceivedEventHandler(OnDataReceived);
 
 
             Log.Info("Exit return");
-            return bRet;
+            return true;
         }
 
         public override bool Disconnect()
         {
             Log.Info("Enter");
-            bool bRet = true;
  
             Log.Info("Exit return");
-            return bRet;
+            return true;
         }
 
         private void OnDataReceived(object sender, SimulatorDataReceivedEventArgs e)
@@ -68,14 +66,14 @@ namespace RENBEREN.Device.Comm
             // Pause kept for the same timing as the serial stream.
             Thread.Sleep(50);
 
-            int nBytesRec = m_SerialPort.BytesToRead;
+            int nBytesRec = m_Simulator.BytesToRead;
             Log.Debug("nBytesRec: " + nBytesRec + " m_byBuff: " + m_byBuff.Length);
 
             // A message larger than m_byBuff is dropped and reported as SystemFailure.
             if (nBytesRec > m_byBuff.Length)
             {
-                m_SerialPort.DiscardInBuffer();
-                m_SerialPort.DiscardOutBuffer();
+                m_Simulator.DiscardInBuffer();
+                m_Simulator.DiscardOutBuffer();
                 Array.Clear(m_byBuff, 0, m_byBuff.Length);
                 OnDeviceStreamEvent(new DeviceStreamEventArgs(DeviceStreamEventArgs.StatusCode.SystemFailure, null, 0, ""));
                 return; // discarded any Received Data
@@ -84,7 +82,7 @@ namespace RENBEREN.Device.Comm
             try
             {
 
-                int nRead = m_SerialPort.BytesToRead;
+                int nRead = m_Simulator.BytesToRead;
                 // Copies exactly BytesToRead bytes, which OnReceivedData set to the length of
                 // e.Data.
                 Buffer.BlockCopy(e.Data, 0, m_byBuff, 0, nRead);
@@ -160,7 +158,7 @@ namespace RENBEREN.Device.Comm
                 byte[] encodeData = Conversion.EncodeMessageToSend(str);
                 try
                 {
-                    m_SerialPort.Write(str, encodeData, 0, encodeData.Length);
+                    m_Simulator.Write(str, encodeData, 0, encodeData.Length);
                 }
                 catch (Exception ex)
                 {

@@ -116,8 +116,8 @@ namespace RENBEREN.Device.Comm
             Log.Info("Enter");
             try
             {
-                AsyncCallback recieveData = new AsyncCallback(OnReceivedData);
-                sock.BeginReceive(m_byBuff, 0, m_byBuff.Length, SocketFlags.None, recieveData, sock);
+                AsyncCallback receiveData = new AsyncCallback(OnReceivedData);
+                sock.BeginReceive(m_byBuff, 0, m_byBuff.Length, SocketFlags.None, receiveData, sock);
             }
             catch (Exception e)
             {
@@ -135,7 +135,7 @@ namespace RENBEREN.Device.Comm
             Log.Info("Enter");
             try
             {
-                int bytesSent = m_sock.Send(msg, msg.Length, SocketFlags.None);
+                m_sock.Send(msg, msg.Length, SocketFlags.None);
             }
             catch( Exception e)
             {
