@@ -154,12 +154,12 @@ namespace RENBEREN.Device.Terminal.Telium.RBA.Control
             SigPoints sigPoints = new SigPoints { points = _sigPointsList };
             
             DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(SigPoints));
-            MemoryStream stream1 = new MemoryStream();
+            MemoryStream stream = new MemoryStream();
 
-            serializer.WriteObject(stream1, sigPoints);
+            serializer.WriteObject(stream, sigPoints);
             // DataContractJsonSerializer writes UTF-8, so the buffer is decoded back with the same
             // encoding.
-            string jsonString = Encoding.UTF8.GetString(stream1.ToArray(), 0, (int)stream1.Length);
+            string jsonString = Encoding.UTF8.GetString(stream.ToArray(), 0, (int)stream.Length);
             Log.Debug(jsonString);
 
             Dictionary<string, string> dict = new Dictionary<string, string>();
