@@ -741,7 +741,7 @@ namespace SdkWsWrapper.pos
                 }
                 else if (Convert.ToInt16(e.Data["DataSubType"]) == DeviceConst.EMV_TRACK2_EQUIV)
                 {
-                  Log.Info("DM RESPONSE>>>>>DeviceEvent type: DEVICE_SCRW - EMV_TRACK2_EQVUIV");
+                  Log.Info("DM RESPONSE>>>>>DeviceEvent type: DEVICE_SCRW - EMV_TRACK2_EQUIV");
                   this.emvAuthReqDeviceEvent = null;
                   this.authResponseData = null;
                   this.authRequestData = null;

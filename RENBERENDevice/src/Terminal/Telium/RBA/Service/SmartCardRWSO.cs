@@ -154,7 +154,7 @@ namespace RENBEREN.Device.Terminal.Telium.RBA.Service
                     emvStatusModel = Conversion.ParseEMVStatusObj(e.Data);
                     OnDataEvent(new DataEventArgs(e.SubCommand));
                 }
-                else if (e.SubCommand == DeviceConst.EMV_TRACK2_EQVUIV)
+                else if (e.SubCommand == DeviceConst.EMV_TRACK2_EQUIV)
                 {
                     _emvTags02json = Encoding.ASCII.GetString(e.Data);
 
