@@ -383,7 +383,7 @@ namespace SdkWsWrapper.pos
                           #region fallback
                           case "2":
                           case "6":
-                            if (m_PosSdkWebSocketServer.ReturnBacwardCount() >= 3)
+                            if (m_PosSdkWebSocketServer.ReturnBackwardCount() >= 3)
                             {
                               sbFallb.Add("pan", e.Data.ContainsKey("pan") ? e.Data["pan"] : "");
                               sbFallb.Add("serviceCode", e.Data.ContainsKey("serviceCode") ? e.Data["serviceCode"] : "");

@@ -44,7 +44,7 @@ namespace SdkWsWrapper.pos.ws
         /// <summary>
         /// Added function to get count of number of backwards detected from tran log.
         /// </summary>
-        public int ReturnBacwardCount()
+        public int ReturnBackwardCount()
         {
             return backwardCount;
         }
