@@ -18,7 +18,7 @@ namespace SdkWsWrapper.pos.ws
         {
             _stopRequested = true;
             // Stop the unsent-files timer so that ProcessUnsentFiles() can not get triggered again
-            timerUnsentFiles.Change(-1, -1);
+            timerUnsentFiles.Change(Timeout.Infinite, Timeout.Infinite);
 
             // Spins without sleeping until another thread clears TComplete. The timer is already
             // disabled at this point, so it cannot start a new pass.

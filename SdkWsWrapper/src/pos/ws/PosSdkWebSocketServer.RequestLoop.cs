@@ -34,7 +34,7 @@
                 Log.Info("WrapperService Version: " + AssemblyHelpers.GetAssemblyVersion());
                 try
                 {
-                    timerUnsentFiles = new Timer(ProcessUnsentFiles, null, 9000, -1);
+                    timerUnsentFiles = new Timer(ProcessUnsentFiles, null, 9000, Timeout.Infinite);
                 }
                 catch (Exception ex)
                 {
