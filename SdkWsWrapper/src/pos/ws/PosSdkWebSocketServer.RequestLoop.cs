@@ -224,7 +224,7 @@
                     Log.Info("client.Connected: " + client.Connected.ToString());
                     bool strPong = true;
 
-                    int bitsRead = -1;
+                    int bytesRead = -1;
                     if (client.Connected)
                     {
                         buffer = new byte[client.Available];
@@ -232,7 +232,7 @@
                         try
                         {
 
-                            bitsRead = sslStream.Read(buffer, 0, buffer.Length);
+                            bytesRead = sslStream.Read(buffer, 0, buffer.Length);
                         }
                         catch (Exception ex)
                         {
@@ -252,20 +252,20 @@
 
 
                     string strReqData = "";
-                    Log.Info("sslStream Read bytes: " + bitsRead);
+                    Log.Info("sslStream Read bytes: " + bytesRead);
                     Console.WriteLine("Received data from POS : TFlagActive=" + TFlagActive.ToString());
                     StringBuilder sb = new StringBuilder();
                     try
                     {
-                        if (bitsRead != -1)
+                        if (bytesRead != -1)
                         {
-                            newbuffer = new byte[bitsRead];
-                            for (int i = 0; i < bitsRead; i++)
+                            newbuffer = new byte[bytesRead];
+                            for (int i = 0; i < bytesRead; i++)
                             {
                                 newbuffer[i] = buffer[i];
                             }
                         }
-                        if (bitsRead > 1)
+                        if (bytesRead > 1)
                         {
                             encoded = Conversion.Decode(newbuffer);
                             strReqData = Encoding.UTF8.GetString(newbuffer);
@@ -277,7 +277,7 @@
                         }
 
 
-                        if (bitsRead != -1 && bitsRead != 0)
+                        if (bytesRead != -1 && bytesRead != 0)
                         {
                             if ((newbuffer[0] & 15) == 9)
                             {
@@ -336,7 +336,6 @@
                                                                       )
                                                                   ) + Environment.NewLine
                                                                    + Environment.NewLine);
-                            string response_str = Encoding.Default.GetString(response);
                             sslStream.Write(response);
                             sslStream.Flush();
                         }
@@ -354,7 +353,7 @@
                     else
                     {
                         string strCommand = "";
-                        if (bitsRead > 1)
+                        if (bytesRead > 1)
                         {
                             try
                             {
@@ -450,11 +449,11 @@
                                     case "EnableCardReader":
                                         if (TComplete)
                                         {
-                                            TransactionSentResponse testContract = new TransactionSentResponse()
+                                            TransactionSentResponse busyResponse = new TransactionSentResponse()
                                             {
                                                 Message = "Currently processing transaction. New transaction cannot be started."
                                             };
-                                            WebSocketHelpers.WriteContract(sslStream, testContract);
+                                            WebSocketHelpers.WriteContract(sslStream, busyResponse);
                                             break;
                                         }
                                         {
@@ -659,7 +658,6 @@
                                         }
                                         break;
                                     case "DisplayText":
-                                        string strTransCompleteFlag0 = "0";
                                         if (dictionaryJson.ContainsKey("amount") && dictionaryJson["amount"] != null)
                                         {
                                             dictionaryJson["amount"] = AmountHelpers.FixAmount(dictionaryJson["amount"].ToString());
@@ -762,11 +760,11 @@
                                     case "SendToHost":
                                         if (TComplete)
                                         {
-                                            TransactionSentResponse testContract = new TransactionSentResponse()
+                                            TransactionSentResponse busyResponse = new TransactionSentResponse()
                                             {
                                                 Message = "Currently processing transaction. New transaction cannot be started."
                                             };
-                                            WebSocketHelpers.WriteContract(sslStream, testContract);
+                                            WebSocketHelpers.WriteContract(sslStream, busyResponse);
                                             break;
                                         }
                                         try
