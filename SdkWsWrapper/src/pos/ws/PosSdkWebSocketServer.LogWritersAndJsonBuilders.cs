@@ -202,12 +202,10 @@ namespace SdkWsWrapper.pos.ws
         /// </summary>
         public string BuildEMVTransactionJson(string s1)
         {
-            string sr = "";
-            sr = "{\"Request\":\"RequestEMV\",\"RequestType\":\"EMV\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(posData["transactionType"]) + "\",\"transactionSuperType\":\"" + ToJsonText(posData["transactionSuperType"]) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"accountId\":\"" + ToJsonText(posData["accountId"]) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
+            return "{\"Request\":\"RequestEMV\",\"RequestType\":\"EMV\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(posData["transactionType"]) + "\",\"transactionSuperType\":\"" + ToJsonText(posData["transactionSuperType"]) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"accountId\":\"" + ToJsonText(posData["accountId"]) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
                 "\",\"purchaseId\":\"0\",\"authCode\":\"" + "\",\"partialApproval\":\"" + ToJsonText(posAdditionalData["partialApproval"]) + "\",\"nmiCode\":\"0\",\"stin\":\"" + "\",\"amount\":\"" + ToJsonText(posData["amount"]) + "\",\"adjustedAmount\":\"" + "\",\"tax\":\"" + "\",\"tip\":\"" + "\",\"convenienceFee\":\"" +
                 "\",\"serviceCharge\":\"" + "\",\"cat_indicator\":\"0\",\"saf_indicator\":\"0\",\"cashBack\":\"" + ToJsonText(posAdditionalData["cashBack"]) + "\",\"otherAmount\":\"" + ToJsonText(posAdditionalData["cashBack"]) + "\",\"taxFlag\":\"0\",\"fallback\":\"" + ToJsonText(s1) + "\",\"purchaseCard\":\"0\",\"zipCode\":\"" +
                 "\",\"street\":\"" + "\",\"additionalData\":\"" + "\",\"keySlot\":\"" + ToJsonText(strKeySlot) + "\"}";
-            return sr;
         }
 
         /// <summary>
@@ -217,14 +215,12 @@ namespace SdkWsWrapper.pos.ws
         /// </summary>
         public string BuildManualEMVTransactionJson(string s1)
         {
-            string sr = "";
             string disp = BuildDisplayTextJson();
-            sr = "{\"Request\":\"RequestEMV\",\"RequestType\":\"EMV\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(posData["transactionType"]) + "\",\"transactionSuperType\":\"" + ToJsonText(posData["transactionSuperType"]) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"accountId\":\"" + ToJsonText(posData["accountId"]) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
+            return "{\"Request\":\"RequestEMV\",\"RequestType\":\"EMV\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(posData["transactionType"]) + "\",\"transactionSuperType\":\"" + ToJsonText(posData["transactionSuperType"]) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"accountId\":\"" + ToJsonText(posData["accountId"]) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
                 "\",\"purchaseId\":\"0\",\"authCode\":\"" + "\",\"partialApproval\":\"" + ToJsonText(posAdditionalData["partialApproval"]) + "\",\"nmiCode\":\"0\",\"stin\":\"" + "\",\"amount\":\"" + ToJsonText(posData["TotalAmount"]) + "\",\"adjustedAmount\":\"" + "\",\"tax\":\"" + "\",\"tip\":\"" + "\",\"convenienceFee\":\"" +
                 "\",\"serviceCharge\":\"" + ToJsonText(posData["ServiceFee"]) + "\",\"cat_indicator\":\"0\",\"saf_indicator\":\"0\",\"cashBack\":\"" +
                 "\",\"taxFlag\":\"0\",\"fallback\":\"" + ToJsonText(s1) + "\",\"purchaseCard\":\"0\",\"zipCode\":\"" +
                 "\",\"street\":\"" + "\",\"additionalData\":\"" + "\",\"keySlot\":\"" + ToJsonText(strKeySlot) + "\"}";
-            return sr;
         }
 
         /// <summary>
@@ -232,35 +228,27 @@ namespace SdkWsWrapper.pos.ws
         /// </summary>
         public string BuildEMVFlowSuspendedJson(string s1)
         {
-            string sr = "";
-            sr = "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"CASHB.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"PROMPTLINE1\",\"Prompt\":\"PROMPT15\"}";
-            return sr;
+            return "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"CASHB.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"PROMPTLINE1\",\"Prompt\":\"PROMPT15\"}";
         }
         public string BuildAmountPromptJson()
         {
-            string sr = "";
             // A $ is added in front of the amount, so posData["amount"] should not already contain
             // one.
-            sr = "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"AMTV.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"PROMPTLINE1\",\"Prompt\":\"$" + ToJsonText(posData["amount"]) + " Amount Okay\"}";
-            return sr;
+            return "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"AMTV.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"PROMPTLINE1\",\"Prompt\":\"$" + ToJsonText(posData["amount"]) + " Amount Okay\"}";
         }
         public string BuildManualAmountPromptJson()
         {
-            string sr = "";
             // For example, an amount of 10.00, a ServiceFee of 1.50 and a TotalAmount of 11.50
             // give "10.00 + Fee 1.50=11.50". Nothing checks that the total is the sum of the other
             // two.
-            sr = "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"AMTV.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"PROMPTLINE1\",\"Prompt\":\"" + ToJsonText(posData["amount"]) + " + Fee " + ToJsonText(posData["ServiceFee"]) + "=" + ToJsonText(posData["TotalAmount"]) + "\"}";
-            return sr;
+            return "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"AMTV.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"PROMPTLINE1\",\"Prompt\":\"" + ToJsonText(posData["amount"]) + " + Fee " + ToJsonText(posData["ServiceFee"]) + "=" + ToJsonText(posData["TotalAmount"]) + "\"}";
         }
 
         public string BuildDisplayTextJson()
         {
-            string sr = "";
             // This gives four labelled lines with a $ before each amount, plus an empty fifth line
             // under the key "line 5".
-            sr = "{\"line1\":\"   BREAK DOWN OF CHARGES\",\"line2\":\"Payment Amount: $" + ToJsonText(posData["amount"]) + "\",\"line3\":\"Fee Amount: $" + ToJsonText(posData["ServiceFee"]) + "\",\"line4\":\"Total Amount: $" + ToJsonText(posData["TotalAmount"]) + "\",\"line 5\":\"" + "\"}";
-            return sr;
+            return "{\"line1\":\"   BREAK DOWN OF CHARGES\",\"line2\":\"Payment Amount: $" + ToJsonText(posData["amount"]) + "\",\"line3\":\"Fee Amount: $" + ToJsonText(posData["ServiceFee"]) + "\",\"line4\":\"Total Amount: $" + ToJsonText(posData["TotalAmount"]) + "\",\"line 5\":\"" + "\"}";
 
         }
 
@@ -270,9 +258,7 @@ namespace SdkWsWrapper.pos.ws
         /// </summary>
         public string BuildDisplay2LineJson(string s1, string s2)
         {
-            string sr = "";
-            sr = "{\"line1\":\"" + ToJsonText(s1) + "\",\"line2\":\"" + ToJsonText(s2) + "\",\"line3\":\"" + "\",\"line4\":\"" + "\",\"line 5\":\"" + "\"}";
-            return sr;
+            return "{\"line1\":\"" + ToJsonText(s1) + "\",\"line2\":\"" + ToJsonText(s2) + "\",\"line3\":\"" + "\",\"line4\":\"" + "\",\"line 5\":\"" + "\"}";
 
         }
 
@@ -281,17 +267,13 @@ namespace SdkWsWrapper.pos.ws
         /// </summary>
         public string BuildDisplayApprovedJson(string s1)
         {
-            string sr = "";
-            sr = "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"MSG.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"PROMPTLINE1\",\"Prompt\":\"Approved\"}";
-            return sr;
+            return "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"MSG.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"PROMPTLINE1\",\"Prompt\":\"Approved\"}";
 
         }
 
         public string BuildDisplayMessageJson(string s1)
         {
-            string sr = "";
-            sr = "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"MSG.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"PROMPTLINE1\",\"Prompt\":\"" + ToJsonText(s1) + "\"}";
-            return sr;
+            return "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"MSG.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"PROMPTLINE1\",\"Prompt\":\"" + ToJsonText(s1) + "\"}";
 
         }
         /// <summary>
@@ -299,24 +281,18 @@ namespace SdkWsWrapper.pos.ws
         /// </summary>
         public string BuildTransactionCancelJson()
         {
-            string sr = "";
-            sr = "{\"Request\":\"ConfirmEMV\",\"RequestType\":\"EMV\",\"8A\":\"05\"}";
-            return sr;
+            return "{\"Request\":\"ConfirmEMV\",\"RequestType\":\"EMV\",\"8A\":\"05\"}";
 
         }
 
         public string BuildDisplayIdleJson()
         {
-            string sr = "";
-            sr = "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"OFFLINE.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"\",\"Prompt\":\"\"}";
-            return sr;
+            return "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"OFFLINE.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"\",\"Prompt\":\"\"}";
 
         }
         public string BuildDisplaySwipeJson()
         {
-            string sr = "";
-            sr = "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"SWIPE.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"\",\"Prompt\":\"\"}";
-            return sr;
+            return "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"SWIPE.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"\",\"Prompt\":\"\"}";
 
         }
         /// <summary>
@@ -325,10 +301,8 @@ namespace SdkWsWrapper.pos.ws
         /// </summary>
         public string BuildButtonIdJson(string s1)
         {
-            string sr = "";
-            sr = "{\"Request\":\"ResetEMV\",\"RequestType\":\"EMV\",\"amount\":\"" + ToJsonText(posData["amount"]) + "\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(posData["transactionType"]) + "\",\"transactionSuperType\":\"" + ToJsonText(posData["transactionSuperType"]) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"accountId\":\"" + ToJsonText(posData["accountId"]) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"cashBack\":\"" + ToJsonText(posAdditionalData["cashBack"]) + "\",\"keySlot\":\"" + ToJsonText(strKeySlot) + "\",\"partialApproval\":\"0\",\"nmiCode\":\"0\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
+            return "{\"Request\":\"ResetEMV\",\"RequestType\":\"EMV\",\"amount\":\"" + ToJsonText(posData["amount"]) + "\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(posData["transactionType"]) + "\",\"transactionSuperType\":\"" + ToJsonText(posData["transactionSuperType"]) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"accountId\":\"" + ToJsonText(posData["accountId"]) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"cashBack\":\"" + ToJsonText(posAdditionalData["cashBack"]) + "\",\"keySlot\":\"" + ToJsonText(strKeySlot) + "\",\"partialApproval\":\"0\",\"nmiCode\":\"0\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
                 "\",\"purchaseId\":\"0\",\"otherAmount\":\"" + ToJsonText(posAdditionalData["cashBack"]) + "\"}";
-            return sr;
         }
 
         /// <summary>
@@ -337,12 +311,10 @@ namespace SdkWsWrapper.pos.ws
         /// </summary>
         public string BuildEMVCashbackJson(string s1)
         {
-            string sr = "";
-            sr = "{\"Request\":\"ResetEMV\",\"RequestType\":\"EMV\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(posData["transactionType"]) + "\",\"transactionSuperType\":\"" + ToJsonText(posData["transactionSuperType"]) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"accountId\":\"" + ToJsonText(posData["accountId"]) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
+            return "{\"Request\":\"ResetEMV\",\"RequestType\":\"EMV\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(posData["transactionType"]) + "\",\"transactionSuperType\":\"" + ToJsonText(posData["transactionSuperType"]) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"accountId\":\"" + ToJsonText(posData["accountId"]) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
                 "\",\"purchaseId\":\"0\",\"authCode\":\"" + "\",\"partialApproval\":\"0\",\"nmiCode\":\"0\",\"stin\":\"" + "\",\"amount\":\"" + ToJsonText(posData["amount"]) + "\",\"otheramount\":\"10.00\",\"adjustedAmount\":\"" + "\",\"tax\":\"" + "\",\"tip\":\"" + "\",\"convenienceFee\":\"" +
                 "\",\"serviceCharge\":\"" + "\",\"cat_indicator\":\"0\",\"saf_indicator\":\"0\",\"cashBack\":\"10.00\",\"taxFlag\":\"0\",\"fallback\":\"" + ToJsonText(s1) + "\",\"purchaseCard\":\"0\",\"zipCode\":\"" +
                 "\",\"street\":\"" + "\",\"additionalData\":\"" + "\",\"keySlot\":\"" + ToJsonText(strKeySlot) + "\"}";
-            return sr;
         }
 
         /// <summary>
@@ -491,9 +463,7 @@ namespace SdkWsWrapper.pos.ws
         /// </summary>
         public string BuildEnableCardReaderM()
         {
-            string ss = "";
-            ss = "{\"Request\":\"EnableCardReader\",\"readers\":\"MS\",\"prompt\":\"Please Insert the card.\",\"transactionType\":\"SALE\",\"amount\":\"16.00\"}";
-            return ss;
+            return "{\"Request\":\"EnableCardReader\",\"readers\":\"MS\",\"prompt\":\"Please Insert the card.\",\"transactionType\":\"SALE\",\"amount\":\"16.00\"}";
         }
 
         /// <summary>
@@ -501,9 +471,7 @@ namespace SdkWsWrapper.pos.ws
         /// </summary>
         public string BuildEnableCardReaderS()
         {
-            string ss = "";
-            ss = "{\"Request\":\"EnableCardReader\",\"readers\":\"MS\",\"prompt\":\"Please Swipe the card.\",\"transactionType\":\"SALE\",\"amount\":\"16.00\"}";
-            return ss;
+            return "{\"Request\":\"EnableCardReader\",\"readers\":\"MS\",\"prompt\":\"Please Swipe the card.\",\"transactionType\":\"SALE\",\"amount\":\"16.00\"}";
         }
 
 

@@ -38,64 +38,43 @@ namespace SdkWsWrapper.pos.ws
 
         public string BuildEnableCardReader(string TT, string Amt, String prompt, string readers) // For general use
         {
-            string tmpLeft = "";
-            tmpLeft = "{\"Request\":\"EnableCardReaders\",\"RequestType\":\"MSR\","
+            return "{\"Request\":\"EnableCardReaders\",\"RequestType\":\"MSR\","
                 + "\"Readers\":" + JsonString(readers) + ",\"Prompt\":" + JsonString(prompt) + ",\"transactionType\":" + JsonString(TT) + ",\"amount\":" + JsonString(Amt) + "}";
-
-            return tmpLeft;
         }
         public string BuildEnableCardReaderF(string TT, string Amt, String prompt, string readers) // For fallback
         {
-            string customInfo = "{\"line1\":\"\",\"line2\":\"\",\"line3\":\"\",\"line4\":\"\",\"line5\":\"\"}";
-            string tmpLeft = "";
             // The fallback flag is sent as the string "1", not as a number or boolean. It is the
             // only field that sets this request apart from BuildEnableCardReader.
-            tmpLeft = "{\"Request\":\"EnableCardReaders\",\"RequestType\":\"MSR\","
+            return "{\"Request\":\"EnableCardReaders\",\"RequestType\":\"MSR\","
                 + "\"Readers\":" + JsonString(readers) + ",\"Prompt\":" + JsonString(prompt) + ",\"transactionType\":" + JsonString(TT) + ",\"fallback\":\"1\",\"amount\":" + JsonString(Amt) + "}";
-
-            return tmpLeft;
         }
 
         public string BuildGetStatus()
         {
-            string tmpLeft = "";
-            tmpLeft = "{\"Request\":\"TerminalStatus\",\"RequestType\":\"System\"}";
-
-            return tmpLeft;
+            return "{\"Request\":\"TerminalStatus\",\"RequestType\":\"System\"}";
         }
 
         public string BuildEnableCardReaderMSD(string TT, string Amt)
         {
-            string tmpLeft = "";
-            tmpLeft = "{\"Request\":\"EnableCardReaders\",\"RequestType\":\"MSR\",\"Readers\":\"MS\",\"Prompt\":\"Chip Card - Please Insert\",\"transactionType\":" + JsonString(TT) + ",\"amount\":" + JsonString(Amt) + "}";
-
-            return tmpLeft;
+            return "{\"Request\":\"EnableCardReaders\",\"RequestType\":\"MSR\",\"Readers\":\"MS\",\"Prompt\":\"Chip Card - Please Insert\",\"transactionType\":" + JsonString(TT) + ",\"amount\":" + JsonString(Amt) + "}";
 
         }
 
         public string BuildEnableCardReaderMSF(string TT, string Amt)
         {
-            string tmpLeft = "";
-            tmpLeft = "{\"Request\":\"EnableCardReaders\",\"RequestType\":\"MSR\",\"Readers\":\"M\",\"Prompt\":\"Please Swipe Card\",\"transactionType\":" + JsonString(TT) + ",\"fallback\":\"1\",\"amount\":" + JsonString(Amt) + "}";
-
-            return tmpLeft;
+            return "{\"Request\":\"EnableCardReaders\",\"RequestType\":\"MSR\",\"Readers\":\"M\",\"Prompt\":\"Please Swipe Card\",\"transactionType\":" + JsonString(TT) + ",\"fallback\":\"1\",\"amount\":" + JsonString(Amt) + "}";
         }
 
         public string BuildEnableCardReaderSwipe(string TT, string Amt)
         {
             // The readers and prompt values come from posData and go through the same escaping. A
             // null entry is sent as "".
-            string tmpLeft = "{\"Request\":\"EnableCardReaders\",\"RequestType\":\"MSR\",\"Readers\":" + JsonString(posData["readers"]) + ",\"Prompt\":" + JsonString(posData["prompt"]) + ",\"transactionType\":" + JsonString(TT) + ",\"fallback\":\"1\",\"amount\":" + JsonString(Amt) + "}";
-
-            return tmpLeft;
+            return "{\"Request\":\"EnableCardReaders\",\"RequestType\":\"MSR\",\"Readers\":" + JsonString(posData["readers"]) + ",\"Prompt\":" + JsonString(posData["prompt"]) + ",\"transactionType\":" + JsonString(TT) + ",\"fallback\":\"1\",\"amount\":" + JsonString(Amt) + "}";
         }
 
         public string BuildEnableCardReaderMS(string TT, string Amt)
         {
-            string tmpLeft = "";
-            tmpLeft = "{\"Request\":\"EnableCardReaders\",\"RequestType\":\"MSR\",\"Readers\":\"MS\",\"Prompt\":\"Please Swipe Card\",\"transactionType\":" + JsonString(TT) + ",\"amount\":" + JsonString(Amt) + "}";
-
-            return tmpLeft;
+            return "{\"Request\":\"EnableCardReaders\",\"RequestType\":\"MSR\",\"Readers\":\"MS\",\"Prompt\":\"Please Swipe Card\",\"transactionType\":" + JsonString(TT) + ",\"amount\":" + JsonString(Amt) + "}";
         }
 
 
@@ -125,20 +104,15 @@ namespace SdkWsWrapper.pos.ws
 
         public string BuildPosSigRequest()
         {
-            string customInfo = "customJson";
-            string tmpLeft = "";
             // All values are fixed literals with no characters that need escaping, so no
             // JsonString call is needed.
-            tmpLeft = "{\"Request\":\"" + "EnableSignatureCapture" + "\",\"RequestType\":\"" + "SignatureCapture"
+            return "{\"Request\":\"" + "EnableSignatureCapture" + "\",\"RequestType\":\"" + "SignatureCapture"
                     + "\",\"File\":\"" + "SIGN.K3Z" + "\",\"ElementType\":\"" + "T" + "\",\"TextElementId\":\"" + "PROMPTLINE1" + "\",\"Prompt\":\"" + "Sign and press OK" + "\"}";
-            return tmpLeft;
         }
 
         public string BuildCardDisplay704(String TT, String Amt)
         {
-            string tmpLeft = "";
-            tmpLeft = "{\"Request\":\"EnableCardReaders\",\"RequestType\":\"MSR\",\"Readers\":\"MS\",\"Prompt\":\"Call Issuer\",\"transactionType\":" + JsonString(TT) + ",\"amount\":" + JsonString(Amt) + "}";
-            return tmpLeft;
+            return "{\"Request\":\"EnableCardReaders\",\"RequestType\":\"MSR\",\"Readers\":\"MS\",\"Prompt\":\"Call Issuer\",\"transactionType\":" + JsonString(TT) + ",\"amount\":" + JsonString(Amt) + "}";
         }
 
 
