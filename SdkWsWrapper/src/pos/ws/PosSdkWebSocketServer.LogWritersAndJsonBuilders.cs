@@ -198,13 +198,13 @@ namespace SdkWsWrapper.pos.ws
 
         /// <summary>
         /// Builds the chip request from posData and posAdditionalData. The cashBack value is sent
-        /// twice, as both cashBack and otherAmount. s1 is passed through as the fallback flag.
+        /// twice, as both cashBack and otherAmount. fallback is sent as the fallback flag.
         /// </summary>
-        public string BuildEMVTransactionJson(string s1)
+        public string BuildEMVTransactionJson(string fallback)
         {
             return "{\"Request\":\"RequestEMV\",\"RequestType\":\"EMV\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(posData["transactionType"]) + "\",\"transactionSuperType\":\"" + ToJsonText(posData["transactionSuperType"]) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"accountId\":\"" + ToJsonText(posData["accountId"]) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
                 "\",\"purchaseId\":\"0\",\"authCode\":\"" + "\",\"partialApproval\":\"" + ToJsonText(posAdditionalData["partialApproval"]) + "\",\"nmiCode\":\"0\",\"stin\":\"" + "\",\"amount\":\"" + ToJsonText(posData["amount"]) + "\",\"adjustedAmount\":\"" + "\",\"tax\":\"" + "\",\"tip\":\"" + "\",\"convenienceFee\":\"" +
-                "\",\"serviceCharge\":\"" + "\",\"cat_indicator\":\"0\",\"saf_indicator\":\"0\",\"cashBack\":\"" + ToJsonText(posAdditionalData["cashBack"]) + "\",\"otherAmount\":\"" + ToJsonText(posAdditionalData["cashBack"]) + "\",\"taxFlag\":\"0\",\"fallback\":\"" + ToJsonText(s1) + "\",\"purchaseCard\":\"0\",\"zipCode\":\"" +
+                "\",\"serviceCharge\":\"" + "\",\"cat_indicator\":\"0\",\"saf_indicator\":\"0\",\"cashBack\":\"" + ToJsonText(posAdditionalData["cashBack"]) + "\",\"otherAmount\":\"" + ToJsonText(posAdditionalData["cashBack"]) + "\",\"taxFlag\":\"0\",\"fallback\":\"" + ToJsonText(fallback) + "\",\"purchaseCard\":\"0\",\"zipCode\":\"" +
                 "\",\"street\":\"" + "\",\"additionalData\":\"" + "\",\"keySlot\":\"" + ToJsonText(strKeySlot) + "\"}";
         }
 
@@ -213,13 +213,13 @@ namespace SdkWsWrapper.pos.ws
         /// TotalAmount as the amount, ServiceFee as serviceCharge, and an empty cashBack with no
         /// otherAmount field. posData therefore needs TotalAmount and ServiceFee as well as amount.
         /// </summary>
-        public string BuildManualEMVTransactionJson(string s1)
+        public string BuildManualEMVTransactionJson(string fallback)
         {
             string disp = BuildDisplayTextJson();
             return "{\"Request\":\"RequestEMV\",\"RequestType\":\"EMV\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(posData["transactionType"]) + "\",\"transactionSuperType\":\"" + ToJsonText(posData["transactionSuperType"]) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"accountId\":\"" + ToJsonText(posData["accountId"]) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
                 "\",\"purchaseId\":\"0\",\"authCode\":\"" + "\",\"partialApproval\":\"" + ToJsonText(posAdditionalData["partialApproval"]) + "\",\"nmiCode\":\"0\",\"stin\":\"" + "\",\"amount\":\"" + ToJsonText(posData["TotalAmount"]) + "\",\"adjustedAmount\":\"" + "\",\"tax\":\"" + "\",\"tip\":\"" + "\",\"convenienceFee\":\"" +
                 "\",\"serviceCharge\":\"" + ToJsonText(posData["ServiceFee"]) + "\",\"cat_indicator\":\"0\",\"saf_indicator\":\"0\",\"cashBack\":\"" +
-                "\",\"taxFlag\":\"0\",\"fallback\":\"" + ToJsonText(s1) + "\",\"purchaseCard\":\"0\",\"zipCode\":\"" +
+                "\",\"taxFlag\":\"0\",\"fallback\":\"" + ToJsonText(fallback) + "\",\"purchaseCard\":\"0\",\"zipCode\":\"" +
                 "\",\"street\":\"" + "\",\"additionalData\":\"" + "\",\"keySlot\":\"" + ToJsonText(strKeySlot) + "\"}";
         }
 
@@ -256,9 +256,9 @@ namespace SdkWsWrapper.pos.ws
         /// Only the first two lines are filled in. Lines three to five are sent empty so that the
         /// object has the same five keys as BuildDisplayTextJson.
         /// </summary>
-        public string BuildDisplay2LineJson(string s1, string s2)
+        public string BuildDisplay2LineJson(string line1, string line2)
         {
-            return "{\"line1\":\"" + ToJsonText(s1) + "\",\"line2\":\"" + ToJsonText(s2) + "\",\"line3\":\"" + "\",\"line4\":\"" + "\",\"line 5\":\"" + "\"}";
+            return "{\"line1\":\"" + ToJsonText(line1) + "\",\"line2\":\"" + ToJsonText(line2) + "\",\"line3\":\"" + "\",\"line4\":\"" + "\",\"line 5\":\"" + "\"}";
 
         }
 
@@ -271,9 +271,9 @@ namespace SdkWsWrapper.pos.ws
 
         }
 
-        public string BuildDisplayMessageJson(string s1)
+        public string BuildDisplayMessageJson(string message)
         {
-            return "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"MSG.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"PROMPTLINE1\",\"Prompt\":\"" + ToJsonText(s1) + "\"}";
+            return "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"MSG.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"PROMPTLINE1\",\"Prompt\":\"" + ToJsonText(message) + "\"}";
 
         }
         /// <summary>
@@ -309,11 +309,11 @@ namespace SdkWsWrapper.pos.ws
         /// In this ResetEMV request, cashBack and otheramount are fixed values and do not come from
         /// posAdditionalData. The key is spelled otheramount, all in lower case.
         /// </summary>
-        public string BuildEMVCashbackJson(string s1)
+        public string BuildEMVCashbackJson(string fallback)
         {
             return "{\"Request\":\"ResetEMV\",\"RequestType\":\"EMV\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(posData["transactionType"]) + "\",\"transactionSuperType\":\"" + ToJsonText(posData["transactionSuperType"]) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"accountId\":\"" + ToJsonText(posData["accountId"]) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
                 "\",\"purchaseId\":\"0\",\"authCode\":\"" + "\",\"partialApproval\":\"0\",\"nmiCode\":\"0\",\"stin\":\"" + "\",\"amount\":\"" + ToJsonText(posData["amount"]) + "\",\"otheramount\":\"10.00\",\"adjustedAmount\":\"" + "\",\"tax\":\"" + "\",\"tip\":\"" + "\",\"convenienceFee\":\"" +
-                "\",\"serviceCharge\":\"" + "\",\"cat_indicator\":\"0\",\"saf_indicator\":\"0\",\"cashBack\":\"10.00\",\"taxFlag\":\"0\",\"fallback\":\"" + ToJsonText(s1) + "\",\"purchaseCard\":\"0\",\"zipCode\":\"" +
+                "\",\"serviceCharge\":\"" + "\",\"cat_indicator\":\"0\",\"saf_indicator\":\"0\",\"cashBack\":\"10.00\",\"taxFlag\":\"0\",\"fallback\":\"" + ToJsonText(fallback) + "\",\"purchaseCard\":\"0\",\"zipCode\":\"" +
                 "\",\"street\":\"" + "\",\"additionalData\":\"" + "\",\"keySlot\":\"" + ToJsonText(strKeySlot) + "\"}";
         }
 
@@ -330,13 +330,13 @@ namespace SdkWsWrapper.pos.ws
                 // If parsing fails or a required key is missing, the exception is logged and an
                 // empty string is returned instead of a request. Callers have to check for that
                 // empty result.
-                JObject jDeviceInfo = JObject.Parse(strmsd);                
-                JObject jres = JObject.Parse(strDeviceInfo);
+                JObject jCardData = JObject.Parse(strmsd);                
+                JObject jDeviceInfo = JObject.Parse(strDeviceInfo);
                 ss = "{\"Request\":\"Host\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(posData["transactionType"]) + "\",\"transactionSuperType\":\"" + ToJsonText(posData["transactionSuperType"]) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"accountId\":\"" + ToJsonText(posData["accountId"]) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
                 "\",\"purchaseId\":\"0\",\"authCode\":\"" + "\",\"partialApproval\":\"" + ToJsonText(posAdditionalData["partialApproval"]) + "\",\"nmiCode\":\"0\",\"stin\":\"" + ToJsonText(strStin) + "\",\"amount\":\"" + ToJsonText(posData["amount"]) + "\",\"adjustedAmount\":\"" + "\",\"tax\":\"" + "\",\"tip\":\"" + "\",\"convenienceFee\":\"" +
                 "\",\"serviceCharge\":\"" + "\",\"cashBack\":\"0" + "\",\"cat_indicator\":\"0\",\"saf_indicator\":\"0\",\"taxFlag\":\"0\",\"fallback\":\"" + ToJsonText(strFBflag) + "\",\"purchaseCard\":\"0\",\"zipCode\":\"" +
-                "\",\"street\":\"" + "\",\"additionalData\":\"" + "\",\"keySlot\":\"" + ToJsonText(strKeySlot) + "\",\"KSN\":\"" + ToJsonText(jDeviceInfo["KSN"].ToString()) + "\",\"pin\":\"" + ToJsonText(jDeviceInfo["pin"].ToString()) + "\",\"pinKSN\":\"" + ToJsonText(jDeviceInfo["pinKSN"].ToString()) + "\",\"trackData\":\"" + ToJsonText(jDeviceInfo["trackData"].ToString()) + "\",\"cardVerification\":\"" + ToJsonText(jDeviceInfo["cardVerification"].ToString()) + "\",\"terminalType\":\"" + ToJsonText(jDeviceInfo["terminalType"].ToString()) 
-                     + "\",\"expDate\":\"" + ToJsonText(jDeviceInfo["expDate"].ToString()) + "\",\"emvReader\":\"" + ToJsonText(jres["TERM"].ToString()) + "\",\"serialNumber\":\"" + ToJsonText(jres["SN"].ToString()) + "\",\"posEntryCode\":\"" + ToJsonText(strPosEntryCode) + "\",\"posAppName\":\"" + ToJsonText(jDeviceInfo["posAppName"].ToString()) + "\",\"posAppVersion\":\"" + ToJsonText(jDeviceInfo["posAppVersion"].ToString()) + "\",\"terminalAppName\":\"" + ToJsonText(jDeviceInfo["terminalAppName"].ToString()) + "\",\"terminalAppVersion\":\"" + ToJsonText(jres["APP_VER"].ToString()) + "\"}";
+                "\",\"street\":\"" + "\",\"additionalData\":\"" + "\",\"keySlot\":\"" + ToJsonText(strKeySlot) + "\",\"KSN\":\"" + ToJsonText(jCardData["KSN"].ToString()) + "\",\"pin\":\"" + ToJsonText(jCardData["pin"].ToString()) + "\",\"pinKSN\":\"" + ToJsonText(jCardData["pinKSN"].ToString()) + "\",\"trackData\":\"" + ToJsonText(jCardData["trackData"].ToString()) + "\",\"cardVerification\":\"" + ToJsonText(jCardData["cardVerification"].ToString()) + "\",\"terminalType\":\"" + ToJsonText(jCardData["terminalType"].ToString()) 
+                     + "\",\"expDate\":\"" + ToJsonText(jCardData["expDate"].ToString()) + "\",\"emvReader\":\"" + ToJsonText(jDeviceInfo["TERM"].ToString()) + "\",\"serialNumber\":\"" + ToJsonText(jDeviceInfo["SN"].ToString()) + "\",\"posEntryCode\":\"" + ToJsonText(strPosEntryCode) + "\",\"posAppName\":\"" + ToJsonText(jCardData["posAppName"].ToString()) + "\",\"posAppVersion\":\"" + ToJsonText(jCardData["posAppVersion"].ToString()) + "\",\"terminalAppName\":\"" + ToJsonText(jCardData["terminalAppName"].ToString()) + "\",\"terminalAppVersion\":\"" + ToJsonText(jDeviceInfo["APP_VER"].ToString()) + "\"}";
             }
             catch (Exception ex)
             {
@@ -349,17 +349,17 @@ namespace SdkWsWrapper.pos.ws
         /// transaction types passed in. It sends no accountId and leaves nmiCode empty. If
         /// strDeviceInfo has no TERM, SN or APP_VER, it returns an empty string.
         /// </summary>
-        public string BuildVoidTransactionJson(string strAmt,string strtt, string strtst)
+        public string BuildVoidTransactionJson(string strAmt, string strTransactionType, string strTransactionSuperType)
         {
             string ss = "";
             try
             {
-                JObject jres = JObject.Parse(strDeviceInfo);
+                JObject jDeviceInfo = JObject.Parse(strDeviceInfo);
 
-                ss = "{\"Request\":\"Host\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(strtt) + "\",\"transactionSuperType\":\"" + ToJsonText(strtst) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
+                ss = "{\"Request\":\"Host\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(strTransactionType) + "\",\"transactionSuperType\":\"" + ToJsonText(strTransactionSuperType) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
                 "1\",\"purchaseId\":\"0\",\"authCode\":\"" + ToJsonText(strAuthCode) + "\",\"partialApproval\":\"" + ToJsonText(posAdditionalData["partialApproval"]) + "\",\"nmiCode\":\"" + "\",\"stin\":\"" + ToJsonText(strStin) + "\",\"amount\":\"" + ToJsonText(strAmt) + "\",\"adjustedAmount\":\"" + "\",\"tax\":\"" + "\",\"tip\":\"" + "\",\"convenienceFee\":\"" +
                 "\",\"serviceCharge\":\"" + "\",\"cashBack\":\"" + "\",\"taxFlag\":\"0\",\"fallback\":\"0\",\"purchaseCard\":\"0\",\"zipCode\":\"" +
-                "\",\"street\":\"" + "\",\"additionalData\":\"" + "\",\"keySlot\":\"" + ToJsonText(strKeySlot) + "\",\"emvReader\":\"" + ToJsonText(jres["TERM"].ToString()) + "\",\"serialNumber\":\"" + ToJsonText(jres["SN"].ToString()) + "\",\"terminalAppVersion\":\"" + ToJsonText(jres["APP_VER"].ToString()) + "\"}";
+                "\",\"street\":\"" + "\",\"additionalData\":\"" + "\",\"keySlot\":\"" + ToJsonText(strKeySlot) + "\",\"emvReader\":\"" + ToJsonText(jDeviceInfo["TERM"].ToString()) + "\",\"serialNumber\":\"" + ToJsonText(jDeviceInfo["SN"].ToString()) + "\",\"terminalAppVersion\":\"" + ToJsonText(jDeviceInfo["APP_VER"].ToString()) + "\"}";
             }
             catch (Exception ex)
             {
@@ -377,12 +377,12 @@ namespace SdkWsWrapper.pos.ws
             string ss = "";
             try
             {
-                JObject jres = JObject.Parse(strDeviceInfo);
+                JObject jDeviceInfo = JObject.Parse(strDeviceInfo);
 
                 ss = "{\"Request\":\"Host\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(posData["transactionType"]) + "\",\"transactionSuperType\":\"" + ToJsonText(posData["transactionSuperType"]) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"accountId\":\"" + ToJsonText(strAccountId) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
                 "\",\"purchaseId\":\"0\",\"authCode\":\"" + "\",\"partialApproval\":\"" + ToJsonText(posAdditionalData["partialApproval"]) + "\",\"nmiCode\":\"0\",\"stin\":\"" + ToJsonText(strStin) + "\",\"amount\":\"" + ToJsonText(posData["amount"]) + "\",\"adjustedAmount\":\"" + "\",\"tax\":\"" + "\",\"tip\":\"" + "\",\"convenienceFee\":\"" +
                 "\",\"serviceCharge\":\"" + "\",\"cashBack\":\"" + "\",\"taxFlag\":\"0\",\"fallback\":\"0\",\"purchaseCard\":\"0\",\"zipCode\":\"" +
-                "\",\"street\":\"" + "\",\"additionalData\":\"" + "\",\"emvReader\":\"" + ToJsonText(jres["TERM"].ToString()) + "\",\"serialNumber\":\"" + ToJsonText(jres["SN"].ToString()) + "\",\"terminalAppVersion\":\"" + ToJsonText(jres["APP_VER"].ToString()) + "\",\"posAppName\":\"EMV_SDK\",\"posAppVersion\":\"101010\",\"terminalAppName\":\"INGNAR_RBA\",\"terminalType\":\"" + ToJsonText(jres["TERM"].ToString()) + "\",\"keySlot\":\"" + ToJsonText(strKeySlot) + "\"}";
+                "\",\"street\":\"" + "\",\"additionalData\":\"" + "\",\"emvReader\":\"" + ToJsonText(jDeviceInfo["TERM"].ToString()) + "\",\"serialNumber\":\"" + ToJsonText(jDeviceInfo["SN"].ToString()) + "\",\"terminalAppVersion\":\"" + ToJsonText(jDeviceInfo["APP_VER"].ToString()) + "\",\"posAppName\":\"EMV_SDK\",\"posAppVersion\":\"101010\",\"terminalAppName\":\"INGNAR_RBA\",\"terminalType\":\"" + ToJsonText(jDeviceInfo["TERM"].ToString()) + "\",\"keySlot\":\"" + ToJsonText(strKeySlot) + "\"}";
             }
             catch (Exception ex)
             {
