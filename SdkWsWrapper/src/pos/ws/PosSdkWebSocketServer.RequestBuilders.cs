@@ -146,8 +146,8 @@ namespace SdkWsWrapper.pos.ws
             Log.Info("Enter");
 
             // The decoded text is used only for logging. The raw bytes are what get written.
-            string rtnVal = Encoding.UTF8.GetString(data);
-            Log.Info(String.Format("Sending message to web socket client: {0}", rtnVal));
+            string text = Encoding.UTF8.GetString(data);
+            Log.Info(String.Format("Sending message to web socket client: {0}", text));
             try
             {
                 // A failed write is logged and swallowed, so the caller cannot tell the message
