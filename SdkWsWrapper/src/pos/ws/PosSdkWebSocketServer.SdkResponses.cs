@@ -1352,10 +1352,8 @@ namespace SdkWsWrapper.pos.ws
                         {
                             Log.Info("AuthResponse>>> Not a valid Json>> ");
                             Log.Debug("AuthResponse>>> Not a valid Json>> " + strData);
-                            String strCleand = strData;
-                            strCleand = strCleand.Replace("\"[", "[");
-                            strCleand = strCleand.Replace("]\"", "]");
-                            strData = strCleand;
+                            strData = strData.Replace("\"[", "[");
+                            strData = strData.Replace("]\"", "]");
 
                             Log.Info("AuthResponse>>> Json Fixed>> ");
                             Log.Debug("AuthResponse>>> Json Fixed>> " + strData);
@@ -1868,10 +1866,8 @@ namespace SdkWsWrapper.pos.ws
                         {
                             Log.Info("AuthResponse>>> Not a valid Json>> ");
                             Log.Debug("AuthResponse>>> Not a valid Json>> " + strData);
-                            String strCleand = strData;
-                            strCleand = strCleand.Replace("\"[", "[");
-                            strCleand = strCleand.Replace("]\"", "]");
-                            strData = strCleand;
+                            strData = strData.Replace("\"[", "[");
+                            strData = strData.Replace("]\"", "]");
 
                             Log.Info("AuthResponse>>> Json Fixed>> ");
                             Log.Debug("AuthResponse>>> Json Fixed>> " + strData);
@@ -2456,10 +2452,8 @@ namespace SdkWsWrapper.pos.ws
                         {
                             Log.Info("SettleResponse>>> Not a valid Json>> ");
                             Log.Debug("SettleResponse>>> Not a valid Json>> " + strData);
-                            String strCleand = strData;
-                            strCleand = strCleand.Replace("\"[", "[");
-                            strCleand = strCleand.Replace("]\"", "]");
-                            strData = strCleand;
+                            strData = strData.Replace("\"[", "[");
+                            strData = strData.Replace("]\"", "]");
 
                             
                         }
@@ -3620,10 +3614,8 @@ namespace SdkWsWrapper.pos.ws
                         {
                             Log.Info("ReversalResponse>>> Not a valid Json>> ");
                             Log.Debug("ReversalResponse>>> Not a valid Json>> " + strData);
-                            String strCleand = strData;
-                            strCleand = strCleand.Replace("\"[", "[");
-                            strCleand = strCleand.Replace("]\"", "]");
-                            strData = strCleand;
+                            strData = strData.Replace("\"[", "[");
+                            strData = strData.Replace("]\"", "]");
                             
                         }
                         else
