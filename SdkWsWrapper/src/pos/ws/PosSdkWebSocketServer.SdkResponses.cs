@@ -162,13 +162,13 @@ namespace SdkWsWrapper.pos.ws
 
                     //Process Masked Pan
                     int stars = pan.Length - 10;
-                    string stmp1 = "";
+                    string mask = "";
                     for (int i = 0; i < stars; i++)
                     {
-                        stmp1 += "*";
+                        mask += "*";
                     }
 
-                    string MaskedPan = pan.Substring(0, 6) + stmp1 + pan.Substring(pan.Length - 4);
+                    string MaskedPan = pan.Substring(0, 6) + mask + pan.Substring(pan.Length - 4);
 
                     CardData.Append("\"MaskedPan\":\"").Append(MaskedPan).Append('"').Append(',');
 
@@ -371,13 +371,13 @@ namespace SdkWsWrapper.pos.ws
 
                                 //Process Masked Pan
                                 int stars = pan.Length - 10;
-                                string stmp1 = "";
+                                string mask = "";
                                 for (int i = 0; i < stars; i++)
                                 {
-                                    stmp1 += "*";
+                                    mask += "*";
                                 }
 
-                                string MaskedPan = pan.Substring(0, 6) + stmp1 + pan.Substring(pan.Length - 4);
+                                string MaskedPan = pan.Substring(0, 6) + mask + pan.Substring(pan.Length - 4);
 
                                 fallbackAuth.Append("\"MaskedPan\":\"").Append(MaskedPan).Append('"').Append(',');
                                 fallbackAuth.Append("\"CardType\":\"").Append(cardType).Append('"').Append(',');
@@ -2757,13 +2757,13 @@ namespace SdkWsWrapper.pos.ws
 
                         //Process Masked Pan
                         int stars = pan.Length - 10;
-                        string stmp1 = "";
+                        string mask = "";
                         for (int i = 0; i < stars; i++)
                         {
-                            stmp1 += "*";
+                            mask += "*";
                         }
 
-                        string MaskedPan = pan.Substring(0, 6) + stmp1 + pan.Substring(pan.Length - 4);
+                        string MaskedPan = pan.Substring(0, 6) + mask + pan.Substring(pan.Length - 4);
 
                         sb.Append("\"MaskedPan\":\"").Append(MaskedPan).Append('"').Append(',');
                         sb.Append("\"CardType\":\"").Append(cardType).Append('"').Append(',');
@@ -2863,13 +2863,13 @@ namespace SdkWsWrapper.pos.ws
 
                         //Process Masked Pan
                         int stars = pan.Length - 10;
-                        string stmp1 = "";
+                        string mask = "";
                         for (int i = 0; i < stars; i++)
                         {
-                            stmp1 += "*";
+                            mask += "*";
                         }
 
-                        string MaskedPan = pan.Substring(0, 6) + stmp1 + pan.Substring(pan.Length - 4);
+                        string MaskedPan = pan.Substring(0, 6) + mask + pan.Substring(pan.Length - 4);
 
                         sb.Append("\"MaskedPan\":\"").Append(MaskedPan).Append('"').Append(',');
                         sb.Append("\"CardType\":\"").Append(cardType).Append('"').Append(',');
@@ -2963,13 +2963,13 @@ namespace SdkWsWrapper.pos.ws
 
                         //Process Masked Pan
                         int stars = pan.Length - 10;
-                        string stmp1 = "";
+                        string mask = "";
                         for (int i = 0; i < stars; i++)
                         {
-                            stmp1 += "*";
+                            mask += "*";
                         }
 
-                        string MaskedPan = pan.Substring(0, 6) + stmp1 + pan.Substring(pan.Length - 4);
+                        string MaskedPan = pan.Substring(0, 6) + mask + pan.Substring(pan.Length - 4);
 
                         sb.Append("\"MaskedPan\":\"").Append(MaskedPan).Append('"').Append(',');
                         sb.Append("\"CardType\":\"").Append(cardType).Append('"').Append(',');
@@ -3056,13 +3056,13 @@ namespace SdkWsWrapper.pos.ws
 
                         //Process Masked Pan
                         int stars = pan.Length - 10;
-                        string stmp1 = "";
+                        string mask = "";
                         for (int i = 0; i < stars; i++)
                         {
-                            stmp1 += "*";
+                            mask += "*";
                         }
 
-                        string MaskedPan = pan.Substring(0, 6) + stmp1 + pan.Substring(pan.Length - 4);
+                        string MaskedPan = pan.Substring(0, 6) + mask + pan.Substring(pan.Length - 4);
 
                         sb.Append("\"MaskedPan\":\"").Append(MaskedPan).Append('"').Append(',');
                         sb.Append("\"CardType\":\"").Append(cardType).Append('"').Append(',');
@@ -3278,13 +3278,13 @@ namespace SdkWsWrapper.pos.ws
 
                         //Process Masked Pan
                         int stars = pan.Length - 10;
-                        string stmp1 = "";
+                        string mask = "";
                         for (int i = 0; i < stars; i++)
                         {
-                            stmp1 += "*";
+                            mask += "*";
                         }
 
-                        string MaskedPan = pan.Substring(0, 6) + stmp1 + pan.Substring(pan.Length - 4);
+                        string MaskedPan = pan.Substring(0, 6) + mask + pan.Substring(pan.Length - 4);
 
                         sb.Append("\"MaskedPan\":\"").Append(MaskedPan).Append('"').Append(',');
                         sb.Append("\"CardType\":\"").Append(cardType).Append('"').Append(',');
@@ -3370,13 +3370,13 @@ namespace SdkWsWrapper.pos.ws
 
                         //Process Masked Pan
                         int stars = pan.Length - 10;
-                        string stmp1 = "";
+                        string mask = "";
                         for (int i = 0; i < stars; i++)
                         {
-                            stmp1 += "*";
+                            mask += "*";
                         }
 
-                        string MaskedPan = pan.Substring(0, 6) + stmp1 + pan.Substring(pan.Length - 4);
+                        string MaskedPan = pan.Substring(0, 6) + mask + pan.Substring(pan.Length - 4);
 
                         sb.Append("\"MaskedPan\":\"").Append(MaskedPan).Append('"').Append(',');
                         sb.Append("\"CardType\":\"").Append(cardType).Append('"').Append(',');
