@@ -173,8 +173,7 @@ namespace SdkWsWrapper.pos.ws
                     CardData.Append("\"MaskedPan\":\"").Append(MaskedPan).Append('"').Append(',');
 
                     //Process the ServiceCode
-                    string tagsList;
-                    tagsList = "";
+                    string track2 = "";
 
                     // Tag 57 (track 2 equivalent data) gives the service code, and tag 50
                     // (application label) replaces the brand name taken from CardType. When a tag
@@ -185,7 +184,7 @@ namespace SdkWsWrapper.pos.ws
                         switch (joCardData["tagsList"][i]["tag"].ToString())
                         {
                             case "57":
-                                tagsList = joCardData["tagsList"][i]["value"].ToString();
+                                track2 = joCardData["tagsList"][i]["value"].ToString();
                                 break;
 
                             case "50":
@@ -199,8 +198,8 @@ namespace SdkWsWrapper.pos.ws
                     // 4-digit YYMM expiry. For "...1111D2512201..." the D is followed by "2512"
                     // and then "201". If there is no tag 57, IndexOf returns -1, the read starts
                     // at index 4 of an empty string, and Substring throws.
-                    int cntr = tagsList.IndexOf("D");
-                    CardData.Append("\"ServiceCode\":\"").Append(tagsList.Substring(cntr + 5, 3));
+                    int separatorIndex = track2.IndexOf("D");
+                    CardData.Append("\"ServiceCode\":\"").Append(track2.Substring(separatorIndex + 5, 3));
                     CardData.Append("\"}");
 
                     //Send the response - inserted card data - to POS
@@ -1402,12 +1401,12 @@ namespace SdkWsWrapper.pos.ws
                             var cardVerification = joRequest["transactionData"]["cardVerification"].ToString();
                             Log.Info("DM RESPONSE>>> CardVerification>> " + cardVerification);
 
-                            string tag57 = "";
+                            string tagName = "";
 
                             for (int i = 0; i < joRequest["emvTags"]["emvtags"].Count(); i++)
                             {
-                                tag57 = joRequest["emvTags"]["emvtags"][i]["tag"].ToString();
-                                if (tag57 == "50")
+                                tagName = joRequest["emvTags"]["emvtags"][i]["tag"].ToString();
+                                if (tagName == "50")
                                 {
                                     strCardBrand = joRequest["emvTags"]["emvtags"][i]["value"].ToString();
                                 }
@@ -1667,33 +1666,33 @@ namespace SdkWsWrapper.pos.ws
                                 // The fifth and sixth hex characters of the TVR (tag 95) are the
                                 // two nibbles of byte 3. For "0000048000" they are "0" and "4". A
                                 // TVR shorter than 6 characters counts as "0" for both.
-                                string SalesChar = tag95.Length > 5 ? tag95.Substring(4, 1) : "0";
+                                string tvrHighNibble = tag95.Length > 5 ? tag95.Substring(4, 1) : "0";
 
-                                string SalesPrompt = tag95.Length > 5 ? tag95.Substring(5, 1) : "0";
+                                string tvrLowNibble = tag95.Length > 5 ? tag95.Substring(5, 1) : "0";
 
-                                int SP = Convert.ToInt32(SalesPrompt, 16);  //since Hex have to convert to int so can compare
-                                int SC = Convert.ToInt32(SalesChar, 16);
+                                int lowNibble = Convert.ToInt32(tvrLowNibble, 16);  //since Hex have to convert to int so can compare
+                                int highNibble = Convert.ToInt32(tvrHighNibble, 16);
 
                                 // Each flag is set only when the nibble equals that one value
                                 // exactly. A nibble with several bits set, such as 6, sets
                                 // nothing.
-                                switch (SP)
+                                switch (lowNibble)
                                 {
                                     case 4:  //Pin Supported but not verified
-                                        if ((SP & 4) == 4) nMOB = 1;
+                                        if ((lowNibble & 4) == 4) nMOB = 1;
                                         break;
                                 }
 
-                                switch (SC)
+                                switch (highNibble)
                                 {
                                     case 2:  //Performed Suspicious List
-                                        if ((SC & 2) == 2) nSIG = 1;
+                                        if ((highNibble & 2) == 2) nSIG = 1;
                                         break;
                                     case 4:  //Forced Online
-                                        if ((SC & 4) == 4) nPIN = 1;
+                                        if ((highNibble & 4) == 4) nPIN = 1;
                                         break;
                                     case 8:  //Manual Key Entry
-                                        if ((SC & 8) == 8) nKPZ = 1;
+                                        if ((highNibble & 8) == 8) nKPZ = 1;
                                         break;
                                 }
 
@@ -1902,12 +1901,12 @@ namespace SdkWsWrapper.pos.ws
                             var cardVerification = joRequest["transactionData"]["cardVerification"].ToString();
                             Log.Info("DM RESPONSE>>> CardVerification>> " + cardVerification);
 
-                            string tag57 = "";
+                            string tagName = "";
 
                             for (int i = 0; i < joRequest["emvTags"]["emvtags"].Count(); i++)
                             {
-                                tag57 = joRequest["emvTags"]["emvtags"][i]["tag"].ToString();
-                                if (tag57 == "50")
+                                tagName = joRequest["emvTags"]["emvtags"][i]["tag"].ToString();
+                                if (tagName == "50")
                                 {
                                     strCardBrand = joRequest["emvTags"]["emvtags"][i]["value"].ToString();
                                 }
@@ -3118,8 +3117,8 @@ namespace SdkWsWrapper.pos.ws
                                     tag57 = jo["tagsList"][i]["value"].ToString();
                                     // The D must be at index 4 or later, or the start index goes
                                     // below zero.
-                                    int cntr = tag57.IndexOf("D");
-                                    tag57 = tag57.Substring(cntr - 4, 4);
+                                    int separatorIndex = tag57.IndexOf("D");
+                                    tag57 = tag57.Substring(separatorIndex - 4, 4);
                                     break;
 
                                 case "50":
@@ -3168,8 +3167,8 @@ namespace SdkWsWrapper.pos.ws
                             {
                                 case "57":
                                     tag57 = jo["tagsList"][i]["value"].ToString();
-                                    int cntr = tag57.IndexOf("D");
-                                    tag57 = tag57.Substring(cntr - 4, 4);
+                                    int separatorIndex = tag57.IndexOf("D");
+                                    tag57 = tag57.Substring(separatorIndex - 4, 4);
                                     break;
 
                                 case "50":
@@ -4245,8 +4244,8 @@ namespace SdkWsWrapper.pos.ws
                                 {
                                     case "57":
                                         tag57 = joRequest["tagsList"][i]["value"].ToString();
-                                        int cntr = tag57.IndexOf("D");
-                                        tag57 = tag57.Substring(cntr - 4, 4);
+                                        int separatorIndex = tag57.IndexOf("D");
+                                        tag57 = tag57.Substring(separatorIndex - 4, 4);
                                         break;
 
                                     case "50":
