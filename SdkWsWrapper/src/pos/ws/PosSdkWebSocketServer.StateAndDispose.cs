@@ -108,7 +108,7 @@ namespace SdkWsWrapper.pos.ws
         /// </summary>
         public string BuildJsonFromAuthRequestTC()
         {
-            string strTrackData = "";
+            string strJson = "";
             if (!string.IsNullOrEmpty(jsonAuthRequest))
             {
                 JObject osPosAuthRequestJson = JObject.Parse(jsonAuthRequest);
@@ -126,40 +126,40 @@ namespace SdkWsWrapper.pos.ws
                     switch (obj.Key)
                     {
                         case "deviceInfo":
-                            strTrackData = obj.Value.ToString();
+                            strJson = obj.Value.ToString();
                             // Remove(0, 1) takes off the leading "{" and the second Remove takes
                             // off the trailing "}". Both assume the value is a JSON object; a
                             // section that is an empty string or a string value would throw or
                             // lose real characters. For example "{\n  \"a\": 1\n}" becomes "\n
                             // \"a\": 1\n".
-                            strTrackData = strTrackData.Remove(0, 1);
-                            strTrackData = strTrackData.Remove(strTrackData.Length - 1);
-                            sbEmvMerchantRequest.Append(strTrackData).Append(',');
+                            strJson = strJson.Remove(0, 1);
+                            strJson = strJson.Remove(strJson.Length - 1);
+                            sbEmvMerchantRequest.Append(strJson).Append(',');
                             break;
                         case "header":
-                            strTrackData = obj.Value.ToString();
-                            strTrackData = strTrackData.Remove(0, 1);
-                            strTrackData = strTrackData.Remove(strTrackData.Length - 1);
-                            sbEmvMerchantRequest.Append(strTrackData).Append(',');
+                            strJson = obj.Value.ToString();
+                            strJson = strJson.Remove(0, 1);
+                            strJson = strJson.Remove(strJson.Length - 1);
+                            sbEmvMerchantRequest.Append(strJson).Append(',');
                             break;
 
                         case "merchantData":
-                            strTrackData = obj.Value.ToString();
-                            strTrackData = strTrackData.Remove(0, 1);
-                            strTrackData = strTrackData.Remove(strTrackData.Length - 1);
-                            sbEmvMerchantRequest.Append(strTrackData).Append(',');
+                            strJson = obj.Value.ToString();
+                            strJson = strJson.Remove(0, 1);
+                            strJson = strJson.Remove(strJson.Length - 1);
+                            sbEmvMerchantRequest.Append(strJson).Append(',');
                             break;
                         case "transactionData":
-                            strTrackData = obj.Value.ToString();
-                            strTrackData = strTrackData.Remove(0, 1);
-                            strTrackData = strTrackData.Remove(strTrackData.Length - 1);
-                            sbEmvMerchantRequest.Append(strTrackData).Append('}');
+                            strJson = obj.Value.ToString();
+                            strJson = strJson.Remove(0, 1);
+                            strJson = strJson.Remove(strJson.Length - 1);
+                            sbEmvMerchantRequest.Append(strJson).Append('}');
                             break;
                     }
                 }
-                strTrackData = sbEmvMerchantRequest.ToString();
+                strJson = sbEmvMerchantRequest.ToString();
             }
-            return strTrackData;
+            return strJson;
         }
 
         /// <summary>
@@ -210,7 +210,7 @@ namespace SdkWsWrapper.pos.ws
                     // strDeviceInfo must be JSON carrying TERM and APP_VER. Any failure here or on
                     // a missing EMV field is logged, and the method then returns an empty string
                     // because the assignment never completes.
-                    JObject osPosAuthRequestJson = JObject.Parse(strDeviceInfo);
+                    JObject osDeviceInfo = JObject.Parse(strDeviceInfo);
                     strEmvMerchantRequest = "{\"Request\":\"Host\"," +
                         "\"companyId\":\"" + strCompanyId + "\"," +
                         "\"transactionType\":\"" + posData["transactionType"] + "\"," +
@@ -253,13 +253,13 @@ namespace SdkWsWrapper.pos.ws
                         "\"trackData\":\"" + osEmvOtherData["trackData"].ToString() + "\"," +
                         "\"terminalType\":\"" + "22" + "\"," +
                         "\"expDate\":\"" + osEmvOtherData["ExpDate"].ToString() + "\"," +
-                        "\"emvReader\":\"" + osPosAuthRequestJson["TERM"].ToString() + "\"," +
+                        "\"emvReader\":\"" + osDeviceInfo["TERM"].ToString() + "\"," +
                         "\"serialNumber\":\"" + osEmvOtherData["serialNumber"].ToString() + "\"," +
                         "\"posEntryCode\":\"3\"," +
                         "\"posAppName\":\"" + osEmvOtherData["posAppName"].ToString() + "\"," +
                         "\"posAppVersion\":\"" + osEmvOtherData["posAppVersion"].ToString() + "\"," +
                         "\"terminalAppName\":\"" + osEmvOtherData["terminalAppName"].ToString() + "\"," +
-                        "\"terminalAppVersion\":\"" + osPosAuthRequestJson["APP_VER"].ToString() + "\"}";
+                        "\"terminalAppVersion\":\"" + osDeviceInfo["APP_VER"].ToString() + "\"}";
                 }
                 catch (Exception e)
                 {
