@@ -558,91 +558,91 @@
                                             posAdditionalData.Add("partialApproval", "0");
                                             for (int index = 0; index < arrayObject.Count(); index++)
                                             {
-                                                String posDataCardEntryCodes = arrayObject[index].ToString();
-                                                var objJsonCardEntryCodes = JObject.Parse(posDataCardEntryCodes);
-                                                if (objJsonCardEntryCodes.Property("mid") != null)
+                                                String itemText = arrayObject[index].ToString();
+                                                var item = JObject.Parse(itemText);
+                                                if (item.Property("mid") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("mid"))
                                                     {
                                                         posAdditionalData.Remove("mid");
                                                     }
-                                                    posAdditionalData.Add("mid", objJsonCardEntryCodes["mid"].ToString());
+                                                    posAdditionalData.Add("mid", item["mid"].ToString());
                                                 }
-                                                if (objJsonCardEntryCodes.Property("tid") != null)
+                                                if (item.Property("tid") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("tid"))
                                                     {
                                                         posAdditionalData.Remove("tid");
                                                     }
-                                                    posAdditionalData.Add("tid", objJsonCardEntryCodes["tid"].ToString());
+                                                    posAdditionalData.Add("tid", item["tid"].ToString());
                                                 }
-                                                if (objJsonCardEntryCodes.Property("bankId") != null)
+                                                if (item.Property("bankId") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("bankId"))
                                                     {
                                                         posAdditionalData.Remove("bankId");
                                                     }
-                                                    posAdditionalData.Add("bankId", objJsonCardEntryCodes["bankId"].ToString());
+                                                    posAdditionalData.Add("bankId", item["bankId"].ToString());
                                                 }
-                                                if (objJsonCardEntryCodes.Property("stin") != null)
+                                                if (item.Property("stin") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("stin"))
                                                     {
                                                         posAdditionalData.Remove("stin");
                                                     }
-                                                    posAdditionalData.Add("stin", objJsonCardEntryCodes["stin"].ToString());
+                                                    posAdditionalData.Add("stin", item["stin"].ToString());
                                                 }
-                                                if (objJsonCardEntryCodes.Property("cashBack") != null)
+                                                if (item.Property("cashBack") != null)
                                                 {
-                                                    objJsonCardEntryCodes["cashBack"] = AmountHelpers.FixAmount(objJsonCardEntryCodes["cashBack"].ToString());
+                                                    item["cashBack"] = AmountHelpers.FixAmount(item["cashBack"].ToString());
                                                     if (posAdditionalData.ContainsKey("cashBack"))
                                                         posAdditionalData.Remove("cashBack");
-                                                    posAdditionalData.Add("cashBack", objJsonCardEntryCodes["cashBack"].ToString());
+                                                    posAdditionalData.Add("cashBack", item["cashBack"].ToString());
                                                 }
-                                                if (objJsonCardEntryCodes.Property("merchantDba") != null)
+                                                if (item.Property("merchantDba") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("merchantDba"))
                                                     {
                                                         posAdditionalData.Remove("merchantDba");
                                                     }
-                                                    posAdditionalData.Add("merchantDba", objJsonCardEntryCodes["merchantDba"].ToString());
-                                                    strMerchantDba = objJsonCardEntryCodes["merchantDba"].ToString();
+                                                    posAdditionalData.Add("merchantDba", item["merchantDba"].ToString());
+                                                    strMerchantDba = item["merchantDba"].ToString();
                                                 }
-                                                if (objJsonCardEntryCodes.Property("transId") != null)
+                                                if (item.Property("transId") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("transId"))
                                                     {
                                                         posAdditionalData.Remove("transId");
                                                     }
-                                                    posAdditionalData.Add("transId", objJsonCardEntryCodes["transId"].ToString());
-                                                    transIdFromAuthResponse = objJsonCardEntryCodes["transId"].ToString();
+                                                    posAdditionalData.Add("transId", item["transId"].ToString());
+                                                    transIdFromAuthResponse = item["transId"].ToString();
                                                 }
-                                                if (objJsonCardEntryCodes.Property("authCode") != null)
+                                                if (item.Property("authCode") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("authCode"))
                                                     {
                                                         posAdditionalData.Remove("authCode");
                                                     }
-                                                    posAdditionalData.Add("authCode", objJsonCardEntryCodes["authCode"].ToString());
-                                                    strAuthCode = objJsonCardEntryCodes["authCode"].ToString();
+                                                    posAdditionalData.Add("authCode", item["authCode"].ToString());
+                                                    strAuthCode = item["authCode"].ToString();
                                                 }
-                                                if (objJsonCardEntryCodes.Property("cardHolderName") != null)
+                                                if (item.Property("cardHolderName") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("cardHolderName"))
                                                     {
                                                         posAdditionalData.Remove("cardHolderName");
                                                     }
-                                                    posAdditionalData.Add("cardHolderName", objJsonCardEntryCodes["cardHolderName"].ToString());
-                                                    cardHolderName = objJsonCardEntryCodes["cardHolderName"].ToString();
+                                                    posAdditionalData.Add("cardHolderName", item["cardHolderName"].ToString());
+                                                    cardHolderName = item["cardHolderName"].ToString();
                                                 }
-                                                if (objJsonCardEntryCodes.Property("partialApproval") != null)
+                                                if (item.Property("partialApproval") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("partialApproval"))
                                                     {
                                                         posAdditionalData.Remove("partialApproval");
                                                     }
-                                                    posAdditionalData.Add("partialApproval", objJsonCardEntryCodes["partialApproval"].ToString());
-                                                    strPartialApproval = objJsonCardEntryCodes["partialApproval"].ToString();
+                                                    posAdditionalData.Add("partialApproval", item["partialApproval"].ToString());
+                                                    strPartialApproval = item["partialApproval"].ToString();
                                                 }
                                             }
 
@@ -825,83 +825,83 @@
                                             posAdditionalData.Add("partialApproval", "0");
                                             for (int index = 0; index < arrayObject.Count(); index++)
                                             {
-                                                String posDataCardEntryCodes = arrayObject[index].ToString();
-                                                var objJsonCardEntryCodes = JObject.Parse(posDataCardEntryCodes);
-                                                if (objJsonCardEntryCodes.Property("mid") != null)
+                                                String itemText = arrayObject[index].ToString();
+                                                var item = JObject.Parse(itemText);
+                                                if (item.Property("mid") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("mid"))
                                                     {
                                                         posAdditionalData.Remove("mid");
                                                     }
-                                                    posAdditionalData.Add("mid", objJsonCardEntryCodes["mid"].ToString());
+                                                    posAdditionalData.Add("mid", item["mid"].ToString());
                                                 }
-                                                if (objJsonCardEntryCodes.Property("tid") != null)
+                                                if (item.Property("tid") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("tid"))
                                                     {
                                                         posAdditionalData.Remove("tid");
                                                     }
-                                                    posAdditionalData.Add("tid", objJsonCardEntryCodes["tid"].ToString());
+                                                    posAdditionalData.Add("tid", item["tid"].ToString());
                                                 }
-                                                if (objJsonCardEntryCodes.Property("bankId") != null)
+                                                if (item.Property("bankId") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("bankId"))
                                                     {
                                                         posAdditionalData.Remove("bankId");
                                                     }
-                                                    posAdditionalData.Add("bankId", objJsonCardEntryCodes["bankId"].ToString());
+                                                    posAdditionalData.Add("bankId", item["bankId"].ToString());
                                                 }
-                                                if (objJsonCardEntryCodes.Property("stin") != null)
+                                                if (item.Property("stin") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("stin"))
                                                     {
                                                         posAdditionalData.Remove("stin");
                                                     }
-                                                    posAdditionalData.Add("stin", objJsonCardEntryCodes["stin"].ToString());
-                                                    strStin = objJsonCardEntryCodes["stin"].ToString();
+                                                    posAdditionalData.Add("stin", item["stin"].ToString());
+                                                    strStin = item["stin"].ToString();
                                                 }
-                                                if (objJsonCardEntryCodes.Property("cashBack") != null)
+                                                if (item.Property("cashBack") != null)
                                                 {
-                                                    objJsonCardEntryCodes["cashBack"] = AmountHelpers.FixAmount(objJsonCardEntryCodes["cashBack"].ToString());
+                                                    item["cashBack"] = AmountHelpers.FixAmount(item["cashBack"].ToString());
                                                     if (posAdditionalData.ContainsKey("cashBack"))
                                                         posAdditionalData.Remove("cashBack");
-                                                    posAdditionalData.Add("cashBack", objJsonCardEntryCodes["cashBack"].ToString());
+                                                    posAdditionalData.Add("cashBack", item["cashBack"].ToString());
                                                 }
-                                                if (objJsonCardEntryCodes.Property("merchantDba") != null)
+                                                if (item.Property("merchantDba") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("merchantDba"))
                                                     {
                                                         posAdditionalData.Remove("merchantDba");
                                                     }
-                                                    posAdditionalData.Add("merchantDba", objJsonCardEntryCodes["merchantDba"].ToString());
-                                                    strMerchantDba = objJsonCardEntryCodes["merchantDba"].ToString();
+                                                    posAdditionalData.Add("merchantDba", item["merchantDba"].ToString());
+                                                    strMerchantDba = item["merchantDba"].ToString();
                                                 }
-                                                if (objJsonCardEntryCodes.Property("transId") != null)
+                                                if (item.Property("transId") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("transId"))
                                                     {
                                                         posAdditionalData.Remove("transId");
                                                     }
-                                                    posAdditionalData.Add("transId", objJsonCardEntryCodes["transId"].ToString());
-                                                    transIdFromAuthResponse = objJsonCardEntryCodes["transId"].ToString();
+                                                    posAdditionalData.Add("transId", item["transId"].ToString());
+                                                    transIdFromAuthResponse = item["transId"].ToString();
                                                 }
-                                                if (objJsonCardEntryCodes.Property("authCode") != null)
+                                                if (item.Property("authCode") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("authCode"))
                                                     {
                                                         posAdditionalData.Remove("authCode");
                                                     }
-                                                    posAdditionalData.Add("authCode", objJsonCardEntryCodes["authCode"].ToString());
-                                                    strAuthCode = objJsonCardEntryCodes["authCode"].ToString();
+                                                    posAdditionalData.Add("authCode", item["authCode"].ToString());
+                                                    strAuthCode = item["authCode"].ToString();
                                                 }
-                                                if (objJsonCardEntryCodes.Property("partialApproval") != null)
+                                                if (item.Property("partialApproval") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("partialApproval"))
                                                     {
                                                         posAdditionalData.Remove("partialApproval");
                                                     }
-                                                    posAdditionalData.Add("partialApproval", objJsonCardEntryCodes["partialApproval"].ToString());
-                                                    strPartialApproval = objJsonCardEntryCodes["partialApproval"].ToString();
+                                                    posAdditionalData.Add("partialApproval", item["partialApproval"].ToString());
+                                                    strPartialApproval = item["partialApproval"].ToString();
                                                 }
                                             }
 
