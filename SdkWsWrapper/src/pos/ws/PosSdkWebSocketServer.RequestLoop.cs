@@ -279,7 +279,7 @@
 
                         if (bytesRead != -1 && bytesRead != 0)
                         {
-                            if ((newbuffer[0] & 15) == 9)
+                            if ((WebSocketOpCode)(newbuffer[0] & 15) == WebSocketOpCode.Ping)
                             {
                                 Log.Info(string.Format("Ping received: {0}", string.Join(" ", newbuffer)));
                                 WebSocketHelpers.Write(sslStream, WebSocketOpCode.Pong, Encoding.UTF8.GetBytes(encoded), true);
