@@ -3536,18 +3536,18 @@ namespace SdkWsWrapper.pos.ws
                 {
                     try
                     {
-                        StringBuilder AuthRequest = new StringBuilder();
+                        StringBuilder reply = new StringBuilder();
                         // The reversal request is kept so ReversalResponse can take its EMV tags
                         // for the POS reply.
                         jsonReversalRequest = strData;
 
                         //Respond with a message
-                        AuthRequest.Append("  ");
-                        AuthRequest.Append("{");
-                        AuthRequest.Append("\"Response\":\"").Append("TransactionSent").Append('"').Append(',');
-                        AuthRequest.Append("\"Message\":\"").Append("Reversal Processing...");
-                        AuthRequest.Append("\"}");
-                        var buffer = AuthRequest.ToString().EncodeMessageToSend();
+                        reply.Append("  ");
+                        reply.Append("{");
+                        reply.Append("\"Response\":\"").Append("TransactionSent").Append('"').Append(',');
+                        reply.Append("\"Message\":\"").Append("Reversal Processing...");
+                        reply.Append("\"}");
+                        var buffer = reply.ToString().EncodeMessageToSend();
                         sendMessage(buffer);
 
                     }
@@ -3561,15 +3561,15 @@ namespace SdkWsWrapper.pos.ws
 
                     try
                     {
-                        StringBuilder AuthRequest = new StringBuilder();
+                        StringBuilder reply = new StringBuilder();
                         jsonReversalRequest = strData;
                         //Respond with a message
-                        AuthRequest.Append("  ");
-                        AuthRequest.Append("{");
-                        AuthRequest.Append("\"Response\":\"").Append("TransactionSent").Append('"').Append(',');
-                        AuthRequest.Append("\"Message\":\"").Append("Reversal Completed");
-                        AuthRequest.Append("\"}");
-                        var buffer = AuthRequest.ToString().EncodeMessageToSend();
+                        reply.Append("  ");
+                        reply.Append("{");
+                        reply.Append("\"Response\":\"").Append("TransactionSent").Append('"').Append(',');
+                        reply.Append("\"Message\":\"").Append("Reversal Completed");
+                        reply.Append("\"}");
+                        var buffer = reply.ToString().EncodeMessageToSend();
                         sendMessage(buffer);
                     }
                     catch (Exception err)
@@ -3585,15 +3585,15 @@ namespace SdkWsWrapper.pos.ws
                 {
                     try
                     {
-                        StringBuilder AuthRequest = new StringBuilder();
+                        StringBuilder reply = new StringBuilder();
                         jsonReversalRequest = strData;
                         //Respond with a message
-                        AuthRequest.Append("  ");
-                        AuthRequest.Append("{");
-                        AuthRequest.Append("\"Response\":\"").Append("TransactionSent").Append('"').Append(',');
-                        AuthRequest.Append("\"Message\":\"").Append("Reversal Failed");
-                        AuthRequest.Append("\"}");
-                        var buffer = AuthRequest.ToString().EncodeMessageToSend();
+                        reply.Append("  ");
+                        reply.Append("{");
+                        reply.Append("\"Response\":\"").Append("TransactionSent").Append('"').Append(',');
+                        reply.Append("\"Message\":\"").Append("Reversal Failed");
+                        reply.Append("\"}");
+                        var buffer = reply.ToString().EncodeMessageToSend();
                         sendMessage(buffer);
                     }
                     catch (Exception err)
@@ -4092,30 +4092,30 @@ namespace SdkWsWrapper.pos.ws
                         // leaves "sigpoints":[..]. Shorter input throws.
                         confirmStr = confirmStr.Substring(2, confirmStr.Length - 4);
 
-                        StringBuilder AuthRequest = new StringBuilder();
-                        AuthRequest.Append("{");
-                        AuthRequest.Append("\"Response\":\"").Append("SignatureData").Append('"').Append(',');
-                        AuthRequest.Append("\"Message\":\"").Append("Signature Data received");
-                        AuthRequest.Append("\"}");
-                        var buffer = AuthRequest.ToString().EncodeMessageToSend();
+                        StringBuilder reply = new StringBuilder();
+                        reply.Append("{");
+                        reply.Append("\"Response\":\"").Append("SignatureData").Append('"').Append(',');
+                        reply.Append("\"Message\":\"").Append("Signature Data received");
+                        reply.Append("\"}");
+                        var buffer = reply.ToString().EncodeMessageToSend();
                         sendMessage(buffer);
 
                         Log.Info("sigpoints received>>> Valid Json>> ");
-                        Log.Debug("SDK RESPONSE>>>>>" + AuthRequest.ToString());
+                        Log.Debug("SDK RESPONSE>>>>>" + reply.ToString());
                         
-                        AuthRequest.Clear();
+                        reply.Clear();
 
                         // The inner text supplies the closing brace of the SignaturePoints object,
                         // so confirmStr must end in "}" to give valid JSON.
-                        AuthRequest.Append("{");
-                        AuthRequest.Append("\"Response\":\"").Append("SignaturePoints").Append('"').Append(',');
-                        AuthRequest.Append(confirmStr);
-                        buffer = AuthRequest.ToString().EncodeMessageToSend();
+                        reply.Append("{");
+                        reply.Append("\"Response\":\"").Append("SignaturePoints").Append('"').Append(',');
+                        reply.Append(confirmStr);
+                        buffer = reply.ToString().EncodeMessageToSend();
                         sendMessage(buffer);
 
                         // The signature and the authorization reply are sent together as a JSON
                         // array in the receipt request.
-                        String tmpBuff = "[" + AuthRequest.ToString() + "," + receiptData + "]";
+                        String tmpBuff = "[" + reply.ToString() + "," + receiptData + "]";
 
                         String jsonAdditionalData = BuildReceiptTransactionJson();
                         //Convert the JSON string to a Dictionary object  
@@ -4136,16 +4136,16 @@ namespace SdkWsWrapper.pos.ws
 
                         Log.Info("SigPoints: received response from  remote");
         
-                        AuthRequest.Clear();
+                        reply.Clear();
 
                         if (signatureResponse == null)
                         {
-                            AuthRequest.Append("  ");
-                            AuthRequest.Append("{");
-                            AuthRequest.Append("\"Response\":\"").Append("CardRead").Append('"').Append(',');
-                            AuthRequest.Append("\"Message\":\"").Append("No Receipt Response Received");
-                            AuthRequest.Append("\"}");
-                            buffer = AuthRequest.ToString().EncodeMessageToSend();
+                            reply.Append("  ");
+                            reply.Append("{");
+                            reply.Append("\"Response\":\"").Append("CardRead").Append('"').Append(',');
+                            reply.Append("\"Message\":\"").Append("No Receipt Response Received");
+                            reply.Append("\"}");
+                            buffer = reply.ToString().EncodeMessageToSend();
                             sendMessage(buffer);
 
                             Log.Info("SigPoints Receipt response not received, place Receipt data into UnSentFile folder");
@@ -4155,26 +4155,26 @@ namespace SdkWsWrapper.pos.ws
                         {
                             if (signatureResponse["Status"].ToString() == "1")
                             {
-                                AuthRequest.Append("  ");
-                                AuthRequest.Append("{");
-                                AuthRequest.Append("\"Response\":\"").Append("CardRead").Append('"').Append(',');
-                                AuthRequest.Append("\"Message\":\"").Append("Receipt DataSent Successfully");
-                                AuthRequest.Append("\"}");
+                                reply.Append("  ");
+                                reply.Append("{");
+                                reply.Append("\"Response\":\"").Append("CardRead").Append('"').Append(',');
+                                reply.Append("\"Message\":\"").Append("Receipt DataSent Successfully");
+                                reply.Append("\"}");
                             }
                             else if (signatureResponse["Status"].ToString() != "1" && signatureResponse["Stin"].ToString() != "")
                             {
-                                AuthRequest.Append("  ");
-                                AuthRequest.Append("{");
-                                AuthRequest.Append("\"Response\":\"").Append("CardRead").Append('"').Append(',');
-                                AuthRequest.Append("\"Message\":\"").Append("Receipt Data could not be sent");
-                                AuthRequest.Append("\"}");
+                                reply.Append("  ");
+                                reply.Append("{");
+                                reply.Append("\"Response\":\"").Append("CardRead").Append('"').Append(',');
+                                reply.Append("\"Message\":\"").Append("Receipt Data could not be sent");
+                                reply.Append("\"}");
 
                                 Log.Info(" sigpoints Receipt response Status not 1, place Receipt data into UnSentFile folder");
 
                                 UnsentFilesManager.CreateUnsentFile($"UnSentReceipt-{signatureResponse["Stin"]}", jsonReqRemote);
                             }
                             //Response to POS for APPROVED
-                            buffer = AuthRequest.ToString().EncodeMessageToSend();
+                            buffer = reply.ToString().EncodeMessageToSend();
                             sendMessage(buffer);
 
                             insertCount = 0; //reset chip insert count
