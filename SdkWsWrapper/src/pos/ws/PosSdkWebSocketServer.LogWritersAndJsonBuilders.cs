@@ -198,16 +198,14 @@ namespace SdkWsWrapper.pos.ws
 
         /// <summary>
         /// Builds the chip request from posData and posAdditionalData. The cashBack value is sent
-        /// twice, as both cashBack and otherAmount. s1 is passed through as the fallback flag.
+        /// twice, as both cashBack and otherAmount. fallback is sent as the fallback flag.
         /// </summary>
-        public string BuildEMVTransactionJson(string s1)
+        public string BuildEMVTransactionJson(string fallback)
         {
-            string sr = "";
-            sr = "{\"Request\":\"RequestEMV\",\"RequestType\":\"EMV\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(posData["transactionType"]) + "\",\"transactionSuperType\":\"" + ToJsonText(posData["transactionSuperType"]) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"accountId\":\"" + ToJsonText(posData["accountId"]) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
+            return "{\"Request\":\"RequestEMV\",\"RequestType\":\"EMV\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(posData["transactionType"]) + "\",\"transactionSuperType\":\"" + ToJsonText(posData["transactionSuperType"]) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"accountId\":\"" + ToJsonText(posData["accountId"]) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
                 "\",\"purchaseId\":\"0\",\"authCode\":\"" + "\",\"partialApproval\":\"" + ToJsonText(posAdditionalData["partialApproval"]) + "\",\"nmiCode\":\"0\",\"stin\":\"" + "\",\"amount\":\"" + ToJsonText(posData["amount"]) + "\",\"adjustedAmount\":\"" + "\",\"tax\":\"" + "\",\"tip\":\"" + "\",\"convenienceFee\":\"" +
-                "\",\"serviceCharge\":\"" + "\",\"cat_indicator\":\"0\",\"saf_indicator\":\"0\",\"cashBack\":\"" + ToJsonText(posAdditionalData["cashBack"]) + "\",\"otherAmount\":\"" + ToJsonText(posAdditionalData["cashBack"]) + "\",\"taxFlag\":\"0\",\"fallback\":\"" + ToJsonText(s1) + "\",\"purchaseCard\":\"0\",\"zipCode\":\"" +
+                "\",\"serviceCharge\":\"" + "\",\"cat_indicator\":\"0\",\"saf_indicator\":\"0\",\"cashBack\":\"" + ToJsonText(posAdditionalData["cashBack"]) + "\",\"otherAmount\":\"" + ToJsonText(posAdditionalData["cashBack"]) + "\",\"taxFlag\":\"0\",\"fallback\":\"" + ToJsonText(fallback) + "\",\"purchaseCard\":\"0\",\"zipCode\":\"" +
                 "\",\"street\":\"" + "\",\"additionalData\":\"" + "\",\"keySlot\":\"" + ToJsonText(strKeySlot) + "\"}";
-            return sr;
         }
 
         /// <summary>
@@ -215,16 +213,14 @@ namespace SdkWsWrapper.pos.ws
         /// TotalAmount as the amount, ServiceFee as serviceCharge, and an empty cashBack with no
         /// otherAmount field. posData therefore needs TotalAmount and ServiceFee as well as amount.
         /// </summary>
-        public string BuildManualEMVTransactionJson(string s1)
+        public string BuildManualEMVTransactionJson(string fallback)
         {
-            string sr = "";
             string disp = BuildDisplayTextJson();
-            sr = "{\"Request\":\"RequestEMV\",\"RequestType\":\"EMV\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(posData["transactionType"]) + "\",\"transactionSuperType\":\"" + ToJsonText(posData["transactionSuperType"]) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"accountId\":\"" + ToJsonText(posData["accountId"]) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
+            return "{\"Request\":\"RequestEMV\",\"RequestType\":\"EMV\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(posData["transactionType"]) + "\",\"transactionSuperType\":\"" + ToJsonText(posData["transactionSuperType"]) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"accountId\":\"" + ToJsonText(posData["accountId"]) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
                 "\",\"purchaseId\":\"0\",\"authCode\":\"" + "\",\"partialApproval\":\"" + ToJsonText(posAdditionalData["partialApproval"]) + "\",\"nmiCode\":\"0\",\"stin\":\"" + "\",\"amount\":\"" + ToJsonText(posData["TotalAmount"]) + "\",\"adjustedAmount\":\"" + "\",\"tax\":\"" + "\",\"tip\":\"" + "\",\"convenienceFee\":\"" +
                 "\",\"serviceCharge\":\"" + ToJsonText(posData["ServiceFee"]) + "\",\"cat_indicator\":\"0\",\"saf_indicator\":\"0\",\"cashBack\":\"" +
-                "\",\"taxFlag\":\"0\",\"fallback\":\"" + ToJsonText(s1) + "\",\"purchaseCard\":\"0\",\"zipCode\":\"" +
+                "\",\"taxFlag\":\"0\",\"fallback\":\"" + ToJsonText(fallback) + "\",\"purchaseCard\":\"0\",\"zipCode\":\"" +
                 "\",\"street\":\"" + "\",\"additionalData\":\"" + "\",\"keySlot\":\"" + ToJsonText(strKeySlot) + "\"}";
-            return sr;
         }
 
         /// <summary>
@@ -232,35 +228,27 @@ namespace SdkWsWrapper.pos.ws
         /// </summary>
         public string BuildEMVFlowSuspendedJson(string s1)
         {
-            string sr = "";
-            sr = "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"CASHB.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"PROMPTLINE1\",\"Prompt\":\"PROMPT15\"}";
-            return sr;
+            return "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"CASHB.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"PROMPTLINE1\",\"Prompt\":\"PROMPT15\"}";
         }
         public string BuildAmountPromptJson()
         {
-            string sr = "";
             // A $ is added in front of the amount, so posData["amount"] should not already contain
             // one.
-            sr = "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"AMTV.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"PROMPTLINE1\",\"Prompt\":\"$" + ToJsonText(posData["amount"]) + " Amount Okay\"}";
-            return sr;
+            return "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"AMTV.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"PROMPTLINE1\",\"Prompt\":\"$" + ToJsonText(posData["amount"]) + " Amount Okay\"}";
         }
         public string BuildManualAmountPromptJson()
         {
-            string sr = "";
             // For example, an amount of 10.00, a ServiceFee of 1.50 and a TotalAmount of 11.50
             // give "10.00 + Fee 1.50=11.50". Nothing checks that the total is the sum of the other
             // two.
-            sr = "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"AMTV.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"PROMPTLINE1\",\"Prompt\":\"" + ToJsonText(posData["amount"]) + " + Fee " + ToJsonText(posData["ServiceFee"]) + "=" + ToJsonText(posData["TotalAmount"]) + "\"}";
-            return sr;
+            return "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"AMTV.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"PROMPTLINE1\",\"Prompt\":\"" + ToJsonText(posData["amount"]) + " + Fee " + ToJsonText(posData["ServiceFee"]) + "=" + ToJsonText(posData["TotalAmount"]) + "\"}";
         }
 
         public string BuildDisplayTextJson()
         {
-            string sr = "";
             // This gives four labelled lines with a $ before each amount, plus an empty fifth line
             // under the key "line 5".
-            sr = "{\"line1\":\"   BREAK DOWN OF CHARGES\",\"line2\":\"Payment Amount: $" + ToJsonText(posData["amount"]) + "\",\"line3\":\"Fee Amount: $" + ToJsonText(posData["ServiceFee"]) + "\",\"line4\":\"Total Amount: $" + ToJsonText(posData["TotalAmount"]) + "\",\"line 5\":\"" + "\"}";
-            return sr;
+            return "{\"line1\":\"   BREAK DOWN OF CHARGES\",\"line2\":\"Payment Amount: $" + ToJsonText(posData["amount"]) + "\",\"line3\":\"Fee Amount: $" + ToJsonText(posData["ServiceFee"]) + "\",\"line4\":\"Total Amount: $" + ToJsonText(posData["TotalAmount"]) + "\",\"line 5\":\"" + "\"}";
 
         }
 
@@ -268,11 +256,9 @@ namespace SdkWsWrapper.pos.ws
         /// Only the first two lines are filled in. Lines three to five are sent empty so that the
         /// object has the same five keys as BuildDisplayTextJson.
         /// </summary>
-        public string BuildDisplay2LineJson(string s1, string s2)
+        public string BuildDisplay2LineJson(string line1, string line2)
         {
-            string sr = "";
-            sr = "{\"line1\":\"" + ToJsonText(s1) + "\",\"line2\":\"" + ToJsonText(s2) + "\",\"line3\":\"" + "\",\"line4\":\"" + "\",\"line 5\":\"" + "\"}";
-            return sr;
+            return "{\"line1\":\"" + ToJsonText(line1) + "\",\"line2\":\"" + ToJsonText(line2) + "\",\"line3\":\"" + "\",\"line4\":\"" + "\",\"line 5\":\"" + "\"}";
 
         }
 
@@ -281,17 +267,13 @@ namespace SdkWsWrapper.pos.ws
         /// </summary>
         public string BuildDisplayApprovedJson(string s1)
         {
-            string sr = "";
-            sr = "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"MSG.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"PROMPTLINE1\",\"Prompt\":\"Approved\"}";
-            return sr;
+            return "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"MSG.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"PROMPTLINE1\",\"Prompt\":\"Approved\"}";
 
         }
 
-        public string BuildDisplayMessageJson(string s1)
+        public string BuildDisplayMessageJson(string message)
         {
-            string sr = "";
-            sr = "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"MSG.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"PROMPTLINE1\",\"Prompt\":\"" + ToJsonText(s1) + "\"}";
-            return sr;
+            return "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"MSG.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"PROMPTLINE1\",\"Prompt\":\"" + ToJsonText(message) + "\"}";
 
         }
         /// <summary>
@@ -299,24 +281,18 @@ namespace SdkWsWrapper.pos.ws
         /// </summary>
         public string BuildTransactionCancelJson()
         {
-            string sr = "";
-            sr = "{\"Request\":\"ConfirmEMV\",\"RequestType\":\"EMV\",\"8A\":\"05\"}";
-            return sr;
+            return "{\"Request\":\"ConfirmEMV\",\"RequestType\":\"EMV\",\"8A\":\"05\"}";
 
         }
 
         public string BuildDisplayIdleJson()
         {
-            string sr = "";
-            sr = "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"OFFLINE.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"\",\"Prompt\":\"\"}";
-            return sr;
+            return "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"OFFLINE.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"\",\"Prompt\":\"\"}";
 
         }
         public string BuildDisplaySwipeJson()
         {
-            string sr = "";
-            sr = "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"SWIPE.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"\",\"Prompt\":\"\"}";
-            return sr;
+            return "{\"Request\":\"DisplayForm\",\"RequestType\":\"Display\",\"File\":\"SWIPE.K3Z\",\"ElementType\":\"T\",\"TextElementId\":\"\",\"Prompt\":\"\"}";
 
         }
         /// <summary>
@@ -325,24 +301,20 @@ namespace SdkWsWrapper.pos.ws
         /// </summary>
         public string BuildButtonIdJson(string s1)
         {
-            string sr = "";
-            sr = "{\"Request\":\"ResetEMV\",\"RequestType\":\"EMV\",\"amount\":\"" + ToJsonText(posData["amount"]) + "\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(posData["transactionType"]) + "\",\"transactionSuperType\":\"" + ToJsonText(posData["transactionSuperType"]) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"accountId\":\"" + ToJsonText(posData["accountId"]) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"cashBack\":\"" + ToJsonText(posAdditionalData["cashBack"]) + "\",\"keySlot\":\"" + ToJsonText(strKeySlot) + "\",\"partialApproval\":\"0\",\"nmiCode\":\"0\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
+            return "{\"Request\":\"ResetEMV\",\"RequestType\":\"EMV\",\"amount\":\"" + ToJsonText(posData["amount"]) + "\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(posData["transactionType"]) + "\",\"transactionSuperType\":\"" + ToJsonText(posData["transactionSuperType"]) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"accountId\":\"" + ToJsonText(posData["accountId"]) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"cashBack\":\"" + ToJsonText(posAdditionalData["cashBack"]) + "\",\"keySlot\":\"" + ToJsonText(strKeySlot) + "\",\"partialApproval\":\"0\",\"nmiCode\":\"0\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
                 "\",\"purchaseId\":\"0\",\"otherAmount\":\"" + ToJsonText(posAdditionalData["cashBack"]) + "\"}";
-            return sr;
         }
 
         /// <summary>
         /// In this ResetEMV request, cashBack and otheramount are fixed values and do not come from
         /// posAdditionalData. The key is spelled otheramount, all in lower case.
         /// </summary>
-        public string BuildEMVCashbackJson(string s1)
+        public string BuildEMVCashbackJson(string fallback)
         {
-            string sr = "";
-            sr = "{\"Request\":\"ResetEMV\",\"RequestType\":\"EMV\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(posData["transactionType"]) + "\",\"transactionSuperType\":\"" + ToJsonText(posData["transactionSuperType"]) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"accountId\":\"" + ToJsonText(posData["accountId"]) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
+            return "{\"Request\":\"ResetEMV\",\"RequestType\":\"EMV\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(posData["transactionType"]) + "\",\"transactionSuperType\":\"" + ToJsonText(posData["transactionSuperType"]) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"accountId\":\"" + ToJsonText(posData["accountId"]) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
                 "\",\"purchaseId\":\"0\",\"authCode\":\"" + "\",\"partialApproval\":\"0\",\"nmiCode\":\"0\",\"stin\":\"" + "\",\"amount\":\"" + ToJsonText(posData["amount"]) + "\",\"otheramount\":\"10.00\",\"adjustedAmount\":\"" + "\",\"tax\":\"" + "\",\"tip\":\"" + "\",\"convenienceFee\":\"" +
-                "\",\"serviceCharge\":\"" + "\",\"cat_indicator\":\"0\",\"saf_indicator\":\"0\",\"cashBack\":\"10.00\",\"taxFlag\":\"0\",\"fallback\":\"" + ToJsonText(s1) + "\",\"purchaseCard\":\"0\",\"zipCode\":\"" +
+                "\",\"serviceCharge\":\"" + "\",\"cat_indicator\":\"0\",\"saf_indicator\":\"0\",\"cashBack\":\"10.00\",\"taxFlag\":\"0\",\"fallback\":\"" + ToJsonText(fallback) + "\",\"purchaseCard\":\"0\",\"zipCode\":\"" +
                 "\",\"street\":\"" + "\",\"additionalData\":\"" + "\",\"keySlot\":\"" + ToJsonText(strKeySlot) + "\"}";
-            return sr;
         }
 
         /// <summary>
@@ -358,13 +330,13 @@ namespace SdkWsWrapper.pos.ws
                 // If parsing fails or a required key is missing, the exception is logged and an
                 // empty string is returned instead of a request. Callers have to check for that
                 // empty result.
-                JObject jDeviceInfo = JObject.Parse(strmsd);                
-                JObject jres = JObject.Parse(strDeviceInfo);
+                JObject jCardData = JObject.Parse(strmsd);                
+                JObject jDeviceInfo = JObject.Parse(strDeviceInfo);
                 ss = "{\"Request\":\"Host\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(posData["transactionType"]) + "\",\"transactionSuperType\":\"" + ToJsonText(posData["transactionSuperType"]) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"accountId\":\"" + ToJsonText(posData["accountId"]) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
                 "\",\"purchaseId\":\"0\",\"authCode\":\"" + "\",\"partialApproval\":\"" + ToJsonText(posAdditionalData["partialApproval"]) + "\",\"nmiCode\":\"0\",\"stin\":\"" + ToJsonText(strStin) + "\",\"amount\":\"" + ToJsonText(posData["amount"]) + "\",\"adjustedAmount\":\"" + "\",\"tax\":\"" + "\",\"tip\":\"" + "\",\"convenienceFee\":\"" +
                 "\",\"serviceCharge\":\"" + "\",\"cashBack\":\"0" + "\",\"cat_indicator\":\"0\",\"saf_indicator\":\"0\",\"taxFlag\":\"0\",\"fallback\":\"" + ToJsonText(strFBflag) + "\",\"purchaseCard\":\"0\",\"zipCode\":\"" +
-                "\",\"street\":\"" + "\",\"additionalData\":\"" + "\",\"keySlot\":\"" + ToJsonText(strKeySlot) + "\",\"KSN\":\"" + ToJsonText(jDeviceInfo["KSN"].ToString()) + "\",\"pin\":\"" + ToJsonText(jDeviceInfo["pin"].ToString()) + "\",\"pinKSN\":\"" + ToJsonText(jDeviceInfo["pinKSN"].ToString()) + "\",\"trackData\":\"" + ToJsonText(jDeviceInfo["trackData"].ToString()) + "\",\"cardVerification\":\"" + ToJsonText(jDeviceInfo["cardVerification"].ToString()) + "\",\"terminalType\":\"" + ToJsonText(jDeviceInfo["terminalType"].ToString()) 
-                     + "\",\"expDate\":\"" + ToJsonText(jDeviceInfo["expDate"].ToString()) + "\",\"emvReader\":\"" + ToJsonText(jres["TERM"].ToString()) + "\",\"serialNumber\":\"" + ToJsonText(jres["SN"].ToString()) + "\",\"posEntryCode\":\"" + ToJsonText(strPosEntryCode) + "\",\"posAppName\":\"" + ToJsonText(jDeviceInfo["posAppName"].ToString()) + "\",\"posAppVersion\":\"" + ToJsonText(jDeviceInfo["posAppVersion"].ToString()) + "\",\"terminalAppName\":\"" + ToJsonText(jDeviceInfo["terminalAppName"].ToString()) + "\",\"terminalAppVersion\":\"" + ToJsonText(jres["APP_VER"].ToString()) + "\"}";
+                "\",\"street\":\"" + "\",\"additionalData\":\"" + "\",\"keySlot\":\"" + ToJsonText(strKeySlot) + "\",\"KSN\":\"" + ToJsonText(jCardData["KSN"].ToString()) + "\",\"pin\":\"" + ToJsonText(jCardData["pin"].ToString()) + "\",\"pinKSN\":\"" + ToJsonText(jCardData["pinKSN"].ToString()) + "\",\"trackData\":\"" + ToJsonText(jCardData["trackData"].ToString()) + "\",\"cardVerification\":\"" + ToJsonText(jCardData["cardVerification"].ToString()) + "\",\"terminalType\":\"" + ToJsonText(jCardData["terminalType"].ToString()) 
+                     + "\",\"expDate\":\"" + ToJsonText(jCardData["expDate"].ToString()) + "\",\"emvReader\":\"" + ToJsonText(jDeviceInfo["TERM"].ToString()) + "\",\"serialNumber\":\"" + ToJsonText(jDeviceInfo["SN"].ToString()) + "\",\"posEntryCode\":\"" + ToJsonText(strPosEntryCode) + "\",\"posAppName\":\"" + ToJsonText(jCardData["posAppName"].ToString()) + "\",\"posAppVersion\":\"" + ToJsonText(jCardData["posAppVersion"].ToString()) + "\",\"terminalAppName\":\"" + ToJsonText(jCardData["terminalAppName"].ToString()) + "\",\"terminalAppVersion\":\"" + ToJsonText(jDeviceInfo["APP_VER"].ToString()) + "\"}";
             }
             catch (Exception ex)
             {
@@ -377,17 +349,17 @@ namespace SdkWsWrapper.pos.ws
         /// transaction types passed in. It sends no accountId and leaves nmiCode empty. If
         /// strDeviceInfo has no TERM, SN or APP_VER, it returns an empty string.
         /// </summary>
-        public string BuildVoidTransactionJson(string strAmt,string strtt, string strtst)
+        public string BuildVoidTransactionJson(string strAmt, string strTransactionType, string strTransactionSuperType)
         {
             string ss = "";
             try
             {
-                JObject jres = JObject.Parse(strDeviceInfo);
+                JObject jDeviceInfo = JObject.Parse(strDeviceInfo);
 
-                ss = "{\"Request\":\"Host\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(strtt) + "\",\"transactionSuperType\":\"" + ToJsonText(strtst) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
+                ss = "{\"Request\":\"Host\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(strTransactionType) + "\",\"transactionSuperType\":\"" + ToJsonText(strTransactionSuperType) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
                 "1\",\"purchaseId\":\"0\",\"authCode\":\"" + ToJsonText(strAuthCode) + "\",\"partialApproval\":\"" + ToJsonText(posAdditionalData["partialApproval"]) + "\",\"nmiCode\":\"" + "\",\"stin\":\"" + ToJsonText(strStin) + "\",\"amount\":\"" + ToJsonText(strAmt) + "\",\"adjustedAmount\":\"" + "\",\"tax\":\"" + "\",\"tip\":\"" + "\",\"convenienceFee\":\"" +
                 "\",\"serviceCharge\":\"" + "\",\"cashBack\":\"" + "\",\"taxFlag\":\"0\",\"fallback\":\"0\",\"purchaseCard\":\"0\",\"zipCode\":\"" +
-                "\",\"street\":\"" + "\",\"additionalData\":\"" + "\",\"keySlot\":\"" + ToJsonText(strKeySlot) + "\",\"emvReader\":\"" + ToJsonText(jres["TERM"].ToString()) + "\",\"serialNumber\":\"" + ToJsonText(jres["SN"].ToString()) + "\",\"terminalAppVersion\":\"" + ToJsonText(jres["APP_VER"].ToString()) + "\"}";
+                "\",\"street\":\"" + "\",\"additionalData\":\"" + "\",\"keySlot\":\"" + ToJsonText(strKeySlot) + "\",\"emvReader\":\"" + ToJsonText(jDeviceInfo["TERM"].ToString()) + "\",\"serialNumber\":\"" + ToJsonText(jDeviceInfo["SN"].ToString()) + "\",\"terminalAppVersion\":\"" + ToJsonText(jDeviceInfo["APP_VER"].ToString()) + "\"}";
             }
             catch (Exception ex)
             {
@@ -405,12 +377,12 @@ namespace SdkWsWrapper.pos.ws
             string ss = "";
             try
             {
-                JObject jres = JObject.Parse(strDeviceInfo);
+                JObject jDeviceInfo = JObject.Parse(strDeviceInfo);
 
                 ss = "{\"Request\":\"Host\",\"companyId\":\"" + ToJsonText(strCompanyId) + "\",\"transactionType\":\"" + ToJsonText(posData["transactionType"]) + "\",\"transactionSuperType\":\"" + ToJsonText(posData["transactionSuperType"]) + "\",\"mid\":\"" + ToJsonText(posAdditionalData["mid"]) + "\",\"tid\":\"" + ToJsonText(posAdditionalData["tid"]) + "\",\"bankId\":\"" + ToJsonText(posAdditionalData["bankId"]) + "\",\"accountId\":\"" + ToJsonText(strAccountId) + "\",\"merchantDBA\":\"" + ToJsonText(strMerchantDba) + "\",\"transId\":\"" + ToJsonText(posAdditionalData["transId"]) + "\",\"reversalType\":\"" +
                 "\",\"purchaseId\":\"0\",\"authCode\":\"" + "\",\"partialApproval\":\"" + ToJsonText(posAdditionalData["partialApproval"]) + "\",\"nmiCode\":\"0\",\"stin\":\"" + ToJsonText(strStin) + "\",\"amount\":\"" + ToJsonText(posData["amount"]) + "\",\"adjustedAmount\":\"" + "\",\"tax\":\"" + "\",\"tip\":\"" + "\",\"convenienceFee\":\"" +
                 "\",\"serviceCharge\":\"" + "\",\"cashBack\":\"" + "\",\"taxFlag\":\"0\",\"fallback\":\"0\",\"purchaseCard\":\"0\",\"zipCode\":\"" +
-                "\",\"street\":\"" + "\",\"additionalData\":\"" + "\",\"emvReader\":\"" + ToJsonText(jres["TERM"].ToString()) + "\",\"serialNumber\":\"" + ToJsonText(jres["SN"].ToString()) + "\",\"terminalAppVersion\":\"" + ToJsonText(jres["APP_VER"].ToString()) + "\",\"posAppName\":\"EMV_SDK\",\"posAppVersion\":\"101010\",\"terminalAppName\":\"INGNAR_RBA\",\"terminalType\":\"" + ToJsonText(jres["TERM"].ToString()) + "\",\"keySlot\":\"" + ToJsonText(strKeySlot) + "\"}";
+                "\",\"street\":\"" + "\",\"additionalData\":\"" + "\",\"emvReader\":\"" + ToJsonText(jDeviceInfo["TERM"].ToString()) + "\",\"serialNumber\":\"" + ToJsonText(jDeviceInfo["SN"].ToString()) + "\",\"terminalAppVersion\":\"" + ToJsonText(jDeviceInfo["APP_VER"].ToString()) + "\",\"posAppName\":\"EMV_SDK\",\"posAppVersion\":\"101010\",\"terminalAppName\":\"INGNAR_RBA\",\"terminalType\":\"" + ToJsonText(jDeviceInfo["TERM"].ToString()) + "\",\"keySlot\":\"" + ToJsonText(strKeySlot) + "\"}";
             }
             catch (Exception ex)
             {
@@ -491,9 +463,7 @@ namespace SdkWsWrapper.pos.ws
         /// </summary>
         public string BuildEnableCardReaderM()
         {
-            string ss = "";
-            ss = "{\"Request\":\"EnableCardReader\",\"readers\":\"MS\",\"prompt\":\"Please Insert the card.\",\"transactionType\":\"SALE\",\"amount\":\"16.00\"}";
-            return ss;
+            return "{\"Request\":\"EnableCardReader\",\"readers\":\"MS\",\"prompt\":\"Please Insert the card.\",\"transactionType\":\"SALE\",\"amount\":\"16.00\"}";
         }
 
         /// <summary>
@@ -501,9 +471,7 @@ namespace SdkWsWrapper.pos.ws
         /// </summary>
         public string BuildEnableCardReaderS()
         {
-            string ss = "";
-            ss = "{\"Request\":\"EnableCardReader\",\"readers\":\"MS\",\"prompt\":\"Please Swipe the card.\",\"transactionType\":\"SALE\",\"amount\":\"16.00\"}";
-            return ss;
+            return "{\"Request\":\"EnableCardReader\",\"readers\":\"MS\",\"prompt\":\"Please Swipe the card.\",\"transactionType\":\"SALE\",\"amount\":\"16.00\"}";
         }
 
 

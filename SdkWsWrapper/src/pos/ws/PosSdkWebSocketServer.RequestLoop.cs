@@ -34,7 +34,7 @@
                 Log.Info("WrapperService Version: " + AssemblyHelpers.GetAssemblyVersion());
                 try
                 {
-                    timerUnsentFiles = new Timer(ProcessUnsentFiles, null, 9000, -1);
+                    timerUnsentFiles = new Timer(ProcessUnsentFiles, null, 9000, Timeout.Infinite);
                 }
                 catch (Exception ex)
                 {
@@ -224,7 +224,7 @@
                     Log.Info("client.Connected: " + client.Connected.ToString());
                     bool strPong = true;
 
-                    int bitsRead = -1;
+                    int bytesRead = -1;
                     if (client.Connected)
                     {
                         buffer = new byte[client.Available];
@@ -232,7 +232,7 @@
                         try
                         {
 
-                            bitsRead = sslStream.Read(buffer, 0, buffer.Length);
+                            bytesRead = sslStream.Read(buffer, 0, buffer.Length);
                         }
                         catch (Exception ex)
                         {
@@ -252,20 +252,20 @@
 
 
                     string strReqData = "";
-                    Log.Info("sslStream Read bytes: " + bitsRead);
+                    Log.Info("sslStream Read bytes: " + bytesRead);
                     Console.WriteLine("Received data from POS : TFlagActive=" + TFlagActive.ToString());
                     StringBuilder sb = new StringBuilder();
                     try
                     {
-                        if (bitsRead != -1)
+                        if (bytesRead != -1)
                         {
-                            newbuffer = new byte[bitsRead];
-                            for (int i = 0; i < bitsRead; i++)
+                            newbuffer = new byte[bytesRead];
+                            for (int i = 0; i < bytesRead; i++)
                             {
                                 newbuffer[i] = buffer[i];
                             }
                         }
-                        if (bitsRead > 1)
+                        if (bytesRead > 1)
                         {
                             encoded = Conversion.Decode(newbuffer);
                             strReqData = Encoding.UTF8.GetString(newbuffer);
@@ -277,9 +277,9 @@
                         }
 
 
-                        if (bitsRead != -1 && bitsRead != 0)
+                        if (bytesRead != -1 && bytesRead != 0)
                         {
-                            if ((newbuffer[0] & 15) == 9)
+                            if ((WebSocketOpCode)(newbuffer[0] & 15) == WebSocketOpCode.Ping)
                             {
                                 Log.Info(string.Format("Ping received: {0}", string.Join(" ", newbuffer)));
                                 WebSocketHelpers.Write(sslStream, WebSocketOpCode.Pong, Encoding.UTF8.GetBytes(encoded), true);
@@ -336,7 +336,6 @@
                                                                       )
                                                                   ) + Environment.NewLine
                                                                    + Environment.NewLine);
-                            string response_str = Encoding.Default.GetString(response);
                             sslStream.Write(response);
                             sslStream.Flush();
                         }
@@ -354,7 +353,7 @@
                     else
                     {
                         string strCommand = "";
-                        if (bitsRead > 1)
+                        if (bytesRead > 1)
                         {
                             try
                             {
@@ -450,11 +449,11 @@
                                     case "EnableCardReader":
                                         if (TComplete)
                                         {
-                                            TransactionSentResponse testContract = new TransactionSentResponse()
+                                            TransactionSentResponse busyResponse = new TransactionSentResponse()
                                             {
                                                 Message = "Currently processing transaction. New transaction cannot be started."
                                             };
-                                            WebSocketHelpers.WriteContract(sslStream, testContract);
+                                            WebSocketHelpers.WriteContract(sslStream, busyResponse);
                                             break;
                                         }
                                         {
@@ -559,91 +558,91 @@
                                             posAdditionalData.Add("partialApproval", "0");
                                             for (int index = 0; index < arrayObject.Count(); index++)
                                             {
-                                                String posDataCardEntryCodes = arrayObject[index].ToString();
-                                                var objJsonCardEntryCodes = JObject.Parse(posDataCardEntryCodes);
-                                                if (objJsonCardEntryCodes.Property("mid") != null)
+                                                String itemText = arrayObject[index].ToString();
+                                                var item = JObject.Parse(itemText);
+                                                if (item.Property("mid") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("mid"))
                                                     {
                                                         posAdditionalData.Remove("mid");
                                                     }
-                                                    posAdditionalData.Add("mid", objJsonCardEntryCodes["mid"].ToString());
+                                                    posAdditionalData.Add("mid", item["mid"].ToString());
                                                 }
-                                                if (objJsonCardEntryCodes.Property("tid") != null)
+                                                if (item.Property("tid") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("tid"))
                                                     {
                                                         posAdditionalData.Remove("tid");
                                                     }
-                                                    posAdditionalData.Add("tid", objJsonCardEntryCodes["tid"].ToString());
+                                                    posAdditionalData.Add("tid", item["tid"].ToString());
                                                 }
-                                                if (objJsonCardEntryCodes.Property("bankId") != null)
+                                                if (item.Property("bankId") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("bankId"))
                                                     {
                                                         posAdditionalData.Remove("bankId");
                                                     }
-                                                    posAdditionalData.Add("bankId", objJsonCardEntryCodes["bankId"].ToString());
+                                                    posAdditionalData.Add("bankId", item["bankId"].ToString());
                                                 }
-                                                if (objJsonCardEntryCodes.Property("stin") != null)
+                                                if (item.Property("stin") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("stin"))
                                                     {
                                                         posAdditionalData.Remove("stin");
                                                     }
-                                                    posAdditionalData.Add("stin", objJsonCardEntryCodes["stin"].ToString());
+                                                    posAdditionalData.Add("stin", item["stin"].ToString());
                                                 }
-                                                if (objJsonCardEntryCodes.Property("cashBack") != null)
+                                                if (item.Property("cashBack") != null)
                                                 {
-                                                    objJsonCardEntryCodes["cashBack"] = AmountHelpers.FixAmount(objJsonCardEntryCodes["cashBack"].ToString());
+                                                    item["cashBack"] = AmountHelpers.FixAmount(item["cashBack"].ToString());
                                                     if (posAdditionalData.ContainsKey("cashBack"))
                                                         posAdditionalData.Remove("cashBack");
-                                                    posAdditionalData.Add("cashBack", objJsonCardEntryCodes["cashBack"].ToString());
+                                                    posAdditionalData.Add("cashBack", item["cashBack"].ToString());
                                                 }
-                                                if (objJsonCardEntryCodes.Property("merchantDba") != null)
+                                                if (item.Property("merchantDba") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("merchantDba"))
                                                     {
                                                         posAdditionalData.Remove("merchantDba");
                                                     }
-                                                    posAdditionalData.Add("merchantDba", objJsonCardEntryCodes["merchantDba"].ToString());
-                                                    strMerchantDba = objJsonCardEntryCodes["merchantDba"].ToString();
+                                                    posAdditionalData.Add("merchantDba", item["merchantDba"].ToString());
+                                                    strMerchantDba = item["merchantDba"].ToString();
                                                 }
-                                                if (objJsonCardEntryCodes.Property("transId") != null)
+                                                if (item.Property("transId") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("transId"))
                                                     {
                                                         posAdditionalData.Remove("transId");
                                                     }
-                                                    posAdditionalData.Add("transId", objJsonCardEntryCodes["transId"].ToString());
-                                                    transIdFromAuthResponse = objJsonCardEntryCodes["transId"].ToString();
+                                                    posAdditionalData.Add("transId", item["transId"].ToString());
+                                                    transIdFromAuthResponse = item["transId"].ToString();
                                                 }
-                                                if (objJsonCardEntryCodes.Property("authCode") != null)
+                                                if (item.Property("authCode") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("authCode"))
                                                     {
                                                         posAdditionalData.Remove("authCode");
                                                     }
-                                                    posAdditionalData.Add("authCode", objJsonCardEntryCodes["authCode"].ToString());
-                                                    strAuthCode = objJsonCardEntryCodes["authCode"].ToString();
+                                                    posAdditionalData.Add("authCode", item["authCode"].ToString());
+                                                    strAuthCode = item["authCode"].ToString();
                                                 }
-                                                if (objJsonCardEntryCodes.Property("cardHolderName") != null)
+                                                if (item.Property("cardHolderName") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("cardHolderName"))
                                                     {
                                                         posAdditionalData.Remove("cardHolderName");
                                                     }
-                                                    posAdditionalData.Add("cardHolderName", objJsonCardEntryCodes["cardHolderName"].ToString());
-                                                    cardHolderName = objJsonCardEntryCodes["cardHolderName"].ToString();
+                                                    posAdditionalData.Add("cardHolderName", item["cardHolderName"].ToString());
+                                                    cardHolderName = item["cardHolderName"].ToString();
                                                 }
-                                                if (objJsonCardEntryCodes.Property("partialApproval") != null)
+                                                if (item.Property("partialApproval") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("partialApproval"))
                                                     {
                                                         posAdditionalData.Remove("partialApproval");
                                                     }
-                                                    posAdditionalData.Add("partialApproval", objJsonCardEntryCodes["partialApproval"].ToString());
-                                                    strPartialApproval = objJsonCardEntryCodes["partialApproval"].ToString();
+                                                    posAdditionalData.Add("partialApproval", item["partialApproval"].ToString());
+                                                    strPartialApproval = item["partialApproval"].ToString();
                                                 }
                                             }
 
@@ -659,7 +658,6 @@
                                         }
                                         break;
                                     case "DisplayText":
-                                        string strTransCompleteFlag0 = "0";
                                         if (dictionaryJson.ContainsKey("amount") && dictionaryJson["amount"] != null)
                                         {
                                             dictionaryJson["amount"] = AmountHelpers.FixAmount(dictionaryJson["amount"].ToString());
@@ -762,11 +760,11 @@
                                     case "SendToHost":
                                         if (TComplete)
                                         {
-                                            TransactionSentResponse testContract = new TransactionSentResponse()
+                                            TransactionSentResponse busyResponse = new TransactionSentResponse()
                                             {
                                                 Message = "Currently processing transaction. New transaction cannot be started."
                                             };
-                                            WebSocketHelpers.WriteContract(sslStream, testContract);
+                                            WebSocketHelpers.WriteContract(sslStream, busyResponse);
                                             break;
                                         }
                                         try
@@ -827,83 +825,83 @@
                                             posAdditionalData.Add("partialApproval", "0");
                                             for (int index = 0; index < arrayObject.Count(); index++)
                                             {
-                                                String posDataCardEntryCodes = arrayObject[index].ToString();
-                                                var objJsonCardEntryCodes = JObject.Parse(posDataCardEntryCodes);
-                                                if (objJsonCardEntryCodes.Property("mid") != null)
+                                                String itemText = arrayObject[index].ToString();
+                                                var item = JObject.Parse(itemText);
+                                                if (item.Property("mid") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("mid"))
                                                     {
                                                         posAdditionalData.Remove("mid");
                                                     }
-                                                    posAdditionalData.Add("mid", objJsonCardEntryCodes["mid"].ToString());
+                                                    posAdditionalData.Add("mid", item["mid"].ToString());
                                                 }
-                                                if (objJsonCardEntryCodes.Property("tid") != null)
+                                                if (item.Property("tid") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("tid"))
                                                     {
                                                         posAdditionalData.Remove("tid");
                                                     }
-                                                    posAdditionalData.Add("tid", objJsonCardEntryCodes["tid"].ToString());
+                                                    posAdditionalData.Add("tid", item["tid"].ToString());
                                                 }
-                                                if (objJsonCardEntryCodes.Property("bankId") != null)
+                                                if (item.Property("bankId") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("bankId"))
                                                     {
                                                         posAdditionalData.Remove("bankId");
                                                     }
-                                                    posAdditionalData.Add("bankId", objJsonCardEntryCodes["bankId"].ToString());
+                                                    posAdditionalData.Add("bankId", item["bankId"].ToString());
                                                 }
-                                                if (objJsonCardEntryCodes.Property("stin") != null)
+                                                if (item.Property("stin") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("stin"))
                                                     {
                                                         posAdditionalData.Remove("stin");
                                                     }
-                                                    posAdditionalData.Add("stin", objJsonCardEntryCodes["stin"].ToString());
-                                                    strStin = objJsonCardEntryCodes["stin"].ToString();
+                                                    posAdditionalData.Add("stin", item["stin"].ToString());
+                                                    strStin = item["stin"].ToString();
                                                 }
-                                                if (objJsonCardEntryCodes.Property("cashBack") != null)
+                                                if (item.Property("cashBack") != null)
                                                 {
-                                                    objJsonCardEntryCodes["cashBack"] = AmountHelpers.FixAmount(objJsonCardEntryCodes["cashBack"].ToString());
+                                                    item["cashBack"] = AmountHelpers.FixAmount(item["cashBack"].ToString());
                                                     if (posAdditionalData.ContainsKey("cashBack"))
                                                         posAdditionalData.Remove("cashBack");
-                                                    posAdditionalData.Add("cashBack", objJsonCardEntryCodes["cashBack"].ToString());
+                                                    posAdditionalData.Add("cashBack", item["cashBack"].ToString());
                                                 }
-                                                if (objJsonCardEntryCodes.Property("merchantDba") != null)
+                                                if (item.Property("merchantDba") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("merchantDba"))
                                                     {
                                                         posAdditionalData.Remove("merchantDba");
                                                     }
-                                                    posAdditionalData.Add("merchantDba", objJsonCardEntryCodes["merchantDba"].ToString());
-                                                    strMerchantDba = objJsonCardEntryCodes["merchantDba"].ToString();
+                                                    posAdditionalData.Add("merchantDba", item["merchantDba"].ToString());
+                                                    strMerchantDba = item["merchantDba"].ToString();
                                                 }
-                                                if (objJsonCardEntryCodes.Property("transId") != null)
+                                                if (item.Property("transId") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("transId"))
                                                     {
                                                         posAdditionalData.Remove("transId");
                                                     }
-                                                    posAdditionalData.Add("transId", objJsonCardEntryCodes["transId"].ToString());
-                                                    transIdFromAuthResponse = objJsonCardEntryCodes["transId"].ToString();
+                                                    posAdditionalData.Add("transId", item["transId"].ToString());
+                                                    transIdFromAuthResponse = item["transId"].ToString();
                                                 }
-                                                if (objJsonCardEntryCodes.Property("authCode") != null)
+                                                if (item.Property("authCode") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("authCode"))
                                                     {
                                                         posAdditionalData.Remove("authCode");
                                                     }
-                                                    posAdditionalData.Add("authCode", objJsonCardEntryCodes["authCode"].ToString());
-                                                    strAuthCode = objJsonCardEntryCodes["authCode"].ToString();
+                                                    posAdditionalData.Add("authCode", item["authCode"].ToString());
+                                                    strAuthCode = item["authCode"].ToString();
                                                 }
-                                                if (objJsonCardEntryCodes.Property("partialApproval") != null)
+                                                if (item.Property("partialApproval") != null)
                                                 {
                                                     if (posAdditionalData.ContainsKey("partialApproval"))
                                                     {
                                                         posAdditionalData.Remove("partialApproval");
                                                     }
-                                                    posAdditionalData.Add("partialApproval", objJsonCardEntryCodes["partialApproval"].ToString());
-                                                    strPartialApproval = objJsonCardEntryCodes["partialApproval"].ToString();
+                                                    posAdditionalData.Add("partialApproval", item["partialApproval"].ToString());
+                                                    strPartialApproval = item["partialApproval"].ToString();
                                                 }
                                             }
 

@@ -162,19 +162,18 @@ namespace SdkWsWrapper.pos.ws
 
                     //Process Masked Pan
                     int stars = pan.Length - 10;
-                    string stmp1 = "";
+                    string mask = "";
                     for (int i = 0; i < stars; i++)
                     {
-                        stmp1 += "*";
+                        mask += "*";
                     }
 
-                    string MaskedPan = pan.Substring(0, 6) + stmp1 + pan.Substring(pan.Length - 4);
+                    string MaskedPan = pan.Substring(0, 6) + mask + pan.Substring(pan.Length - 4);
 
                     CardData.Append("\"MaskedPan\":\"").Append(MaskedPan).Append('"').Append(',');
 
                     //Process the ServiceCode
-                    string tagsList;
-                    tagsList = "";
+                    string track2 = "";
 
                     // Tag 57 (track 2 equivalent data) gives the service code, and tag 50
                     // (application label) replaces the brand name taken from CardType. When a tag
@@ -185,7 +184,7 @@ namespace SdkWsWrapper.pos.ws
                         switch (joCardData["tagsList"][i]["tag"].ToString())
                         {
                             case "57":
-                                tagsList = joCardData["tagsList"][i]["value"].ToString();
+                                track2 = joCardData["tagsList"][i]["value"].ToString();
                                 break;
 
                             case "50":
@@ -199,8 +198,8 @@ namespace SdkWsWrapper.pos.ws
                     // 4-digit YYMM expiry. For "...1111D2512201..." the D is followed by "2512"
                     // and then "201". If there is no tag 57, IndexOf returns -1, the read starts
                     // at index 4 of an empty string, and Substring throws.
-                    int cntr = tagsList.IndexOf("D");
-                    CardData.Append("\"ServiceCode\":\"").Append(tagsList.Substring(cntr + 5, 3));
+                    int separatorIndex = track2.IndexOf("D");
+                    CardData.Append("\"ServiceCode\":\"").Append(track2.Substring(separatorIndex + 5, 3));
                     CardData.Append("\"}");
 
                     //Send the response - inserted card data - to POS
@@ -371,13 +370,13 @@ namespace SdkWsWrapper.pos.ws
 
                                 //Process Masked Pan
                                 int stars = pan.Length - 10;
-                                string stmp1 = "";
+                                string mask = "";
                                 for (int i = 0; i < stars; i++)
                                 {
-                                    stmp1 += "*";
+                                    mask += "*";
                                 }
 
-                                string MaskedPan = pan.Substring(0, 6) + stmp1 + pan.Substring(pan.Length - 4);
+                                string MaskedPan = pan.Substring(0, 6) + mask + pan.Substring(pan.Length - 4);
 
                                 fallbackAuth.Append("\"MaskedPan\":\"").Append(MaskedPan).Append('"').Append(',');
                                 fallbackAuth.Append("\"CardType\":\"").Append(cardType).Append('"').Append(',');
@@ -1352,10 +1351,8 @@ namespace SdkWsWrapper.pos.ws
                         {
                             Log.Info("AuthResponse>>> Not a valid Json>> ");
                             Log.Debug("AuthResponse>>> Not a valid Json>> " + strData);
-                            String strCleand = strData;
-                            strCleand = strCleand.Replace("\"[", "[");
-                            strCleand = strCleand.Replace("]\"", "]");
-                            strData = strCleand;
+                            strData = strData.Replace("\"[", "[");
+                            strData = strData.Replace("]\"", "]");
 
                             Log.Info("AuthResponse>>> Json Fixed>> ");
                             Log.Debug("AuthResponse>>> Json Fixed>> " + strData);
@@ -1404,12 +1401,12 @@ namespace SdkWsWrapper.pos.ws
                             var cardVerification = joRequest["transactionData"]["cardVerification"].ToString();
                             Log.Info("DM RESPONSE>>> CardVerification>> " + cardVerification);
 
-                            string tag57 = "";
+                            string tagName = "";
 
                             for (int i = 0; i < joRequest["emvTags"]["emvtags"].Count(); i++)
                             {
-                                tag57 = joRequest["emvTags"]["emvtags"][i]["tag"].ToString();
-                                if (tag57 == "50")
+                                tagName = joRequest["emvTags"]["emvtags"][i]["tag"].ToString();
+                                if (tagName == "50")
                                 {
                                     strCardBrand = joRequest["emvTags"]["emvtags"][i]["value"].ToString();
                                 }
@@ -1669,33 +1666,33 @@ namespace SdkWsWrapper.pos.ws
                                 // The fifth and sixth hex characters of the TVR (tag 95) are the
                                 // two nibbles of byte 3. For "0000048000" they are "0" and "4". A
                                 // TVR shorter than 6 characters counts as "0" for both.
-                                string SalesChar = tag95.Length > 5 ? tag95.Substring(4, 1) : "0";
+                                string tvrHighNibble = tag95.Length > 5 ? tag95.Substring(4, 1) : "0";
 
-                                string SalesPrompt = tag95.Length > 5 ? tag95.Substring(5, 1) : "0";
+                                string tvrLowNibble = tag95.Length > 5 ? tag95.Substring(5, 1) : "0";
 
-                                int SP = Convert.ToInt32(SalesPrompt, 16);  //since Hex have to convert to int so can compare
-                                int SC = Convert.ToInt32(SalesChar, 16);
+                                int lowNibble = Convert.ToInt32(tvrLowNibble, 16);  //since Hex have to convert to int so can compare
+                                int highNibble = Convert.ToInt32(tvrHighNibble, 16);
 
                                 // Each flag is set only when the nibble equals that one value
                                 // exactly. A nibble with several bits set, such as 6, sets
                                 // nothing.
-                                switch (SP)
+                                switch (lowNibble)
                                 {
                                     case 4:  //Pin Supported but not verified
-                                        if ((SP & 4) == 4) nMOB = 1;
+                                        if ((lowNibble & 4) == 4) nMOB = 1;
                                         break;
                                 }
 
-                                switch (SC)
+                                switch (highNibble)
                                 {
                                     case 2:  //Performed Suspicious List
-                                        if ((SC & 2) == 2) nSIG = 1;
+                                        if ((highNibble & 2) == 2) nSIG = 1;
                                         break;
                                     case 4:  //Forced Online
-                                        if ((SC & 4) == 4) nPIN = 1;
+                                        if ((highNibble & 4) == 4) nPIN = 1;
                                         break;
                                     case 8:  //Manual Key Entry
-                                        if ((SC & 8) == 8) nKPZ = 1;
+                                        if ((highNibble & 8) == 8) nKPZ = 1;
                                         break;
                                 }
 
@@ -1868,10 +1865,8 @@ namespace SdkWsWrapper.pos.ws
                         {
                             Log.Info("AuthResponse>>> Not a valid Json>> ");
                             Log.Debug("AuthResponse>>> Not a valid Json>> " + strData);
-                            String strCleand = strData;
-                            strCleand = strCleand.Replace("\"[", "[");
-                            strCleand = strCleand.Replace("]\"", "]");
-                            strData = strCleand;
+                            strData = strData.Replace("\"[", "[");
+                            strData = strData.Replace("]\"", "]");
 
                             Log.Info("AuthResponse>>> Json Fixed>> ");
                             Log.Debug("AuthResponse>>> Json Fixed>> " + strData);
@@ -1906,12 +1901,12 @@ namespace SdkWsWrapper.pos.ws
                             var cardVerification = joRequest["transactionData"]["cardVerification"].ToString();
                             Log.Info("DM RESPONSE>>> CardVerification>> " + cardVerification);
 
-                            string tag57 = "";
+                            string tagName = "";
 
                             for (int i = 0; i < joRequest["emvTags"]["emvtags"].Count(); i++)
                             {
-                                tag57 = joRequest["emvTags"]["emvtags"][i]["tag"].ToString();
-                                if (tag57 == "50")
+                                tagName = joRequest["emvTags"]["emvtags"][i]["tag"].ToString();
+                                if (tagName == "50")
                                 {
                                     strCardBrand = joRequest["emvTags"]["emvtags"][i]["value"].ToString();
                                 }
@@ -2456,10 +2451,8 @@ namespace SdkWsWrapper.pos.ws
                         {
                             Log.Info("SettleResponse>>> Not a valid Json>> ");
                             Log.Debug("SettleResponse>>> Not a valid Json>> " + strData);
-                            String strCleand = strData;
-                            strCleand = strCleand.Replace("\"[", "[");
-                            strCleand = strCleand.Replace("]\"", "]");
-                            strData = strCleand;
+                            strData = strData.Replace("\"[", "[");
+                            strData = strData.Replace("]\"", "]");
 
                             
                         }
@@ -2763,13 +2756,13 @@ namespace SdkWsWrapper.pos.ws
 
                         //Process Masked Pan
                         int stars = pan.Length - 10;
-                        string stmp1 = "";
+                        string mask = "";
                         for (int i = 0; i < stars; i++)
                         {
-                            stmp1 += "*";
+                            mask += "*";
                         }
 
-                        string MaskedPan = pan.Substring(0, 6) + stmp1 + pan.Substring(pan.Length - 4);
+                        string MaskedPan = pan.Substring(0, 6) + mask + pan.Substring(pan.Length - 4);
 
                         sb.Append("\"MaskedPan\":\"").Append(MaskedPan).Append('"').Append(',');
                         sb.Append("\"CardType\":\"").Append(cardType).Append('"').Append(',');
@@ -2869,13 +2862,13 @@ namespace SdkWsWrapper.pos.ws
 
                         //Process Masked Pan
                         int stars = pan.Length - 10;
-                        string stmp1 = "";
+                        string mask = "";
                         for (int i = 0; i < stars; i++)
                         {
-                            stmp1 += "*";
+                            mask += "*";
                         }
 
-                        string MaskedPan = pan.Substring(0, 6) + stmp1 + pan.Substring(pan.Length - 4);
+                        string MaskedPan = pan.Substring(0, 6) + mask + pan.Substring(pan.Length - 4);
 
                         sb.Append("\"MaskedPan\":\"").Append(MaskedPan).Append('"').Append(',');
                         sb.Append("\"CardType\":\"").Append(cardType).Append('"').Append(',');
@@ -2969,13 +2962,13 @@ namespace SdkWsWrapper.pos.ws
 
                         //Process Masked Pan
                         int stars = pan.Length - 10;
-                        string stmp1 = "";
+                        string mask = "";
                         for (int i = 0; i < stars; i++)
                         {
-                            stmp1 += "*";
+                            mask += "*";
                         }
 
-                        string MaskedPan = pan.Substring(0, 6) + stmp1 + pan.Substring(pan.Length - 4);
+                        string MaskedPan = pan.Substring(0, 6) + mask + pan.Substring(pan.Length - 4);
 
                         sb.Append("\"MaskedPan\":\"").Append(MaskedPan).Append('"').Append(',');
                         sb.Append("\"CardType\":\"").Append(cardType).Append('"').Append(',');
@@ -3062,13 +3055,13 @@ namespace SdkWsWrapper.pos.ws
 
                         //Process Masked Pan
                         int stars = pan.Length - 10;
-                        string stmp1 = "";
+                        string mask = "";
                         for (int i = 0; i < stars; i++)
                         {
-                            stmp1 += "*";
+                            mask += "*";
                         }
 
-                        string MaskedPan = pan.Substring(0, 6) + stmp1 + pan.Substring(pan.Length - 4);
+                        string MaskedPan = pan.Substring(0, 6) + mask + pan.Substring(pan.Length - 4);
 
                         sb.Append("\"MaskedPan\":\"").Append(MaskedPan).Append('"').Append(',');
                         sb.Append("\"CardType\":\"").Append(cardType).Append('"').Append(',');
@@ -3124,8 +3117,8 @@ namespace SdkWsWrapper.pos.ws
                                     tag57 = jo["tagsList"][i]["value"].ToString();
                                     // The D must be at index 4 or later, or the start index goes
                                     // below zero.
-                                    int cntr = tag57.IndexOf("D");
-                                    tag57 = tag57.Substring(cntr - 4, 4);
+                                    int separatorIndex = tag57.IndexOf("D");
+                                    tag57 = tag57.Substring(separatorIndex - 4, 4);
                                     break;
 
                                 case "50":
@@ -3174,8 +3167,8 @@ namespace SdkWsWrapper.pos.ws
                             {
                                 case "57":
                                     tag57 = jo["tagsList"][i]["value"].ToString();
-                                    int cntr = tag57.IndexOf("D");
-                                    tag57 = tag57.Substring(cntr - 4, 4);
+                                    int separatorIndex = tag57.IndexOf("D");
+                                    tag57 = tag57.Substring(separatorIndex - 4, 4);
                                     break;
 
                                 case "50":
@@ -3284,13 +3277,13 @@ namespace SdkWsWrapper.pos.ws
 
                         //Process Masked Pan
                         int stars = pan.Length - 10;
-                        string stmp1 = "";
+                        string mask = "";
                         for (int i = 0; i < stars; i++)
                         {
-                            stmp1 += "*";
+                            mask += "*";
                         }
 
-                        string MaskedPan = pan.Substring(0, 6) + stmp1 + pan.Substring(pan.Length - 4);
+                        string MaskedPan = pan.Substring(0, 6) + mask + pan.Substring(pan.Length - 4);
 
                         sb.Append("\"MaskedPan\":\"").Append(MaskedPan).Append('"').Append(',');
                         sb.Append("\"CardType\":\"").Append(cardType).Append('"').Append(',');
@@ -3376,13 +3369,13 @@ namespace SdkWsWrapper.pos.ws
 
                         //Process Masked Pan
                         int stars = pan.Length - 10;
-                        string stmp1 = "";
+                        string mask = "";
                         for (int i = 0; i < stars; i++)
                         {
-                            stmp1 += "*";
+                            mask += "*";
                         }
 
-                        string MaskedPan = pan.Substring(0, 6) + stmp1 + pan.Substring(pan.Length - 4);
+                        string MaskedPan = pan.Substring(0, 6) + mask + pan.Substring(pan.Length - 4);
 
                         sb.Append("\"MaskedPan\":\"").Append(MaskedPan).Append('"').Append(',');
                         sb.Append("\"CardType\":\"").Append(cardType).Append('"').Append(',');
@@ -3543,18 +3536,18 @@ namespace SdkWsWrapper.pos.ws
                 {
                     try
                     {
-                        StringBuilder AuthRequest = new StringBuilder();
+                        StringBuilder reply = new StringBuilder();
                         // The reversal request is kept so ReversalResponse can take its EMV tags
                         // for the POS reply.
                         jsonReversalRequest = strData;
 
                         //Respond with a message
-                        AuthRequest.Append("  ");
-                        AuthRequest.Append("{");
-                        AuthRequest.Append("\"Response\":\"").Append("TransactionSent").Append('"').Append(',');
-                        AuthRequest.Append("\"Message\":\"").Append("Reversal Processing...");
-                        AuthRequest.Append("\"}");
-                        var buffer = AuthRequest.ToString().EncodeMessageToSend();
+                        reply.Append("  ");
+                        reply.Append("{");
+                        reply.Append("\"Response\":\"").Append("TransactionSent").Append('"').Append(',');
+                        reply.Append("\"Message\":\"").Append("Reversal Processing...");
+                        reply.Append("\"}");
+                        var buffer = reply.ToString().EncodeMessageToSend();
                         sendMessage(buffer);
 
                     }
@@ -3568,15 +3561,15 @@ namespace SdkWsWrapper.pos.ws
 
                     try
                     {
-                        StringBuilder AuthRequest = new StringBuilder();
+                        StringBuilder reply = new StringBuilder();
                         jsonReversalRequest = strData;
                         //Respond with a message
-                        AuthRequest.Append("  ");
-                        AuthRequest.Append("{");
-                        AuthRequest.Append("\"Response\":\"").Append("TransactionSent").Append('"').Append(',');
-                        AuthRequest.Append("\"Message\":\"").Append("Reversal Completed");
-                        AuthRequest.Append("\"}");
-                        var buffer = AuthRequest.ToString().EncodeMessageToSend();
+                        reply.Append("  ");
+                        reply.Append("{");
+                        reply.Append("\"Response\":\"").Append("TransactionSent").Append('"').Append(',');
+                        reply.Append("\"Message\":\"").Append("Reversal Completed");
+                        reply.Append("\"}");
+                        var buffer = reply.ToString().EncodeMessageToSend();
                         sendMessage(buffer);
                     }
                     catch (Exception err)
@@ -3592,15 +3585,15 @@ namespace SdkWsWrapper.pos.ws
                 {
                     try
                     {
-                        StringBuilder AuthRequest = new StringBuilder();
+                        StringBuilder reply = new StringBuilder();
                         jsonReversalRequest = strData;
                         //Respond with a message
-                        AuthRequest.Append("  ");
-                        AuthRequest.Append("{");
-                        AuthRequest.Append("\"Response\":\"").Append("TransactionSent").Append('"').Append(',');
-                        AuthRequest.Append("\"Message\":\"").Append("Reversal Failed");
-                        AuthRequest.Append("\"}");
-                        var buffer = AuthRequest.ToString().EncodeMessageToSend();
+                        reply.Append("  ");
+                        reply.Append("{");
+                        reply.Append("\"Response\":\"").Append("TransactionSent").Append('"').Append(',');
+                        reply.Append("\"Message\":\"").Append("Reversal Failed");
+                        reply.Append("\"}");
+                        var buffer = reply.ToString().EncodeMessageToSend();
                         sendMessage(buffer);
                     }
                     catch (Exception err)
@@ -3620,10 +3613,8 @@ namespace SdkWsWrapper.pos.ws
                         {
                             Log.Info("ReversalResponse>>> Not a valid Json>> ");
                             Log.Debug("ReversalResponse>>> Not a valid Json>> " + strData);
-                            String strCleand = strData;
-                            strCleand = strCleand.Replace("\"[", "[");
-                            strCleand = strCleand.Replace("]\"", "]");
-                            strData = strCleand;
+                            strData = strData.Replace("\"[", "[");
+                            strData = strData.Replace("]\"", "]");
                             
                         }
                         else
@@ -4101,30 +4092,30 @@ namespace SdkWsWrapper.pos.ws
                         // leaves "sigpoints":[..]. Shorter input throws.
                         confirmStr = confirmStr.Substring(2, confirmStr.Length - 4);
 
-                        StringBuilder AuthRequest = new StringBuilder();
-                        AuthRequest.Append("{");
-                        AuthRequest.Append("\"Response\":\"").Append("SignatureData").Append('"').Append(',');
-                        AuthRequest.Append("\"Message\":\"").Append("Signature Data received");
-                        AuthRequest.Append("\"}");
-                        var buffer = AuthRequest.ToString().EncodeMessageToSend();
+                        StringBuilder reply = new StringBuilder();
+                        reply.Append("{");
+                        reply.Append("\"Response\":\"").Append("SignatureData").Append('"').Append(',');
+                        reply.Append("\"Message\":\"").Append("Signature Data received");
+                        reply.Append("\"}");
+                        var buffer = reply.ToString().EncodeMessageToSend();
                         sendMessage(buffer);
 
                         Log.Info("sigpoints received>>> Valid Json>> ");
-                        Log.Debug("SDK RESPONSE>>>>>" + AuthRequest.ToString());
+                        Log.Debug("SDK RESPONSE>>>>>" + reply.ToString());
                         
-                        AuthRequest.Clear();
+                        reply.Clear();
 
                         // The inner text supplies the closing brace of the SignaturePoints object,
                         // so confirmStr must end in "}" to give valid JSON.
-                        AuthRequest.Append("{");
-                        AuthRequest.Append("\"Response\":\"").Append("SignaturePoints").Append('"').Append(',');
-                        AuthRequest.Append(confirmStr);
-                        buffer = AuthRequest.ToString().EncodeMessageToSend();
+                        reply.Append("{");
+                        reply.Append("\"Response\":\"").Append("SignaturePoints").Append('"').Append(',');
+                        reply.Append(confirmStr);
+                        buffer = reply.ToString().EncodeMessageToSend();
                         sendMessage(buffer);
 
                         // The signature and the authorization reply are sent together as a JSON
                         // array in the receipt request.
-                        String tmpBuff = "[" + AuthRequest.ToString() + "," + receiptData + "]";
+                        String tmpBuff = "[" + reply.ToString() + "," + receiptData + "]";
 
                         String jsonAdditionalData = BuildReceiptTransactionJson();
                         //Convert the JSON string to a Dictionary object  
@@ -4145,16 +4136,16 @@ namespace SdkWsWrapper.pos.ws
 
                         Log.Info("SigPoints: received response from  remote");
         
-                        AuthRequest.Clear();
+                        reply.Clear();
 
                         if (signatureResponse == null)
                         {
-                            AuthRequest.Append("  ");
-                            AuthRequest.Append("{");
-                            AuthRequest.Append("\"Response\":\"").Append("CardRead").Append('"').Append(',');
-                            AuthRequest.Append("\"Message\":\"").Append("No Receipt Response Received");
-                            AuthRequest.Append("\"}");
-                            buffer = AuthRequest.ToString().EncodeMessageToSend();
+                            reply.Append("  ");
+                            reply.Append("{");
+                            reply.Append("\"Response\":\"").Append("CardRead").Append('"').Append(',');
+                            reply.Append("\"Message\":\"").Append("No Receipt Response Received");
+                            reply.Append("\"}");
+                            buffer = reply.ToString().EncodeMessageToSend();
                             sendMessage(buffer);
 
                             Log.Info("SigPoints Receipt response not received, place Receipt data into UnSentFile folder");
@@ -4164,26 +4155,26 @@ namespace SdkWsWrapper.pos.ws
                         {
                             if (signatureResponse["Status"].ToString() == "1")
                             {
-                                AuthRequest.Append("  ");
-                                AuthRequest.Append("{");
-                                AuthRequest.Append("\"Response\":\"").Append("CardRead").Append('"').Append(',');
-                                AuthRequest.Append("\"Message\":\"").Append("Receipt DataSent Successfully");
-                                AuthRequest.Append("\"}");
+                                reply.Append("  ");
+                                reply.Append("{");
+                                reply.Append("\"Response\":\"").Append("CardRead").Append('"').Append(',');
+                                reply.Append("\"Message\":\"").Append("Receipt DataSent Successfully");
+                                reply.Append("\"}");
                             }
                             else if (signatureResponse["Status"].ToString() != "1" && signatureResponse["Stin"].ToString() != "")
                             {
-                                AuthRequest.Append("  ");
-                                AuthRequest.Append("{");
-                                AuthRequest.Append("\"Response\":\"").Append("CardRead").Append('"').Append(',');
-                                AuthRequest.Append("\"Message\":\"").Append("Receipt Data could not be sent");
-                                AuthRequest.Append("\"}");
+                                reply.Append("  ");
+                                reply.Append("{");
+                                reply.Append("\"Response\":\"").Append("CardRead").Append('"').Append(',');
+                                reply.Append("\"Message\":\"").Append("Receipt Data could not be sent");
+                                reply.Append("\"}");
 
                                 Log.Info(" sigpoints Receipt response Status not 1, place Receipt data into UnSentFile folder");
 
                                 UnsentFilesManager.CreateUnsentFile($"UnSentReceipt-{signatureResponse["Stin"]}", jsonReqRemote);
                             }
                             //Response to POS for APPROVED
-                            buffer = AuthRequest.ToString().EncodeMessageToSend();
+                            buffer = reply.ToString().EncodeMessageToSend();
                             sendMessage(buffer);
 
                             insertCount = 0; //reset chip insert count
@@ -4253,8 +4244,8 @@ namespace SdkWsWrapper.pos.ws
                                 {
                                     case "57":
                                         tag57 = joRequest["tagsList"][i]["value"].ToString();
-                                        int cntr = tag57.IndexOf("D");
-                                        tag57 = tag57.Substring(cntr - 4, 4);
+                                        int separatorIndex = tag57.IndexOf("D");
+                                        tag57 = tag57.Substring(separatorIndex - 4, 4);
                                         break;
 
                                     case "50":
