@@ -135,7 +135,7 @@ namespace SdkWsWrapper.pos
                   int dataSource = Convert.ToInt16(e.Data["Source"]);
                   switch (dataSource)
                   {
-                    case 83:
+                    case DeviceConst.SOURCE_CARD_DATA_CHIP:
                       cardDataFlag = true;
                       Log.Info("Chip card detected.");
                       Log.Info("DM RESPONSE>>>>>Chip card detected");
@@ -181,9 +181,9 @@ namespace SdkWsWrapper.pos
 
                       RemoteClient.TCFlag = true;
                       break;
-                    case 67:
-                    case 72:
-                    case 77:
+                    case DeviceConst.SOURCE_CARD_DATA_CLESS:
+                    case DeviceConst.SOURCE_CARD_DATA_ME:
+                    case DeviceConst.SOURCE_CARD_DATA_MSR:
                       Log.Info("MSD detected.");
                       Log.Info("DM RESPONSE>>>>>DeviceConst.SOURCE_CARD_DATA_MSR> MSD detected");
                         if (e.Data.ContainsKey("pan") && !string.IsNullOrEmpty(e.Data["pan"]))
@@ -772,7 +772,7 @@ namespace SdkWsWrapper.pos
 
                   m_PosSdkWebSocketServer.SendServerResponse(pit2);
                 }
-                else if (Convert.ToInt16(e.Data["DataSubType"]) == 7)
+                else if (Convert.ToInt16(e.Data["DataSubType"]) == DeviceConst.EMV_USCDBTAID)
                 {
                   //for setting AID
                   if (e.Data != null)
