@@ -880,47 +880,47 @@ namespace SdkWsWrapper.pos
 
                     Log.Debug("EMV_CONFIRM_RESP>>>" + sbEmvConfirmRespon.ToString());
 
-                    var causer = "Unknown";
+                    var outcome = "Unknown";
                     var reverseReason = "";
-                    var authCode = "";
+                    var nmiCode = "";
                     var prevAuthCode = "";
                     var cardResponseCode = "";
                     if (e.Data.ContainsKey("outcome"))
                     {
-                        causer = e.Data["outcome"];
+                        outcome = e.Data["outcome"];
                     }
-                    if (causer == "Not approved" && e.Data.ContainsKey("confirmationResponseCode") && !string.IsNullOrEmpty(e.Data["confirmationResponseCode"]) &&
+                    if (outcome == "Not approved" && e.Data.ContainsKey("confirmationResponseCode") && !string.IsNullOrEmpty(e.Data["confirmationResponseCode"]) &&
                         (e.Data["confirmationResponseCode"].Equals("E")) && authResponseData != null && authResponseData.ContainsKey("Status") && !string.IsNullOrEmpty(authResponseData["Status"]) &&
                         (authResponseData["Status"].Equals("1") || authResponseData["Status"].Equals("3")))
                     {
                         reverseReason = "Void";
-                        authCode = "2";
+                        nmiCode = "2";
                     }
-                    else if (causer == "Declined" && e.Data.ContainsKey("confirmationResponseCode") && !string.IsNullOrEmpty(e.Data["confirmationResponseCode"]) &&
+                    else if (outcome == "Declined" && e.Data.ContainsKey("confirmationResponseCode") && !string.IsNullOrEmpty(e.Data["confirmationResponseCode"]) &&
                       (e.Data["confirmationResponseCode"].Equals("D")) && authResponseData != null && authResponseData.ContainsKey("Status") && !string.IsNullOrEmpty(authResponseData["Status"]) &&
                       (authResponseData["Status"].Equals("3")))
                     {
                         reverseReason = "Void";
-                        authCode = "5";
+                        nmiCode = "5";
                     }
-                    else if (causer == "Declined" && e.Data.ContainsKey("confirmationResponseCode") && !string.IsNullOrEmpty(e.Data["confirmationResponseCode"]) &&
+                    else if (outcome == "Declined" && e.Data.ContainsKey("confirmationResponseCode") && !string.IsNullOrEmpty(e.Data["confirmationResponseCode"]) &&
                       (e.Data["confirmationResponseCode"].Equals("D")) && authResponseData != null && authResponseData.ContainsKey("Status") && !string.IsNullOrEmpty(authResponseData["Status"]) &&
                       (authResponseData["Status"].Equals("1")))
                     {
                         reverseReason = "Void";
-                        authCode = "3";
+                        nmiCode = "3";
                     }
-                    else if (causer == "Not approved" && e.Data.ContainsKey("confirmationResponseCode") && !string.IsNullOrEmpty(e.Data["confirmationResponseCode"]) &&
+                    else if (outcome == "Not approved" && e.Data.ContainsKey("confirmationResponseCode") && !string.IsNullOrEmpty(e.Data["confirmationResponseCode"]) &&
                       (e.Data["confirmationResponseCode"].Equals("D")) && authResponseData != null && authResponseData.ContainsKey("Status") && !string.IsNullOrEmpty(authResponseData["Status"]) &&
                       (authResponseData["Status"].Equals("1")))
                     {
                         reverseReason = "Void";
-                        authCode = "0";
+                        nmiCode = "0";
                     }
                     else
                     {
                         reverseReason = "Void";
-                        authCode = "0";
+                        nmiCode = "0";
                     }
 
                     if (authResponseData != null)
@@ -1057,14 +1057,14 @@ namespace SdkWsWrapper.pos
                         m_PosSdkWebSocketServer.SendServerResponse(JsonHelper.FixJson(sbEmvError.ToString()));
 
 
-                        if (string.Compare(causer, "Not approved", true) == 0 &&
+                        if (string.Compare(outcome, "Not approved", true) == 0 &&
                             authResponseData != null && authResponseData.ContainsKey("Status") && !string.IsNullOrEmpty(authResponseData["Status"]) &&
                             (authResponseData["Status"].Equals("1") || authResponseData["Status"].Equals("3")))
                         {
                             while (PosSdkWebSocketServer.TFlagActive) { }
 
                             Log.Info("Processing reversal");
-                            var requestBuilder = Utils.CreateEMVReversalRequestJson(3, m_dssClonePosClientRequest, emvAuthReqDeviceEvent, authResponseData, reverseReason, authCode);
+                            var requestBuilder = Utils.CreateEMVReversalRequestJson(3, m_dssClonePosClientRequest, emvAuthReqDeviceEvent, authResponseData, reverseReason, nmiCode);
                             var sbReversEmv = new StringBuilder();
                             sbReversEmv.Append("  ");
                             sbReversEmv.Append("{");
@@ -1125,7 +1125,7 @@ namespace SdkWsWrapper.pos
                     }
                     else
                     {
-                        if (string.Compare(causer, "APPROVED", true) != 0 && e.Data.ContainsKey("confirmationResponseCode") &&
+                        if (string.Compare(outcome, "APPROVED", true) != 0 && e.Data.ContainsKey("confirmationResponseCode") &&
                             !string.IsNullOrEmpty(e.Data["confirmationResponseCode"]) &&
                             (e.Data["confirmationResponseCode"].Equals("E") || e.Data["confirmationResponseCode"].Equals("D")) &&
                             authResponseData != null && authResponseData.ContainsKey("Status") && !string.IsNullOrEmpty(authResponseData["Status"]) &&
@@ -1134,7 +1134,7 @@ namespace SdkWsWrapper.pos
 
                                 Log.Info("SDK RESPONSE>>><<Approved Online but Declined at Pinpad OR Request Timed Out: CreateEMVReversalRequestJson>>");
 
-                                var requestBuilder = Utils.CreateEMVReversalRequestJson(3, m_dssClonePosClientRequest, emvAuthReqDeviceEvent, authResponseData, reverseReason, authCode);
+                                var requestBuilder = Utils.CreateEMVReversalRequestJson(3, m_dssClonePosClientRequest, emvAuthReqDeviceEvent, authResponseData, reverseReason, nmiCode);
                                 var sbReversEmv = new StringBuilder();
                                 sbReversEmv.Append("  ");
                                 sbReversEmv.Append("{");
@@ -1346,7 +1346,7 @@ namespace SdkWsWrapper.pos
                                     m_PosSdkWebSocketServer.SendServerResponse(sbEmvError.ToString());
                                 }
 
-                                if (string.Compare(causer, "Declined", true) == 0 && e.Data.ContainsKey("confirmationResponseCode") &&
+                                if (string.Compare(outcome, "Declined", true) == 0 && e.Data.ContainsKey("confirmationResponseCode") &&
                                     !string.IsNullOrEmpty(e.Data["confirmationResponseCode"]) && (e.Data["confirmationResponseCode"].Equals("E") || e.Data["confirmationResponseCode"].Equals("D")) &&
                                     authResponseData != null && authResponseData.ContainsKey("Status") && !string.IsNullOrEmpty(authResponseData["Status"]) &&
                                     (authResponseData["Status"].Equals("2") || authResponseData["Status"].Equals("3")))
@@ -1354,7 +1354,7 @@ namespace SdkWsWrapper.pos
 
                                     Log.Info("SDK RESPONSE>>><<Declined at Pinpad: CreateEMVReversalRequestJson>>");
 
-                                    var requestBuilder = Utils.CreateEMVReversalRequestJson(3, m_dssClonePosClientRequest, emvAuthReqDeviceEvent, authResponseData, reverseReason, authCode);
+                                    var requestBuilder = Utils.CreateEMVReversalRequestJson(3, m_dssClonePosClientRequest, emvAuthReqDeviceEvent, authResponseData, reverseReason, nmiCode);
                                     var sbReversEmv = new StringBuilder();
                                     sbReversEmv.Append("  ");
                                     sbReversEmv.Append("{");
@@ -1413,7 +1413,7 @@ namespace SdkWsWrapper.pos
                                     }
                                 }
                         }
-                        else if (string.Compare(causer, "APPROVED", true) == 0 || (e.Data.ContainsKey("confirmationResponseCode") && !string.IsNullOrEmpty(e.Data["confirmationResponseCode"]) &&
+                        else if (string.Compare(outcome, "APPROVED", true) == 0 || (e.Data.ContainsKey("confirmationResponseCode") && !string.IsNullOrEmpty(e.Data["confirmationResponseCode"]) &&
                          (e.Data["confirmationResponseCode"].Equals("A")) || e.Data["confirmationResponseCode"].Equals("C")))
                         {
                                     var sbEmvError = new StringBuilder();

@@ -137,7 +137,7 @@ namespace SdkWsWrapper.pos.util
            * return: string
        *****/
 
-        public static string CreateEMVReversalRequestJson(int requestType, Dictionary<string, string> _transReqData, DeviceEventArgs sdkEventArgs, Dictionary<string, string> _authRespData, string TT, string NMI)
+        public static string CreateEMVReversalRequestJson(int requestType, Dictionary<string, string> _transReqData, DeviceEventArgs sdkEventArgs, Dictionary<string, string> _authRespData, string reversalReason, string nmiCode)
         {
 
             // Work on a copy so that the merges and overrides below never change the caller's
@@ -386,12 +386,12 @@ namespace SdkWsWrapper.pos.util
             transactionData.purchaseId = requestData.ContainsKey("purchaseId") ? requestData["purchaseId"] : "";
             transactionData.authCode = requestData.ContainsKey("authCode") ? requestData["authCode"] : "";
             transactionData.partialApproval = requestData.ContainsKey("partialApproval") ? requestData["partialApproval"] : "";
-            // nmiCode is sent only if the request already had that key, and then the NMI argument
-            // replaces its value. Without the key, nmiCode is blank whatever NMI holds.
+            // nmiCode is sent only if the request already had that key, and then the nmiCode argument
+            // replaces its value. Without the key, nmiCode is blank whatever the argument holds.
             if (requestData.ContainsKey("nmiCode"))
             {
                 requestData.Remove("nmiCode");
-                requestData.Add("nmiCode", NMI);
+                requestData.Add("nmiCode", nmiCode);
                 transactionData.nmiCode = requestData["nmiCode"];
             }
             else
