@@ -756,21 +756,21 @@ namespace SdkWsWrapper.pos
                   sbEmvInitialData.Append(String.Join("\",\"", e.Data.Select(kv => kv.Key.ToString() + "\":\"" + kv.Value.ToString()).ToArray()));
                   sbEmvInitialData.Append("\"}");
 
-                  string pit2 = sbEmvInitialData.ToString();
+                  string response = sbEmvInitialData.ToString();
 
-                  int position2 = pit2.IndexOf("[");
-                  if (position2 != -1)
+                  int position = response.IndexOf("[");
+                  if (position != -1)
                   {
-                    pit2 = pit2.Remove(position2 - 1, 1);
+                    response = response.Remove(position - 1, 1);
                   }
 
-                  position2 = pit2.IndexOf("]");
-                  if (position2 != -1)
+                  position = response.IndexOf("]");
+                  if (position != -1)
                   {
-                    pit2 = pit2.Remove(position2 + 1, 1);
+                    response = response.Remove(position + 1, 1);
                   }
 
-                  m_PosSdkWebSocketServer.SendServerResponse(pit2);
+                  m_PosSdkWebSocketServer.SendServerResponse(response);
                 }
                 else if (Convert.ToInt16(e.Data["DataSubType"]) == DeviceConst.EMV_USCDBTAID)
                 {
@@ -997,20 +997,20 @@ namespace SdkWsWrapper.pos
 							sbEmvError.Append(String.Join("\",\"", e.Data.Select(kv => kv.Key + "\":\"" + kv.Value).ToArray()));
 							sbEmvError.Append("\"}");
 
-							string ssss2 = sbEmvError.ToString();
+							string response = sbEmvError.ToString();
 
-							int position22 = ssss2.IndexOf("[");
-							if (position22 != -1)
+							int position = response.IndexOf("[");
+							if (position != -1)
 							{
-								ssss2 = ssss2.Remove(position22 - 1, 1);
+								response = response.Remove(position - 1, 1);
 							}
 
-							position22 = ssss2.IndexOf("]");
-							if (position22 != -1)
+							position = response.IndexOf("]");
+							if (position != -1)
 							{
-								ssss2 = ssss2.Remove(position22 + 1, 1);
+								response = response.Remove(position + 1, 1);
 							}
-							m_PosSdkWebSocketServer.SendServerResponse(ssss2.ToString());
+							m_PosSdkWebSocketServer.SendServerResponse(response);
 						}
 						if (e.Data.ContainsKey("errorResponseCode") && !string.IsNullOrEmpty(e.Data["errorResponseCode"]) && e.Data["errorResponseCode"].Equals("UITMO"))
                         {
@@ -1024,20 +1024,20 @@ namespace SdkWsWrapper.pos
                             sbEmvError.Append(String.Join("\",\"", e.Data.Select(kv => kv.Key + "\":\"" + kv.Value).ToArray()));
                             sbEmvError.Append("\"}");
 
-                            string ssss3 = sbEmvError.ToString();
+                            string response = sbEmvError.ToString();
 
-                            int position33 = ssss3.IndexOf("[");
-                            if (position33 != -1)
+                            int position = response.IndexOf("[");
+                            if (position != -1)
                             {
-                                ssss3 = ssss3.Remove(position33 - 1, 1);
+                                response = response.Remove(position - 1, 1);
                             }
 
-                            position33 = ssss3.IndexOf("]");
-                            if (position33 != -1)
+                            position = response.IndexOf("]");
+                            if (position != -1)
                             {
-                                ssss3 = ssss3.Remove(position33 + 1, 1);
+                                response = response.Remove(position + 1, 1);
                             }
-                            m_PosSdkWebSocketServer.SendServerResponse(ssss3.ToString());
+                            m_PosSdkWebSocketServer.SendServerResponse(response);
                         }
                         if (e.Data.ContainsKey("errorResponseCode") && !string.IsNullOrEmpty(e.Data["errorResponseCode"]) && e.Data["errorResponseCode"].Equals("CRPRE"))
                         {
@@ -1220,21 +1220,21 @@ namespace SdkWsWrapper.pos
                                 sbEmvError.Append(String.Join("\",\"", e.Data.Select(kv => kv.Key + "\":\"" + kv.Value).ToArray()));
                                 sbEmvError.Append("\"}");
 
-                                string pit1 = sbEmvError.ToString();
+                                string response = sbEmvError.ToString();
 
-                                int position1 = pit1.IndexOf("[");
-                                if (position1 != -1)
+                                int position = response.IndexOf("[");
+                                if (position != -1)
                                 {
-                                    pit1 = pit1.Remove(position1 - 1, 1);
+                                    response = response.Remove(position - 1, 1);
                                 }
 
-                                position1 = pit1.IndexOf("]");
-                                if (position1 != -1)
+                                position = response.IndexOf("]");
+                                if (position != -1)
                                 {
-                                    pit1 = pit1.Remove(position1 + 1, 1);
+                                    response = response.Remove(position + 1, 1);
                                 }
 
-                                m_PosSdkWebSocketServer.SendServerResponse(pit1.ToString());
+                                m_PosSdkWebSocketServer.SendServerResponse(response);
 
 
                                 Log.Info("SDK RESPONSE>>><< Declined at Pinpad, No Transaction went out>>");
@@ -1253,20 +1253,20 @@ namespace SdkWsWrapper.pos
                                     sbEmvError.Append(String.Join("\",\"", e.Data.Select(kv => kv.Key + "\":\"" + kv.Value).ToArray()));
                                     sbEmvError.Append("\"}");
 
-                                    string pit = sbEmvError.ToString();
-                                    int position = pit.IndexOf("[");
+                                    string response = sbEmvError.ToString();
+                                    int position = response.IndexOf("[");
                                     if (position != -1)
                                     {
-                                        pit = pit.Remove(position - 1, 1);
+                                        response = response.Remove(position - 1, 1);
                                     }
 
-                                    position = pit.IndexOf("]");
+                                    position = response.IndexOf("]");
                                     if (position != -1)
                                     {
-                                        pit = pit.Remove(position + 1, 1);
+                                        response = response.Remove(position + 1, 1);
                                     }
 
-                                    m_PosSdkWebSocketServer.SendServerResponse(pit.ToString());
+                                    m_PosSdkWebSocketServer.SendServerResponse(response);
 
                                     Log.Info("SDK RESPONSE>>><<AuthResponse recieved Null - Declined at Pinpad: CreateEMVReversalRequestJson>>");
 
