@@ -817,14 +817,14 @@ namespace SdkWsWrapper.pos
                   Log.Info("DeviceEvent type: DEVICE_SCRW - EMV_AUTHREQ");
                   Log.Info("DM RESPONSE>>>>>DeviceEvent type: DEVICE_SCRW> EMV_AUTHREQ");
                   emvAuthReqDeviceEvent = e;
-                  var sb = Utils.CreateEMVAuthRequestJson(3, m_dssClonePosClientRequest, e);
+                  var authRequestJson = Utils.CreateEMVAuthRequestJson(3, m_dssClonePosClientRequest, e);
                   var sbAuthReqEmvPin = new StringBuilder();
                   sbAuthReqEmvPin.Append("  ");
                   sbAuthReqEmvPin.Append("{");
                   sbAuthReqEmvPin.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                   sbAuthReqEmvPin.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                   sbAuthReqEmvPin.Append("\"DataType\":\"").Append("AuthRequest").Append('"').Append(',');
-                  sbAuthReqEmvPin.Append(sb, 1, sb.Length - 1);
+                  sbAuthReqEmvPin.Append(authRequestJson, 1, authRequestJson.Length - 1);
 
                   m_PosSdkWebSocketServer.SendServerResponse(sbAuthReqEmvPin.ToString());
 
@@ -832,39 +832,39 @@ namespace SdkWsWrapper.pos
 
                   PosSdkWebSocketServer.TFlagActive = true;
                   Log.Info("EMVAuthRequest: Sending Request to  remote");
-                  Dictionary<string, string> authRequest = RemoteClient.SendRequest(sb);
+                  Dictionary<string, string> authResponse = RemoteClient.SendRequest(authRequestJson);
                   PosSdkWebSocketServer.TFlagActive = false;
                   Log.Info("EMVAuthRequest: received response from  remote");
                   Log.Info("DM RESPONSE>>> CardVerification>> " + e.Data["cardVerification"].ToString());
-                  if (authRequest == null)
+                  if (authResponse == null)
                   {
                     Log.Info("DM RESPONSE>>>>>Authorization response not received");
                     this.authResponseData = null;
-                    authRequest = new Dictionary<string, string>();
-                    authRequest.Add("8A", "Z3");
+                    authResponse = new Dictionary<string, string>();
+                    authResponse.Add("8A", "Z3");
                   }
                   else
                   {
                     Log.Info("DM RESPONSE>>>>>Authorization response received");
-                    this.authResponseData = new Dictionary<string, string>(authRequest);
+                    this.authResponseData = new Dictionary<string, string>(authResponse);
                   }
 
-                  authRequest.Add("Request", "ConfirmEMV");
-                  authRequest.Add("RequestType", "EMV");
+                  authResponse.Add("Request", "ConfirmEMV");
+                  authResponse.Add("RequestType", "EMV");
 
-                  if (authRequest.ContainsKey("downgraded") && !string.IsNullOrEmpty(authRequest["downgraded"]) && authRequest["downgraded"].Equals("1"))
+                  if (authResponse.ContainsKey("downgraded") && !string.IsNullOrEmpty(authResponse["downgraded"]) && authResponse["downgraded"].Equals("1"))
                   {
-                    if (authRequest.ContainsKey("Status") && !string.IsNullOrEmpty(authRequest["Status"]) && authRequest["Status"].Equals("1"))
+                    if (authResponse.ContainsKey("Status") && !string.IsNullOrEmpty(authResponse["Status"]) && authResponse["Status"].Equals("1"))
                     {
-                      authRequest.Add("8A", "00");
+                      authResponse.Add("8A", "00");
                     }
                     else
                     {
-                      authRequest.Add("8A", "05");
+                      authResponse.Add("8A", "05");
                     }
                   }
 
-                  RENBEREN.DeviceManager.Instance.Request("ConfirmEMV", authRequest);
+                  RENBEREN.DeviceManager.Instance.Request("ConfirmEMV", authResponse);
                 }
                 else if (Convert.ToInt16(e.Data["DataSubType"]) == DeviceConst.EMV_CONFIRM_RESP)
                 {
@@ -1433,7 +1433,7 @@ namespace SdkWsWrapper.pos
                                     }
 
                                     Log.Info("SDK RESPONSE>>>" + DateTime.Now + "<<CreateSettlementJson>>");
-                                    var sb = Utils.CreateSettlementJson(5, m_dssClonePosClientRequest,
+                                    var settleRequestJson = Utils.CreateSettlementJson(5, m_dssClonePosClientRequest,
                                             authResponseData, emvAuthReqDeviceEvent, e);
 
                                     var sbSettleEmv = new StringBuilder();
@@ -1442,14 +1442,14 @@ namespace SdkWsWrapper.pos
                                     sbSettleEmv.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                                     sbSettleEmv.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                                     sbSettleEmv.Append("\"DataType\":\"").Append("SettleTags").Append('"').Append(',');
-                                    sbSettleEmv.Append(sb, 1, sb.Length - 1);
+                                    sbSettleEmv.Append(settleRequestJson, 1, settleRequestJson.Length - 1);
 
                                     m_PosSdkWebSocketServer.SendServerResponse(sbSettleEmv.ToString());
                                     while (PosSdkWebSocketServer.TFlagActive) { }
 
                                     PosSdkWebSocketServer.TFlagActive = true;
                                     Log.Info("SettleRequest: Sent to remote");
-                                    Dictionary<string, string> authResp = RemoteClient.SendRequest(sb);
+                                    Dictionary<string, string> authResp = RemoteClient.SendRequest(settleRequestJson);
                                     Log.Info("SettleRequest: received response from  remote");
                                     if (authResp == null)
                                     {
@@ -1461,7 +1461,7 @@ namespace SdkWsWrapper.pos
                                     if (responseStatus != "1" && settlementSTIN != string.Empty)
                                     {
                                         Log.Info("Settle Response>>>Settle response Failed, Place Settle Data in UnSentFiles folder");
-                                        UnsentFilesManager.CreateUnsentFile(string.Format("UnSentReversal-{0}", settlementSTIN), sb);
+                                        UnsentFilesManager.CreateUnsentFile(string.Format("UnSentReversal-{0}", settlementSTIN), settleRequestJson);
                                     }
                                     PosSdkWebSocketServer.TFlagActive = false;
                                     sbEmvError = new StringBuilder();
