@@ -289,16 +289,16 @@ namespace SdkWsWrapper.pos
                           sbManEnt.Add("cardVerification", e.Data.ContainsKey("cardVerification") ? e.Data["cardVerification"] : "4"); 
                           sbManEnt.Add("expDate", e.Data.ContainsKey("expDate") ? e.Data["expDate"] : "");
 
-                          var sbManEnterd = new StringBuilder();
-                          sbManEnterd.Append("  ");
-                          sbManEnterd.Append("{");
-                          sbManEnterd.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
-                          sbManEnterd.Append("\"EventSource\":\"").Append("1").Append('"').Append(',');
-                          sbManEnterd.Append("\"DataType\":\"").Append("TAP").Append('"').Append(',').Append('"');
-                          sbManEnterd.Append(String.Join("\",\"", sbManEnt.Select(kv => kv.Key.ToString() + "\":\"" + kv.Value.ToString()).ToArray()));
-                          sbManEnterd.Append("\"}");
+                          var sbManEntered = new StringBuilder();
+                          sbManEntered.Append("  ");
+                          sbManEntered.Append("{");
+                          sbManEntered.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
+                          sbManEntered.Append("\"EventSource\":\"").Append("1").Append('"').Append(',');
+                          sbManEntered.Append("\"DataType\":\"").Append("TAP").Append('"').Append(',').Append('"');
+                          sbManEntered.Append(String.Join("\",\"", sbManEnt.Select(kv => kv.Key.ToString() + "\":\"" + kv.Value.ToString()).ToArray()));
+                          sbManEntered.Append("\"}");
 
-                          m_PosSdkWebSocketServer.SendServerResponse(sbManEnterd.ToString());
+                          m_PosSdkWebSocketServer.SendServerResponse(sbManEntered.ToString());
                           Log.Info("TAP card data sent to client");
                           break;
                         }
@@ -330,16 +330,16 @@ namespace SdkWsWrapper.pos
                           sbManEnt.Add("cardVerification", e.Data.ContainsKey("cardVerification") ? e.Data["cardVerification"] : "4");
                           sbManEnt.Add("expDate", e.Data.ContainsKey("expDate") ? e.Data["expDate"] : "");
 
-                          var sbManEnterd = new StringBuilder();
-                          sbManEnterd.Append("  ");
-                          sbManEnterd.Append("{");
-                          sbManEnterd.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
-                          sbManEnterd.Append("\"EventSource\":\"").Append("72").Append('"').Append(',');
-                          sbManEnterd.Append("\"DataType\":\"").Append("KEYEDIN").Append('"').Append(',').Append('"');
-                          sbManEnterd.Append(String.Join("\",\"", sbManEnt.Select(kv => kv.Key.ToString() + "\":\"" + kv.Value.ToString()).ToArray()));
-                          sbManEnterd.Append("\"}");
+                          var sbManEntered = new StringBuilder();
+                          sbManEntered.Append("  ");
+                          sbManEntered.Append("{");
+                          sbManEntered.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
+                          sbManEntered.Append("\"EventSource\":\"").Append("72").Append('"').Append(',');
+                          sbManEntered.Append("\"DataType\":\"").Append("KEYEDIN").Append('"').Append(',').Append('"');
+                          sbManEntered.Append(String.Join("\",\"", sbManEnt.Select(kv => kv.Key.ToString() + "\":\"" + kv.Value.ToString()).ToArray()));
+                          sbManEntered.Append("\"}");
 
-                          m_PosSdkWebSocketServer.SendServerResponse(sbManEnterd.ToString());
+                          m_PosSdkWebSocketServer.SendServerResponse(sbManEntered.ToString());
                           Log.Info("KEYEDIN card data sent to client");
                           break;
                         }
@@ -582,16 +582,16 @@ namespace SdkWsWrapper.pos
                               sbFallb.Add("cardVerification", e.Data.ContainsKey("cardVerification") ? e.Data["cardVerification"] : "4");
                               sbFallb.Add("expDate", e.Data.ContainsKey("expDate") ? e.Data["expDate"] : "");
 
-                              var sbMother = new StringBuilder();
-                              sbMother.Append("  ");
-                              sbMother.Append("{");
-                              sbMother.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
-                              sbMother.Append("\"EventSource\":\"").Append("1").Append('"').Append(',');
-                              sbMother.Append("\"DataType\":\"").Append("MSD").Append('"').Append(',').Append('"');
-                              sbMother.Append(String.Join("\",\"", sbFallb.Select(kv => kv.Key.ToString() + "\":\"" + kv.Value.ToString()).ToArray()));
-                              sbMother.Append("\"}");
+                              var sbMSD = new StringBuilder();
+                              sbMSD.Append("  ");
+                              sbMSD.Append("{");
+                              sbMSD.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
+                              sbMSD.Append("\"EventSource\":\"").Append("1").Append('"').Append(',');
+                              sbMSD.Append("\"DataType\":\"").Append("MSD").Append('"').Append(',').Append('"');
+                              sbMSD.Append(String.Join("\",\"", sbFallb.Select(kv => kv.Key.ToString() + "\":\"" + kv.Value.ToString()).ToArray()));
+                              sbMSD.Append("\"}");
 
-                              m_PosSdkWebSocketServer.SendServerResponse(sbMother.ToString());
+                              m_PosSdkWebSocketServer.SendServerResponse(sbMSD.ToString());
                               Log.Info("MSD card data sent to client");
                             }
                             else if (PosSdkWebSocketServer.strReaders == "M" || PosSdkWebSocketServer.strReaders == "MC")
@@ -673,16 +673,16 @@ namespace SdkWsWrapper.pos
                             sbFallb.Add("cardVerification", e.Data.ContainsKey("cardVerification") ? e.Data["cardVerification"] : "4");
                             sbFallb.Add("expDate", e.Data.ContainsKey("expDate") ? e.Data["expDate"] : "");
 
-                            var sbBingoFallback = new StringBuilder();
-                            sbBingoFallback.Append("  ");
-                            sbBingoFallback.Append("{");
-                            sbBingoFallback.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
-                            sbBingoFallback.Append("\"EventSource\":\"").Append("1").Append('"').Append(',');
-                            sbBingoFallback.Append("\"DataType\":\"").Append("MSD").Append('"').Append(',').Append('"');
-                            sbBingoFallback.Append(String.Join("\",\"", sbFallb.Select(kv => kv.Key.ToString() + "\":\"" + kv.Value.ToString()).ToArray()));
-                            sbBingoFallback.Append("\"}");
+                            var sbMsdData = new StringBuilder();
+                            sbMsdData.Append("  ");
+                            sbMsdData.Append("{");
+                            sbMsdData.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
+                            sbMsdData.Append("\"EventSource\":\"").Append("1").Append('"').Append(',');
+                            sbMsdData.Append("\"DataType\":\"").Append("MSD").Append('"').Append(',').Append('"');
+                            sbMsdData.Append(String.Join("\",\"", sbFallb.Select(kv => kv.Key.ToString() + "\":\"" + kv.Value.ToString()).ToArray()));
+                            sbMsdData.Append("\"}");
 
-                            m_PosSdkWebSocketServer.SendServerResponse(sbBingoFallback.ToString());
+                            m_PosSdkWebSocketServer.SendServerResponse(sbMsdData.ToString());
                             Log.Info("MSD card data sent to client");
                             break;
                           default:
@@ -1658,9 +1658,9 @@ namespace SdkWsWrapper.pos
             decimal dTotal = Convert.ToDecimal(amount) + Convert.ToDecimal(serviceCharge);
             decimal dNetPayment = Convert.ToDecimal(amount) - Convert.ToDecimal(serviceCharge);
             string sTotal = string.Format("Total: ${0}", dTotal);
-            string sNetPaymemnt = string.Format("{0}", dNetPayment);
+            string sNetPayment = string.Format("{0}", dNetPayment);
 
-            string sDisplayTxt = "{\"line1\":\"CHARGES BREAK DOWN\",\"line2\":\"Payment: $" + sNetPaymemnt + "\",\"line3\":\"Fee: $" + serviceCharge + "\",\"line4\":\"Total: $" + amount + "\",\"line5\":\"" + "\"}";
+            string sDisplayTxt = "{\"line1\":\"CHARGES BREAK DOWN\",\"line2\":\"Payment: $" + sNetPayment + "\",\"line3\":\"Fee: $" + serviceCharge + "\",\"line4\":\"Total: $" + amount + "\",\"line5\":\"" + "\"}";
 
             dssPosClientRequest.Add("DisplayText", sDisplayTxt);
           }
