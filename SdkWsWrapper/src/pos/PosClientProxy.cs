@@ -350,17 +350,17 @@ namespace SdkWsWrapper.pos
                         var serviceCode = "";
                         if (e.Data.ContainsKey("serviceCode") && !string.IsNullOrEmpty(e.Data["serviceCode"]))
                         {
-                          serviceCode = e.Data["serviceCode"].ToString().Substring(0, 1);
+                          serviceCode = e.Data["serviceCode"].Substring(0, 1);
                         }
                         else if (e.Data.ContainsKey("track2data") && !string.IsNullOrEmpty(e.Data["track2data"]))
                         {
-                          var track2data = e.Data["track2data"].ToString();
+                          var track2data = e.Data["track2data"];
                           int index = track2data.IndexOf("=");
                           serviceCode = track2data.Substring(index + 5, 1);
                         }
                         else if (e.Data.ContainsKey("track1data") && !string.IsNullOrEmpty(e.Data["track1data"]))
                         {
-                          var track1data = e.Data["track1data"].ToString();
+                          var track1data = e.Data["track1data"];
                           var lastindex = track1data.LastIndexOf("^");
 
                           serviceCode = track1data.Substring(lastindex + 5, 1);

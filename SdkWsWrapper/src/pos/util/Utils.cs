@@ -142,7 +142,7 @@ namespace SdkWsWrapper.pos.util
 
             // Work on a copy so that the merges and overrides below never change the caller's
             // dictionary.
-            Dictionary<string, string> requestData = new Dictionary<string, string>((Dictionary<string, string>)_transReqData);
+            Dictionary<string, string> requestData = new Dictionary<string, string>(_transReqData);
             // When an auth response exists, its Stin and TransId overwrite the request's values,
             // so the reversal points at the authorized transaction.
             if (_authRespData != null)
@@ -409,7 +409,7 @@ namespace SdkWsWrapper.pos.util
                 // null test. A missing or empty serviceCharge subtracts nothing.
                 if (requestData.ContainsKey("amount") && requestData["amount"].Length > 0 && !(string.IsNullOrEmpty(requestData["amount"])))
                 {
-                    decimal totalAmount = Convert.ToDecimal(requestData["amount"].ToString()) - (requestData.ContainsKey("serviceCharge") && !string.IsNullOrEmpty(requestData["serviceCharge"]) ? Convert.ToDecimal(requestData["serviceCharge"].ToString()) : 0);
+                    decimal totalAmount = Convert.ToDecimal(requestData["amount"]) - (requestData.ContainsKey("serviceCharge") && !string.IsNullOrEmpty(requestData["serviceCharge"]) ? Convert.ToDecimal(requestData["serviceCharge"]) : 0);
                     string strtotal = string.Format("{0}", totalAmount);
                     transactionData.amount = double.Parse(strtotal).ToString("000000000.00");
                 }
@@ -481,7 +481,7 @@ namespace SdkWsWrapper.pos.util
        *****/
         public static string CreateSettlementJson(int requestType, Dictionary<string, string> _requestData, Dictionary<string, string> authResp, RENBEREN.Device.Events.DeviceEventArgs authSdkEventArgs, RENBEREN.Device.Events.DeviceEventArgs settleSdkEventArgs)
         {
-            Dictionary<string, string> requestData = new Dictionary<string, string>((Dictionary<string, string>)_requestData);
+            Dictionary<string, string> requestData = new Dictionary<string, string>(_requestData);
             // A null authResp leaves the request's stin, transId and additionalData as the caller
             // gave them.
             if (authResp != null)
@@ -632,7 +632,7 @@ namespace SdkWsWrapper.pos.util
             {
                 if (requestData.ContainsKey("amount") && requestData["amount"].Length > 0 && !(string.IsNullOrEmpty(requestData["amount"])))
                 {
-                    decimal totalAmount = Convert.ToDecimal(requestData["amount"].ToString()) - (requestData.ContainsKey("serviceCharge") && !string.IsNullOrEmpty(requestData["serviceCharge"]) ? Convert.ToDecimal(requestData["serviceCharge"].ToString()) : 0);
+                    decimal totalAmount = Convert.ToDecimal(requestData["amount"]) - (requestData.ContainsKey("serviceCharge") && !string.IsNullOrEmpty(requestData["serviceCharge"]) ? Convert.ToDecimal(requestData["serviceCharge"]) : 0);
                     string strtotal = string.Format("{0}", totalAmount);
                     transactionData.amount = double.Parse(strtotal).ToString("000000000.00");
                 }
@@ -725,7 +725,7 @@ namespace SdkWsWrapper.pos.util
             // This assigns the caller's own dictionary, not a copy, so the reader fields added
             // below stay in the caller's dictionary after return. Calling this twice with the same
             // dictionary and a reader PIN throws ArgumentException on the second Add of "pin".
-            requestData = (Dictionary<string, string>)_requestData;
+            requestData = _requestData;
 
             if (e.Data.ContainsKey("pin"))
             {
@@ -853,7 +853,7 @@ namespace SdkWsWrapper.pos.util
                     // The subtraction is done in decimal to avoid binary rounding. The result is
                     // then reparsed as double only for formatting. Both conversions use the
                     // current culture's decimal separator.
-                    decimal totalAmount = Convert.ToDecimal(requestData["amount"].ToString()) - (requestData.ContainsKey("serviceCharge") && !string.IsNullOrEmpty(requestData["serviceCharge"]) ? Convert.ToDecimal(requestData["serviceCharge"].ToString()) : 0);
+                    decimal totalAmount = Convert.ToDecimal(requestData["amount"]) - (requestData.ContainsKey("serviceCharge") && !string.IsNullOrEmpty(requestData["serviceCharge"]) ? Convert.ToDecimal(requestData["serviceCharge"]) : 0);
                     string strtotal = string.Format("{0}", totalAmount);
                     transactionData.amount = double.Parse(strtotal).ToString("000000000.00");
                 }
