@@ -121,9 +121,7 @@ namespace SdkWsWrapper.pos.util
             // level_3 is left unset.
             if (PosSdkWebSocketServer.Level3items != null && PosSdkWebSocketServer.Level3items.Count > 0)
                 transaction.level_3 = new Level3 { items = TransactionDataHelper.WebSocketLevel3ItemsToDataContractLevel3Items(PosSdkWebSocketServer.Level3items) };
-            string strReqJson = SerializeTransactionData(transaction);
-
-            return strReqJson;
+            return SerializeTransactionData(transaction);
         }//-- End of function CreateFallbackAuthReqJson -----------------
 
         /*****
@@ -461,9 +459,7 @@ namespace SdkWsWrapper.pos.util
             serializer.WriteObject(ms, transaction);
             // The output is the UTF-8 text of the whole buffer. DataContractJsonSerializer writes
             // UTF-8, so it decodes back losslessly.
-            string strEMVReturnJson = Encoding.UTF8.GetString(ms.ToArray(), 0, (int)ms.Length);
-
-            return strEMVReturnJson;
+            return Encoding.UTF8.GetString(ms.ToArray(), 0, (int)ms.Length);
 
         }//-- End of function - CreateEMVReversalJson
 
@@ -704,8 +700,7 @@ namespace SdkWsWrapper.pos.util
             DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(TransactionDataContracts.Transaction));
             MemoryStream ms = new MemoryStream();
             serializer.WriteObject(ms, transaction);
-            string strAuthReqJson = Encoding.UTF8.GetString(ms.ToArray(), 0, (int)ms.Length);
-            return strAuthReqJson;
+            return Encoding.UTF8.GetString(ms.ToArray(), 0, (int)ms.Length);
         }
         //-- End of function - CreateSettlementJson
 
@@ -913,9 +908,7 @@ namespace SdkWsWrapper.pos.util
             DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(TransactionDataContracts.Transaction));
             MemoryStream ms = new MemoryStream();
             serializer.WriteObject(ms, transaction);
-            string strAuthReqJson = Encoding.UTF8.GetString(ms.ToArray(), 0, (int)ms.Length);
-
-            return strAuthReqJson;
+            return Encoding.UTF8.GetString(ms.ToArray(), 0, (int)ms.Length);
         }//-- End of function - CreateEMVAuthRequestJson
 
         /*****
@@ -937,8 +930,7 @@ namespace SdkWsWrapper.pos.util
             stream1.Position = 0;
             // StreamReader reads UTF-8 by default, which matches the serializer's output encoding.
             StreamReader sr = new StreamReader(stream1);
-            string temp = sr.ReadToEnd();
-            return temp;
+            return sr.ReadToEnd();
         }//--End of function SerializeTransactionData
 
 
@@ -970,8 +962,7 @@ namespace SdkWsWrapper.pos.util
             MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(jsonstr));
             // The "as" cast returns null if the JSON is not a list, for example "null". Callers
             // that then use Add or foreach on the result would throw NullReferenceException.
-            List<EMVTag> tagslist = deserializer.ReadObject(ms) as List<EMVTag>;
-            return tagslist;
+            return deserializer.ReadObject(ms) as List<EMVTag>;
         }//--End of function DeserializeEmvTagsList
 
         /*****
@@ -1107,9 +1098,7 @@ namespace SdkWsWrapper.pos.util
             transaction.deviceInfo = deviceInfo;
             transaction.transactionData = transactionData;
             transaction.emvTags = emvTags;
-            string strReqJson = SerializeTransactionData(transaction);
-
-            return strReqJson;
+            return SerializeTransactionData(transaction);
         }//-- End of function CreateVoidAuthReqJson -----------------
 
         /*****
@@ -1211,9 +1200,7 @@ namespace SdkWsWrapper.pos.util
             // requests.
             if (PosSdkWebSocketServer.Level3items != null && PosSdkWebSocketServer.Level3items.Count > 0)
                 transaction.level_3 = new Level3 { items = TransactionDataHelper.WebSocketLevel3ItemsToDataContractLevel3Items(PosSdkWebSocketServer.Level3items) };
-            string strReqJson = SerializeTransactionData(transaction);
-
-            return strReqJson;
+            return SerializeTransactionData(transaction);
         }//-- End of function CreateForceAuthReqJson -----------------
 
         /*****
@@ -1309,9 +1296,7 @@ namespace SdkWsWrapper.pos.util
             transaction.deviceInfo = deviceInfo;
             transaction.transactionData = transactionData;
             transaction.emvTags = emvTags;
-            string strReqJson = SerializeTransactionData(transaction);
-
-            return strReqJson;
+            return SerializeTransactionData(transaction);
         }//-- End of function CreateReturnAuthReqJson -----------------
 
         /*****
@@ -1399,9 +1384,7 @@ namespace SdkWsWrapper.pos.util
             transaction.deviceInfo = deviceInfo;
             transaction.transactionData = transactionData;
             transaction.emvTags = emvTags;
-            string strReqJson = SerializeTransactionData(transaction);
-
-            return strReqJson;
+            return SerializeTransactionData(transaction);
         }//-- End of function CreateReceiptReqJson -----------------
 
         /*****
@@ -1480,9 +1463,7 @@ namespace SdkWsWrapper.pos.util
             transaction.deviceInfo = deviceInfo;
             transaction.transactionData = transactionData;
             transaction.emvTags = emvTags;
-            string strReqJson = SerializeTransactionData(transaction);
-
-            return strReqJson;
+            return SerializeTransactionData(transaction);
         }//-- End of function CreateCertReqJson -----------------
         /*****
            * function:    CreateReturnAuthReq
@@ -1569,9 +1550,7 @@ namespace SdkWsWrapper.pos.util
             transaction.transactionData = transactionData;
             transaction.emvTags = emvTags;
 
-            string strAuthReqJson = SerializeTransactionData(transaction);
-
-            return strAuthReqJson;
+            return SerializeTransactionData(transaction);
         }//-- End of function CreateReturnAuthReq
 
         /*****
@@ -1665,9 +1644,7 @@ namespace SdkWsWrapper.pos.util
                 transaction.transactionData = transactionData;
                 transaction.emvTags = emvTags;
 
-                string strAuthReqJson = SerializeTransactionData(transaction);
-
-                return strAuthReqJson;
+                return SerializeTransactionData(transaction);
             }
 
         }//-- End of function CreateManAuthReqJson
