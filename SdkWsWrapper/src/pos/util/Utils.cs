@@ -461,7 +461,7 @@ namespace SdkWsWrapper.pos.util
             // UTF-8, so it decodes back losslessly.
             return Encoding.UTF8.GetString(ms.ToArray(), 0, (int)ms.Length);
 
-        }//-- End of function - CreateEMVReversalJson
+        }//-- End of function - CreateEMVReversalRequestJson
 
         /*****
            * function:    CreateSettlementJson
@@ -675,8 +675,8 @@ namespace SdkWsWrapper.pos.util
             // indexer throws.
             if (authSdkEventArgs != null)
             {
-                List<EMVTag> emvTagListfrmAuth = DeserializeEmvTagsList(authSdkEventArgs.Data["tagsList"]);
-                foreach (EMVTag item in emvTagListfrmAuth)
+                List<EMVTag> emvTagsListFromAuth = DeserializeEmvTagsList(authSdkEventArgs.Data["tagsList"]);
+                foreach (EMVTag item in emvTagsListFromAuth)
                 {
                     if (item.tag == "9F39")
                     {
@@ -705,7 +705,7 @@ namespace SdkWsWrapper.pos.util
         //-- End of function - CreateSettlementJson
 
         /*****
-           * function:    CreateAuthRequestJson
+           * function:    CreateEMVAuthRequestJson
            * description: Function to create the EMVAuth request in json format
            *				while swiping the card
            * Request type:EMVAUTH 
@@ -922,14 +922,14 @@ namespace SdkWsWrapper.pos.util
 
         public static string SerializeTransactionData(TransactionDataContracts.Transaction transaction)
         {
-            MemoryStream stream1 = new MemoryStream();
+            MemoryStream stream = new MemoryStream();
             DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(TransactionDataContracts.Transaction));
             // The writer leaves the stream at its end, so the position is reset to 0. Without the
             // reset ReadToEnd would return an empty string.
-            ser.WriteObject(stream1, transaction);
-            stream1.Position = 0;
+            ser.WriteObject(stream, transaction);
+            stream.Position = 0;
             // StreamReader reads UTF-8 by default, which matches the serializer's output encoding.
-            StreamReader sr = new StreamReader(stream1);
+            StreamReader sr = new StreamReader(stream);
             return sr.ReadToEnd();
         }//--End of function SerializeTransactionData
 
