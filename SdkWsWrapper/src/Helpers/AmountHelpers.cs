@@ -17,8 +17,7 @@ namespace SdkWsWrapper.Helpers
 
 			// Uses the current culture and throws FormatException on text that is not numeric.
 			var decimalValue = Decimal.Parse(amount);
-			var formatedAmount = decimalValue.ToString("0.00");
-			return formatedAmount;
+			return decimalValue.ToString("0.00");
 		}
 	}
 }
