@@ -164,13 +164,13 @@ namespace SdkWsWrapper.UnsentFiles
             WriteToUnsentFilesLog($"Adding send attempts to file {fileName}");
             var fileFolder = Path.GetDirectoryName(fileName);
             var fileNameWithoutExtension = Path.GetFileNameWithoutExtension(fileName);
-            fileNameWithoutExtension = $"{fileFolder}\\{fileNameWithoutExtension}-{sendAttempts}.txt";
+            var newFileName = $"{fileFolder}\\{fileNameWithoutExtension}-{sendAttempts}.txt";
 
-            WriteToUnsentFilesLog($"New file name {fileNameWithoutExtension}");
+            WriteToUnsentFilesLog($"New file name {newFileName}");
 
             try
             {
-                File.Move(fileName, fileNameWithoutExtension);
+                File.Move(fileName, newFileName);
             }
             catch (Exception ex)
             {
@@ -180,7 +180,7 @@ namespace SdkWsWrapper.UnsentFiles
             }
 
             WriteToUnsentFilesLog($"Successfully renamed file");
-            return fileNameWithoutExtension;
+            return newFileName;
         }
 
         /// <summary>
@@ -205,13 +205,13 @@ namespace SdkWsWrapper.UnsentFiles
             }
 
             fileNameWithoutExtension = fileNameWithoutExtension.Remove(lastIndex);
-            fileNameWithoutExtension = $"{fileFolder}\\{fileNameWithoutExtension}-{sendAttempts}.txt";
+            var newFileName = $"{fileFolder}\\{fileNameWithoutExtension}-{sendAttempts}.txt";
 
-            WriteToUnsentFilesLog($"New file name {fileNameWithoutExtension}");
+            WriteToUnsentFilesLog($"New file name {newFileName}");
 
             try
             {
-                File.Move(fileName, fileNameWithoutExtension);
+                File.Move(fileName, newFileName);
             }
             catch (Exception ex)
             {
@@ -361,10 +361,10 @@ namespace SdkWsWrapper.UnsentFiles
             // One file per local day named yyyy-MM-dd.txt. Each entry is "<short
             // time>||<content>", and the short time format depends on the current culture.
             var logFilePath = $"{unsentFilesLogFolderPath}\\{DateTime.Now.ToString("yyyy-MM-dd")}.txt";
-            var formatedContent = $"{DateTime.Now.ToString("t")}||{content}\r\n";
+            var formattedContent = $"{DateTime.Now.ToString("t")}||{content}\r\n";
             try
             {
-                File.AppendAllText(logFilePath, formatedContent);
+                File.AppendAllText(logFilePath, formattedContent);
             }
             catch (Exception ex)
             {
