@@ -1064,14 +1064,14 @@ namespace SdkWsWrapper.pos
                             while (PosSdkWebSocketServer.TFlagActive) { }
 
                             Log.Info("Processing reversal");
-                            var requestBuilder = Utils.CreateEMVReversalRequestJson(3, m_dssClonePosClientRequest, emvAuthReqDeviceEvent, authResponseData, reverseReason, nmiCode);
+                            var reversalRequestJson = Utils.CreateEMVReversalRequestJson(3, m_dssClonePosClientRequest, emvAuthReqDeviceEvent, authResponseData, reverseReason, nmiCode);
                             var sbReversEmv = new StringBuilder();
                             sbReversEmv.Append("  ");
                             sbReversEmv.Append("{");
                             sbReversEmv.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                             sbReversEmv.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                             sbReversEmv.Append("\"DataType\":\"").Append("ReversalRequest").Append('"').Append(',');
-                            sbReversEmv.Append(requestBuilder, 1, requestBuilder.Length - 1);
+                            sbReversEmv.Append(reversalRequestJson, 1, reversalRequestJson.Length - 1);
 
                             m_PosSdkWebSocketServer.SendServerResponse(sbReversEmv.ToString());
 
@@ -1079,7 +1079,7 @@ namespace SdkWsWrapper.pos
 
                             PosSdkWebSocketServer.TFlagActive = true;
                             Log.Info("ReversalRequest: Sent to remote");
-                            Dictionary<string, string> authResp = RemoteClient.SendRequest(requestBuilder);
+                            Dictionary<string, string> authResp = RemoteClient.SendRequest(reversalRequestJson);
                             PosSdkWebSocketServer.TFlagActive = false;
                             Log.Info("ReversalRequest: received response from  remote");
                             bool SendFail = false;
@@ -1090,7 +1090,7 @@ namespace SdkWsWrapper.pos
                                 if (responseStatus != "1" && reversalSTIN != string.Empty)
                                 {
                                     Log.Info("Reversal response is not 1, place reversal data into UnSentFile folder");
-                                    UnsentFilesManager.CreateUnsentFile(string.Format("UnSentReversal-{0}", reversalSTIN), requestBuilder);
+                                    UnsentFilesManager.CreateUnsentFile(string.Format("UnSentReversal-{0}", reversalSTIN), reversalRequestJson);
                                 }
                                 if (responseStatus == "1" && reversalSTIN != string.Empty)
                                 {
@@ -1100,7 +1100,7 @@ namespace SdkWsWrapper.pos
                                     sbReversEmv.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                                     sbReversEmv.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                                     sbReversEmv.Append("\"DataType\":\"").Append("ReversalCompleted").Append('"').Append(',');
-                                    sbReversEmv.Append(requestBuilder, 1, requestBuilder.Length - 1);
+                                    sbReversEmv.Append(reversalRequestJson, 1, reversalRequestJson.Length - 1);
 
                                     m_PosSdkWebSocketServer.SendServerResponse(sbReversEmv.ToString());
                                 }
@@ -1117,7 +1117,7 @@ namespace SdkWsWrapper.pos
                                 sbReversEmv.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                                 sbReversEmv.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                                 sbReversEmv.Append("\"DataType\":\"").Append("ReversalFailed").Append('"').Append(',');
-                                sbReversEmv.Append(requestBuilder, 1, requestBuilder.Length - 1);
+                                sbReversEmv.Append(reversalRequestJson, 1, reversalRequestJson.Length - 1);
 
                                 m_PosSdkWebSocketServer.SendServerResponse(sbReversEmv.ToString());
                             }
@@ -1134,14 +1134,14 @@ namespace SdkWsWrapper.pos
 
                                 Log.Info("SDK RESPONSE>>><<Approved Online but Declined at Pinpad OR Request Timed Out: CreateEMVReversalRequestJson>>");
 
-                                var requestBuilder = Utils.CreateEMVReversalRequestJson(3, m_dssClonePosClientRequest, emvAuthReqDeviceEvent, authResponseData, reverseReason, nmiCode);
+                                var reversalRequestJson = Utils.CreateEMVReversalRequestJson(3, m_dssClonePosClientRequest, emvAuthReqDeviceEvent, authResponseData, reverseReason, nmiCode);
                                 var sbReversEmv = new StringBuilder();
                                 sbReversEmv.Append("  ");
                                 sbReversEmv.Append("{");
                                 sbReversEmv.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                                 sbReversEmv.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                                 sbReversEmv.Append("\"DataType\":\"").Append("ReversalRequest").Append('"').Append(',');
-                                sbReversEmv.Append(requestBuilder, 1, requestBuilder.Length - 1);
+                                sbReversEmv.Append(reversalRequestJson, 1, reversalRequestJson.Length - 1);
 
                                 m_PosSdkWebSocketServer.SendServerResponse(sbReversEmv.ToString());
 
@@ -1149,7 +1149,7 @@ namespace SdkWsWrapper.pos
 
                                 PosSdkWebSocketServer.TFlagActive = true;
                                 Log.Info("ReversalRequest: Sent to remote");
-                                Dictionary<string, string> authResp = RemoteClient.SendRequest(requestBuilder);
+                                Dictionary<string, string> authResp = RemoteClient.SendRequest(reversalRequestJson);
                                 PosSdkWebSocketServer.TFlagActive = false;
                                 Log.Info("ReversalRequest: received response from  remote");
                                 bool SendFail = false;
@@ -1160,7 +1160,7 @@ namespace SdkWsWrapper.pos
                                     if (responseStatus != "1" && reversalSTIN != string.Empty)
                                     {
                                         Log.Info("Reversal response is not 1, place reversal data into UnSentFile folder");
-                                        UnsentFilesManager.CreateUnsentFile(string.Format("UnSentReversal-{0}", reversalSTIN), requestBuilder);
+                                        UnsentFilesManager.CreateUnsentFile(string.Format("UnSentReversal-{0}", reversalSTIN), reversalRequestJson);
                                     }
                                     if (responseStatus == "1" && reversalSTIN != string.Empty)
                                     {
@@ -1170,7 +1170,7 @@ namespace SdkWsWrapper.pos
                                         sbReversEmv.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                                         sbReversEmv.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                                         sbReversEmv.Append("\"DataType\":\"").Append("ReversalCompleted").Append('"').Append(',');
-                                        sbReversEmv.Append(requestBuilder, 1, requestBuilder.Length - 1);
+                                        sbReversEmv.Append(reversalRequestJson, 1, reversalRequestJson.Length - 1);
 
                                         m_PosSdkWebSocketServer.SendServerResponse(sbReversEmv.ToString());
                                     }
@@ -1187,7 +1187,7 @@ namespace SdkWsWrapper.pos
                                     sbReversEmv.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                                     sbReversEmv.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                                     sbReversEmv.Append("\"DataType\":\"").Append("ReversalFailed").Append('"').Append(',');
-                                    sbReversEmv.Append(requestBuilder, 1, requestBuilder.Length - 1);
+                                    sbReversEmv.Append(reversalRequestJson, 1, reversalRequestJson.Length - 1);
 
                                     m_PosSdkWebSocketServer.SendServerResponse(sbReversEmv.ToString());
                                 }
@@ -1270,14 +1270,14 @@ namespace SdkWsWrapper.pos
 
                                     Log.Info("SDK RESPONSE>>><<AuthResponse recieved Null - Declined at Pinpad: CreateEMVReversalRequestJson>>");
 
-                                    var requestBuilder = Utils.CreateEMVReversalRequestJson(3, m_dssClonePosClientRequest, emvAuthReqDeviceEvent, authResponseData, "Void", "5");
+                                    var reversalRequestJson = Utils.CreateEMVReversalRequestJson(3, m_dssClonePosClientRequest, emvAuthReqDeviceEvent, authResponseData, "Void", "5");
                                     var sbReversEmv = new StringBuilder();
                                     sbReversEmv.Append("  ");
                                     sbReversEmv.Append("{");
                                     sbReversEmv.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                                     sbReversEmv.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                                     sbReversEmv.Append("\"DataType\":\"").Append("ReversalRequest").Append('"').Append(',');
-                                    sbReversEmv.Append(requestBuilder, 1, requestBuilder.Length - 1);
+                                    sbReversEmv.Append(reversalRequestJson, 1, reversalRequestJson.Length - 1);
 
                                     m_PosSdkWebSocketServer.SendServerResponse(sbReversEmv.ToString());
 
@@ -1285,7 +1285,7 @@ namespace SdkWsWrapper.pos
 
                                     PosSdkWebSocketServer.TFlagActive = true;
                                     Log.Info("ReversalRequest: Sent to remote");
-                                    Dictionary<string, string> authResp = RemoteClient.SendRequest(requestBuilder);
+                                    Dictionary<string, string> authResp = RemoteClient.SendRequest(reversalRequestJson);
                                     PosSdkWebSocketServer.TFlagActive = false;
                                     Log.Info("ReversalRequest: received response from  remote");
                                     bool SendFail = false;
@@ -1296,7 +1296,7 @@ namespace SdkWsWrapper.pos
                                         if (responseStatus != "1" && reversalSTIN != string.Empty)
                                         {
                                             Log.Info("Reversal response is not 1, place reversal data into UnSentFile folder");
-                                            UnsentFilesManager.CreateUnsentFile(string.Format("UnSentReversal-{0}", reversalSTIN), requestBuilder);
+                                            UnsentFilesManager.CreateUnsentFile(string.Format("UnSentReversal-{0}", reversalSTIN), reversalRequestJson);
                                         }
                                         if (responseStatus == "1" && reversalSTIN != string.Empty)
                                         {
@@ -1306,7 +1306,7 @@ namespace SdkWsWrapper.pos
                                             sbReversEmv.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                                             sbReversEmv.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                                             sbReversEmv.Append("\"DataType\":\"").Append("ReversalCompleted").Append('"').Append(',');
-                                            sbReversEmv.Append(requestBuilder, 1, requestBuilder.Length - 1);
+                                            sbReversEmv.Append(reversalRequestJson, 1, reversalRequestJson.Length - 1);
 
                                             m_PosSdkWebSocketServer.SendServerResponse(sbReversEmv.ToString());
                                         }
@@ -1323,7 +1323,7 @@ namespace SdkWsWrapper.pos
                                         sbReversEmv.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                                         sbReversEmv.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                                         sbReversEmv.Append("\"DataType\":\"").Append("ReversalFailed").Append('"').Append(',');
-                                        sbReversEmv.Append(requestBuilder, 1, requestBuilder.Length - 1);
+                                        sbReversEmv.Append(reversalRequestJson, 1, reversalRequestJson.Length - 1);
 
                                         m_PosSdkWebSocketServer.SendServerResponse(sbReversEmv.ToString());
                                     }
@@ -1354,14 +1354,14 @@ namespace SdkWsWrapper.pos
 
                                     Log.Info("SDK RESPONSE>>><<Declined at Pinpad: CreateEMVReversalRequestJson>>");
 
-                                    var requestBuilder = Utils.CreateEMVReversalRequestJson(3, m_dssClonePosClientRequest, emvAuthReqDeviceEvent, authResponseData, reverseReason, nmiCode);
+                                    var reversalRequestJson = Utils.CreateEMVReversalRequestJson(3, m_dssClonePosClientRequest, emvAuthReqDeviceEvent, authResponseData, reverseReason, nmiCode);
                                     var sbReversEmv = new StringBuilder();
                                     sbReversEmv.Append("  ");
                                     sbReversEmv.Append("{");
                                     sbReversEmv.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                                     sbReversEmv.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                                     sbReversEmv.Append("\"DataType\":\"").Append("ReversalRequest").Append('"').Append(',');
-                                    sbReversEmv.Append(requestBuilder, 1, requestBuilder.Length - 1);
+                                    sbReversEmv.Append(reversalRequestJson, 1, reversalRequestJson.Length - 1);
 
                                     m_PosSdkWebSocketServer.SendServerResponse(sbReversEmv.ToString());
 
@@ -1369,7 +1369,7 @@ namespace SdkWsWrapper.pos
 
                                     PosSdkWebSocketServer.TFlagActive = true;
                                     Log.Info("ReversalRequest: Sent to remote");
-                                    Dictionary<string, string> authResp = RemoteClient.SendRequest(requestBuilder);
+                                    Dictionary<string, string> authResp = RemoteClient.SendRequest(reversalRequestJson);
                                     PosSdkWebSocketServer.TFlagActive = false;
                                     Log.Info("ReversalRequest: received response from  remote");
                                     bool SendFail = false;
@@ -1380,7 +1380,7 @@ namespace SdkWsWrapper.pos
                                         if (responseStatus != "1" && reversalSTIN != string.Empty)
                                         {
                                             Log.Info("Reversal response is not 1, place reversal data into UnSentFile folder");
-                                            UnsentFilesManager.CreateUnsentFile(string.Format("UnSentReversal-{0}", reversalSTIN), requestBuilder);
+                                            UnsentFilesManager.CreateUnsentFile(string.Format("UnSentReversal-{0}", reversalSTIN), reversalRequestJson);
                                         }
                                         if (responseStatus == "1" && reversalSTIN != string.Empty)
                                         {
@@ -1390,7 +1390,7 @@ namespace SdkWsWrapper.pos
                                             sbReversEmv.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                                             sbReversEmv.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                                             sbReversEmv.Append("\"DataType\":\"").Append("ReversalCompleted").Append('"').Append(',');
-                                            sbReversEmv.Append(requestBuilder, 1, requestBuilder.Length - 1);
+                                            sbReversEmv.Append(reversalRequestJson, 1, reversalRequestJson.Length - 1);
 
                                             m_PosSdkWebSocketServer.SendServerResponse(sbReversEmv.ToString());
                                         }
@@ -1407,7 +1407,7 @@ namespace SdkWsWrapper.pos
                                         sbReversEmv.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                                         sbReversEmv.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                                         sbReversEmv.Append("\"DataType\":\"").Append("ReversalFailed").Append('"').Append(',');
-                                        sbReversEmv.Append(requestBuilder, 1, requestBuilder.Length - 1);
+                                        sbReversEmv.Append(reversalRequestJson, 1, reversalRequestJson.Length - 1);
 
                                         m_PosSdkWebSocketServer.SendServerResponse(sbReversEmv.ToString());
                                     }
