@@ -135,7 +135,7 @@ namespace SdkWsWrapper.pos
                   int dataSource = Convert.ToInt16(e.Data["Source"]);
                   switch (dataSource)
                   {
-                    case 83:
+                    case DeviceConst.SOURCE_CARD_DATA_CHIP:
                       cardDataFlag = true;
                       Log.Info("Chip card detected.");
                       Log.Info("DM RESPONSE>>>>>Chip card detected");
@@ -181,9 +181,9 @@ namespace SdkWsWrapper.pos
 
                       RemoteClient.TCFlag = true;
                       break;
-                    case 67:
-                    case 72:
-                    case 77:
+                    case DeviceConst.SOURCE_CARD_DATA_CLESS:
+                    case DeviceConst.SOURCE_CARD_DATA_ME:
+                    case DeviceConst.SOURCE_CARD_DATA_MSR:
                       Log.Info("MSD detected.");
                       Log.Info("DM RESPONSE>>>>>DeviceConst.SOURCE_CARD_DATA_MSR> MSD detected");
                         if (e.Data.ContainsKey("pan") && !string.IsNullOrEmpty(e.Data["pan"]))
@@ -289,16 +289,16 @@ namespace SdkWsWrapper.pos
                           sbManEnt.Add("cardVerification", e.Data.ContainsKey("cardVerification") ? e.Data["cardVerification"] : "4"); 
                           sbManEnt.Add("expDate", e.Data.ContainsKey("expDate") ? e.Data["expDate"] : "");
 
-                          var sbManEnterd = new StringBuilder();
-                          sbManEnterd.Append("  ");
-                          sbManEnterd.Append("{");
-                          sbManEnterd.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
-                          sbManEnterd.Append("\"EventSource\":\"").Append("1").Append('"').Append(',');
-                          sbManEnterd.Append("\"DataType\":\"").Append("TAP").Append('"').Append(',').Append('"');
-                          sbManEnterd.Append(String.Join("\",\"", sbManEnt.Select(kv => kv.Key.ToString() + "\":\"" + kv.Value.ToString()).ToArray()));
-                          sbManEnterd.Append("\"}");
+                          var sbManEntered = new StringBuilder();
+                          sbManEntered.Append("  ");
+                          sbManEntered.Append("{");
+                          sbManEntered.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
+                          sbManEntered.Append("\"EventSource\":\"").Append("1").Append('"').Append(',');
+                          sbManEntered.Append("\"DataType\":\"").Append("TAP").Append('"').Append(',').Append('"');
+                          sbManEntered.Append(String.Join("\",\"", sbManEnt.Select(kv => kv.Key.ToString() + "\":\"" + kv.Value.ToString()).ToArray()));
+                          sbManEntered.Append("\"}");
 
-                          m_PosSdkWebSocketServer.SendServerResponse(sbManEnterd.ToString());
+                          m_PosSdkWebSocketServer.SendServerResponse(sbManEntered.ToString());
                           Log.Info("TAP card data sent to client");
                           break;
                         }
@@ -330,16 +330,16 @@ namespace SdkWsWrapper.pos
                           sbManEnt.Add("cardVerification", e.Data.ContainsKey("cardVerification") ? e.Data["cardVerification"] : "4");
                           sbManEnt.Add("expDate", e.Data.ContainsKey("expDate") ? e.Data["expDate"] : "");
 
-                          var sbManEnterd = new StringBuilder();
-                          sbManEnterd.Append("  ");
-                          sbManEnterd.Append("{");
-                          sbManEnterd.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
-                          sbManEnterd.Append("\"EventSource\":\"").Append("72").Append('"').Append(',');
-                          sbManEnterd.Append("\"DataType\":\"").Append("KEYEDIN").Append('"').Append(',').Append('"');
-                          sbManEnterd.Append(String.Join("\",\"", sbManEnt.Select(kv => kv.Key.ToString() + "\":\"" + kv.Value.ToString()).ToArray()));
-                          sbManEnterd.Append("\"}");
+                          var sbManEntered = new StringBuilder();
+                          sbManEntered.Append("  ");
+                          sbManEntered.Append("{");
+                          sbManEntered.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
+                          sbManEntered.Append("\"EventSource\":\"").Append("72").Append('"').Append(',');
+                          sbManEntered.Append("\"DataType\":\"").Append("KEYEDIN").Append('"').Append(',').Append('"');
+                          sbManEntered.Append(String.Join("\",\"", sbManEnt.Select(kv => kv.Key.ToString() + "\":\"" + kv.Value.ToString()).ToArray()));
+                          sbManEntered.Append("\"}");
 
-                          m_PosSdkWebSocketServer.SendServerResponse(sbManEnterd.ToString());
+                          m_PosSdkWebSocketServer.SendServerResponse(sbManEntered.ToString());
                           Log.Info("KEYEDIN card data sent to client");
                           break;
                         }
@@ -350,17 +350,17 @@ namespace SdkWsWrapper.pos
                         var serviceCode = "";
                         if (e.Data.ContainsKey("serviceCode") && !string.IsNullOrEmpty(e.Data["serviceCode"]))
                         {
-                          serviceCode = e.Data["serviceCode"].ToString().Substring(0, 1);
+                          serviceCode = e.Data["serviceCode"].Substring(0, 1);
                         }
                         else if (e.Data.ContainsKey("track2data") && !string.IsNullOrEmpty(e.Data["track2data"]))
                         {
-                          var track2data = e.Data["track2data"].ToString();
+                          var track2data = e.Data["track2data"];
                           int index = track2data.IndexOf("=");
                           serviceCode = track2data.Substring(index + 5, 1);
                         }
                         else if (e.Data.ContainsKey("track1data") && !string.IsNullOrEmpty(e.Data["track1data"]))
                         {
-                          var track1data = e.Data["track1data"].ToString();
+                          var track1data = e.Data["track1data"];
                           var lastindex = track1data.LastIndexOf("^");
 
                           serviceCode = track1data.Substring(lastindex + 5, 1);
@@ -582,16 +582,16 @@ namespace SdkWsWrapper.pos
                               sbFallb.Add("cardVerification", e.Data.ContainsKey("cardVerification") ? e.Data["cardVerification"] : "4");
                               sbFallb.Add("expDate", e.Data.ContainsKey("expDate") ? e.Data["expDate"] : "");
 
-                              var sbMother = new StringBuilder();
-                              sbMother.Append("  ");
-                              sbMother.Append("{");
-                              sbMother.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
-                              sbMother.Append("\"EventSource\":\"").Append("1").Append('"').Append(',');
-                              sbMother.Append("\"DataType\":\"").Append("MSD").Append('"').Append(',').Append('"');
-                              sbMother.Append(String.Join("\",\"", sbFallb.Select(kv => kv.Key.ToString() + "\":\"" + kv.Value.ToString()).ToArray()));
-                              sbMother.Append("\"}");
+                              var sbMSD = new StringBuilder();
+                              sbMSD.Append("  ");
+                              sbMSD.Append("{");
+                              sbMSD.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
+                              sbMSD.Append("\"EventSource\":\"").Append("1").Append('"').Append(',');
+                              sbMSD.Append("\"DataType\":\"").Append("MSD").Append('"').Append(',').Append('"');
+                              sbMSD.Append(String.Join("\",\"", sbFallb.Select(kv => kv.Key.ToString() + "\":\"" + kv.Value.ToString()).ToArray()));
+                              sbMSD.Append("\"}");
 
-                              m_PosSdkWebSocketServer.SendServerResponse(sbMother.ToString());
+                              m_PosSdkWebSocketServer.SendServerResponse(sbMSD.ToString());
                               Log.Info("MSD card data sent to client");
                             }
                             else if (PosSdkWebSocketServer.strReaders == "M" || PosSdkWebSocketServer.strReaders == "MC")
@@ -673,16 +673,16 @@ namespace SdkWsWrapper.pos
                             sbFallb.Add("cardVerification", e.Data.ContainsKey("cardVerification") ? e.Data["cardVerification"] : "4");
                             sbFallb.Add("expDate", e.Data.ContainsKey("expDate") ? e.Data["expDate"] : "");
 
-                            var sbBingoFallback = new StringBuilder();
-                            sbBingoFallback.Append("  ");
-                            sbBingoFallback.Append("{");
-                            sbBingoFallback.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
-                            sbBingoFallback.Append("\"EventSource\":\"").Append("1").Append('"').Append(',');
-                            sbBingoFallback.Append("\"DataType\":\"").Append("MSD").Append('"').Append(',').Append('"');
-                            sbBingoFallback.Append(String.Join("\",\"", sbFallb.Select(kv => kv.Key.ToString() + "\":\"" + kv.Value.ToString()).ToArray()));
-                            sbBingoFallback.Append("\"}");
+                            var sbMsdData = new StringBuilder();
+                            sbMsdData.Append("  ");
+                            sbMsdData.Append("{");
+                            sbMsdData.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
+                            sbMsdData.Append("\"EventSource\":\"").Append("1").Append('"').Append(',');
+                            sbMsdData.Append("\"DataType\":\"").Append("MSD").Append('"').Append(',').Append('"');
+                            sbMsdData.Append(String.Join("\",\"", sbFallb.Select(kv => kv.Key.ToString() + "\":\"" + kv.Value.ToString()).ToArray()));
+                            sbMsdData.Append("\"}");
 
-                            m_PosSdkWebSocketServer.SendServerResponse(sbBingoFallback.ToString());
+                            m_PosSdkWebSocketServer.SendServerResponse(sbMsdData.ToString());
                             Log.Info("MSD card data sent to client");
                             break;
                           default:
@@ -756,23 +756,23 @@ namespace SdkWsWrapper.pos
                   sbEmvInitialData.Append(String.Join("\",\"", e.Data.Select(kv => kv.Key.ToString() + "\":\"" + kv.Value.ToString()).ToArray()));
                   sbEmvInitialData.Append("\"}");
 
-                  string pit2 = sbEmvInitialData.ToString();
+                  string response = sbEmvInitialData.ToString();
 
-                  int position2 = pit2.IndexOf("[");
-                  if (position2 != -1)
+                  int position = response.IndexOf("[");
+                  if (position != -1)
                   {
-                    pit2 = pit2.Remove(position2 - 1, 1);
+                    response = response.Remove(position - 1, 1);
                   }
 
-                  position2 = pit2.IndexOf("]");
-                  if (position2 != -1)
+                  position = response.IndexOf("]");
+                  if (position != -1)
                   {
-                    pit2 = pit2.Remove(position2 + 1, 1);
+                    response = response.Remove(position + 1, 1);
                   }
 
-                  m_PosSdkWebSocketServer.SendServerResponse(pit2);
+                  m_PosSdkWebSocketServer.SendServerResponse(response);
                 }
-                else if (Convert.ToInt16(e.Data["DataSubType"]) == 7)
+                else if (Convert.ToInt16(e.Data["DataSubType"]) == DeviceConst.EMV_USCDBTAID)
                 {
                   //for setting AID
                   if (e.Data != null)
@@ -817,14 +817,14 @@ namespace SdkWsWrapper.pos
                   Log.Info("DeviceEvent type: DEVICE_SCRW - EMV_AUTHREQ");
                   Log.Info("DM RESPONSE>>>>>DeviceEvent type: DEVICE_SCRW> EMV_AUTHREQ");
                   emvAuthReqDeviceEvent = e;
-                  var sb = Utils.CreateEMVAuthRequestJson(3, m_dssClonePosClientRequest, e);
+                  var authRequestJson = Utils.CreateEMVAuthRequestJson(3, m_dssClonePosClientRequest, e);
                   var sbAuthReqEmvPin = new StringBuilder();
                   sbAuthReqEmvPin.Append("  ");
                   sbAuthReqEmvPin.Append("{");
                   sbAuthReqEmvPin.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                   sbAuthReqEmvPin.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                   sbAuthReqEmvPin.Append("\"DataType\":\"").Append("AuthRequest").Append('"').Append(',');
-                  sbAuthReqEmvPin.Append(sb, 1, sb.Length - 1);
+                  sbAuthReqEmvPin.Append(authRequestJson, 1, authRequestJson.Length - 1);
 
                   m_PosSdkWebSocketServer.SendServerResponse(sbAuthReqEmvPin.ToString());
 
@@ -832,39 +832,39 @@ namespace SdkWsWrapper.pos
 
                   PosSdkWebSocketServer.TFlagActive = true;
                   Log.Info("EMVAuthRequest: Sending Request to  remote");
-                  Dictionary<string, string> authRequest = RemoteClient.SendRequest(sb);
+                  Dictionary<string, string> authResponse = RemoteClient.SendRequest(authRequestJson);
                   PosSdkWebSocketServer.TFlagActive = false;
                   Log.Info("EMVAuthRequest: received response from  remote");
                   Log.Info("DM RESPONSE>>> CardVerification>> " + e.Data["cardVerification"].ToString());
-                  if (authRequest == null)
+                  if (authResponse == null)
                   {
                     Log.Info("DM RESPONSE>>>>>Authorization response not received");
                     this.authResponseData = null;
-                    authRequest = new Dictionary<string, string>();
-                    authRequest.Add("8A", "Z3");
+                    authResponse = new Dictionary<string, string>();
+                    authResponse.Add("8A", "Z3");
                   }
                   else
                   {
                     Log.Info("DM RESPONSE>>>>>Authorization response received");
-                    this.authResponseData = new Dictionary<string, string>(authRequest);
+                    this.authResponseData = new Dictionary<string, string>(authResponse);
                   }
 
-                  authRequest.Add("Request", "ConfirmEMV");
-                  authRequest.Add("RequestType", "EMV");
+                  authResponse.Add("Request", "ConfirmEMV");
+                  authResponse.Add("RequestType", "EMV");
 
-                  if (authRequest.ContainsKey("downgraded") && !string.IsNullOrEmpty(authRequest["downgraded"]) && authRequest["downgraded"].Equals("1"))
+                  if (authResponse.ContainsKey("downgraded") && !string.IsNullOrEmpty(authResponse["downgraded"]) && authResponse["downgraded"].Equals("1"))
                   {
-                    if (authRequest.ContainsKey("Status") && !string.IsNullOrEmpty(authRequest["Status"]) && authRequest["Status"].Equals("1"))
+                    if (authResponse.ContainsKey("Status") && !string.IsNullOrEmpty(authResponse["Status"]) && authResponse["Status"].Equals("1"))
                     {
-                      authRequest.Add("8A", "00");
+                      authResponse.Add("8A", "00");
                     }
                     else
                     {
-                      authRequest.Add("8A", "05");
+                      authResponse.Add("8A", "05");
                     }
                   }
 
-                  RENBEREN.DeviceManager.Instance.Request("ConfirmEMV", authRequest);
+                  RENBEREN.DeviceManager.Instance.Request("ConfirmEMV", authResponse);
                 }
                 else if (Convert.ToInt16(e.Data["DataSubType"]) == DeviceConst.EMV_CONFIRM_RESP)
                 {
@@ -880,47 +880,47 @@ namespace SdkWsWrapper.pos
 
                     Log.Debug("EMV_CONFIRM_RESP>>>" + sbEmvConfirmRespon.ToString());
 
-                    var causer = "Unknown";
+                    var outcome = "Unknown";
                     var reverseReason = "";
-                    var authCode = "";
+                    var nmiCode = "";
                     var prevAuthCode = "";
                     var cardResponseCode = "";
                     if (e.Data.ContainsKey("outcome"))
                     {
-                        causer = e.Data["outcome"];
+                        outcome = e.Data["outcome"];
                     }
-                    if (causer == "Not approved" && e.Data.ContainsKey("confirmationResponseCode") && !string.IsNullOrEmpty(e.Data["confirmationResponseCode"]) &&
+                    if (outcome == "Not approved" && e.Data.ContainsKey("confirmationResponseCode") && !string.IsNullOrEmpty(e.Data["confirmationResponseCode"]) &&
                         (e.Data["confirmationResponseCode"].Equals("E")) && authResponseData != null && authResponseData.ContainsKey("Status") && !string.IsNullOrEmpty(authResponseData["Status"]) &&
                         (authResponseData["Status"].Equals("1") || authResponseData["Status"].Equals("3")))
                     {
                         reverseReason = "Void";
-                        authCode = "2";
+                        nmiCode = "2";
                     }
-                    else if (causer == "Declined" && e.Data.ContainsKey("confirmationResponseCode") && !string.IsNullOrEmpty(e.Data["confirmationResponseCode"]) &&
+                    else if (outcome == "Declined" && e.Data.ContainsKey("confirmationResponseCode") && !string.IsNullOrEmpty(e.Data["confirmationResponseCode"]) &&
                       (e.Data["confirmationResponseCode"].Equals("D")) && authResponseData != null && authResponseData.ContainsKey("Status") && !string.IsNullOrEmpty(authResponseData["Status"]) &&
                       (authResponseData["Status"].Equals("3")))
                     {
                         reverseReason = "Void";
-                        authCode = "5";
+                        nmiCode = "5";
                     }
-                    else if (causer == "Declined" && e.Data.ContainsKey("confirmationResponseCode") && !string.IsNullOrEmpty(e.Data["confirmationResponseCode"]) &&
+                    else if (outcome == "Declined" && e.Data.ContainsKey("confirmationResponseCode") && !string.IsNullOrEmpty(e.Data["confirmationResponseCode"]) &&
                       (e.Data["confirmationResponseCode"].Equals("D")) && authResponseData != null && authResponseData.ContainsKey("Status") && !string.IsNullOrEmpty(authResponseData["Status"]) &&
                       (authResponseData["Status"].Equals("1")))
                     {
                         reverseReason = "Void";
-                        authCode = "3";
+                        nmiCode = "3";
                     }
-                    else if (causer == "Not approved" && e.Data.ContainsKey("confirmationResponseCode") && !string.IsNullOrEmpty(e.Data["confirmationResponseCode"]) &&
+                    else if (outcome == "Not approved" && e.Data.ContainsKey("confirmationResponseCode") && !string.IsNullOrEmpty(e.Data["confirmationResponseCode"]) &&
                       (e.Data["confirmationResponseCode"].Equals("D")) && authResponseData != null && authResponseData.ContainsKey("Status") && !string.IsNullOrEmpty(authResponseData["Status"]) &&
                       (authResponseData["Status"].Equals("1")))
                     {
                         reverseReason = "Void";
-                        authCode = "0";
+                        nmiCode = "0";
                     }
                     else
                     {
                         reverseReason = "Void";
-                        authCode = "0";
+                        nmiCode = "0";
                     }
 
                     if (authResponseData != null)
@@ -997,20 +997,20 @@ namespace SdkWsWrapper.pos
 							sbEmvError.Append(String.Join("\",\"", e.Data.Select(kv => kv.Key + "\":\"" + kv.Value).ToArray()));
 							sbEmvError.Append("\"}");
 
-							string ssss2 = sbEmvError.ToString();
+							string response = sbEmvError.ToString();
 
-							int position22 = ssss2.IndexOf("[");
-							if (position22 != -1)
+							int position = response.IndexOf("[");
+							if (position != -1)
 							{
-								ssss2 = ssss2.Remove(position22 - 1, 1);
+								response = response.Remove(position - 1, 1);
 							}
 
-							position22 = ssss2.IndexOf("]");
-							if (position22 != -1)
+							position = response.IndexOf("]");
+							if (position != -1)
 							{
-								ssss2 = ssss2.Remove(position22 + 1, 1);
+								response = response.Remove(position + 1, 1);
 							}
-							m_PosSdkWebSocketServer.SendServerResponse(ssss2.ToString());
+							m_PosSdkWebSocketServer.SendServerResponse(response);
 						}
 						if (e.Data.ContainsKey("errorResponseCode") && !string.IsNullOrEmpty(e.Data["errorResponseCode"]) && e.Data["errorResponseCode"].Equals("UITMO"))
                         {
@@ -1024,20 +1024,20 @@ namespace SdkWsWrapper.pos
                             sbEmvError.Append(String.Join("\",\"", e.Data.Select(kv => kv.Key + "\":\"" + kv.Value).ToArray()));
                             sbEmvError.Append("\"}");
 
-                            string ssss3 = sbEmvError.ToString();
+                            string response = sbEmvError.ToString();
 
-                            int position33 = ssss3.IndexOf("[");
-                            if (position33 != -1)
+                            int position = response.IndexOf("[");
+                            if (position != -1)
                             {
-                                ssss3 = ssss3.Remove(position33 - 1, 1);
+                                response = response.Remove(position - 1, 1);
                             }
 
-                            position33 = ssss3.IndexOf("]");
-                            if (position33 != -1)
+                            position = response.IndexOf("]");
+                            if (position != -1)
                             {
-                                ssss3 = ssss3.Remove(position33 + 1, 1);
+                                response = response.Remove(position + 1, 1);
                             }
-                            m_PosSdkWebSocketServer.SendServerResponse(ssss3.ToString());
+                            m_PosSdkWebSocketServer.SendServerResponse(response);
                         }
                         if (e.Data.ContainsKey("errorResponseCode") && !string.IsNullOrEmpty(e.Data["errorResponseCode"]) && e.Data["errorResponseCode"].Equals("CRPRE"))
                         {
@@ -1057,21 +1057,21 @@ namespace SdkWsWrapper.pos
                         m_PosSdkWebSocketServer.SendServerResponse(JsonHelper.FixJson(sbEmvError.ToString()));
 
 
-                        if (string.Compare(causer, "Not approved", true) == 0 &&
+                        if (string.Compare(outcome, "Not approved", true) == 0 &&
                             authResponseData != null && authResponseData.ContainsKey("Status") && !string.IsNullOrEmpty(authResponseData["Status"]) &&
                             (authResponseData["Status"].Equals("1") || authResponseData["Status"].Equals("3")))
                         {
                             while (PosSdkWebSocketServer.TFlagActive) { }
 
                             Log.Info("Processing reversal");
-                            var requestBuilder = Utils.CreateEMVReversalRequestJson(3, m_dssClonePosClientRequest, emvAuthReqDeviceEvent, authResponseData, reverseReason, authCode);
+                            var reversalRequestJson = Utils.CreateEMVReversalRequestJson(3, m_dssClonePosClientRequest, emvAuthReqDeviceEvent, authResponseData, reverseReason, nmiCode);
                             var sbReversEmv = new StringBuilder();
                             sbReversEmv.Append("  ");
                             sbReversEmv.Append("{");
                             sbReversEmv.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                             sbReversEmv.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                             sbReversEmv.Append("\"DataType\":\"").Append("ReversalRequest").Append('"').Append(',');
-                            sbReversEmv.Append(requestBuilder, 1, requestBuilder.Length - 1);
+                            sbReversEmv.Append(reversalRequestJson, 1, reversalRequestJson.Length - 1);
 
                             m_PosSdkWebSocketServer.SendServerResponse(sbReversEmv.ToString());
 
@@ -1079,7 +1079,7 @@ namespace SdkWsWrapper.pos
 
                             PosSdkWebSocketServer.TFlagActive = true;
                             Log.Info("ReversalRequest: Sent to remote");
-                            Dictionary<string, string> authResp = RemoteClient.SendRequest(requestBuilder);
+                            Dictionary<string, string> authResp = RemoteClient.SendRequest(reversalRequestJson);
                             PosSdkWebSocketServer.TFlagActive = false;
                             Log.Info("ReversalRequest: received response from  remote");
                             bool SendFail = false;
@@ -1090,7 +1090,7 @@ namespace SdkWsWrapper.pos
                                 if (responseStatus != "1" && reversalSTIN != string.Empty)
                                 {
                                     Log.Info("Reversal response is not 1, place reversal data into UnSentFile folder");
-                                    UnsentFilesManager.CreateUnsentFile(string.Format("UnSentReversal-{0}", reversalSTIN), requestBuilder);
+                                    UnsentFilesManager.CreateUnsentFile(string.Format("UnSentReversal-{0}", reversalSTIN), reversalRequestJson);
                                 }
                                 if (responseStatus == "1" && reversalSTIN != string.Empty)
                                 {
@@ -1100,7 +1100,7 @@ namespace SdkWsWrapper.pos
                                     sbReversEmv.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                                     sbReversEmv.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                                     sbReversEmv.Append("\"DataType\":\"").Append("ReversalCompleted").Append('"').Append(',');
-                                    sbReversEmv.Append(requestBuilder, 1, requestBuilder.Length - 1);
+                                    sbReversEmv.Append(reversalRequestJson, 1, reversalRequestJson.Length - 1);
 
                                     m_PosSdkWebSocketServer.SendServerResponse(sbReversEmv.ToString());
                                 }
@@ -1117,7 +1117,7 @@ namespace SdkWsWrapper.pos
                                 sbReversEmv.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                                 sbReversEmv.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                                 sbReversEmv.Append("\"DataType\":\"").Append("ReversalFailed").Append('"').Append(',');
-                                sbReversEmv.Append(requestBuilder, 1, requestBuilder.Length - 1);
+                                sbReversEmv.Append(reversalRequestJson, 1, reversalRequestJson.Length - 1);
 
                                 m_PosSdkWebSocketServer.SendServerResponse(sbReversEmv.ToString());
                             }
@@ -1125,7 +1125,7 @@ namespace SdkWsWrapper.pos
                     }
                     else
                     {
-                        if (string.Compare(causer, "APPROVED", true) != 0 && e.Data.ContainsKey("confirmationResponseCode") &&
+                        if (string.Compare(outcome, "APPROVED", true) != 0 && e.Data.ContainsKey("confirmationResponseCode") &&
                             !string.IsNullOrEmpty(e.Data["confirmationResponseCode"]) &&
                             (e.Data["confirmationResponseCode"].Equals("E") || e.Data["confirmationResponseCode"].Equals("D")) &&
                             authResponseData != null && authResponseData.ContainsKey("Status") && !string.IsNullOrEmpty(authResponseData["Status"]) &&
@@ -1134,14 +1134,14 @@ namespace SdkWsWrapper.pos
 
                                 Log.Info("SDK RESPONSE>>><<Approved Online but Declined at Pinpad OR Request Timed Out: CreateEMVReversalRequestJson>>");
 
-                                var requestBuilder = Utils.CreateEMVReversalRequestJson(3, m_dssClonePosClientRequest, emvAuthReqDeviceEvent, authResponseData, reverseReason, authCode);
+                                var reversalRequestJson = Utils.CreateEMVReversalRequestJson(3, m_dssClonePosClientRequest, emvAuthReqDeviceEvent, authResponseData, reverseReason, nmiCode);
                                 var sbReversEmv = new StringBuilder();
                                 sbReversEmv.Append("  ");
                                 sbReversEmv.Append("{");
                                 sbReversEmv.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                                 sbReversEmv.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                                 sbReversEmv.Append("\"DataType\":\"").Append("ReversalRequest").Append('"').Append(',');
-                                sbReversEmv.Append(requestBuilder, 1, requestBuilder.Length - 1);
+                                sbReversEmv.Append(reversalRequestJson, 1, reversalRequestJson.Length - 1);
 
                                 m_PosSdkWebSocketServer.SendServerResponse(sbReversEmv.ToString());
 
@@ -1149,7 +1149,7 @@ namespace SdkWsWrapper.pos
 
                                 PosSdkWebSocketServer.TFlagActive = true;
                                 Log.Info("ReversalRequest: Sent to remote");
-                                Dictionary<string, string> authResp = RemoteClient.SendRequest(requestBuilder);
+                                Dictionary<string, string> authResp = RemoteClient.SendRequest(reversalRequestJson);
                                 PosSdkWebSocketServer.TFlagActive = false;
                                 Log.Info("ReversalRequest: received response from  remote");
                                 bool SendFail = false;
@@ -1160,7 +1160,7 @@ namespace SdkWsWrapper.pos
                                     if (responseStatus != "1" && reversalSTIN != string.Empty)
                                     {
                                         Log.Info("Reversal response is not 1, place reversal data into UnSentFile folder");
-                                        UnsentFilesManager.CreateUnsentFile(string.Format("UnSentReversal-{0}", reversalSTIN), requestBuilder);
+                                        UnsentFilesManager.CreateUnsentFile(string.Format("UnSentReversal-{0}", reversalSTIN), reversalRequestJson);
                                     }
                                     if (responseStatus == "1" && reversalSTIN != string.Empty)
                                     {
@@ -1170,7 +1170,7 @@ namespace SdkWsWrapper.pos
                                         sbReversEmv.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                                         sbReversEmv.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                                         sbReversEmv.Append("\"DataType\":\"").Append("ReversalCompleted").Append('"').Append(',');
-                                        sbReversEmv.Append(requestBuilder, 1, requestBuilder.Length - 1);
+                                        sbReversEmv.Append(reversalRequestJson, 1, reversalRequestJson.Length - 1);
 
                                         m_PosSdkWebSocketServer.SendServerResponse(sbReversEmv.ToString());
                                     }
@@ -1187,7 +1187,7 @@ namespace SdkWsWrapper.pos
                                     sbReversEmv.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                                     sbReversEmv.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                                     sbReversEmv.Append("\"DataType\":\"").Append("ReversalFailed").Append('"').Append(',');
-                                    sbReversEmv.Append(requestBuilder, 1, requestBuilder.Length - 1);
+                                    sbReversEmv.Append(reversalRequestJson, 1, reversalRequestJson.Length - 1);
 
                                     m_PosSdkWebSocketServer.SendServerResponse(sbReversEmv.ToString());
                                 }
@@ -1220,21 +1220,21 @@ namespace SdkWsWrapper.pos
                                 sbEmvError.Append(String.Join("\",\"", e.Data.Select(kv => kv.Key + "\":\"" + kv.Value).ToArray()));
                                 sbEmvError.Append("\"}");
 
-                                string pit1 = sbEmvError.ToString();
+                                string response = sbEmvError.ToString();
 
-                                int position1 = pit1.IndexOf("[");
-                                if (position1 != -1)
+                                int position = response.IndexOf("[");
+                                if (position != -1)
                                 {
-                                    pit1 = pit1.Remove(position1 - 1, 1);
+                                    response = response.Remove(position - 1, 1);
                                 }
 
-                                position1 = pit1.IndexOf("]");
-                                if (position1 != -1)
+                                position = response.IndexOf("]");
+                                if (position != -1)
                                 {
-                                    pit1 = pit1.Remove(position1 + 1, 1);
+                                    response = response.Remove(position + 1, 1);
                                 }
 
-                                m_PosSdkWebSocketServer.SendServerResponse(pit1.ToString());
+                                m_PosSdkWebSocketServer.SendServerResponse(response);
 
 
                                 Log.Info("SDK RESPONSE>>><< Declined at Pinpad, No Transaction went out>>");
@@ -1253,31 +1253,31 @@ namespace SdkWsWrapper.pos
                                     sbEmvError.Append(String.Join("\",\"", e.Data.Select(kv => kv.Key + "\":\"" + kv.Value).ToArray()));
                                     sbEmvError.Append("\"}");
 
-                                    string pit = sbEmvError.ToString();
-                                    int position = pit.IndexOf("[");
+                                    string response = sbEmvError.ToString();
+                                    int position = response.IndexOf("[");
                                     if (position != -1)
                                     {
-                                        pit = pit.Remove(position - 1, 1);
+                                        response = response.Remove(position - 1, 1);
                                     }
 
-                                    position = pit.IndexOf("]");
+                                    position = response.IndexOf("]");
                                     if (position != -1)
                                     {
-                                        pit = pit.Remove(position + 1, 1);
+                                        response = response.Remove(position + 1, 1);
                                     }
 
-                                    m_PosSdkWebSocketServer.SendServerResponse(pit.ToString());
+                                    m_PosSdkWebSocketServer.SendServerResponse(response);
 
                                     Log.Info("SDK RESPONSE>>><<AuthResponse recieved Null - Declined at Pinpad: CreateEMVReversalRequestJson>>");
 
-                                    var requestBuilder = Utils.CreateEMVReversalRequestJson(3, m_dssClonePosClientRequest, emvAuthReqDeviceEvent, authResponseData, "Void", "5");
+                                    var reversalRequestJson = Utils.CreateEMVReversalRequestJson(3, m_dssClonePosClientRequest, emvAuthReqDeviceEvent, authResponseData, "Void", "5");
                                     var sbReversEmv = new StringBuilder();
                                     sbReversEmv.Append("  ");
                                     sbReversEmv.Append("{");
                                     sbReversEmv.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                                     sbReversEmv.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                                     sbReversEmv.Append("\"DataType\":\"").Append("ReversalRequest").Append('"').Append(',');
-                                    sbReversEmv.Append(requestBuilder, 1, requestBuilder.Length - 1);
+                                    sbReversEmv.Append(reversalRequestJson, 1, reversalRequestJson.Length - 1);
 
                                     m_PosSdkWebSocketServer.SendServerResponse(sbReversEmv.ToString());
 
@@ -1285,7 +1285,7 @@ namespace SdkWsWrapper.pos
 
                                     PosSdkWebSocketServer.TFlagActive = true;
                                     Log.Info("ReversalRequest: Sent to remote");
-                                    Dictionary<string, string> authResp = RemoteClient.SendRequest(requestBuilder);
+                                    Dictionary<string, string> authResp = RemoteClient.SendRequest(reversalRequestJson);
                                     PosSdkWebSocketServer.TFlagActive = false;
                                     Log.Info("ReversalRequest: received response from  remote");
                                     bool SendFail = false;
@@ -1296,7 +1296,7 @@ namespace SdkWsWrapper.pos
                                         if (responseStatus != "1" && reversalSTIN != string.Empty)
                                         {
                                             Log.Info("Reversal response is not 1, place reversal data into UnSentFile folder");
-                                            UnsentFilesManager.CreateUnsentFile(string.Format("UnSentReversal-{0}", reversalSTIN), requestBuilder);
+                                            UnsentFilesManager.CreateUnsentFile(string.Format("UnSentReversal-{0}", reversalSTIN), reversalRequestJson);
                                         }
                                         if (responseStatus == "1" && reversalSTIN != string.Empty)
                                         {
@@ -1306,7 +1306,7 @@ namespace SdkWsWrapper.pos
                                             sbReversEmv.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                                             sbReversEmv.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                                             sbReversEmv.Append("\"DataType\":\"").Append("ReversalCompleted").Append('"').Append(',');
-                                            sbReversEmv.Append(requestBuilder, 1, requestBuilder.Length - 1);
+                                            sbReversEmv.Append(reversalRequestJson, 1, reversalRequestJson.Length - 1);
 
                                             m_PosSdkWebSocketServer.SendServerResponse(sbReversEmv.ToString());
                                         }
@@ -1323,7 +1323,7 @@ namespace SdkWsWrapper.pos
                                         sbReversEmv.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                                         sbReversEmv.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                                         sbReversEmv.Append("\"DataType\":\"").Append("ReversalFailed").Append('"').Append(',');
-                                        sbReversEmv.Append(requestBuilder, 1, requestBuilder.Length - 1);
+                                        sbReversEmv.Append(reversalRequestJson, 1, reversalRequestJson.Length - 1);
 
                                         m_PosSdkWebSocketServer.SendServerResponse(sbReversEmv.ToString());
                                     }
@@ -1346,7 +1346,7 @@ namespace SdkWsWrapper.pos
                                     m_PosSdkWebSocketServer.SendServerResponse(sbEmvError.ToString());
                                 }
 
-                                if (string.Compare(causer, "Declined", true) == 0 && e.Data.ContainsKey("confirmationResponseCode") &&
+                                if (string.Compare(outcome, "Declined", true) == 0 && e.Data.ContainsKey("confirmationResponseCode") &&
                                     !string.IsNullOrEmpty(e.Data["confirmationResponseCode"]) && (e.Data["confirmationResponseCode"].Equals("E") || e.Data["confirmationResponseCode"].Equals("D")) &&
                                     authResponseData != null && authResponseData.ContainsKey("Status") && !string.IsNullOrEmpty(authResponseData["Status"]) &&
                                     (authResponseData["Status"].Equals("2") || authResponseData["Status"].Equals("3")))
@@ -1354,14 +1354,14 @@ namespace SdkWsWrapper.pos
 
                                     Log.Info("SDK RESPONSE>>><<Declined at Pinpad: CreateEMVReversalRequestJson>>");
 
-                                    var requestBuilder = Utils.CreateEMVReversalRequestJson(3, m_dssClonePosClientRequest, emvAuthReqDeviceEvent, authResponseData, reverseReason, authCode);
+                                    var reversalRequestJson = Utils.CreateEMVReversalRequestJson(3, m_dssClonePosClientRequest, emvAuthReqDeviceEvent, authResponseData, reverseReason, nmiCode);
                                     var sbReversEmv = new StringBuilder();
                                     sbReversEmv.Append("  ");
                                     sbReversEmv.Append("{");
                                     sbReversEmv.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                                     sbReversEmv.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                                     sbReversEmv.Append("\"DataType\":\"").Append("ReversalRequest").Append('"').Append(',');
-                                    sbReversEmv.Append(requestBuilder, 1, requestBuilder.Length - 1);
+                                    sbReversEmv.Append(reversalRequestJson, 1, reversalRequestJson.Length - 1);
 
                                     m_PosSdkWebSocketServer.SendServerResponse(sbReversEmv.ToString());
 
@@ -1369,7 +1369,7 @@ namespace SdkWsWrapper.pos
 
                                     PosSdkWebSocketServer.TFlagActive = true;
                                     Log.Info("ReversalRequest: Sent to remote");
-                                    Dictionary<string, string> authResp = RemoteClient.SendRequest(requestBuilder);
+                                    Dictionary<string, string> authResp = RemoteClient.SendRequest(reversalRequestJson);
                                     PosSdkWebSocketServer.TFlagActive = false;
                                     Log.Info("ReversalRequest: received response from  remote");
                                     bool SendFail = false;
@@ -1380,7 +1380,7 @@ namespace SdkWsWrapper.pos
                                         if (responseStatus != "1" && reversalSTIN != string.Empty)
                                         {
                                             Log.Info("Reversal response is not 1, place reversal data into UnSentFile folder");
-                                            UnsentFilesManager.CreateUnsentFile(string.Format("UnSentReversal-{0}", reversalSTIN), requestBuilder);
+                                            UnsentFilesManager.CreateUnsentFile(string.Format("UnSentReversal-{0}", reversalSTIN), reversalRequestJson);
                                         }
                                         if (responseStatus == "1" && reversalSTIN != string.Empty)
                                         {
@@ -1390,7 +1390,7 @@ namespace SdkWsWrapper.pos
                                             sbReversEmv.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                                             sbReversEmv.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                                             sbReversEmv.Append("\"DataType\":\"").Append("ReversalCompleted").Append('"').Append(',');
-                                            sbReversEmv.Append(requestBuilder, 1, requestBuilder.Length - 1);
+                                            sbReversEmv.Append(reversalRequestJson, 1, reversalRequestJson.Length - 1);
 
                                             m_PosSdkWebSocketServer.SendServerResponse(sbReversEmv.ToString());
                                         }
@@ -1407,13 +1407,13 @@ namespace SdkWsWrapper.pos
                                         sbReversEmv.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                                         sbReversEmv.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                                         sbReversEmv.Append("\"DataType\":\"").Append("ReversalFailed").Append('"').Append(',');
-                                        sbReversEmv.Append(requestBuilder, 1, requestBuilder.Length - 1);
+                                        sbReversEmv.Append(reversalRequestJson, 1, reversalRequestJson.Length - 1);
 
                                         m_PosSdkWebSocketServer.SendServerResponse(sbReversEmv.ToString());
                                     }
                                 }
                         }
-                        else if (string.Compare(causer, "APPROVED", true) == 0 || (e.Data.ContainsKey("confirmationResponseCode") && !string.IsNullOrEmpty(e.Data["confirmationResponseCode"]) &&
+                        else if (string.Compare(outcome, "APPROVED", true) == 0 || (e.Data.ContainsKey("confirmationResponseCode") && !string.IsNullOrEmpty(e.Data["confirmationResponseCode"]) &&
                          (e.Data["confirmationResponseCode"].Equals("A")) || e.Data["confirmationResponseCode"].Equals("C")))
                         {
                                     var sbEmvError = new StringBuilder();
@@ -1433,7 +1433,7 @@ namespace SdkWsWrapper.pos
                                     }
 
                                     Log.Info("SDK RESPONSE>>>" + DateTime.Now + "<<CreateSettlementJson>>");
-                                    var sb = Utils.CreateSettlementJson(5, m_dssClonePosClientRequest,
+                                    var settleRequestJson = Utils.CreateSettlementJson(5, m_dssClonePosClientRequest,
                                             authResponseData, emvAuthReqDeviceEvent, e);
 
                                     var sbSettleEmv = new StringBuilder();
@@ -1442,14 +1442,14 @@ namespace SdkWsWrapper.pos
                                     sbSettleEmv.Append("\"EventType\":\"").Append("1").Append('"').Append(',');
                                     sbSettleEmv.Append("\"EventSource\":\"").Append("2").Append('"').Append(',');
                                     sbSettleEmv.Append("\"DataType\":\"").Append("SettleTags").Append('"').Append(',');
-                                    sbSettleEmv.Append(sb, 1, sb.Length - 1);
+                                    sbSettleEmv.Append(settleRequestJson, 1, settleRequestJson.Length - 1);
 
                                     m_PosSdkWebSocketServer.SendServerResponse(sbSettleEmv.ToString());
                                     while (PosSdkWebSocketServer.TFlagActive) { }
 
                                     PosSdkWebSocketServer.TFlagActive = true;
                                     Log.Info("SettleRequest: Sent to remote");
-                                    Dictionary<string, string> authResp = RemoteClient.SendRequest(sb);
+                                    Dictionary<string, string> authResp = RemoteClient.SendRequest(settleRequestJson);
                                     Log.Info("SettleRequest: received response from  remote");
                                     if (authResp == null)
                                     {
@@ -1461,7 +1461,7 @@ namespace SdkWsWrapper.pos
                                     if (responseStatus != "1" && settlementSTIN != string.Empty)
                                     {
                                         Log.Info("Settle Response>>>Settle response Failed, Place Settle Data in UnSentFiles folder");
-                                        UnsentFilesManager.CreateUnsentFile(string.Format("UnSentReversal-{0}", settlementSTIN), sb);
+                                        UnsentFilesManager.CreateUnsentFile(string.Format("UnSentReversal-{0}", settlementSTIN), settleRequestJson);
                                     }
                                     PosSdkWebSocketServer.TFlagActive = false;
                                     sbEmvError = new StringBuilder();
@@ -1658,9 +1658,9 @@ namespace SdkWsWrapper.pos
             decimal dTotal = Convert.ToDecimal(amount) + Convert.ToDecimal(serviceCharge);
             decimal dNetPayment = Convert.ToDecimal(amount) - Convert.ToDecimal(serviceCharge);
             string sTotal = string.Format("Total: ${0}", dTotal);
-            string sNetPaymemnt = string.Format("{0}", dNetPayment);
+            string sNetPayment = string.Format("{0}", dNetPayment);
 
-            string sDisplayTxt = "{\"line1\":\"CHARGES BREAK DOWN\",\"line2\":\"Payment: $" + sNetPaymemnt + "\",\"line3\":\"Fee: $" + serviceCharge + "\",\"line4\":\"Total: $" + amount + "\",\"line5\":\"" + "\"}";
+            string sDisplayTxt = "{\"line1\":\"CHARGES BREAK DOWN\",\"line2\":\"Payment: $" + sNetPayment + "\",\"line3\":\"Fee: $" + serviceCharge + "\",\"line4\":\"Total: $" + amount + "\",\"line5\":\"" + "\"}";
 
             dssPosClientRequest.Add("DisplayText", sDisplayTxt);
           }

@@ -121,9 +121,7 @@ namespace SdkWsWrapper.pos.util
             // level_3 is left unset.
             if (PosSdkWebSocketServer.Level3items != null && PosSdkWebSocketServer.Level3items.Count > 0)
                 transaction.level_3 = new Level3 { items = TransactionDataHelper.WebSocketLevel3ItemsToDataContractLevel3Items(PosSdkWebSocketServer.Level3items) };
-            string strReqJson = SerializeTransactionData(transaction);
-
-            return strReqJson;
+            return SerializeTransactionData(transaction);
         }//-- End of function CreateFallbackAuthReqJson -----------------
 
         /*****
@@ -137,12 +135,12 @@ namespace SdkWsWrapper.pos.util
            * return: string
        *****/
 
-        public static string CreateEMVReversalRequestJson(int requestType, Dictionary<string, string> _transReqData, DeviceEventArgs sdkEventArgs, Dictionary<string, string> _authRespData, string TT, string NMI)
+        public static string CreateEMVReversalRequestJson(int requestType, Dictionary<string, string> _transReqData, DeviceEventArgs sdkEventArgs, Dictionary<string, string> _authRespData, string reversalReason, string nmiCode)
         {
 
             // Work on a copy so that the merges and overrides below never change the caller's
             // dictionary.
-            Dictionary<string, string> requestData = new Dictionary<string, string>((Dictionary<string, string>)_transReqData);
+            Dictionary<string, string> requestData = new Dictionary<string, string>(_transReqData);
             // When an auth response exists, its Stin and TransId overwrite the request's values,
             // so the reversal points at the authorized transaction.
             if (_authRespData != null)
@@ -386,12 +384,12 @@ namespace SdkWsWrapper.pos.util
             transactionData.purchaseId = requestData.ContainsKey("purchaseId") ? requestData["purchaseId"] : "";
             transactionData.authCode = requestData.ContainsKey("authCode") ? requestData["authCode"] : "";
             transactionData.partialApproval = requestData.ContainsKey("partialApproval") ? requestData["partialApproval"] : "";
-            // nmiCode is sent only if the request already had that key, and then the NMI argument
-            // replaces its value. Without the key, nmiCode is blank whatever NMI holds.
+            // nmiCode is sent only if the request already had that key, and then the nmiCode argument
+            // replaces its value. Without the key, nmiCode is blank whatever the argument holds.
             if (requestData.ContainsKey("nmiCode"))
             {
                 requestData.Remove("nmiCode");
-                requestData.Add("nmiCode", NMI);
+                requestData.Add("nmiCode", nmiCode);
                 transactionData.nmiCode = requestData["nmiCode"];
             }
             else
@@ -409,7 +407,7 @@ namespace SdkWsWrapper.pos.util
                 // null test. A missing or empty serviceCharge subtracts nothing.
                 if (requestData.ContainsKey("amount") && requestData["amount"].Length > 0 && !(string.IsNullOrEmpty(requestData["amount"])))
                 {
-                    decimal totalAmount = Convert.ToDecimal(requestData["amount"].ToString()) - (requestData.ContainsKey("serviceCharge") && !string.IsNullOrEmpty(requestData["serviceCharge"]) ? Convert.ToDecimal(requestData["serviceCharge"].ToString()) : 0);
+                    decimal totalAmount = Convert.ToDecimal(requestData["amount"]) - (requestData.ContainsKey("serviceCharge") && !string.IsNullOrEmpty(requestData["serviceCharge"]) ? Convert.ToDecimal(requestData["serviceCharge"]) : 0);
                     string strtotal = string.Format("{0}", totalAmount);
                     transactionData.amount = double.Parse(strtotal).ToString("000000000.00");
                 }
@@ -461,11 +459,9 @@ namespace SdkWsWrapper.pos.util
             serializer.WriteObject(ms, transaction);
             // The output is the UTF-8 text of the whole buffer. DataContractJsonSerializer writes
             // UTF-8, so it decodes back losslessly.
-            string strEMVReturnJson = Encoding.UTF8.GetString(ms.ToArray(), 0, (int)ms.Length);
+            return Encoding.UTF8.GetString(ms.ToArray(), 0, (int)ms.Length);
 
-            return strEMVReturnJson;
-
-        }//-- End of function - CreateEMVReversalJson
+        }//-- End of function - CreateEMVReversalRequestJson
 
         /*****
            * function:    CreateSettlementJson
@@ -481,7 +477,7 @@ namespace SdkWsWrapper.pos.util
        *****/
         public static string CreateSettlementJson(int requestType, Dictionary<string, string> _requestData, Dictionary<string, string> authResp, RENBEREN.Device.Events.DeviceEventArgs authSdkEventArgs, RENBEREN.Device.Events.DeviceEventArgs settleSdkEventArgs)
         {
-            Dictionary<string, string> requestData = new Dictionary<string, string>((Dictionary<string, string>)_requestData);
+            Dictionary<string, string> requestData = new Dictionary<string, string>(_requestData);
             // A null authResp leaves the request's stin, transId and additionalData as the caller
             // gave them.
             if (authResp != null)
@@ -632,7 +628,7 @@ namespace SdkWsWrapper.pos.util
             {
                 if (requestData.ContainsKey("amount") && requestData["amount"].Length > 0 && !(string.IsNullOrEmpty(requestData["amount"])))
                 {
-                    decimal totalAmount = Convert.ToDecimal(requestData["amount"].ToString()) - (requestData.ContainsKey("serviceCharge") && !string.IsNullOrEmpty(requestData["serviceCharge"]) ? Convert.ToDecimal(requestData["serviceCharge"].ToString()) : 0);
+                    decimal totalAmount = Convert.ToDecimal(requestData["amount"]) - (requestData.ContainsKey("serviceCharge") && !string.IsNullOrEmpty(requestData["serviceCharge"]) ? Convert.ToDecimal(requestData["serviceCharge"]) : 0);
                     string strtotal = string.Format("{0}", totalAmount);
                     transactionData.amount = double.Parse(strtotal).ToString("000000000.00");
                 }
@@ -679,8 +675,8 @@ namespace SdkWsWrapper.pos.util
             // indexer throws.
             if (authSdkEventArgs != null)
             {
-                List<EMVTag> emvTagListfrmAuth = DeserializeEmvTagsList(authSdkEventArgs.Data["tagsList"]);
-                foreach (EMVTag item in emvTagListfrmAuth)
+                List<EMVTag> emvTagsListFromAuth = DeserializeEmvTagsList(authSdkEventArgs.Data["tagsList"]);
+                foreach (EMVTag item in emvTagsListFromAuth)
                 {
                     if (item.tag == "9F39")
                     {
@@ -704,13 +700,12 @@ namespace SdkWsWrapper.pos.util
             DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(TransactionDataContracts.Transaction));
             MemoryStream ms = new MemoryStream();
             serializer.WriteObject(ms, transaction);
-            string strAuthReqJson = Encoding.UTF8.GetString(ms.ToArray(), 0, (int)ms.Length);
-            return strAuthReqJson;
+            return Encoding.UTF8.GetString(ms.ToArray(), 0, (int)ms.Length);
         }
         //-- End of function - CreateSettlementJson
 
         /*****
-           * function:    CreateAuthRequestJson
+           * function:    CreateEMVAuthRequestJson
            * description: Function to create the EMVAuth request in json format
            *				while swiping the card
            * Request type:EMVAUTH 
@@ -725,7 +720,7 @@ namespace SdkWsWrapper.pos.util
             // This assigns the caller's own dictionary, not a copy, so the reader fields added
             // below stay in the caller's dictionary after return. Calling this twice with the same
             // dictionary and a reader PIN throws ArgumentException on the second Add of "pin".
-            requestData = (Dictionary<string, string>)_requestData;
+            requestData = _requestData;
 
             if (e.Data.ContainsKey("pin"))
             {
@@ -853,7 +848,7 @@ namespace SdkWsWrapper.pos.util
                     // The subtraction is done in decimal to avoid binary rounding. The result is
                     // then reparsed as double only for formatting. Both conversions use the
                     // current culture's decimal separator.
-                    decimal totalAmount = Convert.ToDecimal(requestData["amount"].ToString()) - (requestData.ContainsKey("serviceCharge") && !string.IsNullOrEmpty(requestData["serviceCharge"]) ? Convert.ToDecimal(requestData["serviceCharge"].ToString()) : 0);
+                    decimal totalAmount = Convert.ToDecimal(requestData["amount"]) - (requestData.ContainsKey("serviceCharge") && !string.IsNullOrEmpty(requestData["serviceCharge"]) ? Convert.ToDecimal(requestData["serviceCharge"]) : 0);
                     string strtotal = string.Format("{0}", totalAmount);
                     transactionData.amount = double.Parse(strtotal).ToString("000000000.00");
                 }
@@ -913,9 +908,7 @@ namespace SdkWsWrapper.pos.util
             DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(TransactionDataContracts.Transaction));
             MemoryStream ms = new MemoryStream();
             serializer.WriteObject(ms, transaction);
-            string strAuthReqJson = Encoding.UTF8.GetString(ms.ToArray(), 0, (int)ms.Length);
-
-            return strAuthReqJson;
+            return Encoding.UTF8.GetString(ms.ToArray(), 0, (int)ms.Length);
         }//-- End of function - CreateEMVAuthRequestJson
 
         /*****
@@ -929,16 +922,15 @@ namespace SdkWsWrapper.pos.util
 
         public static string SerializeTransactionData(TransactionDataContracts.Transaction transaction)
         {
-            MemoryStream stream1 = new MemoryStream();
+            MemoryStream stream = new MemoryStream();
             DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(TransactionDataContracts.Transaction));
             // The writer leaves the stream at its end, so the position is reset to 0. Without the
             // reset ReadToEnd would return an empty string.
-            ser.WriteObject(stream1, transaction);
-            stream1.Position = 0;
+            ser.WriteObject(stream, transaction);
+            stream.Position = 0;
             // StreamReader reads UTF-8 by default, which matches the serializer's output encoding.
-            StreamReader sr = new StreamReader(stream1);
-            string temp = sr.ReadToEnd();
-            return temp;
+            StreamReader sr = new StreamReader(stream);
+            return sr.ReadToEnd();
         }//--End of function SerializeTransactionData
 
 
@@ -970,8 +962,7 @@ namespace SdkWsWrapper.pos.util
             MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(jsonstr));
             // The "as" cast returns null if the JSON is not a list, for example "null". Callers
             // that then use Add or foreach on the result would throw NullReferenceException.
-            List<EMVTag> tagslist = deserializer.ReadObject(ms) as List<EMVTag>;
-            return tagslist;
+            return deserializer.ReadObject(ms) as List<EMVTag>;
         }//--End of function DeserializeEmvTagsList
 
         /*****
@@ -1107,9 +1098,7 @@ namespace SdkWsWrapper.pos.util
             transaction.deviceInfo = deviceInfo;
             transaction.transactionData = transactionData;
             transaction.emvTags = emvTags;
-            string strReqJson = SerializeTransactionData(transaction);
-
-            return strReqJson;
+            return SerializeTransactionData(transaction);
         }//-- End of function CreateVoidAuthReqJson -----------------
 
         /*****
@@ -1211,9 +1200,7 @@ namespace SdkWsWrapper.pos.util
             // requests.
             if (PosSdkWebSocketServer.Level3items != null && PosSdkWebSocketServer.Level3items.Count > 0)
                 transaction.level_3 = new Level3 { items = TransactionDataHelper.WebSocketLevel3ItemsToDataContractLevel3Items(PosSdkWebSocketServer.Level3items) };
-            string strReqJson = SerializeTransactionData(transaction);
-
-            return strReqJson;
+            return SerializeTransactionData(transaction);
         }//-- End of function CreateForceAuthReqJson -----------------
 
         /*****
@@ -1309,9 +1296,7 @@ namespace SdkWsWrapper.pos.util
             transaction.deviceInfo = deviceInfo;
             transaction.transactionData = transactionData;
             transaction.emvTags = emvTags;
-            string strReqJson = SerializeTransactionData(transaction);
-
-            return strReqJson;
+            return SerializeTransactionData(transaction);
         }//-- End of function CreateReturnAuthReqJson -----------------
 
         /*****
@@ -1399,9 +1384,7 @@ namespace SdkWsWrapper.pos.util
             transaction.deviceInfo = deviceInfo;
             transaction.transactionData = transactionData;
             transaction.emvTags = emvTags;
-            string strReqJson = SerializeTransactionData(transaction);
-
-            return strReqJson;
+            return SerializeTransactionData(transaction);
         }//-- End of function CreateReceiptReqJson -----------------
 
         /*****
@@ -1480,9 +1463,7 @@ namespace SdkWsWrapper.pos.util
             transaction.deviceInfo = deviceInfo;
             transaction.transactionData = transactionData;
             transaction.emvTags = emvTags;
-            string strReqJson = SerializeTransactionData(transaction);
-
-            return strReqJson;
+            return SerializeTransactionData(transaction);
         }//-- End of function CreateCertReqJson -----------------
         /*****
            * function:    CreateReturnAuthReq
@@ -1569,9 +1550,7 @@ namespace SdkWsWrapper.pos.util
             transaction.transactionData = transactionData;
             transaction.emvTags = emvTags;
 
-            string strAuthReqJson = SerializeTransactionData(transaction);
-
-            return strAuthReqJson;
+            return SerializeTransactionData(transaction);
         }//-- End of function CreateReturnAuthReq
 
         /*****
@@ -1665,9 +1644,7 @@ namespace SdkWsWrapper.pos.util
                 transaction.transactionData = transactionData;
                 transaction.emvTags = emvTags;
 
-                string strAuthReqJson = SerializeTransactionData(transaction);
-
-                return strAuthReqJson;
+                return SerializeTransactionData(transaction);
             }
 
         }//-- End of function CreateManAuthReqJson
