@@ -1,5 +1,7 @@
+using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Sockets;
 using Xunit;
 
 namespace Tests
@@ -36,9 +38,14 @@ namespace Tests
                 using (PosClient pos = new PosClient(9999))
                 {
                     Assert.Contains("Upgrade: websocket", pos.Handshake);
+                    pos.SendFrame(8, new byte[] { 0x03, 0xE8 });
+                    pos.ReceiveUntil("Closing WebSocket connection");
                 }
-                StopService(service, lockFile);
+                // The server accepts again: a connection that has not sent its TLS hello yet, held open while it stops.
+                using (new TcpClient("127.0.0.1", 9999))
+                    StopService(service, lockFile);
                 Assert.Contains("Service stopped", service.Output);
+                Assert.DoesNotContain("Unhandled Exception", service.Output, StringComparison.OrdinalIgnoreCase);
             }
         }
     }

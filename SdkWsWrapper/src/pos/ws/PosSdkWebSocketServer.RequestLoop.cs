@@ -132,7 +132,7 @@
                             client = server.AcceptTcpClient();
                             Log.Info("A New client connected.");
                         }
-                        catch (SocketException ex)
+                        catch (Exception ex) when (ex is SocketException || _isDisposed)
                         {
                             Log.Error("Execption:" + ex.Message);
                         }
